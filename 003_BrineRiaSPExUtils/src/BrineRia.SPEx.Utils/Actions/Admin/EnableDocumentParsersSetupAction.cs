@@ -1,0 +1,22 @@
+using System;
+using BrineRia.SharePointExtensions.Provisioning.Engine;
+
+namespace BrineRia.SharePointExtensions.Provisioning.Actions.Admin
+{
+    [SetupAction("Enable-DocumentParsers")]
+    public sealed class EnableDocumentParsersSetupAction : DocumentParsersSetupAction
+    {
+        public EnableDocumentParsersSetupAction()
+            : base("Disable-DocumentParsers")
+        {
+        }
+
+        protected override SetupActionResult Execute(SetupContext ctx)
+        {
+            var extens = GetExtensions(ctx);
+            EnableDocumentParsers(ctx.Log, extens, this.ProgId, Guid.Empty);
+            return SetupActionResult.Create(SetupResultLevel.NoChange);
+
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace BrineRia.SharePointExtensions.Galleries {
+	/// <summary>
+	/// IGalleryToolPart
+	/// </summary>
+	public interface IGalleryToolPart {
+
+		GalleryToolPartConfiguration GetGalleryToolPartConfig();
+		
+		void SetGalleryToolPartConfig(GalleryToolPartConfiguration conf);
+		
+	}
+	
+}

@@ -1,0 +1,13 @@
+using System.Net.Mail;
+
+namespace BrineRia.SharePointExtensions.Mail {
+	/// <summary>
+	/// ISmtpMessageCreator
+	/// </summary>
+	public interface ISmtpMessageCreator {
+		
+		MailMessage CreateMessage();
+		
+	}
+
+}

@@ -1,0 +1,66 @@
+using System.ComponentModel;
+using BrineRia.SharePointExtensions.Provisioning.Engine;
+
+namespace BrineRia.SharePointExtensions.Provisioning.Parameters
+{
+    /// <summary>
+    /// Represents a multiline text parameter
+    /// </summary> 
+    [SetupParameter("Text")]
+    [DefaultProperty("Value")]
+    public sealed class TextSetupParameter : SetupParameter
+    {
+        private SetupProperty value;
+
+        #region costruttori
+        /// <summary> 
+        /// Initializes a new instance of <see cref="TextSetupParameter"/>
+        /// </summary>
+        public TextSetupParameter()
+            : base("Text")
+        { }
+        #endregion
+
+        #region proprietà
+
+        /// <summary>
+        /// Gets or sets the value of the parameter
+        /// </summary>
+        [Browsable(true)]
+        public SetupProperty Value
+        {
+            get { return this.value; }
+            set { this.value = value; }
+        }
+
+        #endregion
+
+        #region SetupParameter members
+
+        /// <summary>
+        /// Returns the value of the parameter
+        /// </summary>
+        /// <param name="context">A <see cref="SetupContext"/> that represents the current context</param>
+        protected override object GetValue(SetupContext context, object oldValue)
+        {
+            return context.Eval(Value, oldValue);
+        }
+
+        /// <summary>
+        /// Gets the parameter type which will be used in the configuration dialog
+        /// </summary>
+        protected override SetupConfigurationType GetParameterType()
+        {
+            return SetupConfigurationType.Note;
+        }
+
+        /// <summary>
+        /// Returns the string representation of the current instance
+        /// </summary>
+        public override string ToString()
+        {
+            return Value.ToString();
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,16 @@
+namespace BrineRia.SharePointExtensions.Provisioning {
+	/// <summary>
+	/// SetupResultLevel
+	/// </summary>
+	public enum SetupResultLevel {
+		Ignored = -2,
+		NoChange = -1,
+		Success = 0,
+		Verbose = 1,
+		Info	= 2,
+		Warn	= 3,
+		Error	= 4,
+		Fatal	= 9
+	}
+
+}

@@ -1,0 +1,14 @@
+using BrineRia.SharePointExtensions.Provisioning.Conditions;
+using Microsoft.SharePoint;
+
+namespace BrineRia.SharePointExtensions.Provisioning.Values {
+	/// <summary>
+	/// INestableValue
+	/// </summary>
+	internal interface INestableValue{
+		
+		void AddValue(IValue condition);
+		
+	}
+
+}

@@ -1,0 +1,9 @@
+namespace BrineRia.SharePointExtensions.Provisioning
+{
+	internal abstract class SetupConfigurationTypeOptions
+	{
+		internal SetupConfigurationTypeOptions()
+		{
+		}
+	}
+}

@@ -1,0 +1,30 @@
+using Microsoft.SharePoint;
+using BrineRia.SharePointExtensions.Provisioning.Engine;
+using ComponentModel = System.ComponentModel;
+using BrineRia.Common.Utils;
+using BrineRia.Native;
+using BrineRia.SharePointExtensions.Provisioning.Utilities;
+using System;
+
+using Logging = BrineRia.Common.Logging;
+
+namespace BrineRia.SharePointExtensions.Provisioning.Conditions
+{
+	/// <summary>
+	/// This condition returns 'true' if the view query contains a grouping
+	/// </summary>
+	[SetupCondition("IsViewGrouped")]
+	public sealed class IsViewGroupedCondition : ViewQueryCondition
+	{
+		private static readonly Logging.ILog s_log = Logging.LogFactory.GetLogger(typeof (IsViewGroupedCondition));
+
+		public IsViewGroupedCondition() : base("IsViewGrouped") { }
+
+		protected override bool CheckQuery(SetupContext ctx, string query)
+		{
+			bool retVal = false;
+			retVal = query.Contains("<GroupBy");
+			return retVal;
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using BrineRia.SharePointExtensions.Provisioning.AMLLoader;
+using BrineRia.SharePointExtensions.Provisioning.Conditions;
+using BrineRia.SharePointExtensions.Provisioning.Engine;
+using BrineRia.SharePointExtensions.Provisioning.XmlBuilder;
+using Microsoft.SharePoint;
+
+namespace BrineRia.SharePointExtensions.Provisioning.Actions {
+    public abstract class WebContentTypesSetupAction : CompositeSetupAction {
+        protected WebContentTypesSetupAction(string name) : base(name) { }
+
+        protected override SetupActionResult ExecuteLoop(SetupContext ctx) {
+            return ExecuteSubactions(ctx);
+        }
+    }
+
+    [SetupAction("WebContentTypes")]
+    public sealed class GenericWebContentTypesSetupAction : WebContentTypesSetupAction {
+        public GenericWebContentTypesSetupAction() : base("WebContentTypes") { }
+    }
+}
