@@ -2,50 +2,15 @@ namespace BrineRia.Common.Tests
 {
     using System;
     using System.IO;
-    using System.Text;
     using BrineRia.Common.Logging;
     using Xunit;
 
     /// <summary>
-    /// Runs logging in an application domain of its own, whose configuration file the test writes,
-    /// as an application with that app.config would.
+    /// Writes an entry at each level into the log named by the argument.
     /// </summary>
-    public sealed class ConfiguredDomain : MarshalByRefObject
+    public sealed class WriteEntriesJob : MarshalByRefObject, IDomainJob
     {
-        public static string Run(string appSettings, string switches, string listeners, string logName)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "brineria-log-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string config = Path.Combine(dir, "app.config");
-            File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings>" + appSettings
-                + "</appSettings><system.diagnostics><switches>" + switches
-                + "</switches><trace autoflush=\"true\"><listeners><clear/>" + listeners.Replace("$DIR", dir)
-                + "</listeners></trace></system.diagnostics></configuration>");
-            AppDomainSetup setup = new AppDomainSetup();
-            setup.ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-            setup.ConfigurationFile = config;
-            AppDomain domain = AppDomain.CreateDomain("log-test", null, setup);
-            try
-            {
-                ConfiguredDomain runner = (ConfiguredDomain) domain.CreateInstanceAndUnwrap(typeof(ConfiguredDomain).Assembly.FullName, typeof(ConfiguredDomain).FullName);
-                runner.WriteEntries(logName);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-            StringBuilder result = new StringBuilder();
-            string[] files = Directory.GetFiles(dir, "*.log");
-            Array.Sort(files, StringComparer.Ordinal);
-            foreach (string file in files)
-            {
-                result.Append(Path.GetFileName(file)).Append(':').Append(File.ReadAllText(file));
-            }
-            Directory.Delete(dir, true);
-            return result.ToString();
-        }
-
-        public void WriteEntries(string logName)
+        public string Run(string dir, string logName)
         {
             ILog log = LogFactory.GetLogger(logName);
             log.Debug("d-entry");
@@ -53,6 +18,7 @@ namespace BrineRia.Common.Tests
             log.Warn("w-entry");
             log.Error("e-entry", new InvalidOperationException("boom"));
             System.Diagnostics.Trace.Flush();
+            return string.Empty;
         }
     }
 
@@ -63,7 +29,7 @@ namespace BrineRia.Common.Tests
         [Fact]
         public void DefaultFactoryWritesFormattedEntriesThroughTraceAtTheSwitchLevel()
         {
-            string output = ConfiguredDomain.Run(
+            string output = ConfiguredDomain.Run<WriteEntriesJob>(
                 "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{2}|{1}|{3}|{4}\"/>",
                 "<add name=\"BrineRia.Logging.Simple\" value=\"2\"/>",
                 string.Format(FileListener, "trace"), "App.Log");
@@ -75,7 +41,7 @@ namespace BrineRia.Common.Tests
         [Fact]
         public void MultiplexFactoryWritesToListenersWhoseNamePrefixesTheLog()
         {
-            string output = ConfiguredDomain.Run(
+            string output = ConfiguredDomain.Run<WriteEntriesJob>(
                 "<add key=\"BrineRia.Logging.Factory\" value=\"multiplex\"/>",
                 "<add name=\"App_one\" value=\"3\"/><add name=\"App.Log.Deep\" value=\"4\"/><add name=\"Other\" value=\"4\"/>",
                 string.Format(FileListener, "App_one") + string.Format(FileListener, "App.Log.Deep") + string.Format(FileListener, "Other"),
@@ -92,7 +58,7 @@ namespace BrineRia.Common.Tests
         [InlineData("DEFAULT", "[INFO,App.Log] i-entry")]
         public void FactoryIsChosenByNameIgnoringCaseAndFallsBackToDefault(string factory, string expected)
         {
-            string output = ConfiguredDomain.Run(
+            string output = ConfiguredDomain.Run<WriteEntriesJob>(
                 "<add key=\"BrineRia.Logging.Factory\" value=\"" + factory + "\"/>",
                 "<add name=\"brineria.log\" value=\"3\"/>",
                 string.Format(FileListener, "trace"), "App.Log");
@@ -103,7 +69,7 @@ namespace BrineRia.Common.Tests
         [Fact]
         public void SharedFormatIsUsedWhenTheFactoryHasNoneOfItsOwn()
         {
-            string output = ConfiguredDomain.Run(
+            string output = ConfiguredDomain.Run<WriteEntriesJob>(
                 "<add key=\"BrineRia.Logging.Format\" value=\"shared:{2}:{3}\"/>",
                 "<add name=\"BrineRia.Logging.Simple\" value=\"1\"/>",
                 string.Format(FileListener, "trace"), "App.Log");

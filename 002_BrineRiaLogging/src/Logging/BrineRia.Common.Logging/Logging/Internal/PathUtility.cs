@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 
-namespace BrineRia.Common.Logging.Internal
+namespace BrineRia.Common.Utils
 {
-    internal sealed class PathUtility
+    public sealed class PathUtility
     {
         private PathUtility()
         {
