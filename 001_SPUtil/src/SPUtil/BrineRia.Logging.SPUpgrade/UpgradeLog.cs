@@ -4,6 +4,8 @@ using Microsoft.SharePoint.Upgrade;
 
 namespace BrineRia.Common.Logging.SPDiagnostics
 {
+	using LogLevel = Microsoft.SharePoint.Upgrade.LogLevel;
+
 	/// <summary>
 	/// Logs the stuff into the SharePoint Upgrade logs.
 	/// </summary>

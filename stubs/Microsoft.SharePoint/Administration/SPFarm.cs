@@ -1,0 +1,82 @@
+// Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
+using System;
+using System.Collections;
+using System.IO;
+
+namespace Microsoft.SharePoint.Administration
+{
+    /// <summary>
+    /// The farm: properties, feature definitions and services. One per process, made by the host.
+    /// </summary>
+    public sealed class SPFarm
+    {
+        private static SPFarm s_local;
+
+        private readonly Guid m_id = Guid.NewGuid();
+        private readonly Hashtable m_properties = new Hashtable();
+        private readonly SPFeatureDefinitionCollection m_featureDefinitions;
+        private readonly SPServiceCollection m_services = new SPServiceCollection();
+        private readonly string m_setupPath;
+
+        private SPFarm(string setupPath)
+        {
+            m_setupPath = Path.GetFullPath(setupPath);
+            m_featureDefinitions = new SPFeatureDefinitionCollection(this);
+        }
+
+        /// <summary>
+        /// Creates the farm of this process, with its content service and its diagnostics service.
+        /// Not SharePoint's API: the host's way of making the farm. The hive (TEMPLATE, LOGS) is at setupPath.
+        /// </summary>
+        public static SPFarm Create(string setupPath)
+        {
+            SPFarm farm = new SPFarm(setupPath);
+            farm.m_services.Add(new SPWebService(farm));
+            SPDiagnosticsService diagnostics = new SPDiagnosticsService(farm);
+            diagnostics.LogLocation = Path.Combine(farm.m_setupPath, "LOGS");
+            farm.m_services.Add(diagnostics);
+            s_local = farm;
+            return farm;
+        }
+
+        /// <summary>
+        /// The farm of this process, or null when none has been created.
+        /// </summary>
+        public static SPFarm Local
+        {
+            get { return s_local; }
+        }
+
+        public Guid Id
+        {
+            get { return m_id; }
+        }
+
+        public Hashtable Properties
+        {
+            get { return m_properties; }
+        }
+
+        public SPFeatureDefinitionCollection FeatureDefinitions
+        {
+            get { return m_featureDefinitions; }
+        }
+
+        public SPServiceCollection Services
+        {
+            get { return m_services; }
+        }
+
+        /// <summary>
+        /// The farm's objects are kept in memory; Update keeps what was set.
+        /// </summary>
+        public void Update()
+        {
+        }
+
+        internal string SetupPath
+        {
+            get { return m_setupPath; }
+        }
+    }
+}

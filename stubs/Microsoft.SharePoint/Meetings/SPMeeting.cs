@@ -1,0 +1,21 @@
+// Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
+namespace Microsoft.SharePoint.Meetings
+{
+    /// <summary>
+    /// Meeting workspaces.
+    /// </summary>
+    public sealed class SPMeeting
+    {
+        private SPMeeting()
+        {
+        }
+
+        /// <summary>
+        /// True for a web made from a meeting workspace template (MPS).
+        /// </summary>
+        public static bool IsMeetingWorkspaceWeb(SPWeb web)
+        {
+            return web.WebTemplate == "MPS";
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
+using System;
+using System.Runtime.Serialization;
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>
+    /// The exception SharePoint throws for its own errors.
+    /// </summary>
+    [Serializable]
+    public class SPException : Exception
+    {
+        public SPException()
+        {
+        }
+
+        public SPException(string message) : base(message)
+        {
+        }
+
+        public SPException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        protected SPException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
+}

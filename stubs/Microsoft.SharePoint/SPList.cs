@@ -1,0 +1,312 @@
+// Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>
+    /// A list or library of a web, with its fields, views and items kept in memory.
+    /// </summary>
+    public sealed class SPList
+    {
+        private readonly Guid m_id = Guid.NewGuid();
+        private readonly SPWeb m_parentWeb;
+        private readonly string m_url;
+        private readonly SPListTemplateType m_baseTemplate;
+        private readonly SPFieldCollection m_fields;
+        private readonly SPViewCollection m_views;
+        private readonly List<Hashtable> m_rows = new List<Hashtable>();
+        private readonly SPRoleAssignmentCollection m_roleAssignments = new SPRoleAssignmentCollection();
+        private int m_lastId;
+        private string m_title;
+        private string m_description;
+        private bool m_onQuickLaunch;
+        private bool m_multipleDataList;
+        private bool m_enableAttachments = true;
+        private bool m_hasUniqueRoleAssignments;
+
+        internal SPList(SPWeb parentWeb, string title, string description, string url, SPListTemplateType baseTemplate)
+        {
+            m_parentWeb = parentWeb;
+            m_title = title;
+            m_description = description;
+            m_url = url;
+            m_baseTemplate = baseTemplate;
+            m_fields = new SPFieldCollection(this);
+            m_views = new SPViewCollection(this);
+
+            m_fields.AddBuiltIn(SPBuiltInFieldId.ID, "ID", "ID", SPFieldType.Counter, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.Title, "Title", "Title", SPFieldType.Text, false);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.Created, "Created", "Created", SPFieldType.DateTime, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.Modified, "Modified", "Modified", SPFieldType.DateTime, true);
+            m_views.Add(IsLibrary ? "All Documents" : "All Items", true).ViewFields.Add("Title");
+        }
+
+        public Guid ID
+        {
+            get { return m_id; }
+        }
+
+        public string Title
+        {
+            get { return m_title; }
+            set { m_title = value; }
+        }
+
+        public string Description
+        {
+            get { return m_description; }
+            set { m_description = value; }
+        }
+
+        public SPListTemplateType BaseTemplate
+        {
+            get { return m_baseTemplate; }
+        }
+
+        public SPWeb ParentWeb
+        {
+            get { return m_parentWeb; }
+        }
+
+        public bool OnQuickLaunch
+        {
+            get { return m_onQuickLaunch; }
+            set { m_onQuickLaunch = value; }
+        }
+
+        public bool MultipleDataList
+        {
+            get { return m_multipleDataList; }
+            set { m_multipleDataList = value; }
+        }
+
+        public bool EnableAttachments
+        {
+            get { return m_enableAttachments; }
+            set { m_enableAttachments = value; }
+        }
+
+        public SPFieldCollection Fields
+        {
+            get { return m_fields; }
+        }
+
+        public SPViewCollection Views
+        {
+            get { return m_views; }
+        }
+
+        public SPView DefaultView
+        {
+            get
+            {
+                foreach (SPView view in m_views)
+                {
+                    if (view.DefaultView)
+                    {
+                        return view;
+                    }
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The items as they are now; each call reads them afresh.
+        /// </summary>
+        public SPListItemCollection Items
+        {
+            get { return new SPListItemCollection(this, m_rows); }
+        }
+
+        public int ItemCount
+        {
+            get { return m_rows.Count; }
+        }
+
+        public bool HasUniqueRoleAssignments
+        {
+            get { return m_hasUniqueRoleAssignments; }
+        }
+
+        /// <summary>
+        /// The list's own role assignments once inheritance is broken, the web's before.
+        /// </summary>
+        public SPRoleAssignmentCollection RoleAssignments
+        {
+            get { return m_hasUniqueRoleAssignments ? m_roleAssignments : m_parentWeb.RoleAssignments; }
+        }
+
+        public void BreakRoleInheritance(bool copyRoleAssignments)
+        {
+            if (m_hasUniqueRoleAssignments)
+            {
+                return;
+            }
+            if (copyRoleAssignments)
+            {
+                foreach (SPRoleAssignment assignment in m_parentWeb.RoleAssignments)
+                {
+                    SPRoleAssignment copy = new SPRoleAssignment(assignment.Member);
+                    foreach (SPRoleDefinition definition in assignment.RoleDefinitionBindings)
+                    {
+                        copy.RoleDefinitionBindings.Add(definition);
+                    }
+                    m_roleAssignments.Add(copy);
+                }
+            }
+            m_hasUniqueRoleAssignments = true;
+        }
+
+        /// <summary>
+        /// The list is kept in memory; Update keeps what was set.
+        /// </summary>
+        public void Update()
+        {
+        }
+
+        /// <summary>
+        /// Web-relative URL of the list, e.g. "Lists/Tasks" or "Shared Documents".
+        /// </summary>
+        internal string WebRelativeUrl
+        {
+            get { return m_url; }
+        }
+
+        internal bool IsLibrary
+        {
+            get { return IsLibraryTemplate(m_baseTemplate); }
+        }
+
+        internal static bool IsLibraryTemplate(SPListTemplateType templateType)
+        {
+            return templateType == SPListTemplateType.DocumentLibrary
+                || templateType == SPListTemplateType.WebPageLibrary
+                || templateType == SPListTemplateType.MasterPageCatalog
+                || templateType == SPListTemplateType.WebPartCatalog
+                || templateType == SPListTemplateType.ListTemplateCatalog
+                || templateType == SPListTemplateType.SolutionCatalog
+                || templateType == SPListTemplateType.ThemeCatalog;
+        }
+
+        internal void AddRow(Hashtable row)
+        {
+            m_rows.Add(row);
+        }
+
+        internal int NextItemId()
+        {
+            m_lastId++;
+            return m_lastId;
+        }
+    }
+
+    /// <summary>
+    /// The lists of a web.
+    /// </summary>
+    public sealed class SPListCollection : IEnumerable<SPList>
+    {
+        private readonly SPWeb m_web;
+        private readonly List<SPList> m_lists = new List<SPList>();
+
+        internal SPListCollection(SPWeb web)
+        {
+            m_web = web;
+        }
+
+        /// <summary>
+        /// Creates a list; its URL is the title without spaces, under "Lists/" unless it is a library.
+        /// </summary>
+        public Guid Add(string title, string description, SPListTemplateType templateType)
+        {
+            return Add(title, description, null, templateType).ID;
+        }
+
+        internal SPList Add(string title, string description, string url, SPListTemplateType templateType)
+        {
+            if (Find(title) != null)
+            {
+                throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.");
+            }
+            if (url == null)
+            {
+                string name = title.Replace(" ", "");
+                url = SPList.IsLibraryTemplate(templateType) ? name : "Lists/" + name;
+            }
+            SPList list = new SPList(m_web, title, description, url, templateType);
+            m_lists.Add(list);
+            return list;
+        }
+
+        /// <summary>
+        /// The list with the title; throws ArgumentException when there is none.
+        /// </summary>
+        public SPList this[string title]
+        {
+            get
+            {
+                SPList list = Find(title);
+                if (list == null)
+                {
+                    throw new ArgumentException("List '" + title + "' does not exist at site with URL '" + m_web.Url + "'.");
+                }
+                return list;
+            }
+        }
+
+        /// <summary>
+        /// The list with the id; throws SPException when there is none.
+        /// </summary>
+        public SPList this[Guid id]
+        {
+            get
+            {
+                SPList list = m_lists.Find(delegate(SPList l) { return l.ID == id; });
+                if (list == null)
+                {
+                    throw new SPException("List does not exist.");
+                }
+                return list;
+            }
+        }
+
+        public int Count
+        {
+            get { return m_lists.Count; }
+        }
+
+        private SPList Find(string title)
+        {
+            return m_lists.Find(delegate(SPList l) { return string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase); });
+        }
+
+        public IEnumerator<SPList> GetEnumerator()
+        {
+            return m_lists.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// List templates (numbers as SharePoint's).
+    /// </summary>
+    public enum SPListTemplateType
+    {
+        InvalidType = -1,
+        GenericList = 100,
+        DocumentLibrary = 101,
+        UserInformation = 112,
+        WebPartCatalog = 113,
+        ListTemplateCatalog = 114,
+        MasterPageCatalog = 116,
+        WebPageLibrary = 119,
+        SolutionCatalog = 121,
+        ThemeCatalog = 123
+    }
+}
