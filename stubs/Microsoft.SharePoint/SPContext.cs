@@ -6,7 +6,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The site and web of the current HTTP request, found by the request's URL; null outside a request.
     /// </summary>
-    public sealed class SPContext
+    public sealed partial class SPContext
     {
         private static readonly object s_itemKey = new object();
         private readonly SPSite m_site;

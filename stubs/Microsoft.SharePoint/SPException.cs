@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint
     /// The exception SharePoint throws for its own errors.
     /// </summary>
     [Serializable]
-    public class SPException : Exception
+    public partial class SPException : Exception
     {
         public SPException()
         {

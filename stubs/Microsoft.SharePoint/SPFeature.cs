@@ -11,7 +11,7 @@ namespace Microsoft.SharePoint
     /// A feature activated on a farm (SPWebService), web application, site collection or web.
     /// Activation calls the receiver; element manifests are not provisioned by this stand-in yet.
     /// </summary>
-    public sealed class SPFeature
+    public sealed partial class SPFeature
     {
         private readonly SPFeatureDefinition m_definition;
         private readonly object m_parent;
@@ -142,7 +142,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The features activated on one farm, web application, site collection or web.
     /// </summary>
-    public sealed class SPFeatureCollection : IEnumerable<SPFeature>
+    public sealed partial class SPFeatureCollection : IEnumerable<SPFeature>
     {
         private readonly object m_parent;
         private readonly SPFeatureScope m_scope;
@@ -277,7 +277,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A key and value of a feature's properties.
     /// </summary>
-    public sealed class SPFeatureProperty
+    public sealed partial class SPFeatureProperty
     {
         private readonly string m_name;
         private string m_value;
@@ -303,7 +303,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The properties of a feature definition or of an activated feature.
     /// </summary>
-    public sealed class SPFeaturePropertyCollection : IEnumerable<SPFeatureProperty>
+    public sealed partial class SPFeaturePropertyCollection : IEnumerable<SPFeatureProperty>
     {
         private readonly List<SPFeatureProperty> m_properties = new List<SPFeatureProperty>();
 
@@ -343,7 +343,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// Base of feature receivers; each event does nothing unless overridden.
     /// </summary>
-    public abstract class SPFeatureReceiver
+    public abstract partial class SPFeatureReceiver
     {
         public virtual void FeatureActivated(SPFeatureReceiverProperties properties)
         {
@@ -369,7 +369,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// What a feature receiver is told: the definition, and the activated feature (null on install).
     /// </summary>
-    public sealed class SPFeatureReceiverProperties
+    public sealed partial class SPFeatureReceiverProperties
     {
         private readonly SPFeatureDefinition m_definition;
         private readonly SPFeature m_feature;

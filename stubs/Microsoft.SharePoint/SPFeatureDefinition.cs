@@ -15,7 +15,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A feature installed in the farm, read from its feature.xml.
     /// </summary>
-    public sealed class SPFeatureDefinition
+    public sealed partial class SPFeatureDefinition
     {
         private readonly Guid m_id;
         private readonly string m_displayName;
@@ -210,7 +210,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The feature definitions installed in the farm.
     /// </summary>
-    public sealed class SPFeatureDefinitionCollection : IEnumerable<SPFeatureDefinition>
+    public sealed partial class SPFeatureDefinitionCollection : IEnumerable<SPFeatureDefinition>
     {
         private readonly SPFarm m_farm;
         private readonly List<SPFeatureDefinition> m_definitions = new List<SPFeatureDefinition>();

@@ -9,7 +9,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A field (column) of a list.
     /// </summary>
-    public class SPField
+    public partial class SPField
     {
         private readonly SPFieldCollection m_fields;
         private readonly Guid m_id;
@@ -95,7 +95,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A single line of text.
     /// </summary>
-    public class SPFieldText : SPField
+    public partial class SPFieldText : SPField
     {
         private int m_maxLength = 255;
 
@@ -114,7 +114,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The fields of a list.
     /// </summary>
-    public sealed class SPFieldCollection : IEnumerable<SPField>
+    public sealed partial class SPFieldCollection : IEnumerable<SPField>
     {
         private readonly SPList m_list;
         private readonly List<SPField> m_fields = new List<SPField>();
@@ -270,7 +270,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// Ids of the fields every list has.
     /// </summary>
-    public static class SPBuiltInFieldId
+    public static partial class SPBuiltInFieldId
     {
         public static readonly Guid ID = new Guid("1d22ea11-1e32-424e-89ab-9fedbadb6ce1");
         public static readonly Guid Title = new Guid("fa564e0f-0c70-4ab9-b863-0177e6ddd247");

@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A list or library of a web, with its fields, views and items kept in memory.
     /// </summary>
-    public sealed class SPList
+    public sealed partial class SPList
     {
         private readonly Guid m_id = Guid.NewGuid();
         private readonly SPWeb m_parentWeb;
@@ -206,7 +206,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The lists of a web.
     /// </summary>
-    public sealed class SPListCollection : IEnumerable<SPList>
+    public sealed partial class SPListCollection : IEnumerable<SPList>
     {
         private readonly SPWeb m_web;
         private readonly List<SPList> m_lists = new List<SPList>();

@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// An item of a list. Values set on it are kept by Update(); a new item joins the list on its first Update().
     /// </summary>
-    public sealed class SPListItem
+    public sealed partial class SPListItem
     {
         private readonly SPList m_list;
         private readonly Hashtable m_changes = new Hashtable(StringComparer.Ordinal);
@@ -102,7 +102,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The items of a list as they were read.
     /// </summary>
-    public sealed class SPListItemCollection : IEnumerable<SPListItem>
+    public sealed partial class SPListItemCollection : IEnumerable<SPListItem>
     {
         private readonly SPList m_list;
         private readonly List<SPListItem> m_items = new List<SPListItem>();

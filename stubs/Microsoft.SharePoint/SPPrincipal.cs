@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A user or a group of a site collection.
     /// </summary>
-    public abstract class SPPrincipal
+    public abstract partial class SPPrincipal
     {
         private readonly int m_id;
         private string m_name;
@@ -41,7 +41,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A user of a site collection.
     /// </summary>
-    public sealed class SPUser : SPPrincipal
+    public sealed partial class SPUser : SPPrincipal
     {
         private readonly string m_loginName;
         private string m_email;
@@ -82,7 +82,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A SharePoint group of a site collection.
     /// </summary>
-    public sealed class SPGroup : SPPrincipal
+    public sealed partial class SPGroup : SPPrincipal
     {
         private readonly SPUserCollection m_users;
         private SPPrincipal m_owner;
@@ -121,7 +121,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// Users of a site collection, or members of a group.
     /// </summary>
-    public sealed class SPUserCollection : IEnumerable<SPUser>
+    public sealed partial class SPUserCollection : IEnumerable<SPUser>
     {
         private readonly SPSite m_site;
         private readonly List<SPUser> m_users = new List<SPUser>();
@@ -187,7 +187,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The SharePoint groups of a site collection.
     /// </summary>
-    public sealed class SPGroupCollection : IEnumerable<SPGroup>
+    public sealed partial class SPGroupCollection : IEnumerable<SPGroup>
     {
         private readonly SPSite m_site;
         private readonly List<SPGroup> m_groups = new List<SPGroup>();

@@ -6,7 +6,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A web's property bag: string keys (lower-cased, as a StringDictionary does) and string values.
     /// </summary>
-    public sealed class SPPropertyBag : StringDictionary
+    public sealed partial class SPPropertyBag : StringDictionary
     {
         /// <summary>
         /// The bag is kept in memory; Update keeps what was set.

@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A permission level such as Full Control or Read.
     /// </summary>
-    public sealed class SPRoleDefinition
+    public sealed partial class SPRoleDefinition
     {
         private readonly string m_name;
         private readonly SPRoleType m_type;
@@ -33,7 +33,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The permission levels of a site collection.
     /// </summary>
-    public sealed class SPRoleDefinitionCollection : IEnumerable<SPRoleDefinition>
+    public sealed partial class SPRoleDefinitionCollection : IEnumerable<SPRoleDefinition>
     {
         private readonly List<SPRoleDefinition> m_definitions = new List<SPRoleDefinition>();
 
@@ -74,7 +74,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The permission levels a principal has on a web or list.
     /// </summary>
-    public sealed class SPRoleAssignment
+    public sealed partial class SPRoleAssignment
     {
         private readonly SPPrincipal m_member;
         private readonly SPRoleDefinitionBindingCollection m_bindings = new SPRoleDefinitionBindingCollection();
@@ -105,7 +105,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The role assignments of a web or list; one per principal.
     /// </summary>
-    public sealed class SPRoleAssignmentCollection : IEnumerable<SPRoleAssignment>
+    public sealed partial class SPRoleAssignmentCollection : IEnumerable<SPRoleAssignment>
     {
         private readonly List<SPRoleAssignment> m_assignments = new List<SPRoleAssignment>();
 
@@ -137,7 +137,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The permission levels bound to one role assignment.
     /// </summary>
-    public sealed class SPRoleDefinitionBindingCollection : IEnumerable<SPRoleDefinition>
+    public sealed partial class SPRoleDefinitionBindingCollection : IEnumerable<SPRoleDefinition>
     {
         private readonly List<SPRoleDefinition> m_definitions = new List<SPRoleDefinition>();
 

@@ -4,7 +4,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// Security helpers. There are no identities to switch here: the code runs as the process does.
     /// </summary>
-    public static class SPSecurity
+    public static partial class SPSecurity
     {
         public delegate void CodeToRunElevated();
 

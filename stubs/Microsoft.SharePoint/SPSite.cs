@@ -10,7 +10,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A site collection. The state lives in the web application; each SPSite opened by URL is a handle on it.
     /// </summary>
-    public sealed class SPSite : IDisposable
+    public sealed partial class SPSite : IDisposable
     {
         private readonly SiteState m_state;
         private readonly string m_openPath;
@@ -131,7 +131,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A list of webs.
     /// </summary>
-    public sealed class SPWebCollection : IEnumerable<SPWeb>
+    public sealed partial class SPWebCollection : IEnumerable<SPWeb>
     {
         private readonly List<SPWeb> m_webs;
 

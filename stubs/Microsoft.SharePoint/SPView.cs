@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A view of a list: its fields and its CAML query text. The stand-in keeps the query; it does not render views.
     /// </summary>
-    public sealed class SPView
+    public sealed partial class SPView
     {
         private readonly Guid m_id = Guid.NewGuid();
         private readonly SPList m_list;
@@ -69,7 +69,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The views of a list.
     /// </summary>
-    public sealed class SPViewCollection : IEnumerable<SPView>
+    public sealed partial class SPViewCollection : IEnumerable<SPView>
     {
         private readonly SPList m_list;
         private readonly List<SPView> m_views = new List<SPView>();
@@ -105,7 +105,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// The internal names of the fields a view shows.
     /// </summary>
-    public sealed class SPViewFieldCollection : IEnumerable
+    public sealed partial class SPViewFieldCollection : IEnumerable
     {
         private readonly List<string> m_names = new List<string>();
 

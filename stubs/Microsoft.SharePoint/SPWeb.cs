@@ -6,7 +6,7 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A web (site) of a site collection, kept in memory.
     /// </summary>
-    public sealed class SPWeb : IDisposable
+    public sealed partial class SPWeb : IDisposable
     {
         private readonly Guid m_id = Guid.NewGuid();
         private readonly SPSite m_site;

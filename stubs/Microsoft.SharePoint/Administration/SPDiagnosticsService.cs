@@ -13,7 +13,7 @@ namespace Microsoft.SharePoint.Administration
     /// The diagnostics service: where the ULS log goes, and writing a ULS line.
     /// ULS here is a plain text file per day in LogLocation, tab-separated as SharePoint's.
     /// </summary>
-    public sealed class SPDiagnosticsService : SPService
+    public sealed partial class SPDiagnosticsService : SPService
     {
         private static readonly object s_fileLock = new object();
         private string m_logLocation;
@@ -75,7 +75,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A ULS area: the product column of a ULS line.
     /// </summary>
-    public sealed class SPDiagnosticsArea
+    public sealed partial class SPDiagnosticsArea
     {
         private readonly string m_name;
         private readonly SPDiagnosticsCategoryCollection m_categories = new SPDiagnosticsCategoryCollection();
@@ -104,7 +104,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The categories of an area, by position or by name.
     /// </summary>
-    public sealed class SPDiagnosticsCategoryCollection : KeyedCollection<string, SPDiagnosticsCategory>
+    public sealed partial class SPDiagnosticsCategoryCollection : KeyedCollection<string, SPDiagnosticsCategory>
     {
         protected override string GetKeyForItem(SPDiagnosticsCategory item)
         {
@@ -115,7 +115,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A ULS category.
     /// </summary>
-    public sealed class SPDiagnosticsCategory
+    public sealed partial class SPDiagnosticsCategory
     {
         private readonly string m_name;
         private TraceSeverity m_traceSeverity;

@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The farm: properties, feature definitions and services. One per process, made by the host.
     /// </summary>
-    public sealed class SPFarm
+    public sealed partial class SPFarm
     {
         private static SPFarm s_local;
 

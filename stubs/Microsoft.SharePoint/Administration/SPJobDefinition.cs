@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A timer job. There is no timer service here: a job runs when the host's `job NAME` calls Execute.
     /// </summary>
-    public class SPJobDefinition
+    public partial class SPJobDefinition
     {
         private readonly Guid m_id = Guid.NewGuid();
         private readonly string m_name;
@@ -110,7 +110,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The timer jobs of a web application or a service.
     /// </summary>
-    public sealed class SPJobDefinitionCollection : IEnumerable<SPJobDefinition>
+    public sealed partial class SPJobDefinitionCollection : IEnumerable<SPJobDefinition>
     {
         private readonly List<SPJobDefinition> m_jobs = new List<SPJobDefinition>();
 
@@ -161,7 +161,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A server of the farm; the farm here has one, this machine.
     /// </summary>
-    public sealed class SPServer
+    public sealed partial class SPServer
     {
         private static readonly SPServer s_local = new SPServer();
 

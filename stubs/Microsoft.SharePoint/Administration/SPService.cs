@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A farm service with its timer jobs.
     /// </summary>
-    public class SPService
+    public partial class SPService
     {
         private readonly SPFarm m_farm;
         private readonly Guid m_id = Guid.NewGuid();
@@ -49,7 +49,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The services of the farm.
     /// </summary>
-    public sealed class SPServiceCollection : IEnumerable<SPService>
+    public sealed partial class SPServiceCollection : IEnumerable<SPService>
     {
         private readonly List<SPService> m_services = new List<SPService>();
 
@@ -90,7 +90,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The content service: the web applications and the farm-scoped features.
     /// </summary>
-    public sealed class SPWebService : SPService
+    public sealed partial class SPWebService : SPService
     {
         private readonly SPWebApplicationCollection m_webApplications;
         private readonly SPFeatureCollection m_features;

@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The site collections of a web application.
     /// </summary>
-    public sealed class SPSiteCollection : IEnumerable<SPSite>
+    public sealed partial class SPSiteCollection : IEnumerable<SPSite>
     {
         private readonly SPWebApplication m_webApplication;
         private readonly List<SPSite> m_sites = new List<SPSite>();

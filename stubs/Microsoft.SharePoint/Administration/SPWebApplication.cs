@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A web application: its site collections, properties, features and timer jobs.
     /// </summary>
-    public sealed class SPWebApplication
+    public sealed partial class SPWebApplication
     {
         private readonly SPWebService m_webService;
         private readonly Guid m_id = Guid.NewGuid();
@@ -107,7 +107,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The web applications of the content service.
     /// </summary>
-    public sealed class SPWebApplicationCollection : IEnumerable<SPWebApplication>
+    public sealed partial class SPWebApplicationCollection : IEnumerable<SPWebApplication>
     {
         private readonly SPWebService m_webService;
         private readonly List<SPWebApplication> m_items = new List<SPWebApplication>();

@@ -4,7 +4,7 @@ namespace Microsoft.SharePoint.Meetings
     /// <summary>
     /// Meeting workspaces.
     /// </summary>
-    public sealed class SPMeeting
+    public sealed partial class SPMeeting
     {
         private SPMeeting()
         {

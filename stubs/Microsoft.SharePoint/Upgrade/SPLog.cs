@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Upgrade
     /// <summary>
     /// Writes lines to the upgrade log file (SPManager.LogFile).
     /// </summary>
-    public sealed class SPLog
+    public sealed partial class SPLog
     {
         private static readonly object s_fileLock = new object();
         private readonly string m_name;

@@ -9,7 +9,7 @@ namespace Microsoft.SharePoint.Upgrade
     /// <summary>
     /// Upgrade state: an upgrade runs while a feature upgrade action runs (SPFeature), and it writes to its own log file.
     /// </summary>
-    public sealed class SPManager
+    public sealed partial class SPManager
     {
         private static bool s_upgradeRunning;
         private static string s_logFile;

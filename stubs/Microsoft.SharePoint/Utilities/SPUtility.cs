@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Utilities
     /// <summary>
     /// Utilities.
     /// </summary>
-    public static class SPUtility
+    public static partial class SPUtility
     {
         /// <summary>
         /// The folder of the hive (the host's data folder), or a folder under it; '\' in the sub path is taken as a separator.
