@@ -12,7 +12,6 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
-using BrineRia.Common.Exceptions;
 using BrineRia.Common.Logging;
 using BrineRia.Common.Utils;
 

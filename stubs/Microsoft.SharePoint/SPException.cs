@@ -22,8 +22,23 @@ namespace Microsoft.SharePoint
         {
         }
 
+        public SPException(string message, int errorCode) : base(message)
+        {
+            HResult = errorCode;
+        }
+
         protected SPException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+        }
+
+        public int ErrorCode
+        {
+            get { return HResult; }
+        }
+
+        public string NativeErrorMessage
+        {
+            get { return Message; }
         }
     }
 }

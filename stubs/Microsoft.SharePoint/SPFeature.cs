@@ -167,6 +167,14 @@ namespace Microsoft.SharePoint
             get { return m_features.Count; }
         }
 
+        /// <summary>
+        /// Activates the feature; the definition scope (farm, site or sandboxed solution) does not matter here, as all features are farm features.
+        /// </summary>
+        public SPFeature Add(Guid featureId, bool force, SPFeatureDefinitionScope featdefScope)
+        {
+            return Add(featureId, force);
+        }
+
         public SPFeature Add(Guid featureId)
         {
             return Add(featureId, false);

@@ -10,7 +10,7 @@ using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 
-namespace Microsoft.SharePoint
+namespace Microsoft.SharePoint.Administration
 {
     /// <summary>
     /// A feature installed in the farm, read from its feature.xml.
@@ -237,6 +237,7 @@ namespace Microsoft.SharePoint
                 }
                 m_definitions.Remove(installed);
             }
+            definition.SolutionId = solutionId;
             m_definitions.Add(definition);
             SPFeatureReceiver receiver = definition.CreateReceiver();
             if (receiver != null)
@@ -283,6 +284,10 @@ namespace Microsoft.SharePoint
         }
     }
 
+}
+
+namespace Microsoft.SharePoint
+{
     public enum SPFeatureScope
     {
         ScopeInvalid = 0,

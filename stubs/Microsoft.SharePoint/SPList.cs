@@ -8,23 +8,21 @@ namespace Microsoft.SharePoint
     /// <summary>
     /// A list or library of a web, with its fields, views and items kept in memory.
     /// </summary>
-    public sealed partial class SPList
+    public partial class SPList
     {
         private readonly Guid m_id = Guid.NewGuid();
         private readonly SPWeb m_parentWeb;
-        private readonly string m_url;
+        private string m_url;
         private readonly SPListTemplateType m_baseTemplate;
         private readonly SPFieldCollection m_fields;
         private readonly SPViewCollection m_views;
         private readonly List<Hashtable> m_rows = new List<Hashtable>();
-        private readonly SPRoleAssignmentCollection m_roleAssignments = new SPRoleAssignmentCollection();
         private int m_lastId;
         private string m_title;
         private string m_description;
         private bool m_onQuickLaunch;
         private bool m_multipleDataList;
         private bool m_enableAttachments = true;
-        private bool m_hasUniqueRoleAssignments;
 
         internal SPList(SPWeb parentWeb, string title, string description, string url, SPListTemplateType baseTemplate)
         {
@@ -40,6 +38,21 @@ namespace Microsoft.SharePoint
             m_fields.AddBuiltIn(SPBuiltInFieldId.Title, "Title", "Title", SPFieldType.Text, false);
             m_fields.AddBuiltIn(SPBuiltInFieldId.Created, "Created", "Created", SPFieldType.DateTime, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId.Modified, "Modified", "Modified", SPFieldType.DateTime, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.Author, "Author", "Created By", SPFieldType.User, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.Editor, "Editor", "Modified By", SPFieldType.User, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.ContentType, "ContentType", "Content Type", SPFieldType.Computed, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.ContentTypeId, "ContentTypeId", "Content Type ID", SPFieldType.ContentTypeId, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.FileLeafRef, "FileLeafRef", "Name", SPFieldType.File, false);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.FileRef, "FileRef", "URL Path", SPFieldType.Lookup, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.FileDirRef, "FileDirRef", "Path", SPFieldType.Lookup, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.FSObjType, "FSObjType", "Item Type", SPFieldType.Lookup, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId._ModerationStatus, "_ModerationStatus", "Approval Status", SPFieldType.ModStat, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.LinkTitle, "LinkTitle", "Title", SPFieldType.Computed, true);
+            foreach (SPField field in m_fields)
+            {
+                field.Hidden = field.InternalName != "Title" && field.InternalName != "Created" && field.InternalName != "Modified"
+                    && field.InternalName != "Author" && field.InternalName != "Editor" && field.InternalName != "ContentType";
+            }
             m_views.Add(IsLibrary ? "All Documents" : "All Items", true).ViewFields.Add("Title");
         }
 
@@ -126,40 +139,6 @@ namespace Microsoft.SharePoint
             get { return m_rows.Count; }
         }
 
-        public bool HasUniqueRoleAssignments
-        {
-            get { return m_hasUniqueRoleAssignments; }
-        }
-
-        /// <summary>
-        /// The list's own role assignments once inheritance is broken, the web's before.
-        /// </summary>
-        public SPRoleAssignmentCollection RoleAssignments
-        {
-            get { return m_hasUniqueRoleAssignments ? m_roleAssignments : m_parentWeb.RoleAssignments; }
-        }
-
-        public void BreakRoleInheritance(bool copyRoleAssignments)
-        {
-            if (m_hasUniqueRoleAssignments)
-            {
-                return;
-            }
-            if (copyRoleAssignments)
-            {
-                foreach (SPRoleAssignment assignment in m_parentWeb.RoleAssignments)
-                {
-                    SPRoleAssignment copy = new SPRoleAssignment(assignment.Member);
-                    foreach (SPRoleDefinition definition in assignment.RoleDefinitionBindings)
-                    {
-                        copy.RoleDefinitionBindings.Add(definition);
-                    }
-                    m_roleAssignments.Add(copy);
-                }
-            }
-            m_hasUniqueRoleAssignments = true;
-        }
-
         /// <summary>
         /// The list is kept in memory; Update keeps what was set.
         /// </summary>
@@ -235,7 +214,9 @@ namespace Microsoft.SharePoint
                 string name = title.Replace(" ", "");
                 url = SPList.IsLibraryTemplate(templateType) ? name : "Lists/" + name;
             }
-            SPList list = new SPList(m_web, title, description, url, templateType);
+            SPList list = SPList.IsLibraryTemplate(templateType)
+                ? new SPDocumentLibrary(m_web, title, description, url, templateType)
+                : new SPList(m_web, title, description, url, templateType);
             m_lists.Add(list);
             return list;
         }
@@ -277,6 +258,81 @@ namespace Microsoft.SharePoint
             get { return m_lists.Count; }
         }
 
+        /// <summary>
+        /// Every list is shown; the stand-in does not trim by the current user's rights.
+        /// </summary>
+        public bool ListsForCurrentUser { get; set; }
+
+        public bool IncludeRootFolder { get; set; }
+
+        public SPList this[int index]
+        {
+            get { return m_lists[index]; }
+        }
+
+        public SPList TryGetList(string listTitle)
+        {
+            return Find(listTitle);
+        }
+
+        /// <summary>
+        /// The "Site Assets" library, made when the web has none.
+        /// </summary>
+        public SPList EnsureSiteAssetsLibrary()
+        {
+            SPList list = m_lists.Find(delegate(SPList l) { return l.WebRelativeUrl == "SiteAssets"; });
+            return list ?? Add("Site Assets", "", "SiteAssets", SPListTemplateType.DocumentLibrary);
+        }
+
+        /// <summary>
+        /// The "Site Pages" library, made when the web has none.
+        /// </summary>
+        public SPList EnsureSitePagesLibrary()
+        {
+            SPList list = m_lists.Find(delegate(SPList l) { return l.WebRelativeUrl == "SitePages"; });
+            return list ?? Add("Site Pages", "", "SitePages", SPListTemplateType.WebPageLibrary);
+        }
+
+        /// <summary>
+        /// Creates a list from a template.
+        /// </summary>
+        public Guid Add(string title, string description, SPListTemplate template)
+        {
+            return Add(title, description, template.Type);
+        }
+
+        /// <summary>
+        /// Creates a list at the URL (web-relative) with the template type.
+        /// </summary>
+        public Guid Add(string title, string description, string strUrl, string strFeatureId, int templateType, string docTemplateType)
+        {
+            return Add(title, description, strUrl, (SPListTemplateType)templateType).ID;
+        }
+
+        /// <summary>
+        /// Creates a list at the URL (web-relative) with the template type, shown on the quick launch as asked.
+        /// </summary>
+        public Guid Add(string title, string description, string strUrl, string strFeatureId, int templateType, string docTemplateType, SPListTemplate.QuickLaunchOptions quickLaunchOptions)
+        {
+            SPList list = Add(title, description, strUrl, (SPListTemplateType)templateType);
+            if (quickLaunchOptions != SPListTemplate.QuickLaunchOptions.DefaultValue)
+            {
+                list.OnQuickLaunch = quickLaunchOptions == SPListTemplate.QuickLaunchOptions.On;
+                list.Update();
+            }
+            return list.ID;
+        }
+
+        /// <summary>
+        /// Removes the list with the id; throws SPException when there is none.
+        /// </summary>
+        public void Delete(Guid uniqueID)
+        {
+            SPList list = this[uniqueID];
+            m_lists.Remove(list);
+            list.RootFolder.Delete();
+        }
+
         private SPList Find(string title)
         {
             return m_lists.Find(delegate(SPList l) { return string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase); });
@@ -299,14 +355,39 @@ namespace Microsoft.SharePoint
     public enum SPListTemplateType
     {
         InvalidType = -1,
+        Invalid = -1,
+        NoListTemplate = 0,
         GenericList = 100,
         DocumentLibrary = 101,
+        Survey = 102,
+        Links = 103,
+        Announcements = 104,
+        Contacts = 105,
+        Events = 106,
+        Tasks = 107,
+        DiscussionBoard = 108,
+        PictureLibrary = 109,
+        DataSources = 110,
+        WebTemplateCatalog = 111,
         UserInformation = 112,
         WebPartCatalog = 113,
         ListTemplateCatalog = 114,
+        XMLForm = 115,
         MasterPageCatalog = 116,
+        NoCodeWorkflows = 117,
+        WorkflowProcess = 118,
         WebPageLibrary = 119,
+        CustomGrid = 120,
         SolutionCatalog = 121,
-        ThemeCatalog = 123
+        NoCodePublic = 122,
+        ThemeCatalog = 123,
+        DesignCatalog = 124,
+        AppDataCatalog = 125,
+        DataConnectionLibrary = 130,
+        WorkflowHistory = 140,
+        GanttTasks = 150,
+        Posts = 301,
+        Comments = 302,
+        Categories = 303
     }
 }

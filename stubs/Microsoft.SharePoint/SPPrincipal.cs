@@ -6,17 +6,15 @@ using System.Collections.Generic;
 namespace Microsoft.SharePoint
 {
     /// <summary>
-    /// A user or a group of a site collection.
+    /// Something that can be given rights: a user, a group or (SharePoint 2003) a role.
     /// </summary>
-    public abstract partial class SPPrincipal
+    public abstract partial class SPMember
     {
         private readonly int m_id;
-        private string m_name;
 
-        internal SPPrincipal(int id, string name)
+        internal SPMember(int id)
         {
             m_id = id;
-            m_name = name;
         }
 
         public int ID
@@ -24,10 +22,49 @@ namespace Microsoft.SharePoint
             get { return m_id; }
         }
 
+        /// <summary>
+        /// The name of the user, group or role.
+        /// </summary>
         public string Name
+        {
+            get { return MemberName; }
+            set { MemberName = value; }
+        }
+
+        internal abstract string MemberName { get; set; }
+    }
+
+    /// <summary>
+    /// A user or a group of a site collection.
+    /// </summary>
+    public abstract partial class SPPrincipal : SPMember
+    {
+        private readonly SPSite m_site;
+        private string m_name;
+
+        internal SPPrincipal(SPSite site, int id, string name) : base(id)
+        {
+            m_site = site;
+            m_name = name;
+        }
+
+        internal override string MemberName
         {
             get { return m_name; }
             set { m_name = value; }
+        }
+
+        /// <summary>
+        /// The login name of a user; the name of a group.
+        /// </summary>
+        public abstract string LoginName { get; }
+
+        /// <summary>
+        /// The root web of the site collection the principal belongs to.
+        /// </summary>
+        public SPWeb ParentWeb
+        {
+            get { return m_site.RootWeb; }
         }
 
         /// <summary>
@@ -47,15 +84,16 @@ namespace Microsoft.SharePoint
         private string m_email;
         private string m_notes;
         private bool m_isSiteAdmin;
+        private bool m_isDomainGroup;
 
-        internal SPUser(int id, string loginName, string email, string name, string notes) : base(id, name)
+        internal SPUser(SPSite site, int id, string loginName, string email, string name, string notes) : base(site, id, name)
         {
             m_loginName = loginName;
             m_email = email;
             m_notes = notes;
         }
 
-        public string LoginName
+        public override string LoginName
         {
             get { return m_loginName; }
         }
@@ -77,6 +115,63 @@ namespace Microsoft.SharePoint
             get { return m_isSiteAdmin; }
             set { m_isSiteAdmin = value; }
         }
+
+        /// <summary>
+        /// True for a Windows security group or a claim that stands for many users (such as everyone).
+        /// </summary>
+        public bool IsDomainGroup
+        {
+            get { return m_isDomainGroup; }
+            internal set { m_isDomainGroup = value; }
+        }
+
+        /// <summary>
+        /// Users here are people; app principals are not made by this stand-in.
+        /// </summary>
+        public bool IsApplicationPrincipal
+        {
+            get { return false; }
+        }
+
+        /// <summary>
+        /// The system account (SHAREPOINT\system) is hidden in the UI.
+        /// </summary>
+        public bool IsHiddenInUI
+        {
+            get { return string.Equals(m_loginName, SPUserCollection.SystemAccountLogin, StringComparison.OrdinalIgnoreCase); }
+        }
+
+        /// <summary>
+        /// There are no guests invited by e-mail here.
+        /// </summary>
+        public bool IsShareByEmailGuestUser
+        {
+            get { return false; }
+        }
+
+        /// <summary>
+        /// The groups of the site collection the user is a member of.
+        /// </summary>
+        public SPGroupCollection Groups
+        {
+            get
+            {
+                SPGroupCollection groups = new SPGroupCollection(ParentWeb.Site);
+                foreach (SPGroup group in ParentWeb.SiteGroups)
+                {
+                    if (group.Users.Find(m_loginName) != null)
+                    {
+                        groups.AddExisting(group);
+                    }
+                }
+                return groups;
+            }
+        }
+
+        public SPUserToken UserToken
+        {
+            get { return new SPUserToken(m_loginName); }
+        }
     }
 
     /// <summary>
@@ -85,17 +180,27 @@ namespace Microsoft.SharePoint
     public sealed partial class SPGroup : SPPrincipal
     {
         private readonly SPUserCollection m_users;
-        private SPPrincipal m_owner;
+        private SPMember m_owner;
         private string m_description;
+        private bool m_allowMembersEditMembership;
+        private bool m_allowRequestToJoinLeave;
+        private bool m_onlyAllowMembersViewMembership = true;
+        private bool m_autoAcceptRequestToJoinLeave;
+        private string m_requestToJoinLeaveEmailSetting;
 
-        internal SPGroup(SPSite site, int id, string name, SPPrincipal owner, string description) : base(id, name)
+        internal SPGroup(SPSite site, int id, string name, SPMember owner, string description) : base(site, id, name)
         {
-            m_users = new SPUserCollection(site);
+            m_users = new SPUserCollection(site, this);
             m_owner = owner;
             m_description = description;
         }
 
-        public SPPrincipal Owner
+        public override string LoginName
+        {
+            get { return Name; }
+        }
+
+        public SPMember Owner
         {
             get { return m_owner; }
             set { m_owner = value; }
@@ -112,18 +217,88 @@ namespace Microsoft.SharePoint
             get { return m_users; }
         }
 
+        public bool AllowMembersEditMembership
+        {
+            get { return m_allowMembersEditMembership; }
+            set { m_allowMembersEditMembership = value; }
+        }
+
+        public bool AllowRequestToJoinLeave
+        {
+            get { return m_allowRequestToJoinLeave; }
+            set { m_allowRequestToJoinLeave = value; }
+        }
+
+        public bool AutoAcceptRequestToJoinLeave
+        {
+            get { return m_autoAcceptRequestToJoinLeave; }
+            set { m_autoAcceptRequestToJoinLeave = value; }
+        }
+
+        public string RequestToJoinLeaveEmailSetting
+        {
+            get { return m_requestToJoinLeaveEmailSetting; }
+            set { m_requestToJoinLeaveEmailSetting = value; }
+        }
+
+        public bool OnlyAllowMembersViewMembership
+        {
+            get { return m_onlyAllowMembersViewMembership; }
+            set { m_onlyAllowMembersViewMembership = value; }
+        }
+
+        /// <summary>
+        /// True when membership is visible to everyone, or the current user is a member, the owner or a site admin.
+        /// </summary>
+        public bool CanCurrentUserViewMembership
+        {
+            get
+            {
+                SPUser current = ParentWeb.CurrentUser;
+                return !m_onlyAllowMembersViewMembership || ContainsCurrentUser
+                    || (current != null && (current.IsSiteAdmin || (m_owner != null && m_owner.ID == current.ID)));
+            }
+        }
+
+        public bool ContainsCurrentUser
+        {
+            get { return ExplicitlyContainsCurrentUser; }
+        }
+
+        public bool ExplicitlyContainsCurrentUser
+        {
+            get
+            {
+                SPUser current = ParentWeb.CurrentUser;
+                return current != null && m_users.Find(current.LoginName) != null;
+            }
+        }
+
         public void AddUser(SPUser user)
         {
             m_users.AddExisting(user);
         }
+
+        public void AddUser(string loginName, string email, string name, string notes)
+        {
+            m_users.Add(loginName, email, name, notes);
+        }
+
+        public void RemoveUser(SPUser user)
+        {
+            m_users.Remove(user.LoginName);
+        }
     }
 
     /// <summary>
-    /// Users of a site collection, or members of a group.
+    /// Users of a site collection, or members of a group. Users added to a group are added to the site collection too.
     /// </summary>
     public sealed partial class SPUserCollection : IEnumerable<SPUser>
     {
+        internal const string SystemAccountLogin = "SHAREPOINT\\system";
+
         private readonly SPSite m_site;
+        private readonly SPGroup m_group;
         private readonly List<SPUser> m_users = new List<SPUser>();
 
         internal SPUserCollection(SPSite site)
@@ -131,11 +306,38 @@ namespace Microsoft.SharePoint
             m_site = site;
         }
 
+        internal SPUserCollection(SPSite site, SPGroup group)
+        {
+            m_site = site;
+            m_group = group;
+        }
+
         public void Add(string loginName, string email, string name, string notes)
         {
-            if (Find(loginName) == null)
+            if (Find(loginName) != null)
             {
-                m_users.Add(new SPUser(m_site.NextPrincipalId(), loginName, email, name, notes));
+                return;
+            }
+            if (m_group != null)
+            {
+                SPUserCollection siteUsers = m_site.RootWeb.SiteUsers;
+                siteUsers.Add(loginName, email, name, notes);
+                m_users.Add(siteUsers.Find(loginName));
+            }
+            else
+            {
+                m_users.Add(new SPUser(m_site, m_site.NextPrincipalId(), loginName, email, name, notes));
+            }
+        }
+
+        /// <summary>
+        /// Adds the users of the infos.
+        /// </summary>
+        public void AddCollection(SPUserInfo[] addUsersInfo)
+        {
+            foreach (SPUserInfo info in addUsersInfo)
+            {
+                Add(info.LoginName, info.Email, info.Name, info.Notes);
             }
         }
 
@@ -155,6 +357,68 @@ namespace Microsoft.SharePoint
             }
         }
 
+        public SPUser this[int index]
+        {
+            get { return m_users[index]; }
+        }
+
+        /// <summary>
+        /// The user with the id; throws SPException when there is none.
+        /// </summary>
+        public SPUser GetByID(int id)
+        {
+            SPUser user = m_users.Find(u => u.ID == id);
+            if (user == null)
+            {
+                throw new SPException("User cannot be found.");
+            }
+            return user;
+        }
+
+        /// <summary>
+        /// The user with the e-mail address; throws SPException when there is none.
+        /// </summary>
+        public SPUser GetByEmail(string emailAddress)
+        {
+            SPUser user = m_users.Find(u => string.Equals(u.Email, emailAddress, StringComparison.OrdinalIgnoreCase));
+            if (user == null)
+            {
+                throw new SPException("User cannot be found.");
+            }
+            return user;
+        }
+
+        /// <summary>
+        /// Removes the user (from the group, or from the site collection and its groups).
+        /// </summary>
+        public void Remove(string loginName)
+        {
+            SPUser user = Find(loginName);
+            if (user == null)
+            {
+                throw new SPException("User cannot be found.");
+            }
+            RemoveUser(user);
+        }
+
+        public void Remove(int index)
+        {
+            RemoveUser(m_users[index]);
+        }
+
+        public void RemoveByID(int id)
+        {
+            RemoveUser(GetByID(id));
+        }
+
+        public void RemoveCollection(string[] loginNames)
+        {
+            foreach (string loginName in loginNames)
+            {
+                Remove(loginName);
+            }
+        }
+
         public int Count
         {
             get { return m_users.Count; }
@@ -168,9 +432,24 @@ namespace Microsoft.SharePoint
             }
         }
 
-        private SPUser Find(string loginName)
+        /// <summary>
+        /// The user with the login name, or null.
+        /// </summary>
+        internal SPUser Find(string loginName)
         {
-            return m_users.Find(delegate(SPUser u) { return string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase); });
+            return m_users.Find(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private void RemoveUser(SPUser user)
+        {
+            m_users.Remove(user);
+            if (m_group == null)
+            {
+                foreach (SPGroup group in m_site.RootWeb.SiteGroups)
+                {
+                    group.Users.m_users.Remove(user);
+                }
+            }
         }
 
         public IEnumerator<SPUser> GetEnumerator()
@@ -200,7 +479,7 @@ namespace Microsoft.SharePoint
         /// <summary>
         /// Creates a group; the default user, when given, becomes its first member.
         /// </summary>
-        public void Add(string name, SPPrincipal owner, SPUser defaultUser, string description)
+        public void Add(string name, SPMember owner, SPUser defaultUser, string description)
         {
             if (Find(name) != null)
             {
@@ -219,15 +498,53 @@ namespace Microsoft.SharePoint
         /// </summary>
         public SPGroup this[string name]
         {
-            get
+            get { return GetByName(name); }
+        }
+
+        public SPGroup this[int index]
+        {
+            get { return m_groups[index]; }
+        }
+
+        public SPGroup GetByName(string name)
+        {
+            SPGroup group = Find(name);
+            if (group == null)
             {
-                SPGroup group = Find(name);
-                if (group == null)
-                {
-                    throw new SPException("Group cannot be found.");
-                }
-                return group;
+                throw new SPException("Group cannot be found.");
             }
+            return group;
+        }
+
+        /// <summary>
+        /// The group with the id; throws SPException when there is none.
+        /// </summary>
+        public SPGroup GetByID(int id)
+        {
+            SPGroup group = m_groups.Find(g => g.ID == id);
+            if (group == null)
+            {
+                throw new SPException("Group cannot be found.");
+            }
+            return group;
+        }
+
+        /// <summary>
+        /// Deletes the group; throws SPException when there is none.
+        /// </summary>
+        public void Remove(string name)
+        {
+            m_groups.Remove(GetByName(name));
+        }
+
+        public void Remove(int index)
+        {
+            m_groups.RemoveAt(index);
+        }
+
+        public void RemoveByID(int id)
+        {
+            m_groups.Remove(GetByID(id));
         }
 
         public int Count
@@ -235,9 +552,20 @@ namespace Microsoft.SharePoint
             get { return m_groups.Count; }
         }
 
-        private SPGroup Find(string name)
+        internal void AddExisting(SPGroup group)
         {
-            return m_groups.Find(delegate(SPGroup g) { return string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase); });
+            if (!m_groups.Contains(group))
+            {
+                m_groups.Add(group);
+            }
+        }
+
+        /// <summary>
+        /// The group with the name, or null.
+        /// </summary>
+        internal SPGroup Find(string name)
+        {
+            return m_groups.Find(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerator<SPGroup> GetEnumerator()
@@ -248,6 +576,35 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// Login name, display name, e-mail and notes of a user to add.
+    /// </summary>
+    public struct SPUserInfo
+    {
+        public string LoginName;
+        public string Name;
+        public string Email;
+        public string Notes;
+    }
+
+    /// <summary>
+    /// Whom a site is opened as. There are no identities to switch here: it only carries the login name.
+    /// </summary>
+    public sealed partial class SPUserToken
+    {
+        private readonly string m_loginName;
+
+        internal SPUserToken(string loginName)
+        {
+            m_loginName = loginName;
+        }
+
+        internal string LoginName
+        {
+            get { return m_loginName; }
         }
     }
 }

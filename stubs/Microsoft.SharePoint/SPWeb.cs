@@ -17,8 +17,7 @@ namespace Microsoft.SharePoint
         private readonly SPFeatureCollection m_features;
         private readonly SPUserCollection m_siteUsers;
         private readonly SPGroupCollection m_siteGroups;
-        private readonly SPRoleDefinitionCollection m_roleDefinitions = new SPRoleDefinitionCollection();
-        private readonly SPRoleAssignmentCollection m_roleAssignments = new SPRoleAssignmentCollection();
+        private readonly SPRoleDefinitionCollection m_roleDefinitions;
         private string m_title;
         private string m_description;
         private string m_webTemplate;
@@ -36,6 +35,7 @@ namespace Microsoft.SharePoint
             m_serverRelativeUrl = serverRelativeUrl;
             m_lists = new SPListCollection(this);
             m_features = new SPFeatureCollection(this, SPFeatureScope.Web);
+            m_roleDefinitions = new SPRoleDefinitionCollection(this);
             // Users and groups belong to the site collection: sub webs share the root web's.
             m_siteUsers = parentWeb == null ? new SPUserCollection(site) : parentWeb.SiteUsers;
             m_siteGroups = parentWeb == null ? new SPGroupCollection(site) : parentWeb.SiteGroups;
@@ -140,12 +140,7 @@ namespace Microsoft.SharePoint
 
         public SPRoleDefinitionCollection RoleDefinitions
         {
-            get { return m_parentWeb == null ? m_roleDefinitions : m_parentWeb.RoleDefinitions; }
-        }
-
-        public SPRoleAssignmentCollection RoleAssignments
-        {
-            get { return m_roleAssignments; }
+            get { return m_roleDefinitions; }
         }
 
         public SPGroup AssociatedOwnerGroup
@@ -232,7 +227,7 @@ namespace Microsoft.SharePoint
             SPGroup group = m_siteGroups[name];
             SPRoleAssignment assignment = new SPRoleAssignment(group);
             assignment.RoleDefinitionBindings.Add(RoleDefinitions.GetByType(role));
-            m_roleAssignments.Add(assignment);
+            RoleAssignments.Add(assignment);
             return group;
         }
     }

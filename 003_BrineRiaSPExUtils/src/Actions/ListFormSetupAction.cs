@@ -21,7 +21,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         /// <summary>
         /// Type of the form: Display, Edit, or New
         /// </summary>
-        [SetupProperty(required: true)]
+        [SetupProperty(isRequired: true)]
         public string Type { get; set; }
 
         #endregion
@@ -32,7 +32,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         /// Url of the form file. Defaults to the default display, edit, or new form file. A file name without slashes is placed
         /// in the list's form folder; a relative url is resolved against the web. A custom url becomes the list's default form url.
         /// </summary>
-        [SetupProperty(required: false)]
+        [SetupProperty(isRequired: false)]
         public SetupProperty Url { get; set; }
 
         #endregion

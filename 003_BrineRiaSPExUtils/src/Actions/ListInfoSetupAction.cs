@@ -41,7 +41,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (CultureUtilityEx.UseWebCulture(Cultures))
             {
-                ctx.RunWithWebCulture(() =>
+                CultureUtilityEx.RunWithWebCulture(ctx, () =>
                 {
                     if (Title != null)
                     {

@@ -204,7 +204,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             bool changed = false;
             if (CultureUtilityEx.UseWebCulture(Cultures))
             {
-                ctx.RunWithWebCulture(() =>
+                CultureUtilityEx.RunWithWebCulture(ctx, () =>
                 {
                     if (Title != null)
                     {

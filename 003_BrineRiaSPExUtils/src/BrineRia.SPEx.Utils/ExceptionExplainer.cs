@@ -42,7 +42,7 @@ public sealed class ExceptionExplainer {
     // p r i v a t e   m e t h o d s
     //
 
-    private Exception ExplainException(Exception e,string url) {
+    internal Exception ExplainException(Exception e,string url) {
         
         if(e.InnerException != null) {
             e = e.InnerException;

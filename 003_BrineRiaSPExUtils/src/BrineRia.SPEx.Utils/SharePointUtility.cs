@@ -26,7 +26,6 @@ namespace BrineRia.SharePointExtensions {
 	using Microsoft.SharePoint.Utilities;
 	using Microsoft.SharePoint.WebControls;
 	using Microsoft.SharePoint.WebPartPages;
-	using Microsoft.SharePoint.WebServices;
 	using Microsoft.SharePoint.Security;
 
     using BrineRia.Common.Logging;
@@ -3668,7 +3667,7 @@ namespace BrineRia.SharePointExtensions {
             if (currentPage != null)
             {                
                 //Attempt to get the display mode from the page.                
-                SPWebPartManager spWebPartManager = WebPartManager.GetCurrentWebPartManager(currentPage) as SPWebPartManager;
+                SPWebPartManager spWebPartManager = (object)WebPartManager.GetCurrentWebPartManager(currentPage) as SPWebPartManager;
 
                 if (spWebPartManager!=null)
                 {

@@ -1,6 +1,7 @@
 // Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Microsoft.SharePoint.Administration
@@ -17,6 +18,7 @@ namespace Microsoft.SharePoint.Administration
         private readonly SPFeatureDefinitionCollection m_featureDefinitions;
         private readonly SPServiceCollection m_services = new SPServiceCollection();
         private readonly string m_setupPath;
+        private readonly SPTimerService m_timerService = new SPTimerService();
 
         private SPFarm(string setupPath)
         {
@@ -32,6 +34,7 @@ namespace Microsoft.SharePoint.Administration
         {
             SPFarm farm = new SPFarm(setupPath);
             farm.m_services.Add(new SPWebService(farm));
+            farm.m_services.Add(new SPWebService(farm, SPWebService.AdministrationServiceName));
             SPDiagnosticsService diagnostics = new SPDiagnosticsService(farm);
             diagnostics.LogLocation = Path.Combine(farm.m_setupPath, "LOGS");
             farm.m_services.Add(diagnostics);
@@ -65,6 +68,56 @@ namespace Microsoft.SharePoint.Administration
         public SPServiceCollection Services
         {
             get { return m_services; }
+        }
+
+        /// <summary>
+        /// The version of SharePoint this stand-in stands for: SharePoint 2013 (15).
+        /// </summary>
+        public Version BuildVersion
+        {
+            get { return new Version(15, 0, 0, 0); }
+        }
+
+        /// <summary>
+        /// The servers of the farm: this machine.
+        /// </summary>
+        public ICollection<SPServer> Servers
+        {
+            get { return new SPServer[] { SPServer.Local }; }
+        }
+
+        public SPTimerService TimerService
+        {
+            get { return m_timerService; }
+        }
+
+        /// <summary>
+        /// True when the current user is a farm administrator: here the account the farm runs as
+        /// (the process account) is, and the owners of its site collections are.
+        /// </summary>
+        public bool CurrentUserIsAdministrator()
+        {
+            string login = SPWeb.CurrentLoginName;
+            if (string.Equals(login, Environment.UserDomainName + "\\" + Environment.UserName, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+            SPWebService service = SPWebService.ContentService;
+            if (service != null)
+            {
+                foreach (SPWebApplication webApplication in service.WebApplications)
+                {
+                    foreach (SPSite site in webApplication.Sites)
+                    {
+                        SPUser user = site.RootWeb.SiteUsers.Find(login);
+                        if (user != null && user.IsSiteAdmin)
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>

@@ -159,14 +159,16 @@ namespace Microsoft.SharePoint.Administration
     }
 
     /// <summary>
-    /// A server of the farm; the farm here has one, this machine.
+    /// A server of the farm; the farm here has one, this machine. An SMTP server is a server too.
     /// </summary>
     public sealed partial class SPServer
     {
-        private static readonly SPServer s_local = new SPServer();
+        private static readonly SPServer s_local = new SPServer(Environment.MachineName);
+        private readonly string m_address;
 
-        private SPServer()
+        internal SPServer(string address)
         {
+            m_address = address;
         }
 
         public static SPServer Local
@@ -176,8 +178,29 @@ namespace Microsoft.SharePoint.Administration
 
         public string Name
         {
-            get { return Environment.MachineName; }
+            get { return m_address; }
         }
+
+        public string Address
+        {
+            get { return m_address; }
+        }
+
+        /// <summary>
+        /// This machine does all of the farm's work.
+        /// </summary>
+        public SPServerRole Role
+        {
+            get { return SPServerRole.SingleServer; }
+        }
+    }
+
+    public enum SPServerRole
+    {
+        Invalid = 0,
+        WebFrontEnd = 1,
+        Application = 2,
+        SingleServer = 3
     }
 
     public enum SPJobLockType

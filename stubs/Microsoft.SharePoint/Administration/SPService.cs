@@ -14,6 +14,7 @@ namespace Microsoft.SharePoint.Administration
         private readonly Guid m_id = Guid.NewGuid();
         private readonly string m_name;
         private readonly SPJobDefinitionCollection m_jobDefinitions = new SPJobDefinitionCollection();
+        private readonly SPRunningJobCollection m_runningJobs = new SPRunningJobCollection();
 
         internal SPService(SPFarm farm, string name)
         {
@@ -39,6 +40,14 @@ namespace Microsoft.SharePoint.Administration
         public SPJobDefinitionCollection JobDefinitions
         {
             get { return m_jobDefinitions; }
+        }
+
+        /// <summary>
+        /// The jobs of the service that are running now (see SPJobDefinition.RunNow).
+        /// </summary>
+        public SPRunningJobCollection RunningJobs
+        {
+            get { return m_runningJobs; }
         }
 
         public virtual void Update()
@@ -71,6 +80,22 @@ namespace Microsoft.SharePoint.Administration
             return null;
         }
 
+        /// <summary>
+        /// The service of the type with the name, or null.
+        /// </summary>
+        public T GetValue<T>(string name) where T : SPService
+        {
+            foreach (SPService service in m_services)
+            {
+                T found = service as T;
+                if (found != null && string.Equals(service.Name, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
         public int Count
         {
             get { return m_services.Count; }
@@ -95,7 +120,13 @@ namespace Microsoft.SharePoint.Administration
         private readonly SPWebApplicationCollection m_webApplications;
         private readonly SPFeatureCollection m_features;
 
-        internal SPWebService(SPFarm farm) : base(farm, "")
+        internal const string AdministrationServiceName = "WSS_Administration";
+
+        internal SPWebService(SPFarm farm) : this(farm, "")
+        {
+        }
+
+        internal SPWebService(SPFarm farm, string name) : base(farm, name)
         {
             m_webApplications = new SPWebApplicationCollection(this);
             m_features = new SPFeatureCollection(this, SPFeatureScope.Farm);
@@ -109,7 +140,19 @@ namespace Microsoft.SharePoint.Administration
             get
             {
                 SPFarm farm = SPFarm.Local;
-                return farm == null ? null : farm.Services.GetValue<SPWebService>();
+                return farm == null ? null : farm.Services.GetValue<SPWebService>("");
+            }
+        }
+
+        /// <summary>
+        /// The service of the administration web application (which this farm does not have).
+        /// </summary>
+        public static SPWebService AdministrationService
+        {
+            get
+            {
+                SPFarm farm = SPFarm.Local;
+                return farm == null ? null : farm.Services.GetValue<SPWebService>(AdministrationServiceName);
             }
         }
 

@@ -8,7 +8,7 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// A web application: its site collections, properties, features and timer jobs.
     /// </summary>
-    public sealed partial class SPWebApplication
+    public partial class SPWebApplication
     {
         private readonly SPWebService m_webService;
         private readonly Guid m_id = Guid.NewGuid();
@@ -126,6 +126,11 @@ namespace Microsoft.SharePoint.Administration
             SPWebApplication webApplication = new SPWebApplication(m_webService, name, url);
             m_items.Add(webApplication);
             return webApplication;
+        }
+
+        public SPWebApplication this[Guid id]
+        {
+            get { return m_items.Find(delegate(SPWebApplication w) { return w.Id == id; }); }
         }
 
         public SPWebApplication this[string name]

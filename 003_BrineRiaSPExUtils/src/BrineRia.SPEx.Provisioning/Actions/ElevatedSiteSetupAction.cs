@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using BrineRia.SharePointExtensions.Provisioning.AMLLoader;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint.Administration;

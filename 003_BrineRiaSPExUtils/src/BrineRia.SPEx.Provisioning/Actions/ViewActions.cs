@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using BrineRia.SharePointExtensions.Provisioning.AMLLoader;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using Microsoft.SharePoint;

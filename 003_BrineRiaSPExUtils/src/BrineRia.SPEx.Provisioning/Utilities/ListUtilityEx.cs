@@ -81,7 +81,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
             return list;
         }
 
-        internal static string GetListFormFolder(SPList list)
+        internal static string GetListFormFolder(this SPList list)
         {
             return list.BaseType == SPBaseType.DocumentLibrary ?
               SPUrlUtility.CombineUrl(list.RootFolder.ServerRelativeUrl, "Forms") :
@@ -146,7 +146,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
                     "FormServerTemplates", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal static string GetListFormUrl(SPList list, PAGETYPE formType)
+        internal static string GetListFormUrl(this SPList list, PAGETYPE formType)
         {
             string retval = null;
             try

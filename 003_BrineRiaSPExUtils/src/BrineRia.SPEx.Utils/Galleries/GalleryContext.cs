@@ -4,12 +4,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text;
-using BrineRia.SharePointExtensions.Caching;
 
 using BrineRia.Common.Utils;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.UserCode;
 
 namespace BrineRia.SharePointExtensions.Galleries
 {

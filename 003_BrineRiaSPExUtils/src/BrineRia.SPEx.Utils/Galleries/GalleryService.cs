@@ -9,7 +9,6 @@ using BrineRia.Common.Logging;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using BrineRia.Common.AdoNet;
 
 namespace BrineRia.SharePointExtensions.Galleries
 {

@@ -2,20 +2,6 @@ using System;
 
 namespace BrineRia.SharePointExtensions.Mail{
 	/// <summary>
-	/// SenderRequirement
-	/// </summary>
-	[Flags]
-	public enum SenderRequirement {
-		None,
-		From,
-		Html,
-		Attachments,
-		MimeFormats,
-		Bcc,
-		Cc
-	}
-
-	/// <summary>
 	/// RecipientType
 	/// </summary>
 	public enum RecipientType {

@@ -12,7 +12,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using BrineRia.SharePointExtensions.Utils;
 
 namespace BrineRia.SharePointExtensions.Pages
 {

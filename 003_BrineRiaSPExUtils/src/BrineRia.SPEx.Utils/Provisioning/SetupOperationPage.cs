@@ -8,11 +8,8 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Administration;
 using BrineRia.SharePointExtensions.Galleries;
-using BrineRia.SharePointExtensions.Provisioning.Steps;
 using BrineRia.SharePointExtensions.Provisioning.Actions;
-using BrineRia.SharePointExtensions.Provisioning.Environment;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
-using BrineRia.SharePointExtensions.Provisioning.Services;
 using BrineRia.Common.Logging;
 
 namespace BrineRia.SharePointExtensions.Provisioning

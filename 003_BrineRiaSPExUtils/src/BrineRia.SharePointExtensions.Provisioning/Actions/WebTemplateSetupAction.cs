@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Navigation;
-using Microsoft.SharePoint.Fields;
-using Microsoft.BusinessData.MetadataModel;
 using Microsoft.SharePoint.WebPartPages;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 

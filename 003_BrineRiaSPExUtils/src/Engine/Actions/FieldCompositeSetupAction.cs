@@ -186,7 +186,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
                 if (Title != null)
                 {
-                    ctx.RunWithWebCulture(delegate
+                    CultureUtilityEx.RunWithWebCulture(ctx, delegate
                     {
                         string title = ctx.Eval(Title);
                         if (!String.IsNullOrEmpty(title))

@@ -230,7 +230,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
             {
                 if (definitionReader != null)
                 {
-                    definitionReader.Dispose();
+                    ((IDisposable)definitionReader).Dispose();
                 }
 
                 if (gallery != null)

@@ -122,14 +122,14 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 
     private string EncryptValue(string text)
     {
-      return BrineRia.Utils.Config.ConfigurationSupport.Encrypt2(CryptAll, text);
+      return ConfigurationSupport.Encrypt2(CryptAll, text);
     }
 
     private string EncryptPassword(string text)
     {
       string crypt = CryptPassword ?? CryptAll ?? "crypt";
 
-      return BrineRia.Utils.Config.ConfigurationSupport.Encrypt2(crypt, text);
+      return ConfigurationSupport.Encrypt2(crypt, text);
     }
 
     protected override void OnInit(EventArgs e)

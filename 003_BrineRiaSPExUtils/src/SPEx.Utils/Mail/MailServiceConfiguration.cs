@@ -1,5 +1,4 @@
 using System.Configuration;
-using BrineRia.SharePointExtensions.Configuration;
 
 namespace BrineRia.SharePointExtensions.Mail
 {

@@ -90,7 +90,7 @@ namespace BrineRia.SharePointExtensions.Mail
 
             var attachmentKey = Path.GetFileName(fileName) ?? GetNextKey();
 
-            m_attachments.Add(attachmentKey, new Attachment(fileName, null));
+            m_attachments.Add(attachmentKey, new Attachment(fileName, (string)null));
             return false;
         }
 

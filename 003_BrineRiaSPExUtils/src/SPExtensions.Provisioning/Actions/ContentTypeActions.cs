@@ -1,7 +1,5 @@
-using BrineRia.SharePointExtensions.Provisioning.AMLLoader;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.XmlBuilder;
 using Microsoft.SharePoint;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions {

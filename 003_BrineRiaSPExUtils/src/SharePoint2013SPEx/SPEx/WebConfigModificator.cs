@@ -668,7 +668,7 @@ namespace BrineRia.SharePointExtensions
 		}
 		internal static bool IsApplyToCentralAdminEnabled(SPFeatureDefinition featureDef)
 		{
-			return FeatureUtility.GetProperty<bool>(featureDef, "webconfig.ApplyToAdmin", false);
+			return FeatureUtility.GetProperty(featureDef, "webconfig.ApplyToAdmin", false);
 		}
 		#endregion Static
 
@@ -713,7 +713,7 @@ namespace BrineRia.SharePointExtensions
 				m_apps = GetWebApplications(featureDef);
 			}
 			this.m_path = featureDef.RootDirectory;
-			this.m_defaultName = FeatureUtility.GetProperty<string>(featureDef, WebConfigFilePropertyName, DefaultwebConfigFileName);
+			this.m_defaultName = FeatureUtility.GetProperty(featureDef, WebConfigFilePropertyName, DefaultwebConfigFileName);
 			this.m_owner = featureDef.DisplayName;
 			if (s_log.IsDebugEnabled)
 			{

@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using BrineRia.Common.Utils;
-using BrineRia.Common.Web;
 using BrineRia.Common.Logging;
 using System.Collections;
 using System.Web.Caching;

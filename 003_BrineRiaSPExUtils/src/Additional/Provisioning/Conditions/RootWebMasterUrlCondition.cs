@@ -36,7 +36,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
             else if (value.Equals(Master, StringComparison.OrdinalIgnoreCase))
                 result = true;
             else if (!String.IsNullOrEmpty(Master) && !Master.Contains("/"))
-                result = UrlUtility.GetLeafName(value).Equals(Master, StringComparison.OrdinalIgnoreCase);
+                result = BrineRia.Common.Utils.UrlUtility.GetLeafName(value).Equals(Master, StringComparison.OrdinalIgnoreCase);
 
             return result;
         }

@@ -409,7 +409,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
 
         internal void SaveUrls(string urls)
         {
-            SPPropertyBag properties = webApplication.Properties;
+            System.Collections.Hashtable properties = webApplication.Properties;
             webApplication.Update();
 
             if (s_log.IsInfoEnabled)

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.Utilities;
 
-using SPAlternateUrlUtility = Microsoft.SharePoint.SPAlternateUrlUtility;
 using SPWeb = Microsoft.SharePoint.SPWeb;
 using BrineRia.Common.Logging;
 

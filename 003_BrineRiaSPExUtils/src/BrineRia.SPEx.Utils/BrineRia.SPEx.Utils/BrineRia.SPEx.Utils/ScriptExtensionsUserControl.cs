@@ -241,7 +241,7 @@ namespace BrineRia.SharePointExtensions.Pages
 
         protected virtual Microsoft.SharePoint.SPFeature GetFeature()
         {
-            return Utilities.FeatureUtility.GetFeatureByQuery(this.Context);
+            return FeatureUtility.GetFeatureByQuery(this.Context);
         }
 
         protected virtual string GetScriptSettings()

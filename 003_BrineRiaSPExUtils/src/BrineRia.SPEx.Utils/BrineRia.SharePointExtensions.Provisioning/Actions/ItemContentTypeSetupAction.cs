@@ -6,7 +6,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Navigation;
-using Microsoft.SharePoint.Taxonomy;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions
 {

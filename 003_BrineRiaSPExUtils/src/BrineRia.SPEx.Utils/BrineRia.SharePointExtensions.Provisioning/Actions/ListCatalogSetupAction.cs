@@ -3,7 +3,6 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Navigation;
-using Microsoft.SharePoint.Taxonomy;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;

@@ -5,7 +5,6 @@ using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using Microsoft.SharePoint;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
-using Microsoft.SharePoint.Client;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions
 {

@@ -1,8 +1,6 @@
 using System;
 using BrineRia.Common.Security;
 using System.Xml;
-using BrineRia.SharePointExtensions.Data;
-using BrineRia.SharePointExtensions.Serialization;
 using BrineRia.Common.Logging;
 using Microsoft.SharePoint;
 using System.Xml.Serialization;

@@ -1,12 +1,9 @@
 using System;
 using System.Reflection;
-using BrineRia.SharePointExtensions.Data;
-using BrineRia.SharePointExtensions.Serialization;
 using BrineRia.Common.Logging;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 using BrineRia.Common.Utils;
-using BrineRia.Common.Exceptions;
 using System.IO;
 
 

@@ -247,7 +247,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
                 return;
             }
 
-            string path = XmlUtility.GetAttributeValue(rootElement, "path", "bin");
+            string path = BrineRia.Common.Utils.XmlUtility.GetAttributeValue(rootElement, "path", "bin");
             path = PathUtility.ResolvePath(path, baseUri);
 
             Log.Info(String.Format("Resolving extensions from path {0}", path));
@@ -264,7 +264,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
 
             foreach (XmlNode extensionElement in extensionElements)
             {
-                String assemblyName = XmlUtility.GetAttributeValue((XmlElement)extensionElement, ExtensionAssemblyAttrName);
+                String assemblyName = BrineRia.Common.Utils.XmlUtility.GetAttributeValue((XmlElement)extensionElement, ExtensionAssemblyAttrName);
 
                 if (!String.IsNullOrEmpty(assemblyName))
                 {
@@ -762,7 +762,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
 
             // If no element, add the current element.InnerText as the solo value
             //
-            if (!XmlUtility.HasChildElements(element))
+            if (!BrineRia.Common.Utils.XmlUtility.HasChildElements(element))
             {
                 string value = element.InnerText;
                 if (value != null && value.Trim().Length > 0)
@@ -776,7 +776,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
 
         private bool IgnoreLoad(XmlElement node)
         {
-            return !VersionUtility.IsVersion(XmlUtility.GetAttributeValue(node, VersionsAttrName, string.Empty));
+            return !VersionUtility.IsVersion(BrineRia.Common.Utils.XmlUtility.GetAttributeValue(node, VersionsAttrName, string.Empty));
         }
     }
 }

@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Collections.Specialized;
 using Microsoft.SharePoint;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Engine.Actions;
-using BrineRia.SharePointExtensions.Provisioning.Models;
 using System.Collections.Generic;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Web.UI.WebControls.WebParts;
 using BrineRia.Common.Logging;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Models;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;

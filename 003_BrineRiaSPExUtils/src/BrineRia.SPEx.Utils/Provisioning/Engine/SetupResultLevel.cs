@@ -10,7 +10,17 @@ namespace BrineRia.SharePointExtensions.Provisioning {
 		Info	= 2,
 		Warn	= 3,
 		Error	= 4,
-		Fatal	= 9
+		Fatal	= 9,
+
+		// names that the actions use for the levels above
+		Skipped = Ignored,
+		Exists = NoChange,
+		Default = Success,
+		Created = Success,
+		Updated = Success,
+		Succeeded = Success,
+		Successful = Success,
+		ActionFailed = Error
 	}
 
 }

@@ -70,5 +70,22 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
             }
             return false;
         }
+
+        /// <summary>
+        /// Compares two versions such as "1.2" and "1.10.3" part by part; a missing part counts as 0.
+        /// </summary>
+        internal static int CompareVersions(string version1, string version2)
+        {
+            string[] parts1 = version1.Split('.');
+            string[] parts2 = version2.Split('.');
+            for (int i = 0; i < Math.Max(parts1.Length, parts2.Length); i++)
+            {
+                int part1 = i < parts1.Length ? int.Parse(parts1[i], CultureInfo.InvariantCulture) : 0;
+                int part2 = i < parts2.Length ? int.Parse(parts2[i], CultureInfo.InvariantCulture) : 0;
+                if (part1 != part2)
+                    return part1.CompareTo(part2);
+            }
+            return 0;
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Text;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Base;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Values
 {

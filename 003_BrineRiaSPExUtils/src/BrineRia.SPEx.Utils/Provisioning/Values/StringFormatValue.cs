@@ -4,7 +4,6 @@ using System.Collections;
 
 using BrineRia.Common.Utils;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Base;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Values
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
 
-using BrineRia.SharePointExtensions.Provisioning.Base;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 

@@ -1,6 +1,5 @@
 using System;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Base;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using System.ComponentModel;
 using System.Text;

@@ -3,7 +3,6 @@ using System;
 using BrineRia.Common.Utils;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
-using BrineRia.SharePointExtensions.Provisioning.Base;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
@@ -38,7 +37,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
             if (Uri.TryCreate(url, UriKind.Absolute, out uri))
                 url = uri.PathAndQuery;
 
-            if (UrlUtility.IsUrlRelative(url))
+            if (BrineRia.Common.Utils.UrlUtility.IsUrlRelative(url))
             {
                 url = SPUrlUtility.CombineUrl(this.ServerRelative ? context.Site.ServerRelativeUrl : context.Site.Url, url);
             }
@@ -73,7 +72,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
             if (Uri.TryCreate(url, UriKind.Absolute, out uri))
                 url = uri.PathAndQuery;
 
-            if (UrlUtility.IsUrlRelative(url))
+            if (BrineRia.Common.Utils.UrlUtility.IsUrlRelative(url))
             {
                 url = SPUrlUtility.CombineUrl(this.ServerRelative ? context.Web.ServerRelativeUrl : context.Web.Url, url);
             }
@@ -127,7 +126,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
             if (Uri.TryCreate(url, UriKind.Absolute, out uri))
                 url = uri.PathAndQuery;
 
-            if (UrlUtility.IsUrlRelative(url))
+            if (BrineRia.Common.Utils.UrlUtility.IsUrlRelative(url))
             {
                 string webUrl = this.ServerRelative ? list.RootFolder.ServerRelativeUrl : SharePointUtility.GetFullUrl(list.ParentWeb, list.RootFolder.Url);
                 url = SPUrlUtility.CombineUrl(webUrl, url);
@@ -151,7 +150,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
             string url;
             if (value == null)
             {
-                url = UrlUtility.GetAuthority(context.Site.Url);
+                url = BrineRia.Common.Utils.UrlUtility.GetAuthority(context.Site.Url);
             }
             else
             {
@@ -159,7 +158,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
                 Uri uri;
                 if (Uri.TryCreate(url, UriKind.Absolute, out uri))
                     url = uri.PathAndQuery;
-                url = UrlUtility.MakeFullUrl(UrlUtility.GetAuthority(context.Site.Url), url);
+                url = BrineRia.Common.Utils.UrlUtility.MakeFullUrl(BrineRia.Common.Utils.UrlUtility.GetAuthority(context.Site.Url), url);
 
             }
 
@@ -262,8 +261,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
         protected override object ProcessValue(SetupContext context, object value)
         {
             string url = value.ToString();
-            if (!url.StartsWith("/") && UrlUtility.IsUrlFull(url))
-                url = UrlUtility.MakeServerRelativeUrl(url);
+            if (!url.StartsWith("/") && BrineRia.Common.Utils.UrlUtility.IsUrlFull(url))
+                url = BrineRia.Common.Utils.UrlUtility.MakeServerRelativeUrl(url);
 
             return url;
         }

@@ -1,5 +1,4 @@
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Base;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Values
 {

@@ -1,7 +1,5 @@
 using System;
 using BrineRia.Common.Security;
-using BrineRia.SharePointExtensions.Data;
-using BrineRia.SharePointExtensions.Serialization;
 using BrineRia.Common.Logging;
 using System.IO;
 using System.Collections.Generic;

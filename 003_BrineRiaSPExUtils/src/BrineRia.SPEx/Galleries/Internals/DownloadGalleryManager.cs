@@ -1,7 +1,5 @@
 using System;
 using BrineRia.Common.Security;
-using BrineRia.SharePointExtensions.Data;
-using BrineRia.SharePointExtensions.Serialization;
 using BrineRia.Common.Logging;
 using Microsoft.SharePoint;
 using System.Xml.Serialization;
@@ -34,7 +32,7 @@ namespace BrineRia.SharePointExtensions.Galleries
 			}
 
 			if(completeUrls)	{
-				item.Url = UrlUtility.CombineUrl(this.Configuration.Url, fileName);
+				item.Url = BrineRia.Common.Utils.UrlUtility.CombineUrl(this.Configuration.Url, fileName);
 			}
 			else	{
 				item.Url = "~/" + fileName;

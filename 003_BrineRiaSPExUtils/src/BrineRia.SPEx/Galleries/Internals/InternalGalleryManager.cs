@@ -1,8 +1,6 @@
 using System;
 using BrineRia.Common.Security;
-using BrineRia.SharePointExtensions.Data;
 using System.ComponentModel;
-using BrineRia.SharePointExtensions.Serialization;
 using BrineRia.Common.Logging;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
@@ -105,7 +103,7 @@ namespace BrineRia.SharePointExtensions.Galleries
 							item.Url = "~/" + fileRef;
 						}
 						if(it.FileSystemObjectType == SPFileSystemObjectType.Folder)	{
-							item.Url = UrlUtility.FixTrailingSlash(item.Url);
+							item.Url = BrineRia.Common.Utils.UrlUtility.FixTrailingSlash(item.Url);
 						}
 
 						if(! string.IsNullOrEmpty(this.Configuration.TitleColumnName))	{

@@ -1,6 +1,5 @@
 using System;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.SharePointExtensions.Provisioning.Configuration;
 using System.ComponentModel;
 using Microsoft.SharePoint;
 using BrineRia.Common.Logging;
@@ -12,8 +11,6 @@ using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using System.Security.Cryptography;
-using Microsoft.SharePoint.BusinessData.Administration;
-using Microsoft.BusinessData.Administration;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions
 {

@@ -12,6 +12,8 @@ namespace BrineRia.SharePointExtensions.Mail
 	public enum SenderRequirement{
 		/// <summary>no special requirenment</summary>
 		Basic = 0,
+		/// <summary>no special requirenment</summary>
+		None = 0,
 		/// <summary>With ValueFrom the smtp agent needs some additional permissions</summary>
 		From = 1,
 		/// <summary>Attachments can contain things like links to documents in SharePoint, which might be an issue if restricted</summary>
@@ -19,7 +21,11 @@ namespace BrineRia.SharePointExtensions.Mail
 		/// <summary>Cc-List might be an issue if restricted</summary>
 		Cc = 4,
 		/// <summary>Blind-Cc-List might be an issue if restricted due to privacy rules</summary>
-		Bcc = 8
+		Bcc = 8,
+		/// <summary>Html body</summary>
+		Html = 16,
+		/// <summary>Alternate views and linked resources in several MIME formats</summary>
+		MimeFormats = 32
 	}
 	
 	/// <summary>

@@ -1,6 +1,7 @@
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using ComponentModel = System.ComponentModel;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;

@@ -2,7 +2,6 @@ using Microsoft.SharePoint;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using ComponentModel = System.ComponentModel;
 using BrineRia.Common.Utils;
-using BrineRia.Native;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using System;
 

@@ -2,8 +2,6 @@ using System;
 using Microsoft.SharePoint;
 using BrineRia.Common.Logging;
 using BrineRia.SharePointExtensions.Provisioning.Actions;
-using BrineRia.SharePointExtensions.SharePoint.Utilities;
-using BrineRia.SharePointExtensions.Provisioning.Services;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Jobs

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BrineRia.Common.Logging;
 using BrineRia.SharePointExtensions.Galleries;
-using BrineRia.Diagnostics;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using System.IO;
 using Microsoft.SharePoint;
@@ -40,7 +39,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
 			get
 			{
 				return GalleryService.GetConfiguration(
-					DefaultConfigurationSection);
+					DefaultConfigurationSection, null);
 			}
 		}
 		#endregion
@@ -74,7 +73,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
 		/// <param name="cfg">The gallery configuration</param>
 		/// <returns>The created gallery context</returns>
 		public static SetupGallery Create(
-			GalleryContext ctx, GalleryConfiguration cfg, SetupEnvironment setupEnv)
+			GalleryContext ctx, GalleryConfiguration cfg, SetupEnvironment setupEnv = null)
 		{
 			ILog log = GetLog(setupEnv);
 			

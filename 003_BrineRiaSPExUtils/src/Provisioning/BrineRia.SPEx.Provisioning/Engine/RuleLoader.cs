@@ -80,7 +80,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
 				{
 					if (url != null)
 					{
-						info.PictureUrl = UrlUtility.CombineUrl(url, Path.GetFileName(picPath));
+						info.PictureUrl = BrineRia.Common.Utils.UrlUtility.CombineUrl(url, Path.GetFileName(picPath));
 					}
 					else
 					{
@@ -93,7 +93,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
 				{
 					if (url != null)
 					{
-						info.MoreUrl = UrlUtility.CombineUrl(url, Path.GetFileName(moreUrl));
+						info.MoreUrl = BrineRia.Common.Utils.UrlUtility.CombineUrl(url, Path.GetFileName(moreUrl));
 					}
 					else
 					{

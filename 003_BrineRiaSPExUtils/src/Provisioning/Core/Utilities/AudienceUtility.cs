@@ -7,7 +7,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.ComponentModel;
-using Microsoft.SharePoint.Taxonomy;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 {

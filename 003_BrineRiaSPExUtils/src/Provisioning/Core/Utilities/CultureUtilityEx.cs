@@ -6,7 +6,6 @@ using System.Threading;
 using System.Web;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 {

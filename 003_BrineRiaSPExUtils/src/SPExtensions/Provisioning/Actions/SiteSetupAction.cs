@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Security.Principal;
 using System.Web;
-using BrineRia.SharePointExtensions.Provisioning.AMLLoader;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;

@@ -50,13 +50,13 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions {
             String namespaceUri = null;
             String xmlStr = this.GetXml(ctx, ct);
             if (xmlStr != null) {
-                localXml = XmlUtility.LoadXmlString(xmlStr);
+                localXml = BrineRia.Common.Utils.XmlUtility.LoadXmlString(xmlStr);
                 namespaceUri = localXml.DocumentElement.NamespaceURI;
                 if (String.IsNullOrEmpty(namespaceUri) || !String.Equals(name, namespaceUri))
                     throw new SetupException(String.Format("Document namespace {1} does not match name {0}.", name, namespaceUri));
             }
             if (spXml != null) {
-                targetXml = XmlUtility.LoadXmlString(spXml);
+                targetXml = BrineRia.Common.Utils.XmlUtility.LoadXmlString(spXml);
             }
 
             if (targetXml == null) {

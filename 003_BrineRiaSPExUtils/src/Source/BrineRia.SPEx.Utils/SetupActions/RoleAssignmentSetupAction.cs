@@ -4,7 +4,6 @@ using System.Linq;
 using BrineRia.Common.Logging;
 using Microsoft.SharePoint;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
-using BrineRia.SharePointExtensions.Provisioning.Cfg;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 

@@ -263,7 +263,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
 		/// Gets the defined setup actions.
 		/// </summary>
 		/// <value>The defined actions.</value>
-		public SetupAction Actions
+		public CompositeSetupAction Actions
 		{
 			get { return actions; }
 		}

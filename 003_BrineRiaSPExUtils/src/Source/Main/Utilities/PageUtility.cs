@@ -16,7 +16,9 @@ namespace BrineRia.SharePointExtensions {
         public enum PageType {
             Standard,
             Wiki,
-            EnterpriseWiki
+            EnterpriseWiki,
+            WebPart = Standard,
+            StandardWebPartPage = Standard
         }
 
         public static SPFile AddGhostedPage(SPList list, string fileName, string sourcePath) {

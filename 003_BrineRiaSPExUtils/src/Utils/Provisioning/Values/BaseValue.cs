@@ -1,6 +1,5 @@
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
-using BrineRia.Logging;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Values {
 	public abstract class BaseValue : IValue, IConditional {

@@ -49,7 +49,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         private IList<string> GetLogins(SetupContext ctx)
         {
-            IList<string> logins = Login.GetValueAsStringCollection(ctx);
+            IList<string> logins = SetupProperty.GetValueAsStringCollection(Login, ctx);
             return logins;
         }
     }

@@ -6,10 +6,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
     using Microsoft.SharePoint.Utilities;
-    using BrineRia.SharePointExtensions.Logging;
-    using BrineRia.SharePointExtensions.Provisioning.Actions.Descriptors;
     using BrineRia.SharePointExtensions.Provisioning.Conditions;
-    using BrineRia.SharePointExtensions.Provisioning.Deployments;
     using BrineRia.SharePointExtensions.Provisioning.Engine;
     using BrineRia.SharePointExtensions.Provisioning.Utilities;
 

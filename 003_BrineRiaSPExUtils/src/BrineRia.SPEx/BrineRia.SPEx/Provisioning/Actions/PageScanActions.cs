@@ -6,7 +6,6 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
     using System.Text;
     using System.Xml;
     using Microsoft.SharePoint;
-    using BrineRia.Logging;
     using BrineRia.SharePointExtensions.Provisioning.Engine;
 
     /// <summary>
@@ -476,7 +475,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 IList<string> values = SetupProperty.GetValueAsStringCollection(PageLayouts, ctx);
                 if (values != null)
                 {
-                    IList<global::BrineRia.SharePointExtensions.Provisioning.Utilities.PublishingUtility.PageLayout> layouts
+                    List<global::BrineRia.SharePointExtensions.Provisioning.Utilities.PublishingUtility.PageLayout> layouts
                         = global::BrineRia.SharePointExtensions.Provisioning.Utilities.PublishingUtility.GetPageLayouts(ctx);
                     foreach (string layoutName in values)
                     {

@@ -1,6 +1,7 @@
 using BrineRia.Common.Logging;
 using BrineRia.Common.Utils;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
+using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using System;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Conditions

@@ -2,10 +2,8 @@ using BrineRia.Common.Utils;
 using System;
 using System.Xml;
 using Microsoft.SharePoint;
-using BrineRia.Common.Web;
 using BrineRia.Common.Logging;
 using System.IO;
-using BrineRia.Common.Configuration;
 
 namespace BrineRia.SharePointExtensions {
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.UserCode;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Microsoft.SharePoint;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
-using BrineRia.SharePointExtensions.Provisioning.Extraction;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions

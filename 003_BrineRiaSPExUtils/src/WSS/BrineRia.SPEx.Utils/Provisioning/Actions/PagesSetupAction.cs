@@ -1,5 +1,4 @@
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Utilities;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using BrineRia.SharePointExtensions.Provisioning.Engine;

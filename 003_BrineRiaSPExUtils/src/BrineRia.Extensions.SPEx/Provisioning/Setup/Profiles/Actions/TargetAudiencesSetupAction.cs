@@ -115,7 +115,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (Groups != null)
             {
-                var groupNames = Groups.GetValueAsStringCollection(ctx);
+                var groupNames = SetupProperty.GetValueAsStringCollection(Groups, ctx);
 
                 if (groupNames != null)
                 {
@@ -151,7 +151,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (DistributionLists != null)
             {
-                var lstDistribution = DistributionLists.GetValueAsStringCollection(ctx);
+                var lstDistribution = SetupProperty.GetValueAsStringCollection(DistributionLists, ctx);
                 if (lstDistribution != null)
                 {
                     var distributionList = new List<string>();
@@ -176,7 +176,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (Audiences != null)
             {
-                var lstAudiences = Audiences.GetValueAsStringCollection(ctx);
+                var lstAudiences = SetupProperty.GetValueAsStringCollection(Audiences, ctx);
                 if (lstAudiences != null)
                 {
                     var audiencesList = new List<string>();

@@ -4,7 +4,6 @@ using BrineRia.SharePointExtensions.Provisioning.Conditions;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using BrineRia.SharePointExtensions.Provisioning.Utilities;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Publishing.Fields;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions
 {

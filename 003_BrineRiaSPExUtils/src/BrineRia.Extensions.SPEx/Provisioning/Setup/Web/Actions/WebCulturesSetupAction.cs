@@ -4,11 +4,9 @@ using System.Management.Automation;
 using BrineRia.Common.Utils;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using BrineRia.Logging;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions
 {

@@ -2,8 +2,6 @@ using System.ComponentModel;
 using System.Management.Automation;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
-using BrineRia.Logging;
 using System.Globalization;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions

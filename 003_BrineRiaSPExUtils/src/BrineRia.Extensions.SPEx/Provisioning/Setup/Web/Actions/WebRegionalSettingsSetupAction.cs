@@ -4,8 +4,6 @@ using System.Management.Automation;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
-using BrineRia.Logging;
 using Microsoft.SharePoint.Administration;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions

@@ -5,9 +5,7 @@ using System.Configuration;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-using BrineRia.Common.Xml;
 
-using BrineRia.SharePointExtensions.Configuration;
 
 namespace BrineRia.SharePointExtensions
 {

@@ -7,8 +7,6 @@ using Microsoft.SharePoint.Utilities;
 using System.Xml;
 using System.Configuration;
 
-using BrineRia.Common.Configuration;
-using BrineRia.SharePointExtensions.Configuration;
 using BrineRia.Common.Resources;
 
 namespace BrineRia.SharePointExtensions

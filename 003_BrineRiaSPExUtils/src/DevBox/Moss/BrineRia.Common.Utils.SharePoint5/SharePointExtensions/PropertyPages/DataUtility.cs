@@ -12,8 +12,6 @@ using System.Text.RegularExpressions;
 using BrineRia.Common.Logging;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.BusinessData.Infrastructure;
-using Microsoft.SharePoint.BusinessData.SharedService;
 using Microsoft.SharePoint.WebControls;
 using BrineRia.SharePointExtensions.Galleries;
 using Microsoft.SharePoint.Utilities;

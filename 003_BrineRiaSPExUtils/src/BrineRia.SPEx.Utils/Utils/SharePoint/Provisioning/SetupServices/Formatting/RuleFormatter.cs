@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 using BrineRia.Common.Utils;
-using BrineRia.Common.ObjectModel;
 using BrineRia.SharePointExtensions.Provisioning.Actions;
 using BrineRia.SharePointExtensions.Provisioning.Conditions;
 
