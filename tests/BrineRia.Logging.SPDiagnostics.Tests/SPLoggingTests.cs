@@ -6,7 +6,6 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
     using BrineRia.Common.Logging;
     using BrineRia.Common.Tests;
     using Microsoft.SharePoint;
-    using SharePointHost;
     using Xunit;
 
     /// <summary>
@@ -30,28 +29,15 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
     /// <summary>
     /// Runs the host's commands on a hive with the LogDemo feature, whose receiver is <see cref="LoggingReceiver"/>.
     /// </summary>
-    public sealed class HostJob : MarshalByRefObject, IDomainJob
+    public sealed class LogDemoJob : HostJob
     {
-        public string Run(string dir, string commands)
+        protected override void Prepare(string dir)
         {
             string feature = Path.Combine(dir, "TEMPLATE", "FEATURES", "LogDemo");
             Directory.CreateDirectory(feature);
-            Directory.CreateDirectory(Path.Combine(dir, "LOGS"));
             File.WriteAllText(Path.Combine(feature, "feature.xml"), "<Feature xmlns=\"http://schemas.microsoft.com/sharepoint/\" Id=\"" + Guid.NewGuid()
                 + "\" Title=\"LogDemo\" Scope=\"Web\" Version=\"1.0.0.0\" ReceiverAssembly=\"" + typeof(LoggingReceiver).Assembly.FullName
                 + "\" ReceiverClass=\"" + typeof(LoggingReceiver).FullName + "\"/>");
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                new HostRunner().Run(dir, "http://localhost/", commands.Split(' '));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
         }
     }
 
@@ -62,7 +48,7 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
         [Fact]
         public void ListLogAddsEntriesAsItemsOfTheListItCreates()
         {
-            string output = ConfiguredDomain.Run<HostJob>(string.Format(Factory, "splist")
+            string output = ConfiguredDomain.Run<LogDemoJob>(string.Format(Factory, "splist")
                 + "<add key=\"BrineRia.Logging.SPList.SiteUrl\" value=\"http://localhost/\"/><add key=\"BrineRia.Logging.SPList.AlwaysLog\" value=\"true\"/>"
                 + "<add key=\"BrineRia.Logging.SPList.CreateList\" value=\"true\"/>",
                 "<add name=\"BrineRia.Logging.SPList\" value=\"3\"/>", string.Empty, "activate LogDemo dump");
@@ -74,7 +60,7 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
         [Fact]
         public void FileLogWritesEntriesIntoTheFileUnderTheDiagnosticsFolder()
         {
-            string output = ConfiguredDomain.Run<HostJob>(string.Format(Factory, "splog")
+            string output = ConfiguredDomain.Run<LogDemoJob>(string.Format(Factory, "splog")
                 + "<add key=\"BrineRia.Logging.SPLog.Name\" value=\"%spdiagnostics%/brineria.log\"/><add key=\"BrineRia.Logging.SPLog.Level\" value=\"2\"/>",
                 string.Empty, string.Empty, "activate LogDemo");
             Assert.Contains("brineria.log:WARN|Demo.Feature|warned" + Environment.NewLine, output);
@@ -84,7 +70,7 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
         [Fact]
         public void TraceLogWritesEntriesIntoTheUlsLog()
         {
-            string output = ConfiguredDomain.Run<HostJob>(string.Format(Factory, "sptrace") + "<add key=\"BrineRia.Logging.SPTrace.Level\" value=\"3\"/>",
+            string output = ConfiguredDomain.Run<LogDemoJob>(string.Format(Factory, "sptrace") + "<add key=\"BrineRia.Logging.SPTrace.Level\" value=\"3\"/>",
                 string.Empty, string.Empty, "activate LogDemo");
             Assert.Contains("Demo.Feature", output.Substring(output.IndexOf(Environment.MachineName + "-")));
             Assert.Contains("activated LogDemo", output);
@@ -94,7 +80,7 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
         [Fact]
         public void UpgradeLogWritesOnlyWhileAnUpgradeRuns()
         {
-            string output = ConfiguredDomain.Run<HostJob>(string.Format(Factory, "spupgrade"),
+            string output = ConfiguredDomain.Run<LogDemoJob>(string.Format(Factory, "spupgrade"),
                 "<add name=\"BrineRia.Logging.SPUpgrade\" value=\"2\"/>", string.Empty, "activate LogDemo upgrade LogDemo fix");
             string log = output.Substring(output.IndexOf("Upgrade-"));
             Assert.Contains("upgrading with fix", log);

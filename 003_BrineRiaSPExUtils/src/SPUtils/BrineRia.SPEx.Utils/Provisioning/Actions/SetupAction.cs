@@ -5,7 +5,7 @@ using BrineRia.SharePointExtensions.Provisioning.Engine;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions
 {
-    public abstract class SetupAction : ISetupAction
+    public abstract class SetupAction : ISetupAction, IGuardedAction
     {
         private string name;
         private SetupProperty title;
@@ -67,6 +67,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         }
 
         protected abstract SetupActionResult Execute(SetupContext ctx);
+
+        void IGuardedAction.SetCondition(ICondition condition)
+        {
+            isRequired = condition;
+        }
 
         public SetupActionResult Check(SetupContext ctx)
         {

@@ -1,0 +1,117 @@
+namespace BrineRia.SharePointExtensions.Tests
+{
+    using System;
+    using System.IO;
+    using BrineRia.Common.Tests;
+    using Xunit;
+
+    /// <summary>
+    /// Copies the features of 003 (TEMPLATE/FEATURES) into the hive, as the host does.
+    /// </summary>
+    public sealed class ProvisioningJob : HostJob
+    {
+        protected override void Prepare(string dir)
+        {
+            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "BrineRia.sln")))
+            {
+                root = root.Parent;
+            }
+            Copy(Path.Combine(root.FullName, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            }
+            foreach (string folder in Directory.GetDirectories(from))
+            {
+                Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+            }
+        }
+    }
+
+    public class ProvisioningTests
+    {
+        private const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" name=\"Demo\" version=\"1.0\">";
+
+        /// <summary>
+        /// Writes the definition (and the other files) into a folder of their own, activates the provisioning feature with it,
+        /// runs its upgrade action setup once more when asked and dumps the site; returns the host's output and the trace.
+        /// </summary>
+        private static string Provision(string definition, bool twice, params string[] files)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "setup.xml"), Head + definition + "</Setup>");
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
+            }
+            try
+            {
+                return ConfiguredDomain.Run<ProvisioningJob>(
+                    "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
+                    "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
+                    "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
+                    "activate BrineRia.Provisioning DefinitionPath=" + folder + "/setup.xml DefinitionParameters=setup."
+                    + (twice ? " upgrade BrineRia.Provisioning setup" : string.Empty) + " dump");
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void FeatureRunsTheDefinitionAndASecondRunChangesNothing()
+        {
+            string output = Provision("<Parameters><p:String name=\"Department\" Value=\"Sales\"/></Parameters><Actions>"
+                + "<a:WebProperty Key=\"department\" Value=\"$SetupParameter:Department\"/>"
+                + "<a:List Url=\"Projects\" Title=\"Projects\" ListType=\"100\"><a:List-Field Name=\"Budget\" Title=\"Budget\" Type=\"Number\"/>"
+                + "<a:ListItem Title=\"First project\"/></a:List></Actions>", true);
+            Assert.Contains("property department = Sales", output);
+            Assert.Contains("list \"Projects\" GenericList items 1", output);
+            Assert.Contains("field Budget \"Budget\" Number", output);
+            Assert.Contains("Result of action List: [Updated]", output);
+            Assert.Contains("Result of action List: [NoChange]", output);
+        }
+
+        [Fact]
+        public void IncludesAreReadAndWebPropertiesOverrideParameterDefaults()
+        {
+            string output = Provision("<Parameters><p:String name=\"department\" Value=\"Sales\"/></Parameters><Actions>"
+                + "<Include href=\"more.xml\"/><a:WebProperty Key=\"department\" Value=\"$SetupParameter:department\"/></Actions>", true,
+                "more.xml", "<a:WebProperty xmlns:a=\"urn:brineria-provisioning:actions\" Key=\"setup.Department\" Value=\"Marketing\"/>");
+            Assert.Contains("property setup.department = Marketing", output);
+            Assert.Contains("property department = Marketing", output);
+        }
+
+        [Fact]
+        public void ConditionsInsideAnActionDecideWhetherItRuns()
+        {
+            string output = Provision("<Actions>"
+                + "<a:WebProperty Key=\"skipped\" Value=\"1\"><c:Not><c:HasList List=\"Documents\"/></c:Not></a:WebProperty>"
+                + "<a:WebProperty Key=\"run\" Value=\"1\"><c:Or><c:HasList List=\"Nothing\"/><c:HasList List=\"Documents\"/></c:Or></a:WebProperty>"
+                + "</Actions>", false);
+            Assert.DoesNotContain("property skipped", output);
+            Assert.Contains("property run = 1", output);
+        }
+
+        [Theory]
+        [InlineData(" OnError=\"ignore\"", "Actions: [Updated]", false)]
+        [InlineData(" OnError=\"warn\"", "Actions: [Warn]", true)]
+        [InlineData("", "Actions: [Error]", true)]
+        public void AFailingActionGivesTheLevelOfOnErrorAndTheNextActionsRun(string onError, string level, bool logged)
+        {
+            string output = Provision("<Actions><a:ExistingList Url=\"Missing\"" + onError + "/>"
+                + "<a:WebProperty Key=\"after\" Value=\"1\"/></Actions>", false);
+            Assert.Contains("property after = 1", output);
+            Assert.Contains("Result of action " + level, output);
+            Assert.Equal(logged, output.Contains("Unhandled error in action ExistingList"));
+        }
+    }
+}
