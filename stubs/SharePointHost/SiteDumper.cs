@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Navigation;
 
 namespace SharePointHost
 {
@@ -59,6 +60,8 @@ namespace SharePointHost
             WriteGroup(output, "member group", web.AssociatedMemberGroup);
             WriteGroup(output, "visitor group", web.AssociatedVisitorGroup);
             WriteRoleAssignments(output, "    ", web.RoleAssignments);
+            WriteNavigation(output, "quick launch", web.Navigation.QuickLaunch, "      ");
+            WriteNavigation(output, "top bar", web.Navigation.TopNavigationBar, "      ");
             foreach (SPList list in web.Lists)
             {
                 WriteList(output, list);
@@ -71,6 +74,10 @@ namespace SharePointHost
                 + (list.OnQuickLaunch ? " quicklaunch" : "") + (list.HasUniqueRoleAssignments ? " unique-permissions" : ""));
             foreach (SPField field in list.Fields)
             {
+                if (field.Hidden)
+                {
+                    continue;
+                }
                 string extra = field is SPFieldText ? " max " + ((SPFieldText)field).MaxLength : "";
                 output.WriteLine("      field " + field.InternalName + " \"" + field.Title + "\" " + field.TypeAsString + extra
                     + (field.ReadOnlyField ? " read-only" : "") + (field.Required ? " required" : ""));
@@ -88,17 +95,47 @@ namespace SharePointHost
             {
                 WriteRoleAssignments(output, "      ", list.RoleAssignments);
             }
+            WriteFiles(output, list.RootFolder);
             foreach (SPListItem item in list.Items)
             {
                 output.WriteLine("      item " + item.ID);
                 foreach (SPField field in list.Fields)
                 {
                     object value = item[field.Id];
-                    if (value != null && field.InternalName != "ID")
+                    if (value != null && field.InternalName != "ID" && !field.Hidden)
                     {
                         output.WriteLine("        " + field.InternalName + " = " + Format(value));
                     }
                 }
+            }
+        }
+
+        private static void WriteNavigation(TextWriter output, string label, SPNavigationNodeCollection nodes, string indent)
+        {
+            if (nodes == null)
+            {
+                return;
+            }
+            if (label != null)
+            {
+                output.WriteLine("    " + label);
+            }
+            foreach (SPNavigationNode node in nodes)
+            {
+                output.WriteLine(indent + "node \"" + node.Title + "\" " + node.Url);
+                WriteNavigation(output, null, node.Children, indent + "  ");
+            }
+        }
+
+        private static void WriteFiles(TextWriter output, SPFolder folder)
+        {
+            foreach (SPFile file in folder.Files)
+            {
+                output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
+            }
+            foreach (SPFolder subFolder in folder.SubFolders)
+            {
+                WriteFiles(output, subFolder);
             }
         }
 
