@@ -36,7 +36,7 @@ namespace BrineRia.SharePointExtensions.Tests
 
     public class ProvisioningTests
     {
-        private const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" name=\"Demo\" version=\"1.0\">";
+        private const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" xmlns:v=\"urn:brineria-provisioning:values\" name=\"Demo\" version=\"1.0\">";
 
         /// <summary>
         /// Writes the definition (and the other files) into a folder of their own, activates the provisioning feature with it,
@@ -69,12 +69,13 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void FeatureRunsTheDefinitionAndASecondRunChangesNothing()
         {
-            string output = Provision("<Parameters><p:String name=\"Department\" Value=\"Sales\"/></Parameters><Actions>"
+            string output = Provision("<Parameters><p:String name=\"Department\" Value=\"Sales\"/></Parameters>"
+                + "<GlobalValues><v:String refid=\"listTitle\" Value=\"Project list\"/></GlobalValues><Actions>"
                 + "<a:WebProperty Key=\"department\" Value=\"$SetupParameter:Department\"/>"
-                + "<a:List Url=\"Projects\" Title=\"Projects\" ListType=\"100\"><a:List-Field Name=\"Budget\" Title=\"Budget\" Type=\"Number\"/>"
+                + "<a:List Url=\"Projects\" ListType=\"100\"><Title><v:String ref=\"listTitle\"/></Title><a:List-Field Name=\"Budget\" Title=\"Budget\" Type=\"Number\"/>"
                 + "<a:ListItem Title=\"First project\"/></a:List></Actions>", true);
             Assert.Contains("property department = Sales", output);
-            Assert.Contains("list \"Projects\" GenericList items 1", output);
+            Assert.Contains("list \"Project list\" GenericList items 1", output);
             Assert.Contains("field Budget \"Budget\" Number", output);
             Assert.Contains("Result of action List: [Updated]", output);
             Assert.Contains("Result of action List: [NoChange]", output);
