@@ -97,7 +97,7 @@ namespace SharePointHost
             return webRoot;
         }
 
-        private static void CopyDirectory(string from, string to)
+        public static void CopyDirectory(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
@@ -121,7 +121,7 @@ namespace SharePointHost
         /// <summary>
         /// The nearest folder above the program that holds BrineRia.sln, or null.
         /// </summary>
-        private static string FindRepoRoot(string start)
+        public static string FindRepoRoot(string start)
         {
             DirectoryInfo directory = new DirectoryInfo(start);
             while (directory != null)

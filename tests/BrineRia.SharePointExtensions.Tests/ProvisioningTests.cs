@@ -12,25 +12,8 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         protected override void Prepare(string dir)
         {
-            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "BrineRia.sln")))
-            {
-                root = root.Parent;
-            }
-            Copy(Path.Combine(root.FullName, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
-        }
-
-        private static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-            {
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            }
-            foreach (string folder in Directory.GetDirectories(from))
-            {
-                Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
-            }
+            string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
+            SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
         }
     }
 
