@@ -25,7 +25,7 @@ namespace BrineRia.SharePointExtensions.Tests
         /// Writes the definition (and the other files) into a folder of their own, activates the provisioning feature with it,
         /// runs its upgrade action setup once more when asked and dumps the site; returns the host's output and the trace.
         /// </summary>
-        private static string Provision(string definition, bool twice, params string[] files)
+        internal static string Provision(string definition, bool twice, params string[] files)
         {
             string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
