@@ -64,6 +64,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Parameters
         /// <param name="context">A <see cref="SetupContext"/> that represents the current context</param>
         protected override object GetValue(SetupContext context, object oldValue)
         {
+            if (oldValue != null) return oldValue.ToString();
             return context.Eval(this.Value, oldValue);
         }
 

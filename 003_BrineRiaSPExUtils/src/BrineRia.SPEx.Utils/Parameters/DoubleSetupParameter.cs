@@ -47,7 +47,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Parameters
                 return null;
 
             if (oldValue != null)
-                return context.Eval<double>(Value, System.Convert.ToDouble(oldValue));
+                return System.Convert.ToDouble(oldValue);
 
             return context.Eval<double>(Value, 0);
         }

@@ -47,7 +47,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Parameters
                 return oldValue;
 
             if (oldValue != null)
-                return context.Eval<int>(Value, System.Convert.ToInt32(oldValue));
+                return System.Convert.ToInt32(oldValue);
 
             return context.Eval<int>(Value, 0);
         }

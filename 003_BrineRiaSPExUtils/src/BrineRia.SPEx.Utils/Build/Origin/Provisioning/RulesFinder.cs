@@ -469,6 +469,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(UserSetupParameter));
             InspectType(typeof(UrlSetupParameter));
             InspectType(typeof(ListOfListsSetupParameter));
+            InspectType(typeof(DoubleSetupParameter));
         }
 
         internal void Init(IEnumerable<Assembly> assemblies)

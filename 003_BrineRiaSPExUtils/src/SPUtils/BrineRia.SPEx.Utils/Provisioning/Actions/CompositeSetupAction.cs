@@ -72,7 +72,15 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 ctx.Log.Debug(string.Format("No actions for {0} defined", ActionName));
                 return null;
             }
-            return ExecuteLoop(ctx);
+            SetupActionResult result = null;
+            foreach (ISetupAction action in actions)
+            {
+                if (action != null)
+                {
+                    result = SetupActionResult.Combine(result, action.Check(ctx));
+                }
+            }
+            return result;
         }
 
         protected SetupActionResult ExecuteSubactionsForObject(SetupContext ctx, object subObject)

@@ -1,0 +1,176 @@
+namespace BrineRia.SharePointExtensions.Tests
+{
+    using System;
+    using System.IO;
+    using System.Text;
+    using BrineRia.Common.Tests;
+    using BrineRia.SharePointExtensions.Provisioning;
+    using BrineRia.SharePointExtensions.Provisioning.Actions;
+    using Microsoft.SharePoint;
+    using Xunit;
+
+    /// <summary>
+    /// The hive of <see cref="ProvisioningJob"/> with two more web features joined to ProvisioningFeatureReceiver:
+    /// ByProperty and NoDefinition (whose properties the host's activate sets).
+    /// </summary>
+    public sealed class ProvisioningFeaturesJob : HostJob
+    {
+        protected override void Prepare(string dir)
+        {
+            CopyTemplate(dir);
+            foreach (string name in new[] { "ByProperty", "NoDefinition" })
+            {
+                string folder = Path.Combine(dir, "TEMPLATE", "FEATURES", name);
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "feature.xml"), "<Feature xmlns=\"http://schemas.microsoft.com/sharepoint/\" Id=\"" + Guid.NewGuid()
+                    + "\" Title=\"" + name + "\" Scope=\"Web\" ReceiverAssembly=\"BrineRia.SharePointExtensions, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null\""
+                    + " ReceiverClass=\"BrineRia.SharePointExtensions.Provisioning.ProvisioningFeatureReceiver\"/>");
+            }
+        }
+
+        internal static void CopyTemplate(string dir)
+        {
+            string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
+            SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
+        }
+    }
+
+    /// <summary>
+    /// Makes the host's site, then verifies the definition of the argument on it through SetupProvisioner.Verify;
+    /// returns the result's level and details and the root web's properties afterwards.
+    /// </summary>
+    public sealed class VerifyJob : MarshalByRefObject, IDomainJob
+    {
+        public string Run(string dir, string definitionPath)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "LOGS"));
+            ProvisioningFeaturesJob.CopyTemplate(dir);
+            new SharePointHost.HostRunner().Run(dir, "http://localhost/", new string[0]);
+            SetupResult result = SetupProvisioner.Verify("http://localhost/", definitionPath);
+            StringBuilder output = new StringBuilder("level " + result.Level);
+            foreach (SetupResultDetail detail in result.Details ?? new SetupResultDetail[0])
+            {
+                output.Append(" | ").Append(detail.ActionName).Append(' ').Append(detail.Level);
+            }
+            using (SPSite site = new SPSite("http://localhost/"))
+            {
+                output.Append(" | properties ").Append(site.RootWeb.Properties.Count);
+            }
+            return output.ToString();
+        }
+    }
+
+    /// <summary>
+    /// An action of an extension assembly (this one), found when a definition names the assembly in its Extensions.
+    /// </summary>
+    [Provisioning.Engine.SetupActionAttribute("Test-WebProperty")]
+    public sealed class ExtensionWebPropertySetupAction : GenericWebPropertySetupAction
+    {
+    }
+
+    public class ProvisioningWebTests
+    {
+        private const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" xmlns:v=\"urn:brineria-provisioning:values\" name=\"Demo\" version=\"1.0\">";
+
+        /// <summary>
+        /// Writes the files (name, content, ...) into a folder, runs the job there with the trace of the provisioning tests.
+        /// </summary>
+        private static string Run<TJob>(string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
+            }
+            try
+            {
+                return ConfiguredDomain.Run<TJob>(
+                    "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
+                    "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
+                    "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
+                    commands.Replace("$DEF", folder));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void TheFeatureReadsTheDefinitionNamedByAWebPropertyFromAGalleryAndReportsAMissingOne()
+        {
+            string output = Run<ProvisioningFeaturesJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/pre.xml"
+                + " activate ByProperty DefinitionProperty=setup.definition GalleryType=Directory GalleryUrl=$DEF DefinitionParameters=setup."
+                + " activate NoDefinition dump",
+                "pre.xml", Head + "<Actions><a:WebProperty Key=\"setup.definition\" Value=\"site.xml\"/><a:WebProperty Key=\"setup.owner\" Value=\"Ann\"/></Actions></Setup>",
+                "site.xml", Head.Replace("Demo", "Site") + "<Parameters><p:String name=\"owner\" Value=\"nobody\"/></Parameters>"
+                + "<Actions><a:WebProperty Key=\"owner\" Value=\"$SetupParameter:owner\"/></Actions></Setup>");
+            Assert.Contains("Reading setup site.xml from gallery", output);
+            Assert.Contains("property owner = Ann", output);
+            Assert.Contains("property bbprovisioning.site = 1.0", output);
+            Assert.Contains("error in 'activate NoDefinition': ", output);
+            Assert.Contains("No valid definition in feature", output);
+        }
+    
+        [Fact]
+        public void ParametersOfEachKindTakeTheirDefaultsThenTheWebPropertiesOfTheFeature()
+        {
+            string[] kinds = { "String s str sover", "Text t text tover", "Integer i 5 9", "Double d 1.5 2.5", "Choice c b c", "Bool b True", "Url u http://localhost/sub",
+                "Guid g 6f4c0a3e-2b7d-4e19-8a55-0c3d9e1f7b22", "Lists l Documents", "User us someone", "Empty e" };
+            StringBuilder parameters = new StringBuilder("<Extensions><Extension assembly=\"BrineRia.SharePointExtensions.Tests\"/></Extensions><Parameters>");
+            StringBuilder actions = new StringBuilder("<Actions>");
+            foreach (string kind in kinds)
+            {
+                string[] parts = kind.Split(' ');
+                parameters.Append("<p:" + parts[0] + " name=\"" + parts[1] + "\"" + (parts.Length > 2 ? " Value=\"" + parts[2] + "\"" : "") + (parts[0] == "Choice" ? " Choices=\"a;b;c\"" : "") + "/>");
+                actions.Append("<a:Test-WebProperty Key=\"" + parts[1] + "\" Value=\"$SetupParameter:" + parts[1] + "\"/>");
+                if (parts.Length > 3)
+                {
+                    actions.Append("<a:WebProperty Key=\"setup." + parts[1] + "\" Value=\"" + parts[3] + "\"/>");
+                }
+            }
+            string output = ProvisioningTests.Provision(parameters + "</Parameters>" + actions + "</Actions>", true);
+            foreach (string kind in kinds)
+            {
+                string[] parts = kind.Split(' ');
+                Assert.Contains("property " + parts[1] + " = " + (parts.Length > 3 ? parts[3] : parts.Length > 2 ? parts[2] : "") + "\n", output.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
+        public void GlobalActionsAndConditionsAreUsedByReferenceAndAMissingPrerequisiteStopsTheRun()
+        {
+            string globals = "<GlobalConditions><c:HasList refid=\"users\" List=\"User Information List\"/></GlobalConditions>"
+                + "<GlobalActions><a:WebProperty refid=\"global\" Key=\"global\" Value=\"1\"/></GlobalActions><Prerequisites><c:HasList List=\"";
+            string actions = "\"/></Prerequisites><Actions><a:WebProperty ref=\"global\"/><a:WebProperty Key=\"guarded\" Value=\"1\"><c:Not><c:HasList ref=\"users\"/></c:Not></a:WebProperty></Actions>";
+            string output = ProvisioningTests.Provision(globals + "User Information List" + actions, false);
+            Assert.Contains("property global = 1", output);
+            Assert.DoesNotContain("property guarded", output);
+
+            output = ProvisioningTests.Provision(globals + "Nothing" + actions, false);
+            Assert.Contains("Prerequisites for Demo missing", output);
+            Assert.DoesNotContain("property global", output);
+        }
+
+        [Fact]
+        public void VerifyReportsTheActionsThatItWouldSkipAndChangesNothing()
+        {
+            string output = Run<VerifyJob>("$DEF/setup.xml", "setup.xml", Head + "<Actions><a:WebProperty Key=\"run\" Value=\"1\"/>"
+                + "<a:WebProperty Key=\"skipped\" Value=\"1\"><c:HasList List=\"Nothing\"/></a:WebProperty></Actions></Setup>");
+            Assert.StartsWith("level NoChange | WebProperty NoChange | Actions NoChange | properties 0", output);
+        }
+
+        [Fact]
+        public void ResultsCombineToTheHighestLevelAndJoinTheirMessages()
+        {
+            SetupActionResult warning = SetupActionResult.CreateWarning("late");
+            Assert.Same(warning, SetupActionResult.Combine(null, warning));
+            Assert.Same(warning, SetupActionResult.Combine(warning, null));
+            SetupActionResult combined = SetupActionResult.Combine(SetupActionResult.CreateError("failed"), warning);
+            Assert.Equal(SetupResultLevel.Error, combined.Level);
+            Assert.Equal("[Error] failed; late", combined.ToString());
+            Assert.Equal(SetupResultLevel.Success, SetupActionResult.Combine(SetupActionResult.NoChange, SetupActionResult.Create(true)).Level);
+        }
+    }
+}
