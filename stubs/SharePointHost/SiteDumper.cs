@@ -26,7 +26,7 @@ namespace SharePointHost
             {
                 output.WriteLine("  job " + job.Name + " \"" + job.Title + "\"");
             }
-            output.WriteLine("site " + site.Url);
+            output.WriteLine("site " + site.Url + (site.Audit.AuditFlags == SPAuditMaskType.None ? "" : " audit " + site.Audit.AuditFlags));
             WriteFeatures(output, "  ", site.Features);
             foreach (SPWeb web in site.AllWebs)
             {
@@ -51,6 +51,7 @@ namespace SharePointHost
         private static void WriteWeb(TextWriter output, SPWeb web)
         {
             output.WriteLine("  web " + web.ServerRelativeUrl + " \"" + web.Title + "\" " + web.WebTemplate + "#" + web.Configuration + " lcid " + web.Language);
+            WriteWebSettings(output, web);
             foreach (DictionaryEntry property in web.Properties)
             {
                 output.WriteLine("    property " + property.Key + " = " + property.Value);
@@ -65,6 +66,35 @@ namespace SharePointHost
             foreach (SPList list in web.Lists)
             {
                 WriteList(output, list);
+            }
+        }
+
+        /// <summary>
+        /// The web's settings that differ from a new web's (description, pages, look, languages, access).
+        /// </summary>
+        private static void WriteWebSettings(TextWriter output, SPWeb web)
+        {
+            string cultures = "";
+            foreach (CultureInfo culture in web.SupportedUICultures)
+            {
+                cultures += (cultures.Length == 0 ? "" : ",") + culture.Name;
+            }
+            string[] settings = {
+                "description", "\"" + web.Description + "\"", web.Description,
+                "master", web.MasterUrl + " custom " + web.CustomMasterUrl, "always",
+                "alternate css", web.AlternateCssUrl, web.AlternateCssUrl,
+                "logo", web.SiteLogoUrl, web.SiteLogoUrl,
+                "welcome page", web.RootFolder.WelcomePage, web.RootFolder.WelcomePage,
+                "locale", web.Locale.Name + " time zone " + web.RegionalSettings.TimeZone.ID + " cultures " + cultures + (web.IsMultilingual ? " multilingual" : ""), "always",
+                "minimal download", "on", web.EnableMinimalDownload ? "on" : "",
+                "anonymous", web.AnonymousState.ToString(), web.AnonymousState == SPWeb.WebAnonymousState.Disabled ? "" : "on",
+                "request access", web.RequestAccessEmail, web.RequestAccessEmail };
+            for (int i = 0; i < settings.Length; i += 3)
+            {
+                if (!string.IsNullOrEmpty(settings[i + 2]))
+                {
+                    output.WriteLine("    " + settings[i] + " " + settings[i + 1]);
+                }
             }
         }
 

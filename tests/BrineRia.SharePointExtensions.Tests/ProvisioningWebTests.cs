@@ -1,8 +1,11 @@
 namespace BrineRia.SharePointExtensions.Tests
 {
     using System;
+    using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Text;
+    using System.Threading;
     using BrineRia.Common.Tests;
     using BrineRia.SharePointExtensions.Provisioning;
     using BrineRia.SharePointExtensions.Provisioning.Actions;
@@ -171,6 +174,47 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Equal(SetupResultLevel.Error, combined.Level);
             Assert.Equal("[Error] failed; late", combined.ToString());
             Assert.Equal(SetupResultLevel.Success, SetupActionResult.Combine(SetupActionResult.NoChange, SetupActionResult.Create(true)).Level);
+        }
+    
+        [Fact]
+        public void WebActionsSetTheSiteAndItsWebsAndASecondRunChangesNothing()
+        {
+            string output = ProvisioningTests.Provision("<Actions><a:Site><a:Audit AuditMask=\"View;Update\"/></a:Site><a:RootWeb>"
+                + "<a:WebInfo Title=\"Portal\" Description=\"The portal\"/><a:SearchCenterUrl Value=\"/search\"/><a:MinimalDownload Active=\"true\"/>"
+                + "<a:WebCultures Cultures=\"en-US;de-DE\"/><a:WebRegionalSettings TimeZone=\"4\"/>"
+                + "<a:Masterpage MasterUrl=\"/_catalogs/masterpage/oslo.master\"/><a:AlternateCssUrl CssUrl=\"/Style Library/site.css\"/><a:WebLogo Url=\"/logo.png\"/>"
+                + "<a:RequestAccess Email=\"admin@example.com\"/><a:AnonymousAccess Allow=\"true\"/></a:RootWeb>"
+                + "<a:Web Url=\"team\" Title=\"Team\" Template=\"BLOG#0\" Language=\"1031\" Description=\"Team web\"><a:WelcomePage Url=\"SitePages/Home.aspx\"/></a:Web>"
+                + "<a:LoopSubWebs><a:WebProperty Key=\"looped\" Value=\"1\"/></a:LoopSubWebs>"
+                + "<a:ElevatedWeb Required=\"false\"><a:WebProperty Key=\"elevated\" Value=\"1\"/></a:ElevatedWeb><a:ElevatedWeb><a:WebProperty Key=\"refused\" Value=\"1\"/></a:ElevatedWeb></Actions>", true);
+            string[] expected = { "site http://localhost audit View, Update", "web / \"Portal\" STS#0", "description \"The portal\"", "property srch_enh_ftr_url_web = /search",
+                "minimal download on", "time zone 4 cultures en-US,de-DE multilingual", "master /_catalogs/masterpage/oslo.master custom", "alternate css /Style Library/site.css",
+                "logo /logo.png", "request access admin@example.com", "anonymous On", "web /team \"Team\" BLOG#0 lcid 1031", "description \"Team web\"",
+                "welcome page /team/SitePages/Home.aspx", "property looped = 1", "property elevated = 1", "Elevating web without condition not allowed" };
+            foreach (string line in expected)
+            {
+                Assert.Contains(line, output);
+            }
+            Assert.DoesNotContain("property refused", output);
+            string secondRun = output.Substring(output.IndexOf("Result of action Actions"));
+            Assert.DoesNotContain("[Updated]", secondRun.Substring(secondRun.IndexOf("Start provisioning")));
+        }
+
+        [Fact]
+        public void CulturesAreReadFromNamesAndIdsAndACultureScopeIsUndoneAfterAnError()
+        {
+            Assert.Equal(new[] { "de-DE", "fr-FR", "it" }, Array.ConvertAll(new List<CultureInfo>(CultureUtility.GetLanguages("1031;fr-FR,it")).ToArray(), c => c.Name));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo uiCulture = Thread.CurrentThread.CurrentUICulture;
+            string seen = null;
+            Assert.Throws<InvalidOperationException>(() => CultureUtility.RunWithCultureScope(new CultureInfo("de-DE"), new CultureInfo("fr-FR"), delegate
+            {
+                seen = Thread.CurrentThread.CurrentCulture.Name + " " + Thread.CurrentThread.CurrentUICulture.Name + " " + 1.5.ToString();
+                throw new InvalidOperationException();
+            }));
+            Assert.Equal("de-DE fr-FR 1,5", seen);
+            Assert.Same(culture, Thread.CurrentThread.CurrentCulture);
+            Assert.Same(uiCulture, Thread.CurrentThread.CurrentUICulture);
         }
     }
 }

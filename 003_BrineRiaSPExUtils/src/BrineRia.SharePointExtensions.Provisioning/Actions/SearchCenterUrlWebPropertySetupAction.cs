@@ -12,7 +12,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 		protected override string GetKey(SetupContext ctx)
 		{
-			return "";
+			return "SRCH_ENH_FTR_URL_WEB";
 		}
 	}
 }
