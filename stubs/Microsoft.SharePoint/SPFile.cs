@@ -426,7 +426,7 @@ namespace Microsoft.SharePoint
             SPFile added = new SPFile(folder.ParentWeb, folder, name, true);
             added.SetProvisionedContent(file, false);
             folder.FileList.Add(added);
-            if (folder.List != null && !folder.NoItems)
+            if (folder.List != null && !folder.NoItems && folder.List.IsLibrary)
             {
                 added.Row = folder.List.AddFileSystemRow(added.ServerRelativeUrl, SPFileSystemObjectType.File, SPBuiltInContentTypeId.Document);
             }

@@ -279,7 +279,7 @@ namespace Microsoft.SharePoint
             }
             SPFolder folder = new SPFolder(m_web, this, name, true);
             m_subFolders.Add(folder);
-            folder.m_noItems = m_noItems || (m_parent != null && m_list != null && m_list.RootFolder == this && name == "Attachments");
+            folder.m_noItems = m_noItems || (m_parent != null && m_list != null && m_list.RootFolder == this && (name == "Attachments" || name == "Forms" && m_list.IsLibrary));
             if (m_list != null && !folder.m_noItems)
             {
                 folder.m_row = m_list.AddFileSystemRow(folder.ServerRelativeUrl, SPFileSystemObjectType.Folder, SPBuiltInContentTypeId.Folder);

@@ -162,12 +162,17 @@ namespace Microsoft.SharePoint
         internal static bool IsLibraryTemplate(SPListTemplateType templateType)
         {
             return templateType == SPListTemplateType.DocumentLibrary
+                || templateType == SPListTemplateType.PictureLibrary
+                || templateType == SPListTemplateType.XMLForm
+                || templateType == SPListTemplateType.DataConnectionLibrary
                 || templateType == SPListTemplateType.WebPageLibrary
                 || templateType == SPListTemplateType.MasterPageCatalog
                 || templateType == SPListTemplateType.WebPartCatalog
                 || templateType == SPListTemplateType.ListTemplateCatalog
                 || templateType == SPListTemplateType.SolutionCatalog
-                || templateType == SPListTemplateType.ThemeCatalog;
+                || templateType == SPListTemplateType.ThemeCatalog
+                || templateType == SPListTemplateType.DesignCatalog
+                || templateType == SPListTemplateType.WebTemplateCatalog;
         }
 
         internal void AddRow(Hashtable row)
@@ -218,6 +223,7 @@ namespace Microsoft.SharePoint
                 ? new SPDocumentLibrary(m_web, title, description, url, templateType)
                 : new SPList(m_web, title, description, url, templateType);
             m_lists.Add(list);
+            list.ProvisionForms();
             return list;
         }
 

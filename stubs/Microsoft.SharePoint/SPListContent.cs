@@ -439,13 +439,13 @@ namespace Microsoft.SharePoint
     {
         private readonly SPList m_list;
         private readonly PAGETYPE m_type;
-        private readonly string m_url;
+        private readonly string m_leafName;
 
         internal SPForm(SPList list, PAGETYPE type, string leafName)
         {
             m_list = list;
             m_type = type;
-            m_url = list.RootFolder.Url + (list.IsLibrary ? "/Forms/" : "/") + leafName;
+            m_leafName = leafName;
         }
 
         public PAGETYPE Type
@@ -454,16 +454,16 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Web-relative URL of the form.
+        /// Web-relative URL of the form (below the list's URL, which may move).
         /// </summary>
         public string Url
         {
-            get { return m_url; }
+            get { return m_list.RootFolder.Url + (m_list.IsLibrary ? "/Forms/" : "/") + m_leafName; }
         }
 
         public string ServerRelativeUrl
         {
-            get { return m_list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + m_url; }
+            get { return m_list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + Url; }
         }
     }
 

@@ -212,6 +212,7 @@ namespace Microsoft.SharePoint
                 m_lists.Add("List Template Gallery", "", "_catalogs/lt", SPListTemplateType.ListTemplateCatalog);
                 m_lists.Add("Solution Gallery", "", "_catalogs/solutions", SPListTemplateType.SolutionCatalog);
                 m_lists.Add("Theme Gallery", "", "_catalogs/theme", SPListTemplateType.ThemeCatalog);
+                m_lists.Add("Composed Looks", "", "_catalogs/design", SPListTemplateType.DesignCatalog);
             }
             if (m_webTemplate == "STS")
             {

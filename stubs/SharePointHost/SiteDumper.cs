@@ -72,6 +72,13 @@ namespace SharePointHost
         {
             output.WriteLine("    list \"" + list.Title + "\" " + list.BaseTemplate + " items " + list.ItemCount
                 + (list.OnQuickLaunch ? " quicklaunch" : "") + (list.HasUniqueRoleAssignments ? " unique-permissions" : ""));
+            output.WriteLine("      url " + list.RootFolder.ServerRelativeUrl + (string.IsNullOrEmpty(list.Description) ? "" : " description \"" + list.Description + "\""));
+            string settings = ListSettings(list);
+            if (settings.Length > 0)
+            {
+                output.WriteLine("      settings" + settings);
+            }
+            WriteHashtable(output, "      ", list.RootFolder.Properties);
             foreach (SPField field in list.Fields)
             {
                 if (field.Hidden)
@@ -110,6 +117,51 @@ namespace SharePointHost
             }
         }
 
+        /// <summary>
+        /// The list's settings that differ from a new list's, and the forms whose URL was set.
+        /// </summary>
+        private static string ListSettings(SPList list)
+        {
+            string settings = (list.Hidden ? " hidden" : "")
+                + (list.EnableVersioning ? " versioning" + (list.MajorVersionLimit > 0 ? " major-limit " + list.MajorVersionLimit : "") : "")
+                + (list.EnableMinorVersions ? " minor-versions" + (list.MajorWithMinorVersionsLimit > 0 ? " minor-limit " + list.MajorWithMinorVersionsLimit : "") : "")
+                + (list.EnableModeration ? " approval" : "") + (list.ForceCheckout ? " checkout" : "")
+                + (list.EnableAttachments ? "" : " no-attachments") + (list.EnableFolderCreation ? "" : " no-folders")
+                + (list.NavigateForFormsPages ? " forms-as-pages" : "") + (list.DefaultItemOpen == DefaultItemOpen.Browser ? " open-in-browser" : "")
+                + (list.AllowEveryoneViewItems ? " everyone-views-items" : "") + (list.EnableAssignToEmail ? " assign-to-email" : "")
+                + (list.EnablePeopleSelector ? " people-selector" : "") + (list.EnableThrottling ? "" : " no-throttling")
+                + (list.ExcludeFromOfflineClient ? " no-offline" : "");
+            string[] urls = { list.DefaultDisplayFormUrl, list.DefaultEditFormUrl, list.DefaultNewFormUrl };
+            PAGETYPE[] types = { PAGETYPE.PAGE_DISPLAYFORM, PAGETYPE.PAGE_EDITFORM, PAGETYPE.PAGE_NEWFORM };
+            for (int i = 0; i < types.Length; i++)
+            {
+                if (urls[i] != list.Forms[types[i]].ServerRelativeUrl)
+                {
+                    settings += " " + types[i] + " " + urls[i];
+                }
+            }
+            return settings;
+        }
+
+        /// <summary>
+        /// A list's form page as the list got it (not shown).
+        /// </summary>
+        private static bool IsUnchangedForm(SPFolder folder, SPFile file)
+        {
+            if (folder.ParentListId == Guid.Empty || file.CustomizedPageStatus != SPCustomizedPageStatus.Uncustomized)
+            {
+                return false;
+            }
+            foreach (SPForm form in folder.ParentWeb.Lists[folder.ParentListId].Forms)
+            {
+                if (form.ServerRelativeUrl == file.ServerRelativeUrl)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         private static void WriteNavigation(TextWriter output, string label, SPNavigationNodeCollection nodes, string indent)
         {
             if (nodes == null)
@@ -131,10 +183,19 @@ namespace SharePointHost
         {
             foreach (SPFile file in folder.Files)
             {
+                if (IsUnchangedForm(folder, file))
+                {
+                    continue;
+                }
                 output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
             }
             foreach (SPFolder subFolder in folder.SubFolders)
             {
+                if (subFolder.Item != null || subFolder.Properties.Count > 0)
+                {
+                    output.WriteLine("      folder " + subFolder.ServerRelativeUrl);
+                    WriteHashtable(output, "        ", subFolder.Properties);
+                }
                 WriteFiles(output, subFolder);
             }
         }

@@ -108,7 +108,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override SPList GetList(SetupContext ctx)
         {
-            return PublishingUtility.GetDocumentsList(ctx.Web);
+            return PublishingUtility.GetSiteCollectionImagesList(ctx.Web);
         }
     }
 
@@ -127,7 +127,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override SPList GetList(SetupContext ctx)
         {
-            return PublishingUtility.GetDocumentsList(ctx.Web);
+            return PublishingUtility.GetSiteCollectionDocumentsList(ctx.Web);
         }
     }
 

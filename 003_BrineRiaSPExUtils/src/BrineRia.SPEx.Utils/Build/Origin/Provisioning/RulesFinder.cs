@@ -137,6 +137,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(DesignCatalogSetupAction));
             InspectType(typeof(ListTemplateCatalogSetupAction));
             InspectType(typeof(SolutionCatalogSetupAction));
+            InspectType(typeof(GeneralCatalogLibrarySetupAction));
             InspectType(typeof(ListVersioningSetupAction));
             InspectType(typeof(ListOpenBehaviourSetupAction));
             InspectType(typeof(ListApprovalSetupAction));

@@ -1,0 +1,21 @@
+// Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
+namespace Microsoft.SharePoint
+{
+    /// <summary>
+    /// The form pages of a list are files, as SharePoint provisions them with the list: in a library's
+    /// Forms folder, else in the list's root folder; they are no items. Their page content is not rendered here.
+    /// </summary>
+    public partial class SPList
+    {
+        internal void ProvisionForms()
+        {
+            SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
+            foreach (SPForm form in Forms)
+            {
+                SPFile file = new SPFile(m_parentWeb, folder, form.Url.Substring(form.Url.LastIndexOf('/') + 1), true);
+                file.SetProvisionedContent(new byte[0], true);
+                folder.FileList.Add(file);
+            }
+        }
+    }
+}
