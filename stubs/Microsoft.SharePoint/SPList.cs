@@ -61,16 +61,19 @@ namespace Microsoft.SharePoint
             get { return m_id; }
         }
 
+        /// <summary>
+        /// The title in the current UI culture (TitleResource), else in the web's language, else as created.
+        /// </summary>
         public string Title
         {
-            get { return m_title; }
-            set { m_title = value; }
+            get { return m_titleResource.GetValueForUICulture(System.Globalization.CultureInfo.CurrentUICulture) ?? m_titleResource.GetValueForUICulture(m_parentWeb.UICulture) ?? m_title; }
+            set { m_title = value; m_titleResource.Value = value; }
         }
 
         public string Description
         {
-            get { return m_description; }
-            set { m_description = value; }
+            get { return m_descriptionResource.GetValueForUICulture(System.Globalization.CultureInfo.CurrentUICulture) ?? m_descriptionResource.GetValueForUICulture(m_parentWeb.UICulture) ?? m_description; }
+            set { m_description = value; m_descriptionResource.Value = value; }
         }
 
         public SPListTemplateType BaseTemplate
