@@ -240,7 +240,8 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The fields the field links name, found in the list (for a list content type) or the web's site columns.
+        /// The fields the field links name, found in the list (for a list content type) or the web's site columns,
+        /// as copies that carry the link's Required, Hidden and DisplayName.
         /// </summary>
         public SPFieldCollection Fields
         {
@@ -260,7 +261,7 @@ namespace Microsoft.SharePoint
                     }
                     if (siteField != null)
                     {
-                        fields.AddView(siteField);
+                        fields.AddView(siteField.CopyForLink(link, fields));
                     }
                 }
                 return fields;
@@ -416,6 +417,10 @@ namespace Microsoft.SharePoint
             if (m_available)
             {
                 throw new SPException("The collection cannot be modified.");
+            }
+            if (contentType == null)
+            {
+                throw new ArgumentNullException("contentType");
             }
             if (m_list != null)
             {

@@ -255,6 +255,7 @@ namespace Microsoft.SharePoint
                 throw new SPException("The field " + strName + " cannot be deleted.");
             }
             m_fields.Remove(field);
+            RemoveFromListViews(field);
         }
 
         internal SPField Find(string name)
@@ -321,7 +322,7 @@ namespace Microsoft.SharePoint
         /// <summary>
         /// Adds a field from its schema: Type, DisplayName, Name (else made from DisplayName), StaticName, ID,
         /// Required, ReadOnly, MaxLength and a Default element are read. Returns the internal name.
-        /// Content types are not kept by this stand-in, so the options do not change anything.
+        /// In a list the options add it to the default view and to the default, all or no content type.
         /// </summary>
         public string AddFieldAsXml(string strXml)
         {
@@ -352,10 +353,11 @@ namespace Microsoft.SharePoint
             }
             field.SchemaXml = schemaXml;
             m_fields.Add(field);
-            if (addToDefaultView && m_list != null && m_list.DefaultView != null)
+            if ((addToDefaultView || (op & SPAddFieldOptions.AddFieldToDefaultView) != 0) && m_list != null && m_list.DefaultView != null)
             {
                 m_list.DefaultView.ViewFields.Add(field);
             }
+            AddToContentTypes(field, op);
             return internalName;
         }
 

@@ -105,38 +105,14 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The field's schema: the XML it was added with, else one made from its settings.
+        /// The field's schema: the XML it was added with (else a Field element) with its current settings.
         /// </summary>
         public string SchemaXml
         {
             get
             {
-                if (m_schemaXml != null)
-                {
-                    return m_schemaXml;
-                }
-                XElement element = new XElement("Field",
-                    new XAttribute("ID", m_id.ToString("B")),
-                    new XAttribute("Type", m_typeAsString),
-                    new XAttribute("Name", m_internalName),
-                    new XAttribute("StaticName", m_staticName ?? m_internalName),
-                    new XAttribute("DisplayName", m_title ?? ""));
-                if (Group != null)
-                {
-                    element.Add(new XAttribute("Group", Group));
-                }
-                if (m_required)
-                {
-                    element.Add(new XAttribute("Required", "TRUE"));
-                }
-                if (Hidden)
-                {
-                    element.Add(new XAttribute("Hidden", "TRUE"));
-                }
-                if (m_defaultValue != null)
-                {
-                    element.Add(new XElement("Default", m_defaultValue));
-                }
+                XElement element = m_schemaXml != null ? XElement.Parse(m_schemaXml) : new XElement("Field");
+                WriteSchema(element);
                 return element.ToString(SaveOptions.DisableFormatting);
             }
             set
@@ -248,8 +224,15 @@ namespace Microsoft.SharePoint
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// Keeps the changes; a site column's changes go to the list fields made from it when asked.
+        /// </summary>
         public void Update(bool pushChangesToLists)
         {
+            if (pushChangesToLists && m_fields != null && m_fields.List == null && m_fields.Web.Fields.Contains(m_id) && m_fields.Web.Fields[m_id] == this)
+            {
+                PushToLists(m_fields.Web);
+            }
         }
 
         public void Delete()
@@ -303,11 +286,7 @@ namespace Microsoft.SharePoint
         internal SPField CopyTo(SPFieldCollection fields)
         {
             SPField copy = Create(fields, m_id, m_internalName, m_title, m_typeAsString);
-            if (m_schemaXml != null)
-            {
-                copy.m_schemaXml = m_schemaXml;
-                copy.ReadSchema(XElement.Parse(m_schemaXml));
-            }
+            copy.SchemaXml = SchemaXml;
             copy.m_title = m_title;
             copy.m_staticName = m_staticName;
             copy.m_required = m_required;
@@ -348,6 +327,7 @@ namespace Microsoft.SharePoint
             Indexed = IsTrue(schema, "Indexed");
             Group = (string)schema.Attribute("Group") ?? Group;
             Description = (string)schema.Attribute("Description") ?? Description;
+            ReadMoreSchema(schema);
             XElement defaultValue = schema.Element("Default");
             if (defaultValue != null)
             {

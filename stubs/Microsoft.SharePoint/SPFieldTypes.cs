@@ -254,6 +254,10 @@ namespace Microsoft.SharePoint
             base.ReadSchema(schema);
             RichText = IsTrue(schema, "RichText");
             AppendOnly = IsTrue(schema, "AppendOnly");
+            IsolateStyles = IsTrue(schema, "IsolateStyles");
+            RestrictedMode = IsTrue(schema, "RestrictedMode");
+            UnlimitedLengthInDocumentLibrary = IsTrue(schema, "UnlimitedLengthInDocumentLibrary");
+            NumberOfLines = (int?)schema.Attribute("NumLines") ?? NumberOfLines;
             string mode = (string)schema.Attribute("RichTextMode");
             SPRichTextMode parsed;
             if (mode != null && Enum.TryParse(mode, true, out parsed))
@@ -327,7 +331,13 @@ namespace Microsoft.SharePoint
         {
         }
 
-        public SPDateTimeFieldFormatType DisplayFormat { get; set; }
+        private SPDateTimeFieldFormatType m_displayFormat = SPDateTimeFieldFormatType.DateTime;
+
+        public SPDateTimeFieldFormatType DisplayFormat
+        {
+            get { return m_displayFormat; }
+            set { m_displayFormat = value; }
+        }
 
         internal override void ReadSchema(System.Xml.Linq.XElement schema)
         {

@@ -25,6 +25,7 @@ namespace Microsoft.SharePoint
             m_list = list;
             m_title = title;
             m_defaultView = defaultView;
+            m_viewFields.List = list;
         }
 
         public Guid ID
@@ -276,6 +277,13 @@ namespace Microsoft.SharePoint
 
         public SPView Add(string strViewName, StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged, bool bMakeViewDefault, SPViewType type, bool bPersonalView)
         {
+            foreach (string field in strCollViewFields ?? new StringCollection())
+            {
+                if (!m_list.Fields.ContainsField(field))
+                {
+                    throw new ArgumentException("Field '" + field + "' does not exist in the list.", "strCollViewFields");
+                }
+            }
             SPView view = Add(strViewName, false);
             if (strCollViewFields != null)
             {
@@ -371,8 +379,15 @@ namespace Microsoft.SharePoint
             Add(field.InternalName);
         }
 
+        /// <summary>
+        /// Adds the field; throws ArgumentException when the list has no field of the name.
+        /// </summary>
         public void Add(string strField)
         {
+            if (List != null && !List.Fields.ContainsField(strField))
+            {
+                throw new ArgumentException("Field '" + strField + "' does not exist in the list.", "strField");
+            }
             if (!m_names.Contains(strField))
             {
                 m_names.Add(strField);

@@ -62,6 +62,7 @@ namespace SharePointHost
             WriteRoleAssignments(output, "    ", web.RoleAssignments);
             WriteNavigation(output, "quick launch", web.Navigation.QuickLaunch, "      ");
             WriteNavigation(output, "top bar", web.Navigation.TopNavigationBar, "      ");
+            WriteSiteColumnsAndContentTypes(output, web);
             foreach (SPList list in web.Lists)
             {
                 WriteList(output, list);
@@ -80,7 +81,7 @@ namespace SharePointHost
                 }
                 string extra = field is SPFieldText ? " max " + ((SPFieldText)field).MaxLength : "";
                 output.WriteLine("      field " + field.InternalName + " \"" + field.Title + "\" " + field.TypeAsString + extra
-                    + (field.ReadOnlyField ? " read-only" : "") + (field.Required ? " required" : ""));
+                    + (field.ReadOnlyField ? " read-only" : "") + (field.Required ? " required" : "") + FieldDetails(field));
             }
             foreach (SPView view in list.Views)
             {
@@ -89,7 +90,14 @@ namespace SharePointHost
                 {
                     fields += (fields.Length == 0 ? "" : ",") + name;
                 }
-                output.WriteLine("      view \"" + view.Title + "\"" + (view.DefaultView ? " default" : "") + " fields " + fields + (view.Query.Length == 0 ? "" : " query " + view.Query));
+                output.WriteLine("      view \"" + view.Title + "\"" + (view.DefaultView ? " default" : "") + " fields " + fields + (view.Query.Length == 0 ? "" : " query " + view.Query) + ViewDetails(view));
+            }
+            if (list.ContentTypesEnabled)
+            {
+                foreach (SPContentType contentType in list.ContentTypes)
+                {
+                    WriteContentType(output, "      ", contentType);
+                }
             }
             if (list.HasUniqueRoleAssignments)
             {
@@ -108,6 +116,89 @@ namespace SharePointHost
                     }
                 }
             }
+        }
+
+        private static void WriteSiteColumnsAndContentTypes(TextWriter output, SPWeb web)
+        {
+            foreach (SPField field in web.Fields)
+            {
+                output.WriteLine("    site column " + field.InternalName + " \"" + field.Title + "\" " + field.TypeAsString
+                    + (field.Group == null ? "" : " group \"" + field.Group + "\"") + (field.Required ? " required" : "") + (field.Hidden ? " hidden" : "") + FieldDetails(field));
+            }
+            foreach (SPContentType contentType in web.ContentTypes)
+            {
+                if (!contentType.Hidden)
+                {
+                    WriteContentType(output, "    ", contentType);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A content type with its fields (* required, - hidden), forms and XML documents.
+        /// </summary>
+        private static void WriteContentType(TextWriter output, string indent, SPContentType contentType)
+        {
+            string fields = "";
+            foreach (SPFieldLink link in contentType.FieldLinks)
+            {
+                fields += (fields.Length == 0 ? "" : ",") + link.Name + (link.Required ? "*" : "") + (link.Hidden ? "-" : "")
+                    + (link.DisplayName != null && link.DisplayName != link.Name ? "=\"" + link.DisplayName + "\"" : "");
+            }
+            string documents = "";
+            foreach (string document in contentType.XmlDocuments)
+            {
+                documents += " xml " + document;
+            }
+            output.WriteLine(indent + "content type " + contentType.Id + " \"" + contentType.Name + "\"" + (contentType.Group == null ? "" : " group \"" + contentType.Group + "\"")
+                + (string.IsNullOrEmpty(contentType.Description) ? "" : " description \"" + contentType.Description + "\"")
+                + (contentType.Sealed ? " sealed" : "") + (contentType.ReadOnly ? " read-only" : "") + " fields " + fields
+                + Setting("new form", contentType.NewFormTemplateName) + Setting("edit form", contentType.EditFormTemplateName)
+                + Setting("display form", contentType.DisplayFormTemplateName) + documents);
+        }
+
+        /// <summary>
+        /// The settings of a field that differ from a new field's.
+        /// </summary>
+        private static string FieldDetails(SPField field)
+        {
+            string details = Setting("description", field.Description) + Setting("default", field.DefaultValue) + Setting("jslink", field.JSLink)
+                + (field.Indexed ? " indexed" : "") + (field.EnforceUniqueValues ? " unique" : "") + (field.Sealed ? " sealed" : "")
+                + (field.ShowInNewForm == false ? " not-in-new-form" : "") + (field.ShowInEditForm == false ? " not-in-edit-form" : "")
+                + (field.ShowInDisplayForm == false ? " not-in-display-form" : "") + (field.ShowInListSettings == false ? " not-in-list-settings" : "");
+            if (field is SPFieldMultiChoice)
+            {
+                details += " choices " + string.Join(";", new System.Collections.Generic.List<string>(System.Linq.Enumerable.Cast<string>(((SPFieldMultiChoice)field).Choices)).ToArray());
+            }
+            if (field is SPFieldMultiLineText && ((SPFieldMultiLineText)field).RichText)
+            {
+                details += " rich text " + ((SPFieldMultiLineText)field).RichTextMode;
+            }
+            if (field is SPFieldDateTime && ((SPFieldDateTime)field).DisplayFormat == SPDateTimeFieldFormatType.DateOnly)
+            {
+                details += " date only";
+            }
+            if (field is SPFieldCalculated)
+            {
+                details += Setting("formula", ((SPFieldCalculated)field).Formula);
+            }
+            if (field is SPFieldLookup && !(field is SPFieldUser) && field.ParentList != null)
+            {
+                details += " lookup " + ((SPFieldLookup)field).LookupList + "." + ((SPFieldLookup)field).LookupField + (((SPFieldLookup)field).AllowMultipleValues ? " multi" : "");
+            }
+            return details;
+        }
+
+        private static string ViewDetails(SPView view)
+        {
+            return " rows " + view.RowLimit + (view.Paged ? " paged" : "") + (view.Scope == SPViewScope.Default ? "" : " scope " + view.Scope)
+                + (view.Type == null || view.Type == "HTML" ? "" : " type " + view.Type) + (view.Hidden ? " hidden" : "")
+                + Setting("style", view.StyleID) + Setting("jslink", view.JSLink);
+        }
+
+        private static string Setting(string label, string value)
+        {
+            return string.IsNullOrEmpty(value) ? "" : " " + label + " \"" + value + "\"";
         }
 
         private static void WriteNavigation(TextWriter output, string label, SPNavigationNodeCollection nodes, string indent)

@@ -30,7 +30,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         private SPFieldCollection GetFields(SetupContext ctx)
         {
-            return null;
+            SPList list = ctx.GetSubobject<SPList>();
+            return list != null ? list.Fields : ctx.Web.Fields;
         }
 
         protected bool BeforeRemoveField(SetupContext ctx, SPField field, out bool changed)

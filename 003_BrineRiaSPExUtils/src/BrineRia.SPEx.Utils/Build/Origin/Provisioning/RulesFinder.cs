@@ -269,6 +269,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(DeviceChannelSetupAction));
             InspectType(typeof(ReusableContentListSetupAction));
             InspectType(typeof(ReusableContentSetupAction));
+            InspectType(typeof(RemoveFieldSetupAction));
             InspectType(typeof(NotCondition));
             InspectType(typeof(OneOfCondition));
             InspectType(typeof(ConditionSequence));
