@@ -179,11 +179,17 @@ namespace Microsoft.SharePoint
 
         public string Name
         {
-            get { return m_name; }
-            set { m_name = value; }
+            get { return m_nameResource.ValueFor(m_parentWeb, m_name); }
+            set { m_name = m_nameResource.SetFor(m_parentWeb, value); }
         }
 
-        public string Description { get; set; }
+        private string m_description;
+
+        public string Description
+        {
+            get { return m_descriptionResource.ValueFor(m_parentWeb, m_description); }
+            set { m_description = m_descriptionResource.SetFor(m_parentWeb, value); }
+        }
 
         public string Group { get; set; }
 

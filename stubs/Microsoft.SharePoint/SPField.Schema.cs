@@ -20,7 +20,7 @@ namespace Microsoft.SharePoint
             schema.SetAttributeValue("Type", m_typeAsString);
             schema.SetAttributeValue("Name", m_internalName);
             schema.SetAttributeValue("StaticName", m_staticName ?? m_internalName);
-            schema.SetAttributeValue("DisplayName", m_title ?? "");
+            schema.SetAttributeValue("DisplayName", Title ?? "");
             schema.SetAttributeValue("Group", Group);
             schema.SetAttributeValue("Description", Description);
             schema.SetAttributeValue("JSLink", JSLink);
@@ -86,8 +86,13 @@ namespace Microsoft.SharePoint
             SPField copy = CopyTo(fields);
             copy.m_required = link.Required;
             copy.Hidden = link.Hidden;
-            copy.m_title = link.DisplayName ?? m_title;
+            copy.m_title = link.DisplayName ?? Title;
             return copy;
+        }
+
+        private SPWeb ParentWeb
+        {
+            get { return m_fields == null ? null : m_fields.Web; }
         }
 
         internal static void SetFlag(XElement schema, string attribute, bool value)
@@ -228,6 +233,27 @@ namespace Microsoft.SharePoint
             schema.SetAttributeValue("ShowField", LookupField);
             schema.SetAttributeValue("WebId", LookupWebId == Guid.Empty ? null : LookupWebId.ToString("B"));
             SetFlag(schema, "Mult", AllowMultipleValues);
+        }
+    }
+
+    /// <summary>
+    /// A title kept in several languages reads as the text of the current UI culture, else of the web's language,
+    /// else the text it was given; setting it sets the text of the current UI culture (the web's language when that is invariant).
+    /// </summary>
+    public partial class SPUserResource
+    {
+        internal string ValueFor(SPWeb web, string fallback)
+        {
+            return GetValueForUICulture(CultureInfo.CurrentUICulture) ?? (web == null ? null : GetValueForUICulture(new CultureInfo((int)web.Language))) ?? fallback;
+        }
+
+        internal string SetFor(SPWeb web, string value)
+        {
+            if (m_values.Count > 0)
+            {
+                SetValueForUICulture(web == null || CultureInfo.CurrentUICulture.Name.Length > 0 ? CultureInfo.CurrentUICulture : new CultureInfo((int)web.Language), value);
+            }
+            return value;
         }
     }
 }

@@ -46,8 +46,8 @@ namespace Microsoft.SharePoint
 
         public string Title
         {
-            get { return m_title; }
-            set { m_title = value; }
+            get { return m_titleResource.ValueFor(ParentWeb, m_title); }
+            set { m_title = m_titleResource.SetFor(ParentWeb, value); }
         }
 
         public string StaticName

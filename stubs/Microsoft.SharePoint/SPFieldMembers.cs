@@ -18,7 +18,13 @@ namespace Microsoft.SharePoint
         private readonly SPUserResource m_descriptionResource = new SPUserResource();
         private string m_schemaXml;
 
-        public string Description { get; set; }
+        private string m_description;
+
+        public string Description
+        {
+            get { return m_descriptionResource.ValueFor(ParentWeb, m_description); }
+            set { m_description = m_descriptionResource.SetFor(ParentWeb, value); }
+        }
 
         public string Group { get; set; }
 
@@ -287,7 +293,7 @@ namespace Microsoft.SharePoint
         {
             SPField copy = Create(fields, m_id, m_internalName, m_title, m_typeAsString);
             copy.SchemaXml = SchemaXml;
-            copy.m_title = m_title;
+            copy.m_title = Title;
             copy.m_staticName = m_staticName;
             copy.m_required = m_required;
             copy.m_readOnlyField = m_readOnlyField;

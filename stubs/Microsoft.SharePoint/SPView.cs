@@ -35,8 +35,8 @@ namespace Microsoft.SharePoint
 
         public string Title
         {
-            get { return m_title; }
-            set { m_title = value; }
+            get { return m_titleResource.ValueFor(m_list.ParentWeb, m_title); }
+            set { m_title = m_titleResource.SetFor(m_list.ParentWeb, value); }
         }
 
         public SPList ParentList
@@ -263,6 +263,8 @@ namespace Microsoft.SharePoint
         {
             SPView view = new SPView(m_list, title, defaultView);
             view.Type = "HTML";
+            view.RowLimit = 30;
+            view.Paged = true;
             m_views.Add(view);
             return view;
         }

@@ -170,6 +170,10 @@ namespace SharePointHost
             {
                 details += " choices " + string.Join(";", new System.Collections.Generic.List<string>(System.Linq.Enumerable.Cast<string>(((SPFieldMultiChoice)field).Choices)).ToArray());
             }
+            if ((field is SPFieldChoice && ((SPFieldChoice)field).EditFormat == SPChoiceFormatType.RadioButtons) || (field is SPFieldUrl && ((SPFieldUrl)field).DisplayFormat == SPUrlFieldFormatType.Image))
+            {
+                details += " format " + (field is SPFieldUrl ? "Image" : "RadioButtons");
+            }
             if (field is SPFieldMultiLineText && ((SPFieldMultiLineText)field).RichText)
             {
                 details += " rich text " + ((SPFieldMultiLineText)field).RichTextMode;
@@ -193,6 +197,7 @@ namespace SharePointHost
         {
             return " rows " + view.RowLimit + (view.Paged ? " paged" : "") + (view.Scope == SPViewScope.Default ? "" : " scope " + view.Scope)
                 + (view.Type == null || view.Type == "HTML" ? "" : " type " + view.Type) + (view.Hidden ? " hidden" : "")
+                + (view.DefaultViewForContentType ? " default-for-content-type" : "")
                 + Setting("style", view.StyleID) + Setting("jslink", view.JSLink);
         }
 
