@@ -179,11 +179,17 @@ namespace Microsoft.SharePoint
 
         public string Name
         {
-            get { return m_name; }
-            set { m_name = value; }
+            get { return m_nameResource.ValueFor(m_parentWeb, m_name); }
+            set { m_name = m_nameResource.SetFor(m_parentWeb, value); }
         }
 
-        public string Description { get; set; }
+        private string m_description;
+
+        public string Description
+        {
+            get { return m_descriptionResource.ValueFor(m_parentWeb, m_description); }
+            set { m_description = m_descriptionResource.SetFor(m_parentWeb, value); }
+        }
 
         public string Group { get; set; }
 
@@ -240,7 +246,8 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The fields the field links name, found in the list (for a list content type) or the web's site columns.
+        /// The fields the field links name, found in the list (for a list content type) or the web's site columns,
+        /// as copies that carry the link's Required, Hidden and DisplayName.
         /// </summary>
         public SPFieldCollection Fields
         {
@@ -260,7 +267,7 @@ namespace Microsoft.SharePoint
                     }
                     if (siteField != null)
                     {
-                        fields.AddView(siteField);
+                        fields.AddView(siteField.CopyForLink(link, fields));
                     }
                 }
                 return fields;
@@ -416,6 +423,10 @@ namespace Microsoft.SharePoint
             if (m_available)
             {
                 throw new SPException("The collection cannot be modified.");
+            }
+            if (contentType == null)
+            {
+                throw new ArgumentNullException("contentType");
             }
             if (m_list != null)
             {

@@ -25,6 +25,7 @@ namespace Microsoft.SharePoint
             m_list = list;
             m_title = title;
             m_defaultView = defaultView;
+            m_viewFields.List = list;
         }
 
         public Guid ID
@@ -34,8 +35,8 @@ namespace Microsoft.SharePoint
 
         public string Title
         {
-            get { return m_title; }
-            set { m_title = value; }
+            get { return m_titleResource.ValueFor(m_list.ParentWeb, m_title); }
+            set { m_title = m_titleResource.SetFor(m_list.ParentWeb, value); }
         }
 
         public SPList ParentList
@@ -262,6 +263,8 @@ namespace Microsoft.SharePoint
         {
             SPView view = new SPView(m_list, title, defaultView);
             view.Type = "HTML";
+            view.RowLimit = 30;
+            view.Paged = true;
             m_views.Add(view);
             return view;
         }
@@ -276,6 +279,13 @@ namespace Microsoft.SharePoint
 
         public SPView Add(string strViewName, StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged, bool bMakeViewDefault, SPViewType type, bool bPersonalView)
         {
+            foreach (string field in strCollViewFields ?? new StringCollection())
+            {
+                if (!m_list.Fields.ContainsField(field))
+                {
+                    throw new ArgumentException("Field '" + field + "' does not exist in the list.", "strCollViewFields");
+                }
+            }
             SPView view = Add(strViewName, false);
             if (strCollViewFields != null)
             {
@@ -371,8 +381,15 @@ namespace Microsoft.SharePoint
             Add(field.InternalName);
         }
 
+        /// <summary>
+        /// Adds the field; throws ArgumentException when the list has no field of the name.
+        /// </summary>
         public void Add(string strField)
         {
+            if (List != null && !List.Fields.ContainsField(strField))
+            {
+                throw new ArgumentException("Field '" + strField + "' does not exist in the list.", "strField");
+            }
             if (!m_names.Contains(strField))
             {
                 m_names.Add(strField);
