@@ -26,6 +26,11 @@ namespace BrineRia.SharePointExtensions
 
 		public static void Install(SPFeatureReceiverProperties properties)
 		{
+			if (properties.Feature == null)
+			{
+				Install(properties.Definition);
+				return;
+			}
 			Install(properties.Feature);
 		}
 
@@ -82,6 +87,11 @@ namespace BrineRia.SharePointExtensions
 
 		public static void Uninstall(SPFeatureReceiverProperties properties)
 		{
+			if (properties.Feature == null)
+			{
+				Uninstall(properties.Definition, null);
+				return;
+			}
 			Uninstall(properties.Feature);
 		}
 

@@ -12,7 +12,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
 		public SetupJobConstants() { }
 
 		public static Guid JobWorkItemTypeId = new System.Guid("{5895B677-6D52-41E0-938E-AA8C65DDAB29}");
-		public static Guid JobFeatureId = Guid.Empty;
+		public static Guid JobFeatureId = new System.Guid("{6327120C-F945-495F-8DAF-111B342584BC}");
 
 	}
 }
