@@ -141,7 +141,7 @@ namespace Microsoft.SharePoint.Administration
             {
                 return null;
             }
-            Assembly assembly = LoadReceiverAssembly();
+            Assembly assembly = LoadReceiverAssembly(m_receiverAssembly);
             Type type = assembly.GetType(m_receiverClass, true);
             return (SPFeatureReceiver)Activator.CreateInstance(type);
         }
@@ -150,15 +150,15 @@ namespace Microsoft.SharePoint.Administration
         /// Loads the receiver assembly by its full name; as the project's assemblies are not signed here,
         /// then by its simple name (from the application's bin).
         /// </summary>
-        private Assembly LoadReceiverAssembly()
+        internal static Assembly LoadReceiverAssembly(string receiverAssembly)
         {
             try
             {
-                return Assembly.Load(m_receiverAssembly);
+                return Assembly.Load(receiverAssembly);
             }
             catch (IOException)
             {
-                return Assembly.Load(new AssemblyName(m_receiverAssembly).Name);
+                return Assembly.Load(new AssemblyName(receiverAssembly).Name);
             }
         }
 

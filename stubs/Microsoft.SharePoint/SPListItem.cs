@@ -84,6 +84,8 @@ namespace Microsoft.SharePoint
         /// </summary>
         public override void Update()
         {
+            bool added = m_row == null;
+            FireItemEvent(added ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating);
             DateTime now = DateTime.Now;
             if (m_row == null && m_newFolderName != null)
             {
@@ -125,6 +127,7 @@ namespace Microsoft.SharePoint
             }
             m_row["Modified"] = now;
             m_changes.Clear();
+            FireItemEvent(added ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated);
         }
 
         /// <summary>
@@ -154,6 +157,7 @@ namespace Microsoft.SharePoint
             {
                 return;
             }
+            FireItemEvent(SPEventReceiverType.ItemDeleting);
             int type = m_row["FSObjType"] == null ? 0 : Convert.ToInt32(m_row["FSObjType"]);
             if (type == (int)SPFileSystemObjectType.Folder)
             {
@@ -167,6 +171,7 @@ namespace Microsoft.SharePoint
             {
                 m_list.RemoveRow(m_row);
             }
+            FireItemEvent(SPEventReceiverType.ItemDeleted);
         }
 
         /// <summary>

@@ -57,11 +57,78 @@ namespace BrineRia.SharePointExtensions.Tests
         }
     }
 
+    /// <summary>
+    /// Counts the item updates it is told of.
+    /// </summary>
+    public sealed class CountingReceiver : Microsoft.SharePoint.SPItemEventReceiver
+    {
+        public static int Updated;
+
+        public override void ItemUpdated(Microsoft.SharePoint.SPItemEventProperties properties)
+        {
+            Updated++;
+        }
+    }
+
+    /// <summary>
+    /// Runs the host's commands, then the library calls of the setup job (queueing the definition written to setup.xml
+    /// and running the job) and of the event receiver disabler; returns the host's output and what the calls gave.
+    /// </summary>
+    public sealed class LibraryJob : MarshalByRefObject, IDomainJob
+    {
+        public string Run(string dir, string commands)
+        {
+            StringBuilder result = new StringBuilder(new ProvisioningJob().Run(dir, commands));
+            Microsoft.SharePoint.SPSite site = new Microsoft.SharePoint.SPSite("http://localhost/");
+            Microsoft.SharePoint.SPList list = site.RootWeb.Lists[site.RootWeb.Lists.Add("Tasks", "", Microsoft.SharePoint.SPListTemplateType.GenericList)];
+            list.EventReceivers.Add(Microsoft.SharePoint.SPEventReceiverType.ItemUpdated, typeof(CountingReceiver).Assembly.FullName, typeof(CountingReceiver).FullName);
+            Microsoft.SharePoint.SPListItem item = list.Items.Add();
+            item.Update();
+            EventReceiverDisabler.ItemUpdate(item);
+            result.AppendLine("updated disabled " + CountingReceiver.Updated);
+            item.Update();
+            result.AppendLine("updated enabled " + CountingReceiver.Updated);
+
+            File.WriteAllText(Path.Combine(dir, "setup.xml"), "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Job\" version=\"1.0\">"
+                + "<Actions><a:WebProperty Key=\"fromJob\" Value=\"yes\"/></Actions></Setup>");
+            using (SharePointContext spctx = SharePointContext.OpenAsSystem("http://localhost/"))
+            {
+                result.AppendLine("queued " + Provisioning.Jobs.SetupJobProcessor.StartJob(spctx, Provisioning.SetupProvisioner.Read(Path.Combine(dir, "setup.xml"))));
+            }
+            result.AppendLine("work items " + Microsoft.SharePoint.SPWorkItemCollection.GetWorkItemCount(site.ContentDatabase, new Guid("5895B677-6D52-41E0-938E-AA8C65DDAB29")));
+            foreach (Microsoft.SharePoint.Administration.SPJobDefinition job in site.WebApplication.JobDefinitions)
+            {
+                job.RunNow();
+            }
+            result.AppendLine("work items " + Microsoft.SharePoint.SPWorkItemCollection.GetWorkItemCount(site.ContentDatabase, new Guid("5895B677-6D52-41E0-938E-AA8C65DDAB29")));
+            return result.AppendLine("fromJob " + site.RootWeb.Properties["fromJob"]).ToString();
+        }
+    }
+
     public class FeatureReceiverTests
     {
         private static string Host(string commands)
         {
             return ConfiguredDomain.Run<FeatureJob>("", "", "", commands);
+        }
+
+        [Fact]
+        public void SetupJobIsInstalledUnderItsNameAndProcessesTheQueuedDefinitions()
+        {
+            string output = ConfiguredDomain.Run<LibraryJob>("", "", "", "activate BrineRia.SetupJob dump");
+            Assert.Contains("job BrineRia.SetupJob \"BrineRia Setup Job\"", output);
+            Assert.Contains("queued True", output);
+            Assert.Contains("work items 1", output);
+            Assert.Contains("work items 0", output);
+            Assert.Contains("fromJob yes", output);
+        }
+
+        [Fact]
+        public void ItemEventsDoNotFireInsideTheDisablerScope()
+        {
+            string output = ConfiguredDomain.Run<LibraryJob>("", "", "", "dump");
+            Assert.Contains("updated disabled 0", output);
+            Assert.Contains("updated enabled 1", output);
         }
 
         [Fact]

@@ -54,6 +54,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
                 {
                     using (SharePointContext spctx = CreateWorkItemContext())
                     {
+                        SetupProvisioner.Execute(spctx, this.Payload);
                     }
                 }
                 return true;
@@ -144,7 +145,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
                 Guid buildReportGuid = Guid.Empty;
                 int maxLoggedErrors = Int32.MaxValue;
 
-                string description = null;
+                string description = definition.Url;
                 if (!String.IsNullOrEmpty(description))
                 {
                     if (s_log.IsDebugEnabled)
@@ -156,7 +157,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
                         , SetupJobConstants.JobWorkItemTypeId
                         , rootWeb.ID
                         , webId
-                        , maxLoggedErrors
+                        , ItemIdForSiteUpdate
                         , true
                         , Guid.Empty
                         , parentId
