@@ -62,7 +62,7 @@ namespace Microsoft.SharePoint
             SPContext current = context.Items[s_itemKey] as SPContext;
             if (current == null)
             {
-                current = new SPContext(new SPSite(context.Request.Url.ToString()));
+                current = new SPContext(new SPSite(new Uri(context.Request.Url, context.Request.RawUrl).ToString()));
                 current.m_request = context.Request;
                 context.Items[s_itemKey] = current;
             }

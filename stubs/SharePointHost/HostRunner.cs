@@ -14,11 +14,12 @@ namespace SharePointHost
     /// </summary>
     public sealed class HostRunner : MarshalByRefObject
     {
-        private static readonly string[] Commands = { "activate", "upgrade", "deactivate", "job", "dump" };
+        private static readonly string[] Commands = { "activate", "upgrade", "deactivate", "job", "dump", "get", "post", "serve" };
 
         private SPFarm m_farm;
         private SPWebApplication m_webApplication;
         private SPSite m_site;
+        private HostWebServer m_webServer;
 
         /// <summary>
         /// The web application's AppDomain, where this object lives.
@@ -143,6 +144,25 @@ namespace SharePointHost
                 case "dump":
                 {
                     SiteDumper.Dump(Console.Out, m_farm, m_webApplication, m_site);
+                    break;
+                }
+                case "get":
+                case "post":
+                case "serve":
+                {
+                    if (command.Length < 2)
+                    {
+                        throw new ArgumentException("usage: get URL | post URL [Name=Value...] | serve PORT");
+                    }
+                    if (m_webServer == null)
+                    {
+                        m_webServer = new HostWebServer(new Uri(m_site.Url));
+                    }
+                    if (command[0] == "serve")
+                    {
+                        m_webServer.Serve(int.Parse(command[1]));
+                    }
+                    HostWebServer.Print(Console.Out, command[0] == "get" ? m_webServer.Request("GET", command[1], null, null) : m_webServer.Post(command[1], Pairs(command, 2)));
                     break;
                 }
             }

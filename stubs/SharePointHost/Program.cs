@@ -10,12 +10,12 @@ namespace SharePointHost
     /// <summary>
     /// Deploys the parts (TEMPLATE folders into the hive, assemblies into the web application's bin),
     /// then runs the commands inside the web application's AppDomain, where the farm lives.
-    /// Usage: SharePointHost.exe [--hive DIR]... [activate NAME [Key=Value...]] [upgrade NAME ACTION [Key=Value...]]
-    ///        [deactivate NAME] [job NAME] [dump]
+    /// Usage: SharePointHost.exe [--data DIR] [--hive DIR]... [activate NAME [Key=Value...]] [upgrade NAME ACTION [Key=Value...]]
+    ///        [deactivate NAME] [job NAME] [dump] [get URL] [post URL [Name=Value...]] [serve PORT]
     /// </summary>
     public static class Program
     {
-        private static readonly string[] Parts = { "001_SPUtil", "002_BrineRiaLogging", "003_BrineRiaSPExUtils", "004_WordImport" };
+        private static readonly string[] Parts = { "stubs/Microsoft.SharePoint", "001_SPUtil", "002_BrineRiaLogging", "003_BrineRiaSPExUtils", "004_WordImport" };
 
         public static int Main(string[] args)
         {
@@ -32,6 +32,10 @@ namespace SharePointHost
                 if (args[i] == "--hive" && i + 1 < args.Length)
                 {
                     hives.Add(Path.GetFullPath(args[++i]));
+                }
+                else if (args[i] == "--data" && i + 1 < args.Length)
+                {
+                    dataFolder = Path.GetFullPath(args[++i]);
                 }
                 else
                 {
@@ -60,7 +64,8 @@ namespace SharePointHost
 
         /// <summary>
         /// Fresh TEMPLATE (from each source's TEMPLATE) and LOGS under the data folder; a fresh wwwroot with the host's
-        /// files and each source's bin/*.dll in its bin, and the host's configuration as its web.config.
+        /// files and each source's bin/*.dll in its bin, the hive's LAYOUTS and CONTROLTEMPLATES, and the host's
+        /// configuration as its web.config.
         /// </summary>
         private static string Deploy(string exeDir, string dataFolder, List<string> sources)
         {
@@ -91,6 +96,18 @@ namespace SharePointHost
                     {
                         File.Copy(file, Path.Combine(bin, Path.GetFileName(file)), true);
                     }
+                }
+            }
+            // SharePoint serves the hive's LAYOUTS at /_layouts/15/ and CONTROLTEMPLATES at /_controltemplates/15/ of every web.
+            string layouts = Path.Combine(webRoot, "_layouts", "15");
+            string controlTemplates = Path.Combine(webRoot, "_controltemplates", "15");
+            DeleteDirectory(layouts);
+            DeleteDirectory(controlTemplates);
+            foreach (string[] map in new[] { new[] { "LAYOUTS", layouts }, new[] { "CONTROLTEMPLATES", controlTemplates } })
+            {
+                if (Directory.Exists(Path.Combine(template, map[0])))
+                {
+                    CopyDirectory(Path.Combine(template, map[0]), map[1]);
                 }
             }
             File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(webRoot, "web.config"), true);

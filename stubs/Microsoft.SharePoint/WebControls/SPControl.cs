@@ -23,7 +23,7 @@ namespace Microsoft.SharePoint.WebControls
             {
                 return SPContext.Current.Site;
             }
-            return new SPSite(context.Request.Url.ToString());
+            return new SPSite(new Uri(context.Request.Url, context.Request.RawUrl).ToString());
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Microsoft.SharePoint.WebControls
             {
                 return SPContext.Current.Web;
             }
-            return new SPSite(context.Request.Url.ToString()).OpenWeb();
+            return new SPSite(new Uri(context.Request.Url, context.Request.RawUrl).ToString()).OpenWeb();
         }
     }
 
