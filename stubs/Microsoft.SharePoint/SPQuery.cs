@@ -276,12 +276,17 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Eq on a multi-value lookup matches when any of its values matches.
+        /// Eq on a multi-value lookup, or on a multi-choice value (";#a;#b;#"), matches when any of its values matches.
         /// </summary>
         private static bool Matches(object actual, object stored, XElement expected, bool byId)
         {
             string text = ValueText(expected);
             string storedText = stored as string;
+            if (storedText != null && storedText.StartsWith(";#", StringComparison.Ordinal))
+            {
+                return Array.Exists(storedText.Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries),
+                    delegate(string choice) { return CompareValues(choice, Typed(text, expected)) == 0; });
+            }
             if (storedText != null && storedText.IndexOf(";#", StringComparison.Ordinal) >= 0)
             {
                 foreach (SPFieldLookupValue value in new SPFieldLookupValueCollection(SafeLookup(storedText)))
