@@ -6,6 +6,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.IO;
     using System.Reflection;
     using BrineRia.Common.Tests;
+    using BrineRia.SharePointExtensions.Visitors;
     using Microsoft.SharePoint;
     using Xunit;
 
@@ -153,6 +154,123 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Null(Build("<Query><Where><Or><And /></Or></Where></Query>"));
             Assert.Equal("<View><Query /></View>", Build("<View><Query /></View>"));
             Assert.Null(Build("<Query><Where>"));
+        }
+    }
+
+    /// <summary>
+    /// Writes the url of each site, web and the title of each item that it is called on.
+    /// </summary>
+    public sealed class RecordingProcessor : ISiteProcessor, IWebProcessor, IItemProcessor
+    {
+        public readonly List<string> Visited = new List<string>();
+
+        public int Process(SPSite site)
+        {
+            Visited.Add(site.ServerRelativeUrl);
+            return 1;
+        }
+
+        public int Process(SPWeb web)
+        {
+            Visited.Add(web.ServerRelativeUrl);
+            return 1;
+        }
+
+        public int Process(SPListItem item)
+        {
+            Visited.Add(item.Title);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// V1: a second site collection /sites/b with a web; an index list "Sites" and a URL file naming both; then each
+    /// visitor that the argument (a mode) names runs with a processor that records what it is called on.
+    /// </summary>
+    public sealed class VisitorJob : SiteJob
+    {
+        protected override string Work(string dir, string argument, SPWeb web, SPList list)
+        {
+            SPSite second = web.Site.WebApplication.Sites.Add("/sites/b", "B", "", 1033, "STS#0", "owner", "owner", "");
+            second.RootWeb.Webs.Add("sub");
+            SPList index = web.Lists[web.Lists.Add("Sites", "", SPListTemplateType.GenericList)];
+            index.Fields.Add("SiteUrl", SPFieldType.Text, false);
+            File.WriteAllText(Path.Combine(dir, "sites.txt"), "# sites\nhttp://localhost/sites/b\n\nhttp://localhost/\n");
+            foreach (string url in new string[] { "http://localhost/sites/b", "http://localhost/nothing" })
+            {
+                SPListItem item = index.Items.Add();
+                item["SiteUrl"] = url;
+                item.Update();
+            }
+            string database = web.Site.WebApplication.ContentDatabases[0].Name;
+
+            List<string> results = new List<string>();
+            foreach (string[] args in new string[][] {
+                new string[] { "-o", "a" },
+                new string[] { "-o", "all", "-u", "http://localhost/", "-w" },
+                new string[] { "-o", "d", "-u", "SharePoint - 80", "--database", database, "-i" },
+                new string[] { "-o", "f", "-f", Path.Combine(dir, "sites.txt") },
+                new string[] { "-o", "s", "-u", "http://localhost/sites/b/" } })
+            {
+                RecordingProcessor processor = new RecordingProcessor();
+                VisitorStatus status = SiteVisitorFactory.CreateFromArgs(processor, args).Run();
+                results.Add(string.Join(",", processor.Visited) + " " + status.UpdatedSites);
+            }
+
+            RecordingProcessor recorder = new RecordingProcessor();
+            System.Collections.Hashtable options = new System.Collections.Hashtable();
+            options["op"] = "index";
+            options["url"] = "http://localhost/";
+            options["list"] = "Sites";
+            options["c"] = "SiteUrl";
+            SiteVisitorFactory.CreateFromDictionary(recorder, options).Run();
+            WebVisitorFactory.Create(recorder, second).Run();
+            ItemVisitorFactory.CreateFromArgs(recorder, new string[] { "-u", "http://localhost/", "-l", "Tasks",
+                "-q", "<Where><Gt><FieldRef Name='Size'/><Value Type='Number'>30</Value></Gt></Where>" }).Run();
+            results.Add(string.Join(",", recorder.Visited));
+            return string.Join("|", results);
+        }
+    }
+
+    public class VisitorTests
+    {
+        [Fact]
+        public void VisitorsWalkTheFarmAWebApplicationADatabaseAFileASiteAnIndexListWebsAndItems()
+        {
+            string output = ConfiguredDomain.Run<VisitorJob>(
+                "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
+                "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
+                "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>", "");
+            Assert.StartsWith("/,/sites/b 2|/,/sites/b 2|/,/sites/b 2|/sites/b,/ 2|/sites/b 1|/sites/b,/,/sites/b,/sites/b/sub,delta,epsilon", output);
+            Assert.Contains("*** TEST MODE (no updates!) ***", output);
+            Assert.Contains("=== start site 'http://localhost/sites/b' (Incremental)", output);
+        }
+
+        [Theory]
+        [InlineData("-o a", "AllContentServer")]
+        [InlineData("-o all -u http://server:8080/", "web_server")]
+        [InlineData("-o db -u http://server/ -db WSS_1", "db_WSS_1")]
+        [InlineData("--operation=file --file /tmp/sites.txt", "file_sites")]
+        [InlineData("-o s -u http://server/sites/b", "site_sites_b")]
+        [InlineData("-o index -u http://server/ -l Index -c Url -v All", "list_Index")]
+        public void TheOperationArgumentChoosesTheVisitorAndItsOptions(string args, string name)
+        {
+            Assert.Equal(name, SiteVisitorFactory.CreateFromArgs(new RecordingProcessor(), args.Split(' ')).Name);
+        }
+
+        [Fact]
+        public void ADictionaryTakesShortOrLongKeysAndUnknownOperationsOrOptionsFail()
+        {
+            System.Collections.Hashtable options = new System.Collections.Hashtable();
+            options["operation"] = "d";
+            options["db"] = "WSS_2";
+            options["url"] = "http://server/";
+            Assert.Equal("db_WSS_2", SiteVisitorFactory.CreateFromDictionary(new RecordingProcessor(), options).Name);
+            options["op"] = "x";
+            Assert.Contains("Operation mode 'x' unknown", Assert.Throws<VisitorException>(() => SiteVisitorFactory.CreateFromDictionary(new RecordingProcessor(), options)).Message);
+            Assert.Contains("Operation mode 'x' unknown", Assert.Throws<VisitorException>(() => SiteVisitorFactory.CreateFromArgs(new RecordingProcessor(), new string[] { "-o", "x" })).Message);
+            Assert.Contains("Unknown option '-z'", Assert.Throws<VisitorException>(() => ItemVisitorFactory.CreateFromArgs(new RecordingProcessor(), new string[] { "-z" })).Message);
+            Assert.Equal("No web or Web Url defined.", Assert.Throws<VisitorException>(() => ItemVisitorFactory.CreateFromArgs(new RecordingProcessor(), new string[] { "-l", "Tasks" }).Run()).Message);
         }
     }
 }

@@ -50,6 +50,7 @@ namespace BrineRia.SharePointExtensions.Visitors
             BaseItemVisitor visitor = null;
 
             visitor = new ListItemVisitor(targetObject, options);
+            visitor.Processor = processor;
             return visitor;
         }
 
@@ -61,10 +62,11 @@ namespace BrineRia.SharePointExtensions.Visitors
                 visitor = new ListItemVisitor(web, (ListItemVisitorOptions)options);
             }
             if (visitor == null) throw new VisitorException("No Visitor available");
+            visitor.Processor = processor;
             return visitor;
         }
 
-        public static IItemVisitor CreateFromArgs(ISiteProcessor processor, string[] args)
+        public static IItemVisitor CreateFromArgs(IItemProcessor processor, string[] args)
         {
             CmdLineParser parser = new CmdLineParser();
             parser.AddStringOption("o", "operation"); //obsolete
@@ -104,6 +106,7 @@ namespace BrineRia.SharePointExtensions.Visitors
                 BaseItemVisitor visitor = null;
                 visitor = new ListItemVisitor((SPWeb)null, listOptions);
                 visitor.WebUrl = urlOption.Value;
+                visitor.Processor = processor;
 
                 return visitor;
             }

@@ -12,8 +12,9 @@ namespace BrineRia.SharePointExtensions.Visitors
 
         #region Constructors
         internal ListItemVisitor(SPList list, ListItemVisitorOptions options)
-            : this(list.ParentWeb, options)
+            : this(list.ParentWeb, options ?? new ListItemVisitorOptions())
         {
+            if (Options.ListName == null) Options.ListName = list.Title;
         }
 
         internal ListItemVisitor(SPWeb web, ListItemVisitorOptions options)

@@ -30,6 +30,7 @@ namespace BrineRia.SharePointExtensions.Visitors
 			if (options != null) {
 				this.Url = options.Url;
 				this.ListName = options.ListName;
+				this.ViewName = options.ViewName;
 				this.UrlColumn = options.Column;
                 this.IndexId = options.IndexId;
 			}
