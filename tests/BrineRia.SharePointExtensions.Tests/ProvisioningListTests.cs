@@ -1,6 +1,26 @@
 namespace BrineRia.SharePointExtensions.Tests
 {
+    using System.Collections.Generic;
+    using BrineRia.SharePointExtensions.Provisioning.Actions;
+    using Microsoft.SharePoint;
     using Xunit;
+
+    /// <summary>
+    /// A metadata navigation handler as a definition names one: enabled for libraries, it keeps what it is given in a list property.
+    /// </summary>
+    public sealed class NavigationHandler : IListMetadataNavigationSettingsHandler
+    {
+        public bool IsEnabled(SPList list)
+        {
+            return list.BaseType == SPBaseType.DocumentLibrary;
+        }
+
+        public bool SetMetadataNavigationSettings(SPList list, IList<string> hierarchyFields, IList<string> keyFilterFields)
+        {
+            list.RootFolder.Properties["navigation"] = string.Join(",", hierarchyFields) + " | " + (keyFilterFields == null ? "none" : string.Join(",", keyFilterFields));
+            return true;
+        }
+    }
 
     /// <summary>
     /// P3: lists and libraries, run through the provisioning feature as the host joins it.
@@ -104,6 +124,22 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("settings PAGE_EDITFORM /Shared Documents/Forms/MyEdit.aspx", output);
             Assert.Contains("file /Shared Documents/Forms/MyEdit.aspx", output);
             Assert.Contains("Result of action ExistingList: [Warn]", output);
+        }
+    
+        [Fact]
+        public void MetadataNavigationGoesToTheNamedHandlerForListsWhereItIsEnabled()
+        {
+            string handler = " HandlerType=\"" + typeof(NavigationHandler).AssemblyQualifiedName + "\"";
+            string output = ProvisioningTests.Provision("<Actions>"
+                + "<a:ExistingList Url=\"Shared Documents\"><a:List-MetadataNavigation" + handler + " NavigationHierarchies=\"Category;Year\"/></a:ExistingList>"
+                + "<a:List Url=\"Notes\" ListType=\"100\" Title=\"Notes\"><a:List-MetadataNavigation" + handler + " KeyFilters=\"Year\"/></a:List>"
+                + "<a:ExistingList Url=\"SiteAssets\"><a:List-MetadataNavigation/></a:ExistingList>"
+                + "</Actions>", false);
+            Assert.Contains("url /Shared Documents\n      property navigation = Category,Year | none", output);
+            Assert.Contains("Result of action List-MetadataNavigation: [Updated] MDN settings were set into the list 'Documents'.", output);
+            Assert.Contains("MetadataNavigationSettings are not enabled for the list 'Notes'.", output);
+            Assert.Contains("HandlerType (IListMetadataNavigationSettingsHandler) must be specified.", output);
+            Assert.DoesNotContain("url /SiteAssets\n      property", output);
         }
     }
 }
