@@ -66,6 +66,29 @@ namespace SharePointHost
             {
                 WriteList(output, list);
             }
+            WriteWebFolders(output, web.RootFolder);
+        }
+
+        /// <summary>
+        /// The web's own folders, outside lists and not on the way to one, with their properties and files.
+        /// </summary>
+        private static bool WriteWebFolders(TextWriter output, SPFolder folder)
+        {
+            bool holdsList = false;
+            foreach (SPFolder subFolder in folder.SubFolders)
+            {
+                holdsList |= subFolder.ParentListId != Guid.Empty || WriteWebFolders(output, subFolder);
+            }
+            if (!holdsList && folder.ParentFolder != null)
+            {
+                output.WriteLine("    folder " + folder.ServerRelativeUrl);
+                WriteHashtable(output, "      ", folder.Properties);
+                foreach (SPFile file in folder.Files)
+                {
+                    output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
+                }
+            }
+            return holdsList;
         }
 
         private static void WriteList(TextWriter output, SPList list)
