@@ -28,7 +28,7 @@ namespace BrineRia.SharePointExtensions.Tests
     public class ProvisioningListTests
     {
         [Fact]
-        public void ListsAndLibrariesGetTheirSettingsFoldersAndPropertiesAndASecondRunChangesNothing()
+        public void ListsLibrariesAndFoldersGetTheirSettingsAndPropertiesAndASecondRunChangesNothing()
         {
             string output = ProvisioningTests.Provision("<Actions><a:Lists>"
                 + "<a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\" Description=\"All projects\" OnQuicklaunch=\"true\">"
@@ -37,7 +37,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:ListFolder><a:Folder Name=\"2024\" Title=\"Year 2024\"><a:FolderProperty Key=\"year\" Value=\"2024\"/></a:Folder></a:ListFolder></a:List>"
                 + "<a:DocumentLibrary Url=\"Contracts\" Title=\"Contracts\"><a:ListVersioning Major=\"true\" Minor=\"true\" MinorLimit=\"3\"/>"
                 + "<a:ListApproval ForceCheckout=\"true\"/><a:ListOpenBehaviour OpenInClient=\"false\"/></a:DocumentLibrary>"
-                + "</a:Lists></Actions>", true);
+                + "</a:Lists><a:WebFolder><a:Folder Name=\"Scripts\"><a:FolderProperty Key=\"kind\" Value=\"js\"/></a:Folder></a:WebFolder></Actions>", true);
             Assert.Contains("list \"Projects\" GenericList items 1 quicklaunch\n      url /Lists/Projects description \"All projects\"\n"
                 + "      settings versioning major-limit 10 approval no-attachments\n      property owner = sales", output);
             Assert.Contains("folder /Lists/Projects/2024\n        property year = 2024", output);
@@ -46,6 +46,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("Result of action ListProperties: [Updated]", output);
             Assert.Contains("Result of action ListProperties: [NoChange]", output);
             Assert.Contains("Result of action ListFolder: [NoChange]", output);
+            Assert.Contains("    folder /Scripts\n      property kind = js", output);
         }
 
         [Fact]
