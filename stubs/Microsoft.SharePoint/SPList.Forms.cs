@@ -17,5 +17,20 @@ namespace Microsoft.SharePoint
                 folder.FileList.Add(file);
             }
         }
+
+        /// <summary>
+        /// Form URLs that were set below a moved folder move with it.
+        /// </summary>
+        private void MoveFormUrls(string oldUrl, string newUrl)
+        {
+            m_defaultDisplayFormUrl = Rebase(m_defaultDisplayFormUrl, oldUrl, newUrl);
+            m_defaultEditFormUrl = Rebase(m_defaultEditFormUrl, oldUrl, newUrl);
+            m_defaultNewFormUrl = Rebase(m_defaultNewFormUrl, oldUrl, newUrl);
+        }
+
+        private static string Rebase(string url, string oldUrl, string newUrl)
+        {
+            return url != null && url.StartsWith(oldUrl + "/", System.StringComparison.OrdinalIgnoreCase) ? newUrl + url.Substring(oldUrl.Length) : url;
+        }
     }
 }

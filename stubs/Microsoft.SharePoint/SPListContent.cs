@@ -392,6 +392,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         internal void RenameFileRefs(string oldUrl, string newUrl)
         {
+            MoveFormUrls(oldUrl, newUrl);
             foreach (Hashtable row in m_rows)
             {
                 string fileRef = row["FileRef"] as string;
