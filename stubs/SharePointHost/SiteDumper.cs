@@ -166,7 +166,7 @@ namespace SharePointHost
                 + (field.Indexed ? " indexed" : "") + (field.EnforceUniqueValues ? " unique" : "") + (field.Sealed ? " sealed" : "")
                 + (field.ShowInNewForm == false ? " not-in-new-form" : "") + (field.ShowInEditForm == false ? " not-in-edit-form" : "")
                 + (field.ShowInDisplayForm == false ? " not-in-display-form" : "") + (field.ShowInListSettings == false ? " not-in-list-settings" : "");
-            if (field is SPFieldMultiChoice)
+            if (field is SPFieldMultiChoice && ((SPFieldMultiChoice)field).Choices.Count > 0)
             {
                 details += " choices " + string.Join(";", new System.Collections.Generic.List<string>(System.Linq.Enumerable.Cast<string>(((SPFieldMultiChoice)field).Choices)).ToArray());
             }
