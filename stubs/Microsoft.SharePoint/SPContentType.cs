@@ -298,7 +298,7 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Keeps the changes; with updateChildren the field links are pushed to the list copies.
+        /// Keeps the changes; with updateChildren the field links are pushed to the list copies, and their fields to the lists.
         /// </summary>
         public void Update(bool updateChildren)
         {
@@ -313,6 +313,7 @@ namespace Microsoft.SharePoint
                     if (child.Id.IsChildOf(m_id))
                     {
                         child.m_fieldLinks.CopyFrom(m_fieldLinks);
+                        child.m_fieldLinks.AddListFields();
                     }
                 }
             }

@@ -254,6 +254,7 @@ namespace Microsoft.SharePoint
             {
                 throw new SPException("The field " + strName + " cannot be deleted.");
             }
+            CheckNotInContentTypes(field);
             m_fields.Remove(field);
             RemoveFromListViews(field);
         }

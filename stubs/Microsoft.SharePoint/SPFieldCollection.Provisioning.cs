@@ -33,6 +33,27 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
+        /// A site column that a content type of the site collection links cannot be deleted.
+        /// </summary>
+        private void CheckNotInContentTypes(SPField field)
+        {
+            if (m_list != null || m_web.Site == null)
+            {
+                return;
+            }
+            foreach (SPWeb web in m_web.Site.AllWebs)
+            {
+                foreach (SPContentType contentType in web.ContentTypes)
+                {
+                    if (contentType.FieldLinks[field.Id] != null)
+                    {
+                        throw new SPException("Site columns which are included in content types cannot be deleted. Remove all references to this site column prior to deleting it.");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// A deleted list field leaves the list's views.
         /// </summary>
         private void RemoveFromListViews(SPField field)
@@ -57,5 +78,26 @@ namespace Microsoft.SharePoint
         /// The list whose fields the view shows.
         /// </summary>
         internal SPList List { get; set; }
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    public partial class SPFieldLinkCollection
+    {
+        /// <summary>
+        /// A list content type's list gets the site columns its links name.
+        /// </summary>
+        internal void AddListFields()
+        {
+            SPList list = m_contentType.ParentList;
+            foreach (SPFieldLink link in m_links)
+            {
+                if (list != null && !list.Fields.Contains(link.Id) && list.ParentWeb.AvailableFields.Contains(link.Id))
+                {
+                    list.Fields.Add(list.ParentWeb.AvailableFields[link.Id]);
+                }
+            }
+        }
     }
 }
