@@ -15,6 +15,7 @@ namespace Microsoft.SharePoint
         private readonly Guid m_id = Guid.NewGuid();
         private readonly SPList m_list;
         private string m_title;
+        private readonly string m_leaf;
         private readonly SPViewFieldCollection m_viewFields = new SPViewFieldCollection();
         private bool m_defaultView;
         private string m_query = "";
@@ -26,6 +27,7 @@ namespace Microsoft.SharePoint
             m_title = title;
             m_defaultView = defaultView;
             m_viewFields.List = list;
+            m_leaf = (title ?? "").Replace(" ", "") + ".aspx";
         }
 
         public Guid ID
@@ -140,11 +142,11 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Web-relative URL of the view page: the list's folder (or its Forms folder) and Title.aspx.
+        /// Web-relative URL of the view page: the list's folder (or its Forms folder) and the first title, .aspx.
         /// </summary>
         public string Url
         {
-            get { return m_list.RootFolder.Url + (m_list.IsLibrary ? "/Forms/" : "/") + (m_title ?? "").Replace(" ", "") + ".aspx"; }
+            get { return m_list.RootFolder.Url + (m_list.IsLibrary ? "/Forms/" : "/") + m_leaf; }
         }
 
         public string ServerRelativeUrl
