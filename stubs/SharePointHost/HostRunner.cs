@@ -162,10 +162,23 @@ namespace SharePointHost
                     {
                         m_webServer.Serve(int.Parse(command[1]));
                     }
-                    HostWebServer.Print(Console.Out, command[0] == "get" ? m_webServer.Request("GET", command[1], null, null) : m_webServer.Post(command[1], Pairs(command, 2)));
+                    string url = ListIds(command[1]);
+                    HostWebServer.Print(Console.Out, command[0] == "get" ? m_webServer.Request("GET", url, null, null) : m_webServer.Post(url, Pairs(command, 2)));
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// The URL with each {ListId:TITLE} replaced by the id of the list of that title in the web of the URL.
+        /// </summary>
+        private string ListIds(string url)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(url, @"\{ListId:([^}]*)\}", delegate(System.Text.RegularExpressions.Match m)
+            {
+                SPWeb web = new SPSite(new Uri(new Uri(m_site.Url), url).GetLeftPart(UriPartial.Path)).OpenWeb();
+                return web.Lists[m.Groups[1].Value].ID.ToString("B");
+            });
         }
 
         /// <summary>

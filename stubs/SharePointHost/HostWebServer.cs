@@ -23,6 +23,8 @@ namespace SharePointHost
         private static readonly Regex s_attribute = new Regex(@"([\w:-]+)\s*=\s*(?:""([^""]*)""|'([^']*)')");
 
         private readonly Uri m_siteUri;
+        private string m_lastUrl;
+        private string m_lastPage;
 
         public HostWebServer(Uri siteUri)
         {
@@ -34,23 +36,24 @@ namespace SharePointHost
         /// </summary>
         public HostWorkerRequest Request(string verb, string url, Dictionary<string, string> headers, byte[] body)
         {
-            Uri uri;
-            string pathAndQuery = Uri.TryCreate(url, UriKind.Absolute, out uri) ? uri.PathAndQuery : url;
+            string pathAndQuery = url.StartsWith("/", StringComparison.Ordinal) ? url : new Uri(url).PathAndQuery;
             HostWorkerRequest request = new HostWorkerRequest(m_siteUri, verb, pathAndQuery, headers, body);
             request.Process();
+            m_lastUrl = url;
+            m_lastPage = request.BodyText;
             return request;
         }
 
         /// <summary>
-        /// GETs the page, then posts its form back as a browser would: the form's fields with their values, the
-        /// given ones (by name, or by the end of a name after '$') set or added; a button is sent only when given.
+        /// Posts the form of the page back as a browser would (the page last answered for this URL, else a fresh GET):
+        /// the form's fields with their values, the given ones (by name, or by the end of a name after '$') set or
+        /// added; a button is sent only when given (an image button with its click position).
         /// </summary>
         public HostWorkerRequest Post(string url, Dictionary<string, string> values)
         {
-            HostWorkerRequest page = Request("GET", url, null, null);
+            string html = url == m_lastUrl ? m_lastPage : Request("GET", url, null, null).BodyText;
             List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
-            List<string> optional = new List<string>();
-            string html = page.BodyText;
+            Dictionary<string, string> optional = new Dictionary<string, string>();
             foreach (Match input in s_input.Matches(html))
             {
                 Dictionary<string, string> a = Attributes(input.Value);
@@ -62,7 +65,7 @@ namespace SharePointHost
                 if (type == "submit" || type == "button" || type == "image" || type == "reset"
                     || ((type == "checkbox" || type == "radio") && !a.ContainsKey("checked")))
                 {
-                    optional.Add(a["name"]);
+                    optional[a["name"]] = type;
                     continue;
                 }
                 fields.Add(new KeyValuePair<string, string>(a["name"], a.ContainsKey("value") ? a["value"] : (type == "checkbox" ? "on" : "")));
@@ -94,8 +97,13 @@ namespace SharePointHost
             }
             foreach (KeyValuePair<string, string> value in values)
             {
-                string name = FieldName(value.Key, fields, optional);
+                string name = FieldName(value.Key, fields, optional.Keys);
                 fields.RemoveAll(delegate(KeyValuePair<string, string> f) { return f.Key == name; });
+                if (optional.ContainsKey(name) && optional[name] == "image")
+                {
+                    fields.Add(new KeyValuePair<string, string>(name + ".x", value.Value));
+                    name += ".y";
+                }
                 fields.Add(new KeyValuePair<string, string>(name, value.Value));
             }
             StringBuilder body = new StringBuilder();
@@ -108,7 +116,7 @@ namespace SharePointHost
             return Request("POST", url, headers, Encoding.UTF8.GetBytes(body.ToString()));
         }
 
-        private static string FieldName(string key, List<KeyValuePair<string, string>> fields, List<string> optional)
+        private static string FieldName(string key, List<KeyValuePair<string, string>> fields, IEnumerable<string> optional)
         {
             List<string> names = new List<string>(optional);
             names.AddRange(fields.ConvertAll(delegate(KeyValuePair<string, string> f) { return f.Key; }));

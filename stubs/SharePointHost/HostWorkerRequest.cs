@@ -105,7 +105,8 @@ namespace SharePointHost
 
         public override string GetHttpVersion()
         {
-            return "HTTP/1.1";
+            // HTTP/1.0, so that a flushed response (a long operation) is not sent in chunks.
+            return "HTTP/1.0";
         }
 
         public override string GetRawUrl()
