@@ -151,7 +151,7 @@ namespace Microsoft.SharePoint
 
         public SPItem Item
         {
-            get { return ListItem; }
+            get { return m_isItemIdSet ? m_item : ListItem; }
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Microsoft.SharePoint
     public partial class SPField
     {
         private readonly SPFieldCollection m_fields;
-        private readonly Guid m_id;
+        private Guid m_id;
         private readonly string m_internalName;
         private readonly string m_typeAsString;
         private readonly SPFieldType m_type;

@@ -46,22 +46,22 @@ namespace Microsoft.SharePoint.WebControls
             m_begun = true;
             HttpResponse response = m_page.Response;
             response.Clear();
-            response.Write("<html><body><div id=\"ms-loading-box\">");
+            response.Write("<html><body><div id=\"s4-simple-card-content\"><div>");
             response.Write(m_leadingHtml);
-            response.Write("<br/>");
+            response.Write("</div><div>");
             response.Write(m_trailingHtml);
-            response.Write("</div>");
+            response.Write("</div></div>");
         }
 
         /// <summary>
-        /// Sends the browser to the URL (under /_layouts/15/ with SPRedirectFlags.Static or RelativeToLayoutsPage,
-        /// other URLs as given), adding the query string, then ends the response.
+        /// Sends the browser to the URL (under /_layouts/15/ with SPRedirectFlags.RelativeToLayoutsPage, as
+        /// SPUtility.Redirect does; other URLs as given), adding the query string, then ends the response.
         /// </summary>
         public void End(string strUrl, SPRedirectFlags rgfRedirect, HttpContext context, string queryString)
         {
             string url = strUrl ?? "";
             if (!url.StartsWith("/", StringComparison.Ordinal) && url.IndexOf("://", StringComparison.Ordinal) < 0
-                && ((rgfRedirect & (SPRedirectFlags.Static | SPRedirectFlags.RelativeToLayoutsPage)) != 0))
+                && ((rgfRedirect & SPRedirectFlags.RelativeToLayoutsPage) != 0))
             {
                 SPWeb web = SPControl.GetContextWeb(context);
                 url = web.ServerRelativeUrl.TrimEnd('/') + "/_layouts/15/" + url;

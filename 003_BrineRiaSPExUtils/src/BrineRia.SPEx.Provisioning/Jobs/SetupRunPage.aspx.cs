@@ -60,7 +60,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         #region Helpers
 
         private void InitializeControls() {
-            SPWebApplication webApp = null;
+            SPWebApplication webApp = GetWebApplication();
             JobInstalled = (webApp != null) && SetupJobInstaller.IsJobActivated(webApp, out lastRun, out nextRun);
             if (BtnRun != null) {
                 BtnRun.Visible = JobInstalled;
@@ -103,7 +103,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         }
 
         protected void BtnInstall_Click(object sender, EventArgs e) {
-            SPWebApplication webApplication = null;
+            SPWebApplication webApplication = GetWebApplication();
             if (webApplication == null) {
                 return;
             }
@@ -148,7 +148,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         }
 
         private SPWebApplication GetWebApplication() {
-            return null;
+            return this.Site.WebApplication;
         }
 
         #endregion

@@ -24,7 +24,7 @@ namespace BrineRia.SharePointExtensions.Pages
 
         bool _settingControls = false;
 
-        Guid _webId = new Guid();
+        Guid _webId { get { return _list.ParentWeb.ID; } }
 
         protected Literal dialogTitle;
         protected ScriptLink ScriptLink1;

@@ -196,6 +196,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
                 uiLoop.LeadingHTML = string.Format("Running <b>{0}</b> Setup", method);
                 uiLoop.TrailingHTML = string.Format("Please wait until the operation finished");
                 uiLoop.Begin();
+                LongOperationStatusUpdate.PrepareForStatusUpdateSupport(this);
 
                 SharePointContext spctx = GetExecutionContext();
 

@@ -10,6 +10,14 @@ namespace BrineRia.SharePointExtensions.Pages {
 
         }
 
+        protected override void OnLoad(EventArgs e) {
+            base.OnLoad(e);
+            if (!Page.IsPostBack) {
+                ShowProxyInfo();
+                DataBind();
+            }
+        }
+
         private void ShowProxyInfo() {
 
             IWebProxy proxy = WebProxy.GetDefaultProxy();
