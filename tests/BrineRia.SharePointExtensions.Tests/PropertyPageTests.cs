@@ -12,7 +12,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void WebPropertyPageSavesThePropertiesEncryptedWhereMappedAndLoadsThemBack()
         {
-            string output = PageTests.Host(
+            string output = PageTests.Host(new string[0],
                 "post", Layouts + "WebPropertyPage.aspx", "TxtDepartment=Sales", "TxtServiceKey=k3y", "Save=Save",
                 "get", Layouts + "WebPropertyPage.aspx", "dump");
             Assert.Contains("HTTP 302", output);
