@@ -99,12 +99,14 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// True when a site collection holds the URL.
+        /// True when a site collection stands at the URL.
         /// </summary>
         public static bool Exists(Uri url)
         {
             SPWebApplication webApplication = SPWebApplication.Lookup(url);
-            return webApplication != null && webApplication.Sites.FindByPrefix(Uri.UnescapeDataString(url.AbsolutePath)) != null;
+            string path = Uri.UnescapeDataString(url.AbsolutePath).TrimEnd('/');
+            SPSite site = webApplication == null ? null : webApplication.Sites.FindByPrefix(path);
+            return site != null && string.Equals(site.ServerRelativeUrl.TrimEnd('/'), path, StringComparison.OrdinalIgnoreCase);
         }
 
         internal List<SPWeb> ChildWebs(SPWeb parent)

@@ -26,6 +26,18 @@ namespace SharePointHost
             {
                 output.WriteLine("  job " + job.Name + " \"" + job.Title + "\"");
             }
+            WriteSite(output, site);
+            foreach (SPSite other in webApplication.Sites)
+            {
+                if (other.ID != site.ID)
+                {
+                    WriteSite(output, other);
+                }
+            }
+        }
+
+        private static void WriteSite(TextWriter output, SPSite site)
+        {
             output.WriteLine("site " + site.Url + (site.Audit.AuditFlags == SPAuditMaskType.None ? "" : " audit " + site.Audit.AuditFlags));
             WriteFeatures(output, "  ", site.Features);
             foreach (SPWeb web in site.AllWebs)

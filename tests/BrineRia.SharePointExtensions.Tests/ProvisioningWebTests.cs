@@ -9,6 +9,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using BrineRia.Common.Tests;
     using BrineRia.SharePointExtensions.Provisioning;
     using BrineRia.SharePointExtensions.Provisioning.Actions;
+    using BrineRia.SharePointExtensions.Provisioning.Conditions;
     using Microsoft.SharePoint;
     using Xunit;
 
@@ -39,17 +40,19 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// Makes the host's site, then verifies the definition of the argument on it through SetupProvisioner.Verify;
-    /// returns the result's level and details and the root web's properties afterwards.
+    /// Makes the host's site, then verifies ("verify PATH") or runs ("elevated PATH", with elevation allowed) the definition
+    /// through SetupProvisioner; returns the result's level and details and the root web's properties afterwards.
     /// </summary>
-    public sealed class VerifyJob : MarshalByRefObject, IDomainJob
+    public sealed class ProvisionerJob : MarshalByRefObject, IDomainJob
     {
-        public string Run(string dir, string definitionPath)
+        public string Run(string dir, string argument)
         {
             Directory.CreateDirectory(Path.Combine(dir, "LOGS"));
             ProvisioningFeaturesJob.CopyTemplate(dir);
             new SharePointHost.HostRunner().Run(dir, "http://localhost/", new string[0]);
-            SetupResult result = SetupProvisioner.Verify("http://localhost/", definitionPath);
+            string[] parts = argument.Split(' ');
+            SetupResult result = parts[0] == "verify" ? SetupProvisioner.Verify("http://localhost/", parts[1])
+                : SetupProvisioner.Execute("http://localhost/", SetupProvisioner.Read(parts[1]), new SetupOptions { AllowElevated = new TrueCondition() });
             StringBuilder output = new StringBuilder("level " + result.Level);
             foreach (SetupResultDetail detail in result.Details ?? new SetupResultDetail[0])
             {
@@ -57,7 +60,11 @@ namespace BrineRia.SharePointExtensions.Tests
             }
             using (SPSite site = new SPSite("http://localhost/"))
             {
-                output.Append(" | properties ").Append(site.RootWeb.Properties.Count);
+                output.Append(" | properties");
+                foreach (System.Collections.DictionaryEntry property in site.RootWeb.Properties)
+                {
+                    output.Append(' ').Append(property.Key);
+                }
             }
             return output.ToString();
         }
@@ -159,9 +166,9 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void VerifyReportsTheActionsThatItWouldSkipAndChangesNothing()
         {
-            string output = Run<VerifyJob>("$DEF/setup.xml", "setup.xml", Head + "<Actions><a:WebProperty Key=\"run\" Value=\"1\"/>"
+            string output = Run<ProvisionerJob>("verify $DEF/setup.xml", "setup.xml", Head + "<Actions><a:WebProperty Key=\"run\" Value=\"1\"/>"
                 + "<a:WebProperty Key=\"skipped\" Value=\"1\"><c:HasList List=\"Nothing\"/></a:WebProperty></Actions></Setup>");
-            Assert.StartsWith("level NoChange | WebProperty NoChange | Actions NoChange | properties 0", output);
+            Assert.StartsWith("level NoChange | WebProperty NoChange | Actions NoChange | properties\n", output.Replace("trace.log:", "\n"));
         }
 
         [Fact]
@@ -185,15 +192,17 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:Masterpage MasterUrl=\"/_catalogs/masterpage/oslo.master\"/><a:AlternateCssUrl CssUrl=\"/Style Library/site.css\"/><a:WebLogo Url=\"/logo.png\"/>"
                 + "<a:RequestAccess Email=\"admin@example.com\"/><a:AnonymousAccess Allow=\"true\"/></a:RootWeb>"
                 + "<a:Web Url=\"team\" Title=\"Team\" Template=\"BLOG#0\" Language=\"1031\" Description=\"Team web\"><a:WelcomePage Url=\"SitePages/Home.aspx\"/></a:Web>"
+                + "<a:Site Url=\"http://localhost/sites/docs\" Title=\"Docs\" Template=\"STS#0\" Language=\"1036\"><a:WebProperty Key=\"insite\" Value=\"1\"/></a:Site>"
                 + "<a:LoopSubWebs><a:WebProperty Key=\"looped\" Value=\"1\"/></a:LoopSubWebs>"
                 + "<a:ElevatedWeb Required=\"false\"><a:WebProperty Key=\"elevated\" Value=\"1\"/></a:ElevatedWeb><a:ElevatedWeb><a:WebProperty Key=\"refused\" Value=\"1\"/></a:ElevatedWeb></Actions>", true);
             string[] expected = { "site http://localhost audit View, Update", "web / \"Portal\" STS#0", "description \"The portal\"", "property srch_enh_ftr_url_web = /search",
                 "minimal download on", "time zone 4 cultures en-US,de-DE multilingual", "master /_catalogs/masterpage/oslo.master custom", "alternate css /Style Library/site.css",
                 "logo /logo.png", "request access admin@example.com", "anonymous On", "web /team \"Team\" BLOG#0 lcid 1031", "description \"Team web\"",
-                "welcome page /team/SitePages/Home.aspx", "property looped = 1", "property elevated = 1", "Elevating web without condition not allowed" };
+                "welcome page /team/SitePages/Home.aspx", "property looped = 1", "property elevated = 1",
+                "site http://localhost/sites/docs\n  web /sites/docs \"Docs\" STS#0 lcid 1036", "property insite = 1", "Elevating web without condition not allowed" };
             foreach (string line in expected)
             {
-                Assert.Contains(line, output);
+                Assert.Contains(line, output.Replace("\r", ""));
             }
             Assert.DoesNotContain("property refused", output);
             string secondRun = output.Substring(output.IndexOf("Result of action Actions"));
@@ -215,6 +224,17 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Equal("de-DE fr-FR 1,5", seen);
             Assert.Same(culture, Thread.CurrentThread.CurrentCulture);
             Assert.Same(uiCulture, Thread.CurrentThread.CurrentUICulture);
+        }
+    
+        [Fact]
+        public void ElevatedWebsAndSitesRunWhenTheOptionsAllowElevation()
+        {
+            string output = Run<ProvisionerJob>("elevated $DEF/setup.xml", "setup.xml", Head + "<Actions><a:ElevatedWeb><a:WebProperty Key=\"web\" Value=\"1\"/></a:ElevatedWeb>"
+                + "<a:ElevatedSite><a:WebProperty Key=\"site\" Value=\"1\"/></a:ElevatedSite></Actions></Setup>");
+            Assert.StartsWith("level Updated | WebProperty Updated | ElevatedWeb Updated | WebProperty Updated | ElevatedSite Updated | Actions Updated | properties", output);
+            string properties = output.Substring(0, output.IndexOf("trace.log:")) + " ";
+            Assert.Contains(" web ", properties);
+            Assert.Contains(" site ", properties);
         }
     }
 }
