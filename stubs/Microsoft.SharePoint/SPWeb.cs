@@ -61,16 +61,19 @@ namespace Microsoft.SharePoint
             get { return m_parentWeb == null; }
         }
 
+        /// <summary>
+        /// The title in the web's language: the value of TitleResource for it, once set.
+        /// </summary>
         public string Title
         {
-            get { return m_title; }
-            set { m_title = value; }
+            get { return m_titleResource.GetValueForUICulture(UICulture) ?? m_title; }
+            set { m_title = value; m_titleResource.SetValueForUICulture(UICulture, value); }
         }
 
         public string Description
         {
-            get { return m_description; }
-            set { m_description = value; }
+            get { return m_descriptionResource.GetValueForUICulture(UICulture) ?? m_description; }
+            set { m_description = value; m_descriptionResource.SetValueForUICulture(UICulture, value); }
         }
 
         /// <summary>

@@ -90,6 +90,11 @@ namespace SharePointHost
             foreach (CultureInfo culture in web.SupportedUICultures)
             {
                 cultures += (cultures.Length == 0 ? "" : ",") + culture.Name;
+                string title = web.TitleResource.GetValueForUICulture(culture);
+                if (title != null && title != web.Title)
+                {
+                    output.WriteLine("    title " + culture.Name + " \"" + title + "\"");
+                }
             }
             string[] settings = {
                 "description", "\"" + web.Description + "\"", web.Description,

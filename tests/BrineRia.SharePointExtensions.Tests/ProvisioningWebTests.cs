@@ -190,14 +190,15 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:WebInfo Title=\"Portal\" Description=\"The portal\"/><a:SearchCenterUrl Value=\"/search\"/><a:MinimalDownload Active=\"true\"/>"
                 + "<a:WebCultures Cultures=\"en-US;de-DE\"/><a:WebRegionalSettings TimeZone=\"4\"/>"
                 + "<a:Masterpage MasterUrl=\"/_catalogs/masterpage/oslo.master\"/><a:AlternateCssUrl CssUrl=\"/Style Library/site.css\"/><a:WebLogo Url=\"/logo.png\"/>"
-                + "<a:RequestAccess Email=\"admin@example.com\"/><a:AnonymousAccess Allow=\"true\"/></a:RootWeb>"
+                + "<a:RequestAccess Email=\"admin@example.com\"/><a:AnonymousAccess Allow=\"true\"/>"
+                + "<a:WebInfo Cultures=\"de-DE\" Title=\"Portail\"/><a:ExistingList Url=\"SitePages\"><a:TextFile Name=\"Home.aspx\" Content=\"home\"><a:HomePage/></a:TextFile></a:ExistingList></a:RootWeb>"
                 + "<a:Web Url=\"team\" Title=\"Team\" Template=\"BLOG#0\" Language=\"1031\" Description=\"Team web\"><a:WelcomePage Url=\"SitePages/Home.aspx\"/></a:Web>"
                 + "<a:Site Url=\"http://localhost/sites/docs\" Title=\"Docs\" Template=\"STS#0\" Language=\"1036\"><a:WebProperty Key=\"insite\" Value=\"1\"/></a:Site>"
                 + "<a:LoopSubWebs><a:WebProperty Key=\"looped\" Value=\"1\"/></a:LoopSubWebs>"
                 + "<a:ElevatedWeb Required=\"false\"><a:WebProperty Key=\"elevated\" Value=\"1\"/></a:ElevatedWeb><a:ElevatedWeb><a:WebProperty Key=\"refused\" Value=\"1\"/></a:ElevatedWeb></Actions>", true);
             string[] expected = { "site http://localhost audit View, Update", "web / \"Portal\" STS#0", "description \"The portal\"", "property srch_enh_ftr_url_web = /search",
                 "minimal download on", "time zone 4 cultures en-US,de-DE multilingual", "master /_catalogs/masterpage/oslo.master custom", "alternate css /Style Library/site.css",
-                "logo /logo.png", "request access admin@example.com", "anonymous On", "web /team \"Team\" BLOG#0 lcid 1031", "description \"Team web\"",
+                "logo /logo.png", "request access admin@example.com", "title de-DE \"Portail\"", "welcome page SitePages/Home.aspx", "anonymous On", "web /team \"Team\" BLOG#0 lcid 1031", "description \"Team web\"",
                 "welcome page /team/SitePages/Home.aspx", "property looped = 1", "property elevated = 1",
                 "site http://localhost/sites/docs\n  web /sites/docs \"Docs\" STS#0 lcid 1036", "property insite = 1", "Elevating web without condition not allowed" };
             foreach (string line in expected)
