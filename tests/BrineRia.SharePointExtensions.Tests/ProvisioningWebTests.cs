@@ -122,7 +122,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("error in 'activate NoDefinition': ", output);
             Assert.Contains("No valid definition in feature", output);
         }
-    
+
         [Fact]
         public void ParametersOfEachKindTakeTheirDefaultsThenTheWebPropertiesOfTheFeature()
         {
@@ -182,7 +182,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Equal("[Error] failed; late", combined.ToString());
             Assert.Equal(SetupResultLevel.Success, SetupActionResult.Combine(SetupActionResult.NoChange, SetupActionResult.Create(true)).Level);
         }
-    
+
         [Fact]
         public void WebActionsSetTheSiteAndItsWebsAndASecondRunChangesNothing()
         {
@@ -226,7 +226,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Same(culture, Thread.CurrentThread.CurrentCulture);
             Assert.Same(uiCulture, Thread.CurrentThread.CurrentUICulture);
         }
-    
+
         [Fact]
         public void ElevatedWebsAndSitesRunWhenTheOptionsAllowElevation()
         {
