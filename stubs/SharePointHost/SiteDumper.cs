@@ -26,6 +26,18 @@ namespace SharePointHost
             {
                 output.WriteLine("  job " + job.Name + " \"" + job.Title + "\"");
             }
+            WriteSite(output, site);
+            foreach (SPSite other in webApplication.Sites)
+            {
+                if (other.ID != site.ID)
+                {
+                    WriteSite(output, other);
+                }
+            }
+        }
+
+        private static void WriteSite(TextWriter output, SPSite site)
+        {
             output.WriteLine("site " + site.Url + (site.Audit.AuditFlags == SPAuditMaskType.None ? "" : " audit " + site.Audit.AuditFlags));
             WriteFeatures(output, "  ", site.Features);
             foreach (SPWeb web in site.AllWebs)
@@ -102,6 +114,11 @@ namespace SharePointHost
             foreach (CultureInfo culture in web.SupportedUICultures)
             {
                 cultures += (cultures.Length == 0 ? "" : ",") + culture.Name;
+                string title = web.TitleResource.GetValueForUICulture(culture);
+                if (title != null && title != web.Title)
+                {
+                    output.WriteLine("    title " + culture.Name + " \"" + title + "\"");
+                }
             }
             string[] settings = {
                 "description", "\"" + web.Description + "\"", web.Description,
