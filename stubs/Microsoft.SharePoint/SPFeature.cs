@@ -207,6 +207,7 @@ namespace Microsoft.SharePoint
             }
             SPFeature feature = new SPFeature(definition, m_parent);
             m_features.Add(feature);
+            ProvisionModules(definition);
             SPFeatureReceiver receiver = definition.CreateReceiver();
             if (receiver != null)
             {

@@ -218,6 +218,8 @@ namespace Microsoft.SharePoint
                 ? new SPDocumentLibrary(m_web, title, description, url, templateType)
                 : new SPList(m_web, title, description, url, templateType);
             m_lists.Add(list);
+            // the list's folder is among the web's folders from the start: files may be added to it by URL
+            SPFolder rootFolder = list.RootFolder;
             return list;
         }
 

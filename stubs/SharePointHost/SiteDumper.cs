@@ -56,6 +56,7 @@ namespace SharePointHost
                 output.WriteLine("    property " + property.Key + " = " + property.Value);
             }
             WriteFeatures(output, "    ", web.Features);
+            WriteEventReceivers(output, "    ", web.EventReceivers);
             WriteGroup(output, "owner group", web.AssociatedOwnerGroup);
             WriteGroup(output, "member group", web.AssociatedMemberGroup);
             WriteGroup(output, "visitor group", web.AssociatedVisitorGroup);
@@ -95,6 +96,7 @@ namespace SharePointHost
             {
                 WriteRoleAssignments(output, "      ", list.RoleAssignments);
             }
+            WriteEventReceivers(output, "      ", list.EventReceivers);
             WriteFiles(output, list.RootFolder);
             foreach (SPListItem item in list.Items)
             {
@@ -169,6 +171,14 @@ namespace SharePointHost
                 {
                     output.WriteLine(indent + "  property " + property.Name + " = " + property.Value);
                 }
+            }
+        }
+
+        private static void WriteEventReceivers(TextWriter output, string indent, SPEventReceiverDefinitionCollection receivers)
+        {
+            foreach (SPEventReceiverDefinition receiver in receivers)
+            {
+                output.WriteLine(indent + "event receiver " + receiver.Type + " " + receiver.Class + ", " + receiver.Assembly);
             }
         }
 

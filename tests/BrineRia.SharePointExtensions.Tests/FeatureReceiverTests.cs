@@ -7,33 +7,54 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// Runs the host on a hive with the features of 003 and the user's data of each feature (file copy, web.config patch,
-    /// site provisioning, a module); returns the host's output, then the files of the web root and layouts, and web.config.
+    /// The features of 003 with the user's data of each: file copy, web.config patch, site provisioning, a definition that
+    /// registers event receivers, modules; and a web root with its web.config.
+    /// </summary>
+    public sealed class FeatureHive : HostJob
+    {
+        protected override void Prepare(string dir)
+        {
+            string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
+            SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
+            string setup = Path.Combine(dir, "TEMPLATE", "FEATURES", "BrineRia.Setup");
+            Directory.CreateDirectory(Path.Combine(setup, "files", "layouts"));
+            File.WriteAllText(Path.Combine(setup, "files", "a.txt"), "app data");
+            File.WriteAllText(Path.Combine(setup, "files", "layouts", "page.txt"), "layout page");
+            File.WriteAllText(Path.Combine(setup, "filecopy.xml"), "<files root=\"%spsetup%/TEMPLATE/FEATURES/BrineRia.Setup/files\" zone=\"Default\">"
+                + "<file src=\"a.txt\" dest=\"%wwwroot%/App_Data/a.txt\"/><folder src=\"layouts\" dest=\"%spsetup%/TEMPLATE/LAYOUTS/Demo\"/></files>");
+            File.WriteAllText(Path.Combine(setup, "webconfig.xml"), "<actions owner=\"Demo\"><add name=\"system.web\" path=\"configuration\" modtype=\"EnsureSection\" sequence=\"1\"/>"
+                + "<add name=\"compilation\" path=\"configuration/system.web\" sequence=\"2\"><compilation debug=\"false\"/></add>"
+                + "<add name=\"debug\" path=\"configuration/system.web/compilation\" modtype=\"EnsureAttribute\" value=\"true\" sequence=\"3\"/>"
+                + "<add name=\"add[@key='Demo']\" path=\"configuration/appSettings\" eval=\"r\"><add key=\"Demo\" value=\"@SETUPPATH@\"/></add></actions>");
+            File.Copy(Path.Combine(setup, "webconfig.xml"), Path.Combine(dir, "TEMPLATE", "FEATURES", "BrineRia.WebConfigMod", "webconfig.xml"));
+            Directory.CreateDirectory(Path.Combine(dir, "wwwroot"));
+            File.WriteAllText(Path.Combine(dir, "wwwroot", "web.config"), "<configuration><appSettings/></configuration>");
+            string features = Path.Combine(dir, "TEMPLATE", "FEATURES");
+            File.WriteAllText(Path.Combine(features, "BrineRia.SiteProvisioning", "SiteProvisioning.xml"), "<SiteProvisioning>"
+                + "<WebProperties><Property Key=\"region\" Value=\"North\"/></WebProperties>"
+                + "<ListInstances><List Id=\"11111111-2222-3333-4444-555555555555\" Title=\"Documents\"/></ListInstances>"
+                + "<FixupFiles><FixupFile RelativePath=\"dv.aspx\" DataViewInZone=\"TRUE\"/></FixupFiles></SiteProvisioning>");
+            string receiver = "<a:EventReceivers><a:EventReceiver Type=\"BrineRia.SharePointExtensions.EventReceiverDisabler+EventReceiverDisablerEventReceiver\""
+                + " Assembly=\", BrineRia.SharePointExtensions\" EventTypes=\"ItemUpdated\"/></a:EventReceivers>";
+            File.WriteAllText(Path.Combine(features, "BrineRia.Provisioning", "receivers.xml"), "<Setup xmlns=\"urn:brineria-provisioning\""
+                + " xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Receivers\" version=\"1.0\"><Actions>" + receiver
+                + "<a:List Url=\"Tasks\" ListType=\"100\" Title=\"Tasks\">" + receiver + "</a:List><a:List Url=\"Notes\" ListType=\"100\" Title=\"Notes\">"
+                + receiver + "</a:List></Actions></Setup>");
+            Directory.CreateDirectory(Path.Combine(features, "BrineRia.DeleteElements", "Pages"));
+            File.WriteAllText(Path.Combine(features, "BrineRia.DeleteElements", "Pages", "hello.aspx"), "hello");
+            File.WriteAllText(Path.Combine(features, "BrineRia.DeleteElements", "Pages", "keep.aspx"), "keep");
+            File.WriteAllText(Path.Combine(features, "BrineRia.DeleteElements", "elements.xml"), "<Elements xmlns=\"http://schemas.microsoft.com/sharepoint/\">"
+                + "<Module Name=\"Pages\" Url=\"SitePages\" Path=\"Pages\"><File Url=\"hello.aspx\" Type=\"GhostableInLibrary\"/></Module>"
+                + "<Module Name=\"Other\" Url=\"SitePages\" Path=\"Pages\"><File Url=\"keep.aspx\" Type=\"GhostableInLibrary\"/></Module></Elements>");
+        }
+    }
+
+    /// <summary>
+    /// Runs the host on the <see cref="FeatureHive"/>; returns the host's output, then the files of the hive and web root,
+    /// and web.config.
     /// </summary>
     public sealed class FeatureJob : MarshalByRefObject, IDomainJob
     {
-        private sealed class Hive : HostJob
-        {
-            protected override void Prepare(string dir)
-            {
-                string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
-                SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
-                string setup = Path.Combine(dir, "TEMPLATE", "FEATURES", "BrineRia.Setup");
-                Directory.CreateDirectory(Path.Combine(setup, "files", "layouts"));
-                File.WriteAllText(Path.Combine(setup, "files", "a.txt"), "app data");
-                File.WriteAllText(Path.Combine(setup, "files", "layouts", "page.txt"), "layout page");
-                File.WriteAllText(Path.Combine(setup, "filecopy.xml"), "<files root=\"%spsetup%/TEMPLATE/FEATURES/BrineRia.Setup/files\" zone=\"Default\">"
-                    + "<file src=\"a.txt\" dest=\"%wwwroot%/App_Data/a.txt\"/><folder src=\"layouts\" dest=\"%spsetup%/TEMPLATE/LAYOUTS/Demo\"/></files>");
-                File.WriteAllText(Path.Combine(setup, "webconfig.xml"), "<actions owner=\"Demo\"><add name=\"system.web\" path=\"configuration\" modtype=\"EnsureSection\" sequence=\"1\"/>"
-                    + "<add name=\"compilation\" path=\"configuration/system.web\" sequence=\"2\"><compilation debug=\"false\"/></add>"
-                    + "<add name=\"debug\" path=\"configuration/system.web/compilation\" modtype=\"EnsureAttribute\" value=\"true\" sequence=\"3\"/>"
-                    + "<add name=\"add[@key='Demo']\" path=\"configuration/appSettings\" eval=\"r\"><add key=\"Demo\" value=\"@SETUPPATH@\"/></add></actions>");
-                File.Copy(Path.Combine(setup, "webconfig.xml"), Path.Combine(dir, "TEMPLATE", "FEATURES", "BrineRia.WebConfigMod", "webconfig.xml"));
-                Directory.CreateDirectory(Path.Combine(dir, "wwwroot"));
-                File.WriteAllText(Path.Combine(dir, "wwwroot", "web.config"), "<configuration><appSettings/></configuration>");
-            }
-        }
-
         public string Run(string dir, string commands)
         {
             string current = Directory.GetCurrentDirectory();
@@ -43,7 +64,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 // the web application's folder is the current one outside ASP.NET
                 Directory.CreateDirectory(Path.Combine(dir, "wwwroot"));
                 Directory.SetCurrentDirectory(Path.Combine(dir, "wwwroot"));
-                result.Append(new Hive().Run(dir, commands));
+                result.Append(new FeatureHive().Run(dir, commands));
             }
             finally
             {
@@ -78,7 +99,7 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         public string Run(string dir, string commands)
         {
-            StringBuilder result = new StringBuilder(new ProvisioningJob().Run(dir, commands));
+            StringBuilder result = new StringBuilder(new FeatureHive().Run(dir, commands));
             Microsoft.SharePoint.SPSite site = new Microsoft.SharePoint.SPSite("http://localhost/");
             Microsoft.SharePoint.SPList list = site.RootWeb.Lists[site.RootWeb.Lists.Add("Tasks", "", Microsoft.SharePoint.SPListTemplateType.GenericList)];
             list.EventReceivers.Add(Microsoft.SharePoint.SPEventReceiverType.ItemUpdated, typeof(CountingReceiver).Assembly.FullName, typeof(CountingReceiver).FullName);
@@ -101,7 +122,27 @@ namespace BrineRia.SharePointExtensions.Tests
                 job.RunNow();
             }
             result.AppendLine("work items " + Microsoft.SharePoint.SPWorkItemCollection.GetWorkItemCount(site.ContentDatabase, new Guid("5895B677-6D52-41E0-938E-AA8C65DDAB29")));
-            return result.AppendLine("fromJob " + site.RootWeb.Properties["fromJob"]).ToString();
+            result.AppendLine("fromJob " + site.RootWeb.Properties["fromJob"]);
+
+            Microsoft.SharePoint.SPWeb web = site.RootWeb;
+            Microsoft.SharePoint.SPFile page = web.Files.Add("dv.aspx", Encoding.UTF8.GetBytes("<html/>"));
+            Microsoft.SharePoint.WebPartPages.DataFormWebPart dataView = new Microsoft.SharePoint.WebPartPages.DataFormWebPart();
+            dataView.ParameterBindings = "<ParameterBinding Name=\"ListID\" DefaultValue=\"{11111111-2222-3333-4444-555555555555}\"/>";
+            dataView.DataSourcesString = dataView.Xsl = "11111111-2222-3333-4444-555555555555";
+            page.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(dataView, "Main", 0);
+            web.Features.Add(new Guid("83847404-3324-49f8-a962-4107b0369dad"));
+            foreach (Microsoft.SharePoint.WebPartPages.DataFormWebPart part in page.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).WebParts)
+            {
+                result.AppendLine("data view " + part.ParameterBindings + part.DataSourcesString + part.Xsl);
+            }
+            result.AppendLine("documents " + web.Lists["Documents"].ID + " region " + web.Properties["region"]);
+
+            web.Features.Add(new Guid("d45a47e5-ddd9-48ec-b892-26c61c1a6a20"));
+            web.GetFile("SitePages/hello.aspx").SaveBinary(Encoding.UTF8.GetBytes("changed"));
+            web.GetFile("SitePages/keep.aspx").SaveBinary(Encoding.UTF8.GetBytes("changed"));
+            web.Features[new Guid("d45a47e5-ddd9-48ec-b892-26c61c1a6a20")].Upgrade("RevertElements", new System.Collections.Generic.Dictionary<string, string> { { "ModulesToDelete", "Pages" } });
+            result.AppendLine("hello " + Encoding.UTF8.GetString(web.GetFile("SitePages/hello.aspx").OpenBinary()));
+            return result.AppendLine("keep " + Encoding.UTF8.GetString(web.GetFile("SitePages/keep.aspx").OpenBinary())).ToString();
         }
     }
 
@@ -129,6 +170,44 @@ namespace BrineRia.SharePointExtensions.Tests
             string output = ConfiguredDomain.Run<LibraryJob>("", "", "", "dump");
             Assert.Contains("updated disabled 0", output);
             Assert.Contains("updated enabled 1", output);
+        }
+
+        [Fact]
+        public void SiteProvisioningSetsWebPropertiesAndPutsTheListIdsIntoDataViews()
+        {
+            string output = ConfiguredDomain.Run<LibraryJob>("", "", "", "dump");
+            string id = output.Substring(output.IndexOf("documents ") + 10, 36);
+            Assert.Contains("documents " + id + " region North", output);
+            Assert.Contains("data view <ParameterBinding Name=\"ListID\" DefaultValue=\"{" + id + "}\"/>" + id + id, output);
+        }
+
+        [Fact]
+        public void UpgradeRepointsTheEventReceiversOfTheWebAndOfTheNamedLists()
+        {
+            string output = Host("activate BrineRia.Provisioning DefinitionPath=receivers.xml activate BrineRia.Upgrade"
+                + " upgrade BrineRia.Upgrade EventReceivers Assembly=BrineRia.SharePointExtensions,Version=2.0.0.0,Culture=neutral,PublicKeyToken=null Lists=Tasks dump");
+            string upgraded = "event receiver ItemUpdated BrineRia.SharePointExtensions.EventReceiverDisabler+EventReceiverDisablerEventReceiver, BrineRia.SharePointExtensions,Version=2.0.0.0,";
+            Assert.Contains("    " + upgraded, output);
+            int tasks = output.IndexOf("list \"Tasks\"");
+            int notes = output.IndexOf("list \"Notes\"");
+            Assert.Contains("      " + upgraded, output.Substring(tasks, notes - tasks));
+            Assert.Contains("      event receiver ItemUpdated BrineRia.SharePointExtensions.EventReceiverDisabler+EventReceiverDisablerEventReceiver, BrineRia.SharePointExtensions, Version=1.0.0.0,", output.Substring(notes));
+        }
+
+        [Fact]
+        public void DeactivationAndUpgradeDeleteTheModuleFilesNamedAndRevertRestoresThem()
+        {
+            string output = Host("activate BrineRia.DeleteElements ModulesToDelete=Pages dump deactivate BrineRia.DeleteElements dump"
+                + " activate BrineRia.DeleteElements upgrade BrineRia.DeleteElements DeleteElements ModulesToDelete=Other FilesToDelete=SitePages/hello.aspx dump");
+            string[] dumps = output.Split(new[] { "farm " }, StringSplitOptions.None);
+            Assert.Contains("file /SitePages/hello.aspx", dumps[1]);
+            Assert.DoesNotContain("file /SitePages/hello.aspx", dumps[2]);
+            Assert.Contains("file /SitePages/keep.aspx", dumps[2]);
+            Assert.DoesNotContain("file /SitePages/", dumps[3]);
+
+            output = ConfiguredDomain.Run<LibraryJob>("", "", "", "dump");
+            Assert.Contains("hello hello", output);
+            Assert.Contains("keep changed", output);
         }
 
         [Fact]
