@@ -14,7 +14,7 @@ namespace SharePointHost
     /// </summary>
     public sealed class HostRunner : MarshalByRefObject
     {
-        private static readonly string[] Commands = { "activate", "upgrade", "deactivate", "job", "dump" };
+        private static readonly string[] Commands = { "activate", "upgrade", "deactivate", "job", "dump", "uninstall" };
 
         private SPFarm m_farm;
         private SPWebApplication m_webApplication;
@@ -138,6 +138,13 @@ namespace SharePointHost
                     SPJobDefinition job = FindJob(command[1]);
                     job.Execute(Guid.Empty);
                     Console.WriteLine("ran job " + job.Name);
+                    break;
+                }
+                case "uninstall":
+                {
+                    SPFeatureDefinition definition = Definition(command, 1);
+                    m_farm.FeatureDefinitions.Remove(definition.Id);
+                    Console.WriteLine("uninstalled " + definition.DisplayName);
                     break;
                 }
                 case "dump":

@@ -11,7 +11,7 @@ namespace SharePointHost
     /// Deploys the parts (TEMPLATE folders into the hive, assemblies into the web application's bin),
     /// then runs the commands inside the web application's AppDomain, where the farm lives.
     /// Usage: SharePointHost.exe [--hive DIR]... [activate NAME [Key=Value...]] [upgrade NAME ACTION [Key=Value...]]
-    ///        [deactivate NAME] [job NAME] [dump]
+    ///        [deactivate NAME] [job NAME] [dump] [uninstall NAME]
     /// </summary>
     public static class Program
     {

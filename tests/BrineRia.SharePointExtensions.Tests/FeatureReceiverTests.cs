@@ -30,6 +30,11 @@ namespace BrineRia.SharePointExtensions.Tests
             Directory.CreateDirectory(Path.Combine(dir, "wwwroot"));
             File.WriteAllText(Path.Combine(dir, "wwwroot", "web.config"), "<configuration><appSettings/></configuration>");
             string features = Path.Combine(dir, "TEMPLATE", "FEATURES");
+            Directory.CreateDirectory(Path.Combine(features, "BrineRia.SetupOnInstall"));
+            File.WriteAllText(Path.Combine(features, "BrineRia.SetupOnInstall", "feature.xml"), File.ReadAllText(Path.Combine(setup, "feature.xml"))
+                .Replace("042ab32a", "142ab32a").Replace("OnInstall\" Value=\"false", "OnInstall\" Value=\"true").Replace("OnActivate\" Value=\"true", "OnActivate\" Value=\"false"));
+            File.WriteAllText(Path.Combine(features, "BrineRia.SetupOnInstall", "filecopy.xml"), "<files root=\"%spsetup%/TEMPLATE/FEATURES/BrineRia.Setup/files\">"
+                + "<folder src=\"layouts\" dest=\"%spsetup%/TEMPLATE/LAYOUTS/Installed\"/></files>");
             File.WriteAllText(Path.Combine(features, "BrineRia.SiteProvisioning", "SiteProvisioning.xml"), "<SiteProvisioning>"
                 + "<WebProperties><Property Key=\"region\" Value=\"North\"/></WebProperties>"
                 + "<ListInstances><List Id=\"11111111-2222-3333-4444-555555555555\" Title=\"Documents\"/></ListInstances>"
@@ -224,6 +229,13 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.DoesNotContain("LAYOUTS/Demo/page.txt", output);
             Assert.DoesNotContain("compilation", output);
             Assert.DoesNotContain("key=\"Demo\"", output);
+        }
+
+        [Fact]
+        public void FileCopyOnInstallIsUndoneOnUninstall()
+        {
+            Assert.Contains("file TEMPLATE/LAYOUTS/Installed/page.txt", Host("dump"));
+            Assert.DoesNotContain("file TEMPLATE/LAYOUTS/Installed/page.txt", Host("uninstall BrineRia.SetupOnInstall"));
         }
 
         [Fact]
