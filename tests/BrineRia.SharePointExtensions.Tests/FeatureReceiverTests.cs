@@ -36,9 +36,9 @@ namespace BrineRia.SharePointExtensions.Tests
             File.WriteAllText(Path.Combine(features, "BrineRia.SetupOnInstall", "filecopy.xml"), "<files root=\"%spsetup%/TEMPLATE/FEATURES/BrineRia.Setup/files\">"
                 + "<folder src=\"layouts\" dest=\"%spsetup%/TEMPLATE/LAYOUTS/Installed\"/></files>");
             File.WriteAllText(Path.Combine(features, "BrineRia.SiteProvisioning", "SiteProvisioning.xml"), "<SiteProvisioning>"
-                + "<WebProperties><Property Key=\"region\" Value=\"North\"/></WebProperties>"
+                + "<WebProperties><Property Key=\"region\" Value=\"North\"/></WebProperties>" + "<CustomizedCssFiles><File Name=\"core.css\"/></CustomizedCssFiles>"
                 + "<ListInstances><List Id=\"11111111-2222-3333-4444-555555555555\" Title=\"Documents\"/></ListInstances>"
-                + "<FixupFiles><FixupFile RelativePath=\"dv.aspx\" DataViewInZone=\"TRUE\"/></FixupFiles></SiteProvisioning>");
+                + "<FixupFiles><FixupFile RelativePath=\"dv.aspx\" DataViewInZone=\"TRUE\"/><FixupFile RelativePath=\"out.aspx\" DataViewOutZone=\"TRUE\"/></FixupFiles></SiteProvisioning>");
             string receiver = "<a:EventReceivers><a:EventReceiver Type=\"BrineRia.SharePointExtensions.EventReceiverDisabler+EventReceiverDisablerEventReceiver\""
                 + " Assembly=\", BrineRia.SharePointExtensions\" EventTypes=\"ItemUpdated\"/></a:EventReceivers>";
             File.WriteAllText(Path.Combine(features, "BrineRia.Provisioning", "receivers.xml"), "<Setup xmlns=\"urn:brineria-provisioning\""
@@ -135,12 +135,15 @@ namespace BrineRia.SharePointExtensions.Tests
             dataView.ParameterBindings = "<ParameterBinding Name=\"ListID\" DefaultValue=\"{11111111-2222-3333-4444-555555555555}\"/>";
             dataView.DataSourcesString = dataView.Xsl = "11111111-2222-3333-4444-555555555555";
             page.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(dataView, "Main", 0);
+            web.Files.Add("_styles/core.css", Encoding.UTF8.GetBytes("body {}"));
+            web.Files.Add("out.aspx", Encoding.UTF8.GetBytes("<div list=\"11111111-2222-3333-4444-555555555555\"/>"));
             web.Features.Add(new Guid("83847404-3324-49f8-a962-4107b0369dad"));
             foreach (Microsoft.SharePoint.WebPartPages.DataFormWebPart part in page.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).WebParts)
             {
                 result.AppendLine("data view " + part.ParameterBindings + part.DataSourcesString + part.Xsl);
             }
-            result.AppendLine("documents " + web.Lists["Documents"].ID + " region " + web.Properties["region"]);
+            result.AppendLine("out of zone " + Encoding.UTF8.GetString(web.GetFile("out.aspx").OpenBinary()));
+            result.AppendLine("documents " + web.Lists["Documents"].ID + " region " + web.Properties["region"] + " css " + web.AllProperties["__CustomizedCss"]);
 
             web.Features.Add(new Guid("d45a47e5-ddd9-48ec-b892-26c61c1a6a20"));
             web.GetFile("SitePages/hello.aspx").SaveBinary(Encoding.UTF8.GetBytes("changed"));
@@ -182,7 +185,8 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string output = ConfiguredDomain.Run<LibraryJob>("", "", "", "dump");
             string id = output.Substring(output.IndexOf("documents ") + 10, 36);
-            Assert.Contains("documents " + id + " region North", output);
+            Assert.Contains("documents " + id + " region North css core.css", output);
+            Assert.Contains("out of zone <div list=\"" + id + "\"/>", output);
             Assert.Contains("data view <ParameterBinding Name=\"ListID\" DefaultValue=\"{" + id + "}\"/>" + id + id, output);
         }
 
