@@ -6,6 +6,8 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.IO;
     using System.Reflection;
     using BrineRia.Common.Tests;
+    using BrineRia.SharePointExtensions.Galleries;
+    using BrineRia.SharePointExtensions.Provisioning;
     using BrineRia.SharePointExtensions.Visitors;
     using Microsoft.SharePoint;
     using Xunit;
@@ -271,6 +273,129 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("Operation mode 'x' unknown", Assert.Throws<VisitorException>(() => SiteVisitorFactory.CreateFromArgs(new RecordingProcessor(), new string[] { "-o", "x" })).Message);
             Assert.Contains("Unknown option '-z'", Assert.Throws<VisitorException>(() => ItemVisitorFactory.CreateFromArgs(new RecordingProcessor(), new string[] { "-z" })).Message);
             Assert.Equal("No web or Web Url defined.", Assert.Throws<VisitorException>(() => ItemVisitorFactory.CreateFromArgs(new RecordingProcessor(), new string[] { "-l", "Tasks" }).Run()).Message);
+        }
+    }
+
+    /// <summary>
+    /// The hive of 003, a second feature "BrineRia.Gallery" with the same receiver, and a folder gallery "list" whose
+    /// definition "prep" makes a library Setups with the definition demo.xml and a web application property
+    /// ServerGallery that configures the library as a Server gallery.
+    /// </summary>
+    public sealed class GalleryJob : HostJob
+    {
+        internal const string Setup = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"{0}\" version=\"1.0\" title=\"{0} setup\"><Actions>{1}</Actions></Setup>";
+
+        protected override void Prepare(string dir)
+        {
+            new ProvisioningJob().Run(dir, "");
+            string features = Path.Combine(dir, "TEMPLATE", "FEATURES");
+            Directory.CreateDirectory(Path.Combine(features, "BrineRia.Gallery"));
+            File.WriteAllText(Path.Combine(features, "BrineRia.Gallery", "feature.xml"), File.ReadAllText(Path.Combine(features, "BrineRia.Provisioning", "feature.xml"))
+                .Replace("5a2f4d6e8b10", "5a2f4d6e8b11").Replace("BrineRia Provisioning", "BrineRia Gallery"));
+            Directory.CreateDirectory(Path.Combine(dir, "list", "prep"));
+            File.WriteAllText(Path.Combine(dir, "list", "prep", "setup.xml"), string.Format(Setup, "Prep",
+                "<a:DocumentLibrary Url=\"Setups\" Title=\"Setups\"><a:File Name=\"demo.xml\" SourcePath=\"demo.xml\"/></a:DocumentLibrary>"
+                + "<a:WebApplicationProperties ServerGallery=\"&lt;add name='g' type='Server' url='http://localhost/' list='Setups' /&gt;\"/>"));
+            File.WriteAllText(Path.Combine(dir, "list", "prep", "demo.xml"), string.Format(Setup, "Demo", "<a:WebProperty Key=\"fromGallery\" Value=\"server\"/>"));
+        }
+    }
+
+    /// <summary>
+    /// Lists the items of a gallery of each kind through GalleryService (and a folder gallery through SetupGallery,
+    /// which reads the titles of the definitions) on files that it writes and on the list Tasks.
+    /// </summary>
+    public sealed class GalleryItemsJob : SiteJob
+    {
+        protected override string Work(string dir, string argument, SPWeb web, SPList list)
+        {
+            string root = Path.Combine(dir, "g");
+            Directory.CreateDirectory(Path.Combine(root, "list", "demo"));
+            Directory.CreateDirectory(Path.Combine(root, "list", "empty"));
+            File.WriteAllText(Path.Combine(root, "list", "demo", "setup.xml"), string.Format(GalleryJob.Setup, "Demo", ""));
+            File.WriteAllText(Path.Combine(root, "a.xml"), "");
+            File.WriteAllText(Path.Combine(root, "b.txt"), "");
+            File.WriteAllText(Path.Combine(root, "list", "items.xml"), "<GalleryItems><GalleryItem><Key>k</Key><Title>T</Title><Url>~/a.xml</Url></GalleryItem></GalleryItems>");
+
+            GalleryContext context = GalleryContext.GetContext(SharePointContext.CreateContext(web));
+            context.Assembly = typeof(GalleryItem).Assembly;
+            List<string> results = new List<string>();
+            foreach (GalleryConfiguration configuration in new GalleryConfiguration[] {
+                GalleryConfiguration.Create(GalleryType.Directory, root, null, "*.xml"),
+                GalleryConfiguration.Create(GalleryType.DirectoryList, root + "/list", null, "setup.xml"),
+                GalleryConfiguration.Create(GalleryType.File, Path.Combine(root, "list", "items.xml")),
+                GalleryConfiguration.Create(GalleryType.Resource, null),
+                GalleryConfiguration.Parse("<add type='Site' url='.' list='Tasks' view='All Items' titleColumn='Size' />") })
+            {
+                List<string> items = new List<string>();
+                foreach (GalleryItem item in GalleryService.GetItems(context, configuration))
+                {
+                    items.Add(item.Key + "=" + item.Title + "@" + item.Url.Replace(root, "$"));
+                }
+                results.Add(string.Join(",", items));
+            }
+            GalleryItem download = GalleryService.Create(context, GalleryConfiguration.Create(GalleryType.Download, "http://127.0.0.1:8080/setups", null, "{0}.zip")).GetItemByKey(context, "demo");
+            results.Add(download.Url);
+            results.Add(SetupGallery.GetGalleryItems(context, GalleryConfiguration.Create(GalleryType.DirectoryList, root + "/list", null, "setup.xml"))[0].Title);
+            return string.Join("|", results);
+        }
+    }
+
+    public class GalleryTests
+    {
+        [Fact]
+        public void EachKindOfGalleryListsItsItems()
+        {
+            Assert.Equal("a.xml=a@$/a.xml|demo=demo@$/list/demo|k=T@~/a.xml|BrineRia.SharePointExtensions.Galleries.GalleryManager.resources="
+                + "BrineRia.SharePointExtensions.Galleries.GalleryManager@BrineRia.SharePointExtensions.Galleries.GalleryManager.resources|"
+                + "1=10@http://localhost/Lists/Tasks/1_.000,2=20@http://localhost/Lists/Tasks/2_.000,3=30@http://localhost/Lists/Tasks/3_.000,"
+                + "4=40@http://localhost/Lists/Tasks/4_.000,5=50@http://localhost/Lists/Tasks/5_.000|http://127.0.0.1:8080/setups/demo.zip|Demo setup",
+                ConfiguredDomain.Run<GalleryItemsJob>("", "", "", ""));
+        }
+
+        [Fact]
+        public void TheFeatureReadsDefinitionsFromAFolderGalleryAndFromAConfiguredServerGallery()
+        {
+            string output = ConfiguredDomain.Run<GalleryJob>("", "", "", "activate BrineRia.Provisioning Definition=prep GalleryType=DirectoryList GalleryUrl=$DIR/list"
+                + " activate BrineRia.Gallery Definition=demo.xml GalleryConfiguration=ServerGallery dump");
+            Assert.Contains("file /Setups/demo.xml", output);
+            Assert.Contains("property fromgallery = server", output);
+        }
+
+        [Fact]
+        public void AGalleryIsReadFromItsElementAndBuildsTheUrlsOfItsItems()
+        {
+            GalleryConfiguration server = GalleryConfiguration.Parse("<add name='g' type='server' url='http://s/' list='Setups' keyColumn='K' titleColumn='T' accessConfiguration='A' />");
+            Assert.Equal("'g' 'Server' 'http://s/' 'Setups' ''", server.ToString());
+            Assert.Equal("K|T|A|", server.KeyColumnName + "|" + server.TitleColumnName + "|" + server.AccessConfiguration + "|" + server.DescriptionColumnName);
+            Assert.Equal("http://s/Setups/a.xml", server.BuildUrl("~/a.xml"));
+            Assert.Equal("http://t/a.xml", server.BuildUrl("http://t/a.xml"));
+            Assert.Equal("/x/a.xml", GalleryConfiguration.Create(GalleryType.File, "/x/items.xml").BuildUrl("~/a.xml"));
+            Assert.Equal("http://d/a.zip", GalleryConfiguration.Create(GalleryType.Download, "http://d").BuildUrl("~/a.zip"));
+            Assert.Equal(GalleryType.DirectoryList, GalleryUtility.GetType("directorylist:/x"));
+            Assert.Equal(GalleryType.Undefined, GalleryUtility.GetType("BrineRia.Provisioning/Galleries"));
+        }
+
+        [Fact]
+        public void AMissingSourceFailsWithTheGallerysMessage()
+        {
+            GalleryContext context = GalleryContext.GetContext();
+            Assert.Equal("The gallery directory /nothing does not exist.", Assert.Throws<GalleryException>(
+                () => GalleryService.GetItems(context, GalleryConfiguration.Create(GalleryType.Directory, "/nothing"))).InnerException.Message);
+            Assert.Equal("The gallery file /nothing.xml does not exist.", Assert.Throws<GalleryException>(
+                () => GalleryService.GetItems(context, GalleryConfiguration.Create(GalleryType.File, "/nothing.xml"))).InnerException.Message);
+            Assert.IsType<GalleryException>(Assert.Throws<GalleryException>(
+                () => GalleryService.GetItems(context, GalleryConfiguration.Create(GalleryType.Resource, "x"))).InnerException);
+            Assert.Throws<NotSupportedException>(() => GalleryService.GetItems(context, GalleryConfiguration.Create(GalleryType.Download, "http://d/")));
+        }
+
+        [Fact]
+        public void WithoutAGalleryTheFeatureFailsAndAMalformedGalleryIsNotRead()
+        {
+            string output = ConfiguredDomain.Run<ProvisioningJob>("", "", "", "activate BrineRia.Provisioning Definition=prep");
+            Assert.Contains("SetupException: Missing gallery", output);
+            Assert.Throws<System.Configuration.ConfigurationErrorsException>(() => GalleryConfiguration.Parse("<add name='g' type='Nowhere' />"));
+            Assert.Throws<System.Configuration.ConfigurationErrorsException>(() => GalleryConfiguration.Parse("<add name='g' size='1' />"));
+            Assert.Contains("No gallery configuration 'BrineRia.None/Galleries'", Assert.Throws<GalleryException>(() => GalleryService.Create(null, "BrineRia.None/Galleries", "x")).Message);
         }
     }
 }

@@ -51,7 +51,7 @@ namespace BrineRia.SharePointExtensions.Galleries
 					foreach(FileInfo file in files)	{
 						item = new GalleryItem();
 						if(completeUrls)	{
-							item.Url = file.Name;
+							item.Url = file.FullName;
 						}
 						else	{
 							item.Url = "~/" + file.Name;

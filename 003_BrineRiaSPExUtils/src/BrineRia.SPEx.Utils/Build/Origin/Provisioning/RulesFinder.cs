@@ -72,6 +72,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(LogSetupAction));
             InspectType(typeof(ContextSetupAction));
             InspectType(typeof(GeneralProvisioningSetupAction));
+            InspectType(typeof(Actions.Admin.WebApplicationPropertiesSetupAction));
             InspectType(typeof(PowershellScriptSetupAction));
             InspectType(typeof(SiteSetupAction));
             InspectType(typeof(ElevatedSiteSetupAction));
