@@ -12,7 +12,7 @@ namespace SharePointHost
     /// <summary>
     /// One request handed to ASP.NET (HttpRuntime.ProcessRequest) in the web application's AppDomain: the request
     /// as it came (verb, path, query, headers, body), seen under the site's URL; the response is kept in memory.
-    /// As in SharePoint, /_layouts/15/ and /_controltemplates/15/ under a web are the same files as at the root:
+    /// As in SharePoint, /_layouts/15/, /_controltemplates/15/ and /_vti_bin/ under a web are the same files as at the root:
     /// ASP.NET is given the path from there on, while the raw URL (from which SPContext finds the web) stays.
     /// </summary>
     public sealed class HostWorkerRequest : SimpleWorkerRequest
@@ -57,7 +57,7 @@ namespace SharePointHost
         {
             int q = pathAndQuery.IndexOf('?');
             string path = Uri.UnescapeDataString(q < 0 ? pathAndQuery : pathAndQuery.Substring(0, q));
-            foreach (string folder in new[] { "/_layouts/15/", "/_controltemplates/15/" })
+            foreach (string folder in new[] { "/_layouts/15/", "/_controltemplates/15/", "/_vti_bin/" })
             {
                 int index = path.IndexOf(folder, StringComparison.OrdinalIgnoreCase);
                 if (index > 0)

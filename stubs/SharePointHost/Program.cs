@@ -89,6 +89,11 @@ namespace SharePointHost
                 {
                     CopyDirectory(sourceTemplate, template);
                 }
+                // SharePoint serves the hive's ISAPI folder (its web services) at /_vti_bin/ of every web.
+                if (Directory.Exists(Path.Combine(source, "ISAPI")))
+                {
+                    CopyDirectory(Path.Combine(source, "ISAPI"), Path.Combine(webRoot, "_vti_bin"));
+                }
                 string sourceBin = Path.Combine(source, "bin");
                 if (Directory.Exists(sourceBin))
                 {

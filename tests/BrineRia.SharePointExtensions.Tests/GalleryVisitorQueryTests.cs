@@ -3,7 +3,10 @@ namespace BrineRia.SharePointExtensions.Tests
     using System;
     using System.Collections.Generic;
     using System.Collections.Specialized;
+    using System.Diagnostics;
     using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Reflection;
     using BrineRia.Common.Tests;
     using BrineRia.SharePointExtensions.Galleries;
@@ -359,6 +362,47 @@ namespace BrineRia.SharePointExtensions.Tests
                 + " activate BrineRia.Gallery Definition=demo.xml GalleryConfiguration=ServerGallery dump");
             Assert.Contains("file /Setups/demo.xml", output);
             Assert.Contains("property fromgallery = server", output);
+        }
+
+        [Fact]
+        public void ARemoteGalleryListsTheItemsThatTheHostsWebServicesGive()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            string folder = Path.Combine(Path.GetTempPath(), "brineria-remote-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "setup.xml"), string.Format(GalleryJob.Setup, "Prep",
+                "<a:DocumentLibrary Url=\"Setups\" Title=\"Setups\"><a:File Name=\"demo.xml\" SourcePath=\"setup.xml\"/></a:DocumentLibrary>"));
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SharePointHost.exe") + "\" --data \""
+                + Path.Combine(folder, "data") + "\" activate BrineRia.Provisioning \"DefinitionPath=" + folder + "/setup.xml\" serve " + port);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process host = Process.Start(start))
+            {
+                try
+                {
+                    string line;
+                    while ((line = host.StandardOutput.ReadLine()) != null && !line.StartsWith("serving"))
+                    {
+                    }
+                    GalleryContext context = GalleryContext.GetContext();
+                    string url = "http://127.0.0.1:" + port + "/";
+                    IGalleryManager manager = GalleryService.Create(context, GalleryConfiguration.Parse("<add type='Remote' url='" + url + "' list='Setups' view='All Documents' titleColumn='FileRef' />"));
+                    GalleryItem item = manager.GetItems(context)[0];
+                    Assert.Equal("demo.xml /Setups/demo.xml " + url + "Setups/demo.xml", item.Key + " " + item.Title + " " + item.Url);
+                    Assert.Equal("~/demo.xml", manager.GetItemByKey(context, "demo.xml", false).Url);
+                    Exception error = Assert.ThrowsAny<Exception>(() => GalleryService.GetItems(context, GalleryConfiguration.Parse("<add type='Remote' url='" + url + "' list='Nothing' />")));
+                    Assert.Equal("SoapException", error.GetType().Name);
+                    Assert.Contains("List does not exist.", error.Message);
+                }
+                finally
+                {
+                    host.Kill();
+                    Directory.Delete(folder, true);
+                }
+            }
         }
 
         [Fact]
