@@ -7,7 +7,6 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
-    using System.Reflection;
     using BrineRia.Common.Tests;
     using BrineRia.SharePointExtensions.Galleries;
     using BrineRia.SharePointExtensions.Provisioning;
@@ -400,6 +399,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 finally
                 {
                     host.Kill();
+                    host.WaitForExit();
                     Directory.Delete(folder, true);
                 }
             }
