@@ -331,6 +331,10 @@ namespace BrineRia.SharePointExtensions.Tests
                 List<string> items = new List<string>();
                 foreach (GalleryItem item in GalleryService.GetItems(context, configuration))
                 {
+                    if (item.Key.EndsWith(".png"))
+                    {
+                        continue; // the pages' images, also embedded in the assembly
+                    }
                     items.Add(item.Key + "=" + item.Title + "@" + item.Url.Replace(root, "$"));
                 }
                 results.Add(string.Join(",", items));
