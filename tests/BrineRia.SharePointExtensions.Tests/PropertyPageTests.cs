@@ -1,5 +1,7 @@
 namespace BrineRia.SharePointExtensions.Tests
 {
+    using System;
+    using System.IO;
     using Xunit;
 
     /// <summary>
@@ -8,6 +10,36 @@ namespace BrineRia.SharePointExtensions.Tests
     public class PropertyPageTests
     {
         private const string Layouts = "http://localhost/_layouts/15/BrineRia/";
+        private const string ScriptFeature = "?Scope=Site&ID=43c8c480-a708-4247-b442-0e74199a6f85";
+        private const string Register = "<%@ Register TagPrefix=\"SharePoint\" Namespace=\"Microsoft.SharePoint.WebControls\" Assembly=\"Microsoft.SharePoint\" %>"
+            + "<%@ Register TagPrefix=\"brx\" Namespace=\"BrineRia.SharePointExtensions.WebControls\" Assembly=\"BrineRia.SharePointExtensions\" %>"
+            + "<%@ Register TagPrefix=\"prop\" Namespace=\"BrineRia.SharePointExtensions.PropertyAdmin\" Assembly=\"BrineRia.SharePointExtensions\" %>";
+
+        /// <summary>
+        /// Runs the host with a hive of its own that holds the files (path under TEMPLATE/LAYOUTS, content).
+        /// </summary>
+        private static string HostWithLayouts(string[] files, params string[] commands)
+        {
+            string hive = Path.Combine(Path.GetTempPath(), "brineria-hive-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                for (int i = 0; i < files.Length; i += 2)
+                {
+                    string path = Path.Combine(hive, "TEMPLATE", "LAYOUTS", files[i]);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllText(path, files[i + 1]);
+                }
+                string[] arguments = new string[commands.Length + 2];
+                arguments[0] = "--hive";
+                arguments[1] = hive;
+                commands.CopyTo(arguments, 2);
+                return PageTests.Host(arguments);
+            }
+            finally
+            {
+                Directory.Delete(hive, true);
+            }
+        }
 
         [Fact]
         public void WebPropertyPageSavesThePropertiesEncryptedWhereMappedAndLoadsThemBack()
@@ -20,6 +52,23 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("property brineria.servicekey = farm:", output);
             Assert.DoesNotContain("servicekey = k3y", output);
             Assert.Contains("value=\"k3y\" name=\"TxtServiceKey\"", output);
+        }
+    
+        [Fact]
+        public void ScriptExtensionsSettingsAreSavedAndThePageEmitsTheScriptsAndACacheSafeCssLink()
+        {
+            string page = "<%@ Page Language=\"C#\" %>" + Register + "<html><head runat=\"server\"><title>t</title>"
+                + "<SharePoint:DelegateControl runat=\"server\" ControlId=\"AdditionalPageHead\" AllowMultipleControls=\"true\" />"
+                + "<brx:SafeCssLink runat=\"server\" Link=\"~sitelayouts/t/site.css\" /></head><body><form runat=\"server\">"
+                + "<brx:ScriptExtensionsRegistration runat=\"server\" Module=\"forms\" Version=\"2.1\" After=\"jquery\" /></form></body></html>";
+            string output = HostWithLayouts(new[] { "t/scripts.aspx", page, "t/site.css", "body {}" },
+                "activate", "BrineRia Script Extensions",
+                "post", Layouts + "ScriptExtensionsSettingsPage.aspx" + ScriptFeature, "TxtSettings=jquery#1.9;forms#2.0-3.0", "Save=Save",
+                "get", "http://localhost/_layouts/15/t/scripts.aspx", "dump");
+            Assert.Contains("property BrineRia.Scripts = jquery#1.9;forms#2.0-3.0", output);
+            Assert.Contains("href=\"/_layouts/15/t/site.css?rev=", output);
+            int jquery = output.IndexOf("<script src=\"/_layouts/15/jquery-1.9.js\"", StringComparison.Ordinal);
+            Assert.True(jquery > 0 && output.IndexOf("<script src=\"/_layouts/15/forms-3.0.js\"", StringComparison.Ordinal) > jquery);
         }
     }
 }

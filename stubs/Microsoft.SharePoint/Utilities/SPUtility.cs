@@ -127,7 +127,13 @@ namespace Microsoft.SharePoint.Utilities
         public static string MakeBrowserCacheSafeLayoutsUrl(string name, bool isImage)
         {
             string path = (name ?? "").TrimStart('/');
-            return isImage ? "/_layouts/15/images/" + path : "/_layouts/15/" + path;
+            string url = isImage ? "/_layouts/15/images/" + path : "/_layouts/15/" + path;
+            // As SharePoint does, the URL carries a hash of the file, so that a changed file is fetched anew.
+            string file = GetGenericSetupPath(Path.Combine("TEMPLATE", isImage ? "IMAGES" : "LAYOUTS", path));
+            using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return url + "?rev=" + HttpUtility.UrlEncode(Convert.ToBase64String(md5.ComputeHash(File.ReadAllBytes(file))));
+            }
         }
 
         /// <summary>
