@@ -16,16 +16,16 @@ namespace BrineRia.SharePointExtensions.Tests
             + "<%@ Register TagPrefix=\"prop\" Namespace=\"BrineRia.SharePointExtensions.PropertyAdmin\" Assembly=\"BrineRia.SharePointExtensions\" %>";
 
         /// <summary>
-        /// Runs the host with a hive of its own that holds the files (path under TEMPLATE/LAYOUTS, content).
+        /// Runs the host with a hive of its own that holds the files (path under TEMPLATE, content).
         /// </summary>
-        private static string HostWithLayouts(string[] files, params string[] commands)
+        private static string HostWithFiles(string[] files, params string[] commands)
         {
             string hive = Path.Combine(Path.GetTempPath(), "brineria-hive-" + Guid.NewGuid().ToString("N"));
             try
             {
                 for (int i = 0; i < files.Length; i += 2)
                 {
-                    string path = Path.Combine(hive, "TEMPLATE", "LAYOUTS", files[i]);
+                    string path = Path.Combine(hive, "TEMPLATE", files[i]);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllText(path, files[i + 1]);
                 }
@@ -61,7 +61,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<SharePoint:DelegateControl runat=\"server\" ControlId=\"AdditionalPageHead\" AllowMultipleControls=\"true\" />"
                 + "<brx:SafeCssLink runat=\"server\" Link=\"~sitelayouts/t/site.css\" /></head><body><form runat=\"server\">"
                 + "<brx:ScriptExtensionsRegistration runat=\"server\" Module=\"forms\" Version=\"2.1\" After=\"jquery\" /></form></body></html>";
-            string output = HostWithLayouts(new[] { "t/scripts.aspx", page, "t/site.css", "body {}" },
+            string output = HostWithFiles(new[] { "LAYOUTS/t/scripts.aspx", page, "LAYOUTS/t/site.css", "body {}" },
                 "activate", "BrineRia Script Extensions",
                 "post", Layouts + "ScriptExtensionsSettingsPage.aspx" + ScriptFeature, "TxtSettings=jquery#1.9;forms#2.0-3.0", "Save=Save",
                 "get", "http://localhost/_layouts/15/t/scripts.aspx", "dump");
@@ -69,6 +69,21 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("href=\"/_layouts/15/t/site.css?rev=", output);
             int jquery = output.IndexOf("<script src=\"/_layouts/15/jquery-1.9.js\"", StringComparison.Ordinal);
             Assert.True(jquery > 0 && output.IndexOf("<script src=\"/_layouts/15/forms-3.0.js\"", StringComparison.Ordinal) > jquery);
+        }
+    
+        [Fact]
+        public void GallerySettingsPagesAddEditAndDeleteEntriesAndWriteThemWhereTheReadersLook()
+        {
+            string reader = "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"BrineRia.SharePointExtensions.Galleries\" %><html><body><% foreach (GalleryConfiguration g in "
+                + "GalleryService.GetAllConfigurations(\"BrineRia.Provisioning/Galleries\")) { %>[<%= g.Name %>|<%= g.Title %>|<%= g.GalleryType %>]<% } %></body></html>";
+            string output = HostWithFiles(new[] { "LAYOUTS/t/galleries.aspx", reader },
+                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox=/tmp", "buttonOk=OK",
+                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Other", "typeTextBox=Server", "buttonOk=OK",
+                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Edit&gallery=Other", "titleTextBox=Other setups", "buttonOk=OK",
+                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Delete&gallery=Setup", "buttonOk=Delete",
+                "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave",
+                "get", "http://localhost/_layouts/15/t/galleries.aspx");
+            Assert.Contains("<html><body>[Other|Other setups|Server]</body></html>", output);
         }
     }
 }

@@ -54,8 +54,31 @@ namespace Microsoft.SharePoint.Administration
                     Apply(document, modification);
                 }
                 m_applied[webApplication.Id] = current;
-                document.Save(file);
+                if (System.Web.Hosting.HostingEnvironment.IsHosted)
+                {
+                    SaveInApplication(document, file);
+                }
+                else
+                {
+                    document.Save(file);
+                }
             }
+        }
+
+        /// <summary>
+        /// The farm lives in the web application's AppDomain, which Mono's System.Web restarts when web.config changes
+        /// (SharePoint's farm outlives that): the restart is held off, as for a save through the configuration API,
+        /// and the cached configuration is dropped, so that the application reads the new file.
+        /// </summary>
+        private static void SaveInApplication(XmlDocument document, string file)
+        {
+            const System.Reflection.BindingFlags Internal = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            Type manager = typeof(System.Web.Configuration.WebConfigurationManager);
+            manager.GetMethod("SuppressAppReload", Internal).Invoke(null, new object[] { true });
+            document.Save(file);
+            ((System.Collections.Hashtable)manager.GetField("configurations", Internal).GetValue(null)).Clear();
+            object sections = manager.GetField("sectionCache", Internal).GetValue(null);
+            sections.GetType().GetMethod("Clear").Invoke(sections, null);
         }
 
         private static void Apply(XmlDocument document, SPWebConfigModification modification)
@@ -73,7 +96,16 @@ namespace Microsoft.SharePoint.Administration
                 case SPWebConfigModification.SPWebConfigModificationType.EnsureSection:
                     if (parent.SelectSingleNode(modification.Name) == null)
                     {
-                        parent.AppendChild(document.CreateElement(modification.Name));
+                        // .NET reads configSections only as the first element of the configuration.
+                        XmlElement section = document.CreateElement(modification.Name);
+                        if (modification.Name == "configSections")
+                        {
+                            parent.PrependChild(section);
+                        }
+                        else
+                        {
+                            parent.AppendChild(section);
+                        }
                     }
                     break;
                 default:

@@ -104,7 +104,7 @@ namespace BrineRia.SharePointExtensions.Galleries
                         webappid = new Guid(value);
                     }
 
-                    m_app = SPWebService.AdministrationService.WebApplications[webappid];
+                    m_app = SPWebService.ContentService.WebApplications[webappid];
                 }
                 catch (Exception ex)
                 {

@@ -67,14 +67,14 @@ namespace BrineRia.SharePointExtensions.Galleries
                 builder.AppendLine(@"<add path=""/configuration"" name=""configSections"" modtype=""EnsureSection"" />");
 
                 // Add sectiongroup
-                builder.AppendLine(@"<add path=""/configuration/configSections"" name=""sectionGroup[@name='BrineRia.GallerySettings']"">");
-                builder.AppendLine(@"<sectionGroup name=""BrineRia.GallerySettings""></sectionGroup>");
+                builder.AppendLine(@"<add path=""/configuration/configSections"" name=""sectionGroup[@name='BrineRia.Provisioning']"">");
+                builder.AppendLine(@"<sectionGroup name=""BrineRia.Provisioning""></sectionGroup>");
                 builder.AppendLine(@"</add>");
 
-                builder.AppendFormat(@"<add path=""/configuration/configSections/sectionGroup[@name='BrineRia.GallerySettings']"" name=""section[@name='Galleries']""><section name=""Galleries"" type=""{0}"" /></add>", typeof(GalleryContext).AssemblyQualifiedName);
+                builder.AppendFormat(@"<add path=""/configuration/configSections/sectionGroup[@name='BrineRia.Provisioning']"" name=""section[@name='Galleries']""><section name=""Galleries"" type=""{0}"" /></add>", typeof(GalleryConfigurationSection).AssemblyQualifiedName);
 
-                builder.AppendLine(@"<add path=""/configuration"" name=""BrineRia.GallerySettings"">");
-                builder.AppendLine(@"<BrineRia.GallerySettings>");
+                builder.AppendLine(@"<add path=""/configuration"" name=""BrineRia.Provisioning"">");
+                builder.AppendLine(@"<BrineRia.Provisioning>");
                 builder.AppendLine("<Galleries>");
 
                 foreach (GalleryConfigurationContainer config in GalleryConfigurations)
@@ -89,7 +89,7 @@ namespace BrineRia.SharePointExtensions.Galleries
                 }
 
                 builder.AppendLine("</Galleries>");
-                builder.AppendLine("</BrineRia.GallerySettings>");
+                builder.AppendLine("</BrineRia.Provisioning>");
                 builder.AppendLine("</add>");
 
                 builder.AppendLine(@"</actions>");
