@@ -353,7 +353,15 @@ namespace Microsoft.SharePoint
 
         public Hashtable AllProperties
         {
-            get { return m_allProperties; }
+            get
+            {
+                // As in SharePoint, what is kept through Properties (keys lower-cased) is among all the properties.
+                foreach (System.Collections.DictionaryEntry property in m_properties)
+                {
+                    m_allProperties[property.Key] = property.Value;
+                }
+                return m_allProperties;
+            }
         }
 
         public void SetProperty(object key, object value)

@@ -2,6 +2,7 @@ namespace BrineRia.SharePointExtensions.Tests
 {
     using System;
     using System.IO;
+    using System.Linq;
     using Xunit;
 
     /// <summary>
@@ -16,7 +17,8 @@ namespace BrineRia.SharePointExtensions.Tests
             + "<%@ Register TagPrefix=\"prop\" Namespace=\"BrineRia.SharePointExtensions.PropertyAdmin\" Assembly=\"BrineRia.SharePointExtensions\" %>";
 
         /// <summary>
-        /// Runs the host with a hive of its own that holds the files (path under TEMPLATE, content).
+        /// Runs the host with a hive of its own that holds the files (path in the hive, content); "{hive}" in a
+        /// command stands for the hive's folder.
         /// </summary>
         private static string HostWithFiles(string[] files, params string[] commands)
         {
@@ -25,14 +27,17 @@ namespace BrineRia.SharePointExtensions.Tests
             {
                 for (int i = 0; i < files.Length; i += 2)
                 {
-                    string path = Path.Combine(hive, "TEMPLATE", files[i]);
+                    string path = Path.Combine(hive, files[i]);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllText(path, files[i + 1]);
                 }
                 string[] arguments = new string[commands.Length + 2];
                 arguments[0] = "--hive";
                 arguments[1] = hive;
-                commands.CopyTo(arguments, 2);
+                for (int i = 0; i < commands.Length; i++)
+                {
+                    arguments[i + 2] = commands[i].Replace("{hive}", hive);
+                }
                 return PageTests.Host(arguments);
             }
             finally
@@ -61,7 +66,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<SharePoint:DelegateControl runat=\"server\" ControlId=\"AdditionalPageHead\" AllowMultipleControls=\"true\" />"
                 + "<brx:SafeCssLink runat=\"server\" Link=\"~sitelayouts/t/site.css\" /></head><body><form runat=\"server\">"
                 + "<brx:ScriptExtensionsRegistration runat=\"server\" Module=\"forms\" Version=\"2.1\" After=\"jquery\" /></form></body></html>";
-            string output = HostWithFiles(new[] { "LAYOUTS/t/scripts.aspx", page, "LAYOUTS/t/site.css", "body {}" },
+            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/scripts.aspx", page, "TEMPLATE/LAYOUTS/t/site.css", "body {}" },
                 "activate", "BrineRia Script Extensions",
                 "post", Layouts + "ScriptExtensionsSettingsPage.aspx" + ScriptFeature, "TxtSettings=jquery#1.9;forms#2.0-3.0", "Save=Save",
                 "get", "http://localhost/_layouts/15/t/scripts.aspx", "dump");
@@ -76,7 +81,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string reader = "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"BrineRia.SharePointExtensions.Galleries\" %><html><body><% foreach (GalleryConfiguration g in "
                 + "GalleryService.GetAllConfigurations(\"BrineRia.Provisioning/Galleries\")) { %>[<%= g.Name %>|<%= g.Title %>|<%= g.GalleryType %>]<% } %></body></html>";
-            string output = HostWithFiles(new[] { "LAYOUTS/t/galleries.aspx", reader },
+            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/galleries.aspx", reader },
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox=/tmp", "buttonOk=OK",
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Other", "typeTextBox=Server", "buttonOk=OK",
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Edit&gallery=Other", "titleTextBox=Other setups", "buttonOk=OK",
@@ -84,6 +89,47 @@ namespace BrineRia.SharePointExtensions.Tests
                 "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave",
                 "get", "http://localhost/_layouts/15/t/galleries.aspx");
             Assert.Contains("<html><body>[Other|Other setups|Server]</body></html>", output);
+        }
+    
+        [Fact]
+        public void NewSitePanelRunsTheChosenDefinitionOnTheNewWeb()
+        {
+            string definition = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Demo\" version=\"1.0\">"
+                + "<Actions><a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\" /></Actions></Setup>";
+            string output = HostWithFiles(new[] { "definitions/Demo/setup.xml", definition },
+                "activate", "BrineRia New Site",
+                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox={hive}/definitions", "buttonOk=OK",
+                "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave",
+                "post", "http://localhost/_layouts/15/newsbweb.aspx", "TxtTitle=Team", "TxtName=team", "TxtDepartment=Sales", "LstTemplate=Demo", "BtnCreate=Create",
+                "dump");
+            Assert.Contains("HTTP 302 Location: http://localhost/team", output);
+            string web = output.Substring(output.IndexOf("web /team \"Team\"", StringComparison.Ordinal));
+            Assert.Contains("property department = Sales", web);
+            Assert.Contains("property bbprovisioning.demo = 1.0", web);
+            Assert.Contains("list \"Projects\" GenericList", web);
+        }
+    
+        [Fact]
+        public void TrimmedControlsShowTheirChildrenByPermissionAndByProperty()
+        {
+            string page = "<%@ Page Language=\"C#\" %>" + Register + "<html><body><form runat=\"server\">"
+                + "<prop:SecurityTrimmedControl runat=\"server\" Permissions=\"ManageWeb\">[manage]</prop:SecurityTrimmedControl>"
+                + "<prop:SecurityTrimmedControl runat=\"server\" PermissionsString=\"ManageWeb,ManageLists\" HideIfPermissions=\"true\">[reader]</prop:SecurityTrimmedControl>"
+                + "<prop:PropertyTrimmedControl runat=\"server\" PropertyName=\"department\" PropertyScope=\"Web\" PropertyValue=\"Sales\">[sales]</prop:PropertyTrimmedControl>"
+                + "<prop:PropertyTrimmedControl runat=\"server\" PropertyName=\"department\" PropertyScope=\"Web\" HideOnMatch=\"true\">[none]</prop:PropertyTrimmedControl>"
+                + "</form></body></html>";
+            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/trimmed.aspx", page },
+                "get", "http://localhost/_layouts/15/t/trimmed.aspx",
+                "post", Layouts + "WebPropertyPage.aspx", "TxtDepartment=Sales", "Save=Save",
+                "get", "http://localhost/_layouts/15/t/trimmed.aspx");
+            int saved = output.IndexOf("HTTP 302", StringComparison.Ordinal);
+            Assert.Equal("[manage][none]", Shown(output.Substring(0, saved)));
+            Assert.Equal("[manage][sales]", Shown(output.Substring(saved)));
+        }
+
+        private static string Shown(string html)
+        {
+            return string.Concat(System.Text.RegularExpressions.Regex.Matches(html, @"<span>(\[\w+\])</span>").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
         }
     }
 }
