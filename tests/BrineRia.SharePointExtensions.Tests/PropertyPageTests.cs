@@ -17,6 +17,15 @@ namespace BrineRia.SharePointExtensions.Tests
             + "<%@ Register TagPrefix=\"prop\" Namespace=\"BrineRia.SharePointExtensions.PropertyAdmin\" Assembly=\"BrineRia.SharePointExtensions\" %>";
 
         /// <summary>
+        /// Commands that add the gallery "Setup" of the definitions in the hive's folder "definitions" and write it to web.config.
+        /// </summary>
+        private static readonly string[] AddSetupGallery =
+        {
+            "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox={hive}/definitions", "buttonOk=OK",
+            "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave"
+        };
+
+        /// <summary>
         /// Runs the host with a hive of its own that holds the files (path in the hive, content); "{hive}" in a
         /// command stands for the hive's folder.
         /// </summary>
@@ -96,12 +105,10 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string definition = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Demo\" version=\"1.0\">"
                 + "<Actions><a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\" /></Actions></Setup>";
-            string output = HostWithFiles(new[] { "definitions/Demo/setup.xml", definition },
+            string output = HostWithFiles(new[] { "definitions/Demo/setup.xml", definition }, AddSetupGallery.Concat(new[] {
                 "activate", "BrineRia New Site",
-                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox={hive}/definitions", "buttonOk=OK",
-                "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave",
                 "post", "http://localhost/_layouts/15/newsbweb.aspx", "TxtTitle=Team", "TxtName=team", "TxtDepartment=Sales", "LstTemplate=Demo", "BtnCreate=Create",
-                "dump");
+                "dump" }).ToArray());
             Assert.Contains("HTTP 302 Location: http://localhost/team", output);
             string web = output.Substring(output.IndexOf("web /team \"Team\"", StringComparison.Ordinal));
             Assert.Contains("property department = Sales", web);
@@ -127,9 +134,30 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Equal("[manage][sales]", Shown(output.Substring(saved)));
         }
 
+        [Fact]
+        public void GalleryToolpartOffersTheGalleriesAndHandsTheChoiceToTheWebPart()
+        {
+            string page = "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"BrineRia.SharePointExtensions.Galleries\" %><%@ Import Namespace=\"Microsoft.SharePoint.WebPartPages\" %>"
+                + "<%@ Register TagPrefix=\"wp\" Namespace=\"Microsoft.SharePoint.WebPartPages\" Assembly=\"Microsoft.SharePoint\" %><script runat=\"server\">"
+                + "public class GalleryPart : Microsoft.SharePoint.WebPartPages.WebPart, IGalleryToolPart {"
+                + "  public string Gallery = \"\";"
+                + "  public GalleryToolPartConfiguration GetGalleryToolPartConfig() { GalleryToolPartConfiguration c = new GalleryToolPartConfiguration(\"BrineRia.Provisioning/Galleries\"); c.Gallery = Gallery; return c; }"
+                + "  public void SetGalleryToolPartConfig(GalleryToolPartConfiguration conf) { Gallery = conf.Gallery; }"
+                + "  public override ToolPart[] GetToolParts() { return new ToolPart[] { new GalleryToolpart() }; }"
+                + "  protected override void RenderContents(HtmlTextWriter writer) { writer.Write(\"[gallery:\" + Gallery + \"]\"); } }"
+                + "protected override void OnInit(EventArgs e) { GalleryPart part = new GalleryPart(); Holder.Controls.Add(part); Pane.SelectedWebPart = part; base.OnInit(e); }"
+                + "</script><html><body><form runat=\"server\"><asp:PlaceHolder ID=\"Holder\" runat=\"server\" /><wp:ToolPane ID=\"Pane\" runat=\"server\" /></form></body></html>";
+            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/toolpane.aspx", page, "definitions/Demo/setup.xml", "<Setup />" }, AddSetupGallery.Concat(new[] {
+                "post", "http://localhost/_layouts/15/t/toolpane.aspx", "galleryList=Setup", "OK=OK" }).ToArray());
+            Assert.Contains("<option value=\"\">Site</option>", output);
+            Assert.Contains("<option selected=\"selected\" value=\"Setup\">Setup</option>", output);
+            Assert.Contains("[gallery:Setup]", output);
+        }
+
         private static string Shown(string html)
         {
             return string.Concat(System.Text.RegularExpressions.Regex.Matches(html, @"<span>(\[\w+\])</span>").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
         }
+    
     }
 }
