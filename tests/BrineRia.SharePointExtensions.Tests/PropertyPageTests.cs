@@ -1,7 +1,6 @@
 namespace BrineRia.SharePointExtensions.Tests
 {
     using System;
-    using System.IO;
     using System.Linq;
     using Xunit;
 
@@ -21,44 +20,14 @@ namespace BrineRia.SharePointExtensions.Tests
         /// </summary>
         private static readonly string[] AddSetupGallery =
         {
-            "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox={hive}/definitions", "buttonOk=OK",
+            "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox=$HIVE/definitions", "buttonOk=OK",
             "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave"
         };
-
-        /// <summary>
-        /// Runs the host with a hive of its own that holds the files (path in the hive, content); "{hive}" in a
-        /// command stands for the hive's folder.
-        /// </summary>
-        private static string HostWithFiles(string[] files, params string[] commands)
-        {
-            string hive = Path.Combine(Path.GetTempPath(), "brineria-hive-" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                for (int i = 0; i < files.Length; i += 2)
-                {
-                    string path = Path.Combine(hive, files[i]);
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.WriteAllText(path, files[i + 1]);
-                }
-                string[] arguments = new string[commands.Length + 2];
-                arguments[0] = "--hive";
-                arguments[1] = hive;
-                for (int i = 0; i < commands.Length; i++)
-                {
-                    arguments[i + 2] = commands[i].Replace("{hive}", hive);
-                }
-                return PageTests.Host(arguments);
-            }
-            finally
-            {
-                Directory.Delete(hive, true);
-            }
-        }
 
         [Fact]
         public void WebPropertyPageSavesThePropertiesEncryptedWhereMappedAndLoadsThemBack()
         {
-            string output = PageTests.Host(
+            string output = PageTests.Host(new string[0],
                 "post", Layouts + "WebPropertyPage.aspx", "TxtDepartment=Sales", "TxtServiceKey=k3y", "Save=Save",
                 "get", Layouts + "WebPropertyPage.aspx", "dump");
             Assert.Contains("HTTP 302", output);
@@ -75,7 +44,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<SharePoint:DelegateControl runat=\"server\" ControlId=\"AdditionalPageHead\" AllowMultipleControls=\"true\" />"
                 + "<brx:SafeCssLink runat=\"server\" Link=\"~sitelayouts/t/site.css\" /></head><body><form runat=\"server\">"
                 + "<brx:ScriptExtensionsRegistration runat=\"server\" Module=\"forms\" Version=\"2.1\" After=\"jquery\" /></form></body></html>";
-            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/scripts.aspx", page, "TEMPLATE/LAYOUTS/t/site.css", "body {}" },
+            string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/scripts.aspx", page, "TEMPLATE/LAYOUTS/t/site.css", "body {}" },
                 "activate", "BrineRia Script Extensions",
                 "post", Layouts + "ScriptExtensionsSettingsPage.aspx" + ScriptFeature, "TxtSettings=jquery#1.9;forms#2.0-3.0", "Save=Save",
                 "get", "http://localhost/_layouts/15/t/scripts.aspx", "dump");
@@ -90,7 +59,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string reader = "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"BrineRia.SharePointExtensions.Galleries\" %><html><body><% foreach (GalleryConfiguration g in "
                 + "GalleryService.GetAllConfigurations(\"BrineRia.Provisioning/Galleries\")) { %>[<%= g.Name %>|<%= g.Title %>|<%= g.GalleryType %>]<% } %></body></html>";
-            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/galleries.aspx", reader },
+            string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/galleries.aspx", reader },
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox=/tmp", "buttonOk=OK",
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Other", "typeTextBox=Server", "buttonOk=OK",
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Edit&gallery=Other", "titleTextBox=Other setups", "buttonOk=OK",
@@ -105,7 +74,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string definition = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Demo\" version=\"1.0\">"
                 + "<Actions><a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\" /></Actions></Setup>";
-            string output = HostWithFiles(new[] { "definitions/Demo/setup.xml", definition }, AddSetupGallery.Concat(new[] {
+            string output = PageTests.Host(new[] { "definitions/Demo/setup.xml", definition }, AddSetupGallery.Concat(new[] {
                 "activate", "BrineRia New Site",
                 "post", "http://localhost/_layouts/15/newsbweb.aspx", "TxtTitle=Team", "TxtName=team", "TxtDepartment=Sales", "LstTemplate=Demo", "BtnCreate=Create",
                 "dump" }).ToArray());
@@ -125,7 +94,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<prop:PropertyTrimmedControl runat=\"server\" PropertyName=\"department\" PropertyScope=\"Web\" PropertyValue=\"Sales\">[sales]</prop:PropertyTrimmedControl>"
                 + "<prop:PropertyTrimmedControl runat=\"server\" PropertyName=\"department\" PropertyScope=\"Web\" HideOnMatch=\"true\">[none]</prop:PropertyTrimmedControl>"
                 + "</form></body></html>";
-            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/trimmed.aspx", page },
+            string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/trimmed.aspx", page },
                 "get", "http://localhost/_layouts/15/t/trimmed.aspx",
                 "post", Layouts + "WebPropertyPage.aspx", "TxtDepartment=Sales", "Save=Save",
                 "get", "http://localhost/_layouts/15/t/trimmed.aspx");
@@ -147,7 +116,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "  protected override void RenderContents(HtmlTextWriter writer) { writer.Write(\"[gallery:\" + Gallery + \"]\"); } }"
                 + "protected override void OnInit(EventArgs e) { GalleryPart part = new GalleryPart(); Holder.Controls.Add(part); Pane.SelectedWebPart = part; base.OnInit(e); }"
                 + "</script><html><body><form runat=\"server\"><asp:PlaceHolder ID=\"Holder\" runat=\"server\" /><wp:ToolPane ID=\"Pane\" runat=\"server\" /></form></body></html>";
-            string output = HostWithFiles(new[] { "TEMPLATE/LAYOUTS/t/toolpane.aspx", page, "definitions/Demo/setup.xml", "<Setup />" }, AddSetupGallery.Concat(new[] {
+            string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/toolpane.aspx", page, "definitions/Demo/setup.xml", "<Setup />" }, AddSetupGallery.Concat(new[] {
                 "post", "http://localhost/_layouts/15/t/toolpane.aspx", "galleryList=Setup", "OK=OK" }).ToArray());
             Assert.Contains("<option value=\"\">Site</option>", output);
             Assert.Contains("<option selected=\"selected\" value=\"Setup\">Setup</option>", output);
