@@ -331,9 +331,9 @@ namespace BrineRia.SharePointExtensions.Tests
                 List<string> items = new List<string>();
                 foreach (GalleryItem item in GalleryService.GetItems(context, configuration))
                 {
-                    if (item.Key.EndsWith(".png"))
+                    if (item.Key.StartsWith("BrineRia.SharePointExtensions.") && !item.Key.EndsWith("GalleryManager.resources"))
                     {
-                        continue; // the pages' images, also embedded in the assembly
+                        continue; // the assembly's other embedded resources (images, strings of the pages)
                     }
                     items.Add(item.Key + "=" + item.Title + "@" + item.Url.Replace(root, "$"));
                 }
