@@ -15,16 +15,17 @@ namespace BrineRia.Common.Tests
     /// <summary>
     /// Runs a job in an application domain of its own, whose configuration file the test writes,
     /// as an application with that app.config would; returns what the job returns, then each
-    /// *.log file of the job's folder as "name:content", in name order.
+    /// *.log file of the job's folder as "name:content", in name order. <c>sections</c> (configSections first, then
+    /// the sections) goes at the head of the configuration.
     /// </summary>
     public static class ConfiguredDomain
     {
-        public static string Run<TJob>(string appSettings, string switches, string listeners, string argument) where TJob : MarshalByRefObject, IDomainJob
+        public static string Run<TJob>(string appSettings, string switches, string listeners, string argument, string sections = "") where TJob : MarshalByRefObject, IDomainJob
         {
             string dir = Path.Combine(Path.GetTempPath(), "brineria-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string config = Path.Combine(dir, "app.config");
-            File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings>" + appSettings.Replace("$DIR", dir)
+            File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration>" + sections.Replace("$DIR", dir) + "<appSettings>" + appSettings.Replace("$DIR", dir)
                 + "</appSettings><system.diagnostics><switches>" + switches
                 + "</switches><trace autoflush=\"true\"><listeners><clear/>" + listeners.Replace("$DIR", dir)
                 + "</listeners></trace></system.diagnostics></configuration>");

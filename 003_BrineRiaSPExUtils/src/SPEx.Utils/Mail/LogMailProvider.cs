@@ -151,6 +151,16 @@ namespace BrineRia.SharePointExtensions.Mail
         {
             Assembly assembly = typeof(SmtpClient).Assembly;
             Type _mailWriterType = assembly.GetType("System.Net.Mail.MailWriter");
+            if (_mailWriterType == null)
+            {
+                // Mono has no MailWriter: its SmtpClient writes the message into a pickup folder, from where it is moved to fileName
+                string folder = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName));
+                Directory.CreateDirectory(folder);
+                new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = folder }.Send(message);
+                File.Move(Directory.GetFiles(folder)[0], fileName);
+                Directory.Delete(folder);
+                return;
+            }
             //两个参数分别是目标文件和创建模式
             using (FileStream _fileStream = new FileStream(fileName, FileMode.Create))
             {

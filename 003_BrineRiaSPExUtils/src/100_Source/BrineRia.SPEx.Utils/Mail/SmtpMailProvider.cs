@@ -338,7 +338,7 @@ namespace BrineRia.SharePointExtensions.Mail
 			}
 			else
 			{
-				client.UseDefaultCredentials = true;
+				client.Credentials = CredentialCache.DefaultNetworkCredentials; // as UseDefaultCredentials = true, which Mono does not support
 			}
 
 			client.EnableSsl = SecureMail;

@@ -1,0 +1,196 @@
+namespace BrineRia.SharePointExtensions.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Reflection;
+    using System.Text;
+    using System.Threading;
+    using BrineRia.Common.Tests;
+    using BrineRia.SharePointExtensions.Mail;
+    using Microsoft.SharePoint;
+    using Xunit;
+
+    /// <summary>
+    /// A small SMTP server on 127.0.0.1 at a free port; keeps each mail it is given (envelope and data).
+    /// </summary>
+    internal sealed class SmtpListener : IDisposable
+    {
+        private readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
+        public readonly List<string> Mails = new List<string>();
+
+        public SmtpListener()
+        {
+            m_listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public int Port
+        {
+            get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; }
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    using (TcpClient client = m_listener.AcceptTcpClient())
+                    using (StreamReader reader = new StreamReader(client.GetStream()))
+                    using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        writer.WriteLine("220 localhost");
+                        StringBuilder mail = new StringBuilder();
+                        string line;
+                        while ((line = reader.ReadLine()) != null && !line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
+                        {
+                            mail.AppendLine(line);
+                            if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
+                            {
+                                writer.WriteLine("354 end with .");
+                                while ((line = reader.ReadLine()) != null && line != ".")
+                                {
+                                    mail.AppendLine(line);
+                                }
+                                lock (Mails)
+                                {
+                                    Mails.Add(mail.ToString());
+                                }
+                                mail.Clear();
+                            }
+                            writer.WriteLine("250 ok");
+                        }
+                        writer.WriteLine("221 bye");
+                    }
+                }
+            }
+            catch (SocketException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        public void Dispose()
+        {
+            m_listener.Stop();
+        }
+    }
+
+    /// <summary>
+    /// Runs the host as its users run it (SharePointHost.Program.Main, with the configuration the test wrote as the web
+    /// application's web.config) and activates the feature MailTest of a hive of the test, whose receiver calls the method
+    /// of <see cref="MailConfigTests"/> named by the argument; what the method returns is written to result.log.
+    /// </summary>
+    public sealed class HostCall : MarshalByRefObject, IDomainJob
+    {
+        public const string FeatureId = "5b9a3c1e-2f4d-4e6a-8b0c-7d1e9f3a5c21";
+
+        public string Run(string dir, string argument)
+        {
+            string feature = Path.Combine(dir, "hive", "TEMPLATE", "FEATURES", "MailTest");
+            Directory.CreateDirectory(Path.Combine(feature, "mails"));
+            File.WriteAllText(Path.Combine(feature, "feature.xml"), "<Feature xmlns=\"http://schemas.microsoft.com/sharepoint/\" Id=\"" + FeatureId
+                + "\" Title=\"Mail test\" Scope=\"Web\" ReceiverAssembly=\"" + typeof(HostCall).Assembly.FullName + "\" ReceiverClass=\"" + typeof(HostCallReceiver).FullName
+                + "\"><Properties><Property Key=\"mails.localize\" Value=\"true\"/>"
+                + "<Property Key=\"mails.note\" Value=\"true\"/><Property Key=\"mails.note.subject\" Value=\"Note for {Name}\"/>"
+                + "<Property Key=\"mails.note.body\" Value=\"Dear {Name:HTML}\"/></Properties></Feature>");
+            File.WriteAllText(Path.Combine(feature, "mails", "welcome.html"), "Subject: Welcome {Name}\nTo: {Address}\n\n<p>Hello {Name}, {{literal}}</p>");
+            File.WriteAllText(Path.Combine(feature, "mails", "welcome.de.html"), "Subject: Willkommen {Name}\n\n<p>Hallo {Name}</p>");
+            SharePointHost.Program.Main(new[] { "--hive", Path.Combine(dir, "hive"), "activate", "MailTest", "Method=" + argument, "Dir=" + dir });
+            return string.Empty;
+        }
+    }
+
+    public sealed class HostCallReceiver : SPFeatureReceiver
+    {
+        public override void FeatureActivated(SPFeatureReceiverProperties properties)
+        {
+            string result;
+            using (SharePointContext context = SharePointContext.CreateContext((SPWeb)properties.Feature.Parent))
+            {
+                SharePointContext.SetContext(context);
+                try
+                {
+                    result = (string)typeof(MailConfigTests).GetMethod(properties.Feature.Properties["Method"].Value).Invoke(null, new object[] { properties.Feature.Properties["Dir"].Value });
+                }
+                catch (TargetInvocationException ex)
+                {
+                    result = ex.InnerException.ToString();
+                }
+            }
+            File.WriteAllText(Path.Combine(properties.Feature.Properties["Dir"].Value, "result.log"), result);
+        }
+    }
+
+    public class MailConfigTests
+    {
+        private const string Providers = "<configSections><sectionGroup name=\"BrineRia.MailService\"><section name=\"Configuration\""
+            + " type=\"BrineRia.SharePointExtensions.Mail.MailServiceConfiguration, BrineRia.SharePointExtensions\"/></sectionGroup></configSections>"
+            + "<BrineRia.MailService><Configuration defaultProvider=\"smtp\"><providers>"
+            + "<add name=\"smtp\" type=\"BrineRia.SharePointExtensions.Mail.SmtpMailProvider, BrineRia.SharePointExtensions\" server=\"127.0.0.1\" from=\"sender@example.com\"/>"
+            + "<add name=\"split\" type=\"BrineRia.SharePointExtensions.Mail.SmtpMailProvider, BrineRia.SharePointExtensions\" server=\"127.0.0.1\" maxrecipient=\"2\"/>"
+            + "<add name=\"sharepoint\" type=\"BrineRia.SharePointExtensions.Mail.SharePointMailProvider, BrineRia.SharePointExtensions\" maxrecipient=\"2\"/>"
+            + "<add name=\"log\" type=\"BrineRia.SharePointExtensions.Mail.LogMailProvider, BrineRia.SharePointExtensions\" savepath=\"$DIR\" from=\"log@example.com\"/>"
+            + "</providers></Configuration></BrineRia.MailService>";
+
+        /// <summary>
+        /// Runs the job method in a domain whose configuration has the mail providers and points System.Net.Mail at the listener.
+        /// </summary>
+        private static string Call(string method, SmtpListener listener)
+        {
+            return ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, method,
+                Providers + "<system.net><mailSettings><smtp><network host=\"127.0.0.1\" port=\"" + listener.Port + "\"/></smtp></mailSettings></system.net>");
+        }
+
+        private static TextMessage Message(string to)
+        {
+            TextMessage message = new TextMessage();
+            message.To.AddEmails(to);
+            message.Subject = "Report";
+            message.Body = "All is well.";
+            return message;
+        }
+
+        private static string Result(MessageResult result)
+        {
+            return result == null ? "sent" : result.IsSent + " " + result.Message;
+        }
+
+        public static string SendThroughEachProvider(string dir)
+        {
+            SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
+            StringBuilder result = new StringBuilder();
+            result.AppendLine("smtp: " + Result(MailService.Send(Message("one@example.com"))));
+            result.AppendLine("sharepoint: " + Result(MailService.Create("sharepoint").Send(Message("two@example.com"))));
+            result.AppendLine("log: " + Result(MailService.Create("log").Send(Message("three@example.com"))));
+            foreach (string file in Directory.GetFiles(dir, "*.eml"))
+            {
+                result.AppendLine(Path.GetFileName(file) + ":" + File.ReadAllText(file));
+            }
+            return result.ToString();
+        }
+
+        [Fact]
+        public void MailServiceSendsThroughTheSmtpSharePointAndLogProviders()
+        {
+            using (SmtpListener listener = new SmtpListener())
+            {
+                string output = Call("SendThroughEachProvider", listener);
+                Assert.Contains("smtp: True", output);
+                Assert.Contains("sharepoint: sent", output);
+                Assert.Contains("log: sent", output);
+                Assert.Matches("mail_[0-9a-f]{32}\\.eml:(.|\\n)*To: three@example.com", output);
+                Assert.Equal(2, listener.Mails.Count);
+                Assert.Contains("RCPT TO:<one@example.com>", listener.Mails[0]);
+                Assert.Contains("From: sender@example.com", listener.Mails[0]);
+                Assert.Contains("RCPT TO:<two@example.com>", listener.Mails[1]);
+                Assert.Contains("From: farm@example.com", listener.Mails[1]);
+            }
+        }
+    }
+}
