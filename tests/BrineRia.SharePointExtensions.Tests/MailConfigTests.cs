@@ -2,12 +2,15 @@ namespace BrineRia.SharePointExtensions.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
+    using System.Linq;
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
     using System.Reflection;
     using System.Text;
     using System.Threading;
+    using BrineRia.Common.Logging;
     using BrineRia.Common.Tests;
     using BrineRia.SharePointExtensions.Mail;
     using Microsoft.SharePoint;
@@ -96,7 +99,8 @@ namespace BrineRia.SharePointExtensions.Tests
             Directory.CreateDirectory(Path.Combine(feature, "mails"));
             File.WriteAllText(Path.Combine(feature, "feature.xml"), "<Feature xmlns=\"http://schemas.microsoft.com/sharepoint/\" Id=\"" + FeatureId
                 + "\" Title=\"Mail test\" Scope=\"Web\" ReceiverAssembly=\"" + typeof(HostCall).Assembly.FullName + "\" ReceiverClass=\"" + typeof(HostCallReceiver).FullName
-                + "\"><Properties><Property Key=\"mails.localize\" Value=\"true\"/>"
+                + "\"><Properties><Property Key=\"mails.localize\" Value=\"true\"/><Property Key=\"mails.customize\" Value=\"true\"/>"
+                + "<Property Key=\"mails.custompath\" Value=\"~sitecollection/{0}.txt\"/>"
                 + "<Property Key=\"mails.note\" Value=\"true\"/><Property Key=\"mails.note.subject\" Value=\"Note for {Name}\"/>"
                 + "<Property Key=\"mails.note.body\" Value=\"Dear {Name:HTML}\"/></Properties></Feature>");
             File.WriteAllText(Path.Combine(feature, "mails", "welcome.html"), "Subject: Welcome {Name}\nTo: {Address}\n\n<p>Hello {Name}, {{literal}}</p>");
@@ -191,6 +195,129 @@ namespace BrineRia.SharePointExtensions.Tests
                 Assert.Contains("RCPT TO:<two@example.com>", listener.Mails[1]);
                 Assert.Contains("From: farm@example.com", listener.Mails[1]);
             }
+        }
+
+        public static string SendLogLines(string dir)
+        {
+            MailLog quiet = new MailLog();
+            quiet.To.AddEmail("admin@example.com");
+            quiet.Threshold = LogLevel.Error;
+            quiet.Warn("only a warning");
+            quiet.Send();
+            MailLog log = new MailLog("{2}: {3}");
+            log.To.AddEmail("admin@example.com");
+            log.Info("below the switch level");
+            log.Warn("disk low");
+            log.Error("job failed", new InvalidOperationException("boom"));
+            log.Send();
+            log.Send();
+            return string.Empty;
+        }
+
+        [Fact]
+        public void MailLogMailsItsBufferedLinesOnceItsThresholdIsReached()
+        {
+            using (SmtpListener listener = new SmtpListener())
+            {
+                Call("SendLogLines", listener);
+                Assert.Single(listener.Mails);
+                Assert.Contains("RCPT TO:<admin@example.com>", listener.Mails[0]);
+                Assert.Contains("Subject: LogReport: Error", listener.Mails[0]);
+                Assert.Contains("WARN: disk low", listener.Mails[0]);
+                Assert.Contains("ERROR: job failed", listener.Mails[0]);
+                Assert.DoesNotContain("below the switch level", listener.Mails[0]);
+            }
+        }
+
+        public static string SplitByRecipientCount(string dir)
+        {
+            SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
+            const string to = "a@example.com,b@example.com;c@example.com,d@example.com,e@example.com";
+            MailService.Create("split").Send(Message(to));
+            MailService.Create("sharepoint").Send(Message(to));
+            return string.Empty;
+        }
+
+        [Fact]
+        public void ProvidersSplitTheRecipientsIntoMailsOfAtMostMaxRecipient()
+        {
+            using (SmtpListener listener = new SmtpListener())
+            {
+                Call("SplitByRecipientCount", listener);
+                Assert.Equal(new[] { "a b", "c d", "e", "a b", "c d", "e" }, listener.Mails.Select(mail => string.Join(" ", mail.Split('\n')
+                    .Where(line => line.StartsWith("RCPT")).Select(line => line.Substring(9, 1)))));
+            }
+        }
+
+        public static string FillTemplates(string dir)
+        {
+            SPWeb web = SharePointContext.GetCurrentWeb();
+            web.Files.Add("reminder.txt", Encoding.UTF8.GetBytes("Subject: Reminder for {Name}\nCc: boss@example.com\n\nDue {Due:yyyy-MM-dd}, {Name}."));
+            MessageTemplateContext context = new MessageTemplateContext(web, new Guid(HostCall.FeatureId));
+            context["Name"] = "Ann <A>";
+            context["Address"] = "ann@example.com";
+            context["Due"] = new DateTime(2026, 12, 24);
+            StringBuilder result = new StringBuilder();
+            foreach (string name in new[] { "welcome", "reminder", "note", "welcome" })
+            {
+                TextMessage message = MessageTemplate.NewTextMessage(context, name);
+                result.AppendLine(name + ": " + message.Subject + " | " + message.To + " | " + message.Cc + " | " + message.IsBodyHtml + " | " + message.Body);
+                context.Culture = new CultureInfo("de-DE");
+            }
+            try
+            {
+                MessageTemplate.NewTextMessage(context, "missing");
+            }
+            catch (MessageTemplateException ex)
+            {
+                result.AppendLine(ex.Message);
+            }
+            return result.ToString();
+        }
+
+        [Fact]
+        public void TemplatesComeFromWebFilesTheFeatureFolderOrFeatureProperties()
+        {
+            string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "FillTemplates");
+            Assert.Contains("welcome: Welcome Ann <A> | ann@example.com |  | True | <p>Hello Ann &lt;A&gt;, {literal}</p>", output);
+            Assert.Contains("reminder: Reminder for Ann <A> |  | boss@example.com | False | Due 2026-12-24, Ann <A>.", output);
+            Assert.Contains("note: Note for Ann <A> |  |  | False | Dear Ann <A>", output);
+            Assert.Contains("welcome: Willkommen Ann <A> |  |  | True | <p>Hallo Ann &lt;A&gt;</p>", output);
+            Assert.Contains("No message template 'missing' found.", output);
+        }
+
+        [Fact]
+        public void AddressListsSplitAtCommasAndSemicolonsAndBadAddressesThrow()
+        {
+            TextMessage message = new TextMessage();
+            message.To.AddEmails("a@example.com; b@example.com,,c@example.com");
+            message.To.AddEmails("d@example.com");
+            Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com", "d@example.com" }, ((ISimpleMessageObject)message).To);
+            Assert.True(message.To.ContainsEmail("B@EXAMPLE.COM"));
+            Assert.False(message.To.AddEmailName(string.Empty, "Nobody"));
+            Assert.Throws<FormatException>(() => message.To.AddEmails("not an address"));
+            Assert.Equal(SenderRequirement.None, message.Requires);
+            message.Cc.AddEmail("e@example.com");
+            message.From = "f@example.com";
+            Assert.Equal(SenderRequirement.From | SenderRequirement.Cc, message.Requires);
+        }
+
+        [Fact]
+        public void PlaceholdersAreFilledFormattedAndEncodedForHtml()
+        {
+            MessageTemplate template = MessageTemplate.Create();
+            template.Subject = "{Name} on {Due:dd.MM.yyyy} {{Name}} {Missing}";
+            template.Body = "<p>{Name}</p> {Name:HTML} {Name:TEXT3}";
+            template.IsBodyHtml = true;
+            template.To = "{Address};x@example.com";
+            MessageTemplateContext context = new MessageTemplateContext((SPWeb)null);
+            context["Name"] = "Bob & <b>Co</b>";
+            context["Due"] = new DateTime(2026, 1, 2);
+            context["Address"] = "bob@example.com";
+            TextMessage message = (TextMessage)template.CreateMessage(context);
+            Assert.Equal("Bob & <b>Co</b> on 02.01.2026 {Name} ", message.Subject);
+            Assert.Equal("<p>Bob &amp; &lt;b&gt;Co&lt;/b&gt;</p> Bob & <b>Co</b> Bob", message.Body);
+            Assert.Equal(new[] { "bob@example.com", "x@example.com" }, ((ISimpleMessageObject)message).To);
         }
     }
 }

@@ -307,7 +307,7 @@ namespace BrineRia.SharePointExtensions.Mail
             {
                 return;
             }
-            if (maxLogLevel < Threshold)
+            if (maxLogLevel > Threshold)
             {
                 return;
             }
