@@ -1,19 +1,28 @@
 namespace BrineRia.SharePointExtensions.Tests
 {
     using System;
+    using System.Collections;
     using System.Collections.Generic;
+    using System.Configuration;
     using System.Globalization;
     using System.Linq;
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
     using System.Reflection;
+    using System.Security;
     using System.Text;
     using System.Threading;
     using BrineRia.Common.Logging;
+    using BrineRia.Common.Security;
     using BrineRia.Common.Tests;
+    using BrineRia.SharePointExtensions.Galleries;
     using BrineRia.SharePointExtensions.Mail;
+    using Microsoft.BusinessData.Infrastructure.SecureStore;
+    using Microsoft.Office.SecureStoreService.Server;
     using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Administration;
+    using Microsoft.Win32;
     using Xunit;
 
     /// <summary>
@@ -318,6 +327,74 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Equal("Bob & <b>Co</b> on 02.01.2026 {Name} ", message.Subject);
             Assert.Equal("<p>Bob &amp; &lt;b&gt;Co&lt;/b&gt;</p> Bob & <b>Co</b> Bob", message.Body);
             Assert.Equal(new[] { "bob@example.com", "x@example.com" }, ((ISimpleMessageObject)message).To);
+        }
+
+        private const string Handlers = "BrineRia.SharePointExtensions.{0}, BrineRia.SharePointExtensions";
+
+        private static string Section(string name, string handler)
+        {
+            return "<section name=\"" + name + "\" type=\"" + string.Format(Handlers, handler) + "\"/>";
+        }
+
+        public static string ReadSections(string dir)
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(dir, "registry"));
+            SPFarm farm = SPFarm.Local;
+            string farmUser = "farm:" + new SymmetricEncryptionHelper().EncryptData(farm.Id.ToString("N"), "farmuser");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BrineRia"))
+            {
+                key.SetValue("Password", farmUser);
+            }
+            farm.Properties["svc.user"] = farmUser;
+            farm.Properties["svc.key"] = SecureConfigurationUtility.Encrypt("k3y", "crypt").Substring(6);
+            farm.Update();
+            SecureString user = new SecureString();
+            SecureString password = new SecureString();
+            Array.ForEach("payroll".ToCharArray(), user.AppendChar);
+            Array.ForEach("pay".ToCharArray(), password.AppendChar);
+            ((SecureStoreProvider)SecureStoreProviderFactory.Create()).SetCredentials("Payroll", new SecureStoreCredentialCollection(new ISecureStoreCredential[]
+                { new SecureStoreCredential(user, SecureStoreCredentialType.UserName), new SecureStoreCredential(password, SecureStoreCredentialType.Password) }));
+            StringBuilder result = new StringBuilder();
+            foreach (string name in new[] { "BrineRia.Access", "BrineRia.AccessProperty", "BrineRia.SecureStore" })
+            {
+                var access = AccessUtility.GetConfiguration(name);
+                NetworkCredential credential = (NetworkCredential)AccessUtility.CreateCredentials(access);
+                result.AppendLine(name + ": " + access + " " + access.Password + " " + access.Type + " " + credential.Domain + "\\" + credential.UserName);
+            }
+            IDictionary properties = (IDictionary)ConfigurationManager.GetSection("BrineRia.Properties");
+            result.AppendLine("properties: " + properties["Endpoint"] + " " + properties["Key"] + " " + properties.Count);
+            SharePointListConfiguration list = (SharePointListConfiguration)ConfigurationManager.GetSection("BrineRia.List");
+            result.AppendLine("list: " + list.ListName + " " + list.AccessCfg + " " + ((SharePointFieldConfiguration)list.FieldNames["Due"]).FieldName + " " + list.ViewNames["all"]);
+            SharePointMappingConfiguration mapping = (SharePointMappingConfiguration)ConfigurationManager.GetSection("BrineRia.Mapping");
+            result.AppendLine("mapping: " + mapping.GetMapping("tasks").ListName + " " + mapping.GetMapping(string.Empty).ListName + " " + string.Join(",", mapping.GetMappingNames()));
+            result.AppendLine("galleries: " + GalleryUtility.GetSection("BrineRia.Galleries").GetGallery(null).Name);
+            return result.ToString();
+        }
+
+        [Fact]
+        public void SectionHandlersReadTheirSectionsAndDecryptTheValues()
+        {
+            string sections = "<configSections>" + Section("BrineRia.Access", "AccessConfigurationHandler")
+                + Section("BrineRia.AccessProperty", "AccessPropertyConfigurationSectionHandler") + Section("BrineRia.SecureStore", "SecureStoreAccessConfigurationSectionHandler")
+                + Section("BrineRia.Properties", "PropertyConfigurationSectionHandler") + Section("BrineRia.List", "SharePointListConfigurationHandler")
+                + Section("BrineRia.Mapping", "SharePointMappingConfigurationHandler") + Section("BrineRia.Galleries", "Galleries.GalleryConfigurationSection") + "</configSections>"
+                + "<BrineRia.Access user=\"" + SecureConfigurationUtility.Encrypt("svc", "crypt") + "\" password=\"registry:SOFTWARE\\BrineRia,Password\" domain=\""
+                + SecureConfigurationUtility.Encrypt("CORP", "dpmachine") + "\" type=\"" + SecureConfigurationUtility.Encrypt("windows", "dpuser") + "\"/>"
+                + "<BrineRia.AccessProperty user=\"svc.user\" password=\"svc.none\" passwordDefault=\"" + SecureConfigurationUtility.Encrypt("pw", "dpuser") + "\"/>"
+                + "<BrineRia.SecureStore application=\"Payroll\"/>"
+                + "<BrineRia.Properties><Property name=\"Endpoint\" property=\"svc.endpoint\" default=\"http://default.example/\"/>"
+                + "<Property name=\"Key\" property=\"svc.key\" encryption=\"crypt\"/><Property name=\"Unset\" property=\"svc.unset\"/></BrineRia.Properties>"
+                + "<BrineRia.List list=\"Tasks\" user=\"BrineRia.Access\"><Field key=\"Due\" name=\"DueDate\"/><View key=\"all\" name=\"All Items\"/></BrineRia.List>"
+                + "<BrineRia.Mapping><list name=\"tasks\" list=\"Tasks\"/><list list=\"Default\"/></BrineRia.Mapping>"
+                + "<BrineRia.Galleries defaultGallery=\"definitions\"><add name=\"other\" type=\"Directory\" url=\"/tmp\"/><add name=\"definitions\" type=\"Directory\" url=\"/tmp\"/></BrineRia.Galleries>";
+            string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "ReadSections", sections);
+            Assert.Contains("BrineRia.Access: CORP\\svc* farmuser windows CORP\\svc", output);
+            Assert.Contains("BrineRia.AccessProperty: farmuser* pw  \\farmuser", output);
+            Assert.Contains("BrineRia.SecureStore: payroll* pay  \\payroll", output);
+            Assert.Contains("properties: http://default.example/ k3y 2", output);
+            Assert.Contains("list: Tasks BrineRia.Access DueDate All Items", output);
+            Assert.Contains("mapping: Tasks Default tasks", output);
+            Assert.Contains("galleries: definitions", output);
         }
     }
 }

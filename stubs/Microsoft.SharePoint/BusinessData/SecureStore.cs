@@ -1,7 +1,6 @@
 // Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
-// (The secure store contracts of Microsoft.BusinessData, which SharePoint's Secure Store Service implements.
-// No Secure Store Service is made here: Microsoft.Office.SecureStoreService cannot be loaded, so callers that
-// load it by reflection find no provider.)
+// (The secure store contracts of Microsoft.BusinessData, which SharePoint's Secure Store Service implements; its
+// stand-in is stubs/Microsoft.Office.SecureStoreService.)
 using System;
 using System.Collections;
 using System.Collections.Generic;
