@@ -3,7 +3,9 @@ namespace BrineRia.SharePointExtensions.Tests
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using System.Collections.Specialized;
     using System.Configuration;
+    using System.Configuration.Provider;
     using System.Globalization;
     using System.Linq;
     using System.IO;
@@ -13,6 +15,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.Security;
     using System.Text;
     using System.Threading;
+    using System.Xml;
     using BrineRia.Common.Logging;
     using BrineRia.Common.Security;
     using BrineRia.Common.Tests;
@@ -395,6 +398,45 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("list: Tasks BrineRia.Access DueDate All Items", output);
             Assert.Contains("mapping: Tasks Default tasks", output);
             Assert.Contains("galleries: definitions", output);
+        }
+
+        private static XmlNode Node(string xml)
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(xml);
+            return document.DocumentElement;
+        }
+
+        [Fact]
+        public void SectionsInheritFromTheirParentAndMalformedOnesEndAsTheHandlersSay()
+        {
+            var parent = (SharePointListConfiguration)new SharePointListConfigurationHandler().Create(null, null, Node("<s list=\"Tasks\" site=\"http://localhost/\" type=\"Key\"/>"));
+            var child = (SharePointListConfiguration)new SharePointListConfigurationHandler().Create(parent, null, Node("<s web=\"hr\"><List key=\"up\" name=\"Companies\"/></s>"));
+            Assert.Equal("Tasks http://localhost/ hr Key Companies", child.ListName + " " + child.SiteUrl + " " + child.WebName + " " + child.ItemType + " " + child.ListReferences["up"]);
+            Assert.Throws<ArgumentException>(() => new SharePointListConfigurationHandler().Create(null, null, Node("<s type=\"Bogus\"/>")));
+            Assert.Null(((SharePointMappingConfiguration)new SharePointMappingConfigurationHandler().Create(null, null, Node("<s uri=\"/nowhere/mapping.xml\"/>"))).GetMappingNames());
+            var access = AccessUtility.GetConfiguration("<a user=\"" + SecureConfigurationUtility.Encrypt("svc", "crypt") + "\" domain=\"CORP\" password=\"plain\"/>");
+            Assert.Equal("CORP\\svc plain", access.FullUser + " " + access.Password);
+            Assert.Contains("Could not parse access configuration", Assert.Throws<ApplicationException>(() => AccessUtility.GetConfiguration("<a user=")).Message);
+            var defaults = (BrineRia.SharePointExtensions.AccessConfiguration)new AccessPropertyConfigurationSectionHandler().Create(null, null,
+                Node("<s encryption=\"false\" user=\"svc.missing\" userDefault=\"crypt:kept\" domainDefault=\"CORP\"/>"));
+            Assert.Equal("CORP\\crypt:kept", defaults.FullUser);
+            Assert.Null(AccessUtility.CreateCredentials(null, false));
+        }
+
+        [Fact]
+        public void UnknownProvidersAndBadProviderSettingsEndAsTheCodeSays()
+        {
+            Assert.Contains("Unable to load MailProvider 'nothing", Assert.Throws<ProviderException>(() => MailService.Create("nothing")).Message);
+            Assert.IsType<LogMailProvider>(MailService.Create(MailService.DefaultLogProviderName));
+            Assert.Throws<ArgumentNullException>(() => MailService.Send(null));
+            SmtpMailProvider provider = new SmtpMailProvider();
+            provider.Initialize("smtp", new NameValueCollection { { "server", "127.0.0.1" }, { "maxrecipient", "many" }, { "bodyformat", "Html" } });
+            Assert.Equal(0, provider.MaxRecipientPerMail);
+            Assert.Equal(MailFormat.Html, provider.BodyFormat);
+            Assert.Throws<ArgumentException>(() => new SmtpMailProvider().Initialize("smtp", new NameValueCollection { { "server", "127.0.0.1" }, { "bodyformat", "Rtf" } }));
+            Assert.Throws<ArgumentNullException>(() => new LogMailProvider().Initialize("log", null));
+            Assert.False(new SharePointMailProvider().SupportsRequirement(SenderRequirement.Attachments));
         }
     }
 }
