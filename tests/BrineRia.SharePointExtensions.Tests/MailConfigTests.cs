@@ -15,6 +15,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.Security;
     using System.Text;
     using System.Threading;
+    using System.Web;
     using System.Xml;
     using BrineRia.Common.Logging;
     using BrineRia.Common.Security;
@@ -437,6 +438,55 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Throws<ArgumentException>(() => new SmtpMailProvider().Initialize("smtp", new NameValueCollection { { "server", "127.0.0.1" }, { "bodyformat", "Rtf" } }));
             Assert.Throws<ArgumentNullException>(() => new LogMailProvider().Initialize("log", null));
             Assert.False(new SharePointMailProvider().SupportsRequirement(SenderRequirement.Attachments));
+        }
+
+        private static string Xslt(string source)
+        {
+            return "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"text\"/>"
+                + "<xsl:template match=\"/report\">" + source + ": <xsl:value-of select=\"line\"/></xsl:template></xsl:stylesheet>";
+        }
+
+        public static string UseUtilities(string dir)
+        {
+            SPWeb web = SharePointContext.GetCurrentWeb();
+            SharePointUtility.CurrentWeb = web;
+            StringBuilder result = new StringBuilder();
+            File.WriteAllText(Path.Combine(dir, "report.xslt"), Xslt("file"));
+            web.Files.Add("report.xslt", Encoding.UTF8.GetBytes(Xslt("web")));
+            XmlDocument report = new XmlDocument();
+            report.LoadXml("<report><line>disk low</line></report>");
+            result.AppendLine(TextMessage.CreateBodyFromXml(report, Path.Combine(dir, "report.xslt")) + " | " + TextMessage.CreateBodyFromXml(report, "wss:/report.xslt"));
+            web.Properties["svc.access"] = "<a user=\"" + SecureConfigurationUtility.Encrypt("websvc", "crypt") + "\" password=\"pw\"/>";
+            web.Properties["department"] = "Sales";
+            web.Properties.Update();
+            HttpContext context = new HttpContext(new HttpRequest("default.aspx", "http://localhost/default.aspx", string.Empty), new HttpResponse(new StringWriter()));
+            HttpContext.Current = context;
+            var access = AccessUtility.GetConfiguration("web:svc.access");
+            web.Properties["svc.access"] = "<a user=\"changed\"/>";
+            web.Properties.Update();
+            result.AppendLine("access: " + access + " " + AccessUtility.GetConfiguration("web:svc.access") + " " + AccessUtility.IsStandardConfiguration("web:svc.access"));
+            HttpContext.Current = null;
+            result.AppendLine("outside a request: " + AccessUtility.GetConfiguration("web:svc.access"));
+            HttpContext.Current = context;
+            SPWeb team = web.Webs.Add("team", "Team", string.Empty, 1033, "STS#0", false, false);
+            SPFarm.Local.Properties["region"] = "north";
+            SPFarm.Local.Update();
+            result.AppendLine("properties: " + PropertyUtility.GetProperty(team, "department", true) + " " + PropertyUtility.GetProperty(team, "department", false) + "|"
+                + PropertyUtility.GetWebApplicationProperty(web.Site.WebApplication, "region", true));
+            result.AppendLine("tokens: " + string.Join(" ", new[] { "[title]", "[site.url]", "[serverurl]", "[page.path]", "department" }
+                .Select(token => PropertyUtility.GetPropertyValue(context, token))));
+            return result.ToString();
+        }
+
+        [Fact]
+        public void UtilitiesTransformReadPropertiesAndCacheConfigurations()
+        {
+            string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "UseUtilities");
+            Assert.Contains("file: disk low | web: disk low", output);
+            Assert.Contains("access: websvc* websvc* False", output);
+            Assert.Contains("outside a request: changed", output);
+            Assert.Contains("properties: Sales |north", output);
+            Assert.Contains("tokens: Team Site http://localhost / /default.aspx Sales", output);
         }
     }
 }
