@@ -158,10 +158,10 @@ namespace BrineRia.SharePointExtensions.Tests
         /// <summary>
         /// Runs the job method in a domain whose configuration has the mail providers and points System.Net.Mail at the listener.
         /// </summary>
-        private static string Call(string method, SmtpListener listener)
+        private static string Call(string method, SmtpListener listener, string providers = Providers)
         {
             return ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, method,
-                Providers + "<system.net><mailSettings><smtp><network host=\"127.0.0.1\" port=\"" + listener.Port + "\"/></smtp></mailSettings></system.net>");
+                providers + "<system.net><mailSettings><smtp><network host=\"127.0.0.1\" port=\"" + listener.Port + "\"/></smtp></mailSettings></system.net>");
         }
 
         private static TextMessage Message(string to)
@@ -239,6 +239,26 @@ namespace BrineRia.SharePointExtensions.Tests
                 Assert.Contains("WARN: disk low", listener.Mails[0]);
                 Assert.Contains("ERROR: job failed", listener.Mails[0]);
                 Assert.DoesNotContain("below the switch level", listener.Mails[0]);
+            }
+        }
+
+        public static string SendWithoutSection(string dir)
+        {
+            SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
+            TextMessage withFrom = Message("one@example.com");
+            withFrom.From = "me@example.com";
+            return Result(MailService.Send(withFrom)) + " " + Result(MailService.Send(Message("two@example.com")));
+        }
+
+        [Fact]
+        public void WithoutASectionMailsGoThroughTheFarmsSettings()
+        {
+            using (SmtpListener listener = new SmtpListener())
+            {
+                Assert.Contains("result.log:True  sent", Call("SendWithoutSection", listener, string.Empty));
+                Assert.Equal(2, listener.Mails.Count);
+                Assert.Contains("From: me@example.com", listener.Mails[0]);
+                Assert.Contains("From: farm@example.com", listener.Mails[1]);
             }
         }
 
