@@ -495,6 +495,17 @@ namespace BrineRia.SharePointExtensions.Tests
                 + PropertyUtility.GetWebApplicationProperty(web.Site.WebApplication, "region", true));
             result.AppendLine("tokens: " + string.Join(" ", new[] { "[title]", "[site.url]", "[serverurl]", "[page.path]", "department" }
                 .Select(token => PropertyUtility.GetPropertyValue(context, token))));
+            HttpContext.Current = null;
+            WebConfigModificator modifier = new WebConfigModificator();
+            modifier.Init(SPFarm.Local, web.Site.WebApplication);
+            XmlDocument patch = new XmlDocument();
+            patch.LoadXml("<actions owner=\"u1\"><add path=\"/configuration/appSettings\" name=\"add[@key='u1']\"><add key=\"u1\" value=\"{0}\"/></add></actions>");
+            int added = modifier.AddModifications(patch);
+            string webConfig = Path.Combine(HttpRuntime.AppDomainAppPath, "web.config");
+            result.Append("web.config: " + added + " " + File.ReadAllText(webConfig).Contains("<add key=\"u1\" value=\"{0}\"") + " ");
+            result.Append(modifier.RemoveConfiguration(web.Site.WebApplication, "u1") + " ");
+            modifier.ApplyModificationsToService(SPFarm.Local);
+            result.AppendLine(File.ReadAllText(webConfig).Contains("u1").ToString());
             return result.ToString();
         }
 
@@ -507,6 +518,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("outside a request: changed", output);
             Assert.Contains("properties: Sales |north", output);
             Assert.Contains("tokens: Team Site http://localhost / /default.aspx Sales", output);
+            Assert.Contains("web.config: 1 True 1 False", output);
         }
     }
 }
