@@ -10,6 +10,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.Linq;
     using System.IO;
     using System.Net;
+    using System.Net.Mail;
     using System.Net.Sockets;
     using System.Reflection;
     using System.Security;
@@ -259,6 +260,27 @@ namespace BrineRia.SharePointExtensions.Tests
                 Assert.Equal(2, listener.Mails.Count);
                 Assert.Contains("From: me@example.com", listener.Mails[0]);
                 Assert.Contains("From: farm@example.com", listener.Mails[1]);
+            }
+        }
+
+        public static string ChooseByRequirement(string dir)
+        {
+            SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
+            MailMessage withAttachment = new MailMessage("me@example.com", "two@example.com", "Files", "See the file.");
+            withAttachment.Attachments.Add(Attachment.CreateAttachmentFromString("a,b", "data.csv"));
+            return Result(MailService.Send(Message("one@example.com"))) + " " + Result(MailService.Send(new MailMessageObject(withAttachment)));
+        }
+
+        [Fact]
+        public void AMessageTheDefaultProviderCannotSendGoesToTheFirstProviderThatCan()
+        {
+            using (SmtpListener listener = new SmtpListener())
+            {
+                Assert.Contains("result.log:sent True", Call("ChooseByRequirement", listener, Providers.Replace("defaultProvider=\"smtp\"", "defaultProvider=\"sharepoint\"")));
+                Assert.Equal(2, listener.Mails.Count);
+                Assert.Contains("From: farm@example.com", listener.Mails[0]);
+                Assert.Contains("RCPT TO:<two@example.com>", listener.Mails[1]);
+                Assert.Contains("filename=data.csv", listener.Mails[1]);
             }
         }
 
