@@ -56,31 +56,8 @@ namespace BrineRia.SharePointExtensions.Tests
                 while (true)
                 {
                     using (TcpClient client = m_listener.AcceptTcpClient())
-                    using (StreamReader reader = new StreamReader(client.GetStream()))
-                    using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
                     {
-                        writer.WriteLine("220 localhost");
-                        StringBuilder mail = new StringBuilder();
-                        string line;
-                        while ((line = reader.ReadLine()) != null && !line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
-                        {
-                            mail.AppendLine(line);
-                            if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
-                            {
-                                writer.WriteLine("354 end with .");
-                                while ((line = reader.ReadLine()) != null && line != ".")
-                                {
-                                    mail.AppendLine(line);
-                                }
-                                lock (Mails)
-                                {
-                                    Mails.Add(mail.ToString());
-                                }
-                                mail.Clear();
-                            }
-                            writer.WriteLine("250 ok");
-                        }
-                        writer.WriteLine("221 bye");
+                        Converse(client);
                     }
                 }
             }
@@ -88,6 +65,43 @@ namespace BrineRia.SharePointExtensions.Tests
             {
             }
             catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Answers one client until it quits; a client that goes away ends the talk.
+        /// </summary>
+        private void Converse(TcpClient client)
+        {
+            try
+            {
+                StreamReader reader = new StreamReader(client.GetStream());
+                StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                writer.WriteLine("220 localhost");
+                StringBuilder mail = new StringBuilder();
+                string line;
+                while ((line = reader.ReadLine()) != null && !line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
+                {
+                    mail.AppendLine(line);
+                    if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
+                    {
+                        writer.WriteLine("354 end with .");
+                        while ((line = reader.ReadLine()) != null && line != ".")
+                        {
+                            mail.AppendLine(line);
+                        }
+                        lock (Mails)
+                        {
+                            Mails.Add(mail.ToString());
+                        }
+                        mail.Clear();
+                    }
+                    writer.WriteLine("250 ok");
+                }
+                writer.WriteLine("221 bye");
+            }
+            catch (IOException)
             {
             }
         }
