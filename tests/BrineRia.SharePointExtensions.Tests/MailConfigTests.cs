@@ -512,6 +512,9 @@ namespace BrineRia.SharePointExtensions.Tests
             XmlDocument report = new XmlDocument();
             report.LoadXml("<report><line>disk low</line></report>");
             result.AppendLine(TextMessage.CreateBodyFromXml(report, Path.Combine(dir, "report.xslt")) + " | " + TextMessage.CreateBodyFromXml(report, "wss:/report.xslt"));
+            StringWriter transformed = new StringWriter();
+            XsltManager.Instance.GetTransformation("wss:/report.xslt", false).Transform(report, null, transformed);
+            result.AppendLine("XslTransform: " + transformed);
             web.Properties["svc.access"] = "<a user=\"" + SecureConfigurationUtility.Encrypt("websvc", "crypt") + "\" password=\"pw\"/>";
             web.Properties["department"] = "Sales";
             web.Properties.Update();
@@ -550,6 +553,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "UseUtilities");
             Assert.Contains("file: disk low | web: disk low", output);
+            Assert.Contains("XslTransform: web: disk low", output);
             Assert.Contains("access: websvc* websvc* False", output);
             Assert.Contains("outside a request: changed", output);
             Assert.Contains("properties: Sales |north", output);
