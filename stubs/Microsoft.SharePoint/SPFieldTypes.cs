@@ -184,6 +184,7 @@ namespace Microsoft.SharePoint
 
         internal override void CopySettingsTo(SPField copy)
         {
+            ((SPFieldMultiChoice)copy).m_choices.Clear();
             foreach (string choice in m_choices)
             {
                 ((SPFieldMultiChoice)copy).m_choices.Add(choice);
