@@ -175,7 +175,8 @@ namespace Microsoft.SharePoint
                 || templateType == SPListTemplateType.SolutionCatalog
                 || templateType == SPListTemplateType.ThemeCatalog
                 || templateType == SPListTemplateType.DesignCatalog
-                || templateType == SPListTemplateType.WebTemplateCatalog;
+                || templateType == SPListTemplateType.WebTemplateCatalog
+                || (int)templateType == 850; // the publishing feature's Pages library
         }
 
         internal void AddRow(Hashtable row)
@@ -217,6 +218,14 @@ namespace Microsoft.SharePoint
             {
                 throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.");
             }
+            return AddInstance(title, description, url, templateType);
+        }
+
+        /// <summary>
+        /// Creates a list as a feature's list instance does: its title need not be free.
+        /// </summary>
+        internal SPList AddInstance(string title, string description, string url, SPListTemplateType templateType)
+        {
             if (url == null)
             {
                 string name = title.Replace(" ", "");
