@@ -20,7 +20,7 @@ namespace BrineRia.SharePointExtensions.Tests
 
     public class ProvisioningTests
     {
-        private const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" xmlns:v=\"urn:brineria-provisioning:values\" name=\"Demo\" version=\"1.0\">";
+        internal const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" xmlns:v=\"urn:brineria-provisioning:values\" name=\"Demo\" version=\"1.0\">";
 
         /// <summary>
         /// Writes the definition (and the other files) into a folder of their own, activates the provisioning feature with it,
@@ -28,21 +28,32 @@ namespace BrineRia.SharePointExtensions.Tests
         /// </summary>
         internal static string Provision(string definition, bool twice, params string[] files)
         {
+            string[] all = new string[files.Length + 2];
+            all[0] = "setup.xml";
+            all[1] = Head + definition + "</Setup>";
+            files.CopyTo(all, 2);
+            return Run<ProvisioningJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml DefinitionParameters=setup."
+                + (twice ? " upgrade BrineRia.Provisioning setup" : string.Empty) + " dump", all);
+        }
+
+        /// <summary>
+        /// Writes the files (name, content, ...) into a folder ($DEF in the commands), runs the job there with the trace of the provisioning tests.
+        /// </summary>
+        internal static string Run<TJob>(string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
+        {
             string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "setup.xml"), Head + definition + "</Setup>");
             for (int i = 0; i < files.Length; i += 2)
             {
                 File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
             }
             try
             {
-                return ConfiguredDomain.Run<ProvisioningJob>(
+                return ConfiguredDomain.Run<TJob>(
                     "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
                     "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
                     "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
-                    "activate BrineRia.Provisioning DefinitionPath=" + folder + "/setup.xml DefinitionParameters=setup."
-                    + (twice ? " upgrade BrineRia.Provisioning setup" : string.Empty) + " dump");
+                    commands.Replace("$DEF", folder));
             }
             finally
             {

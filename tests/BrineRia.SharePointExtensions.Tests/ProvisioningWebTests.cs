@@ -80,41 +80,14 @@ namespace BrineRia.SharePointExtensions.Tests
 
     public class ProvisioningWebTests
     {
-        private const string Head = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" xmlns:c=\"urn:brineria-provisioning:conditions\" xmlns:p=\"urn:brineria-provisioning:parameters\" xmlns:v=\"urn:brineria-provisioning:values\" name=\"Demo\" version=\"1.0\">";
-
-        /// <summary>
-        /// Writes the files (name, content, ...) into a folder, runs the job there with the trace of the provisioning tests.
-        /// </summary>
-        private static string Run<TJob>(string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            for (int i = 0; i < files.Length; i += 2)
-            {
-                File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
-            }
-            try
-            {
-                return ConfiguredDomain.Run<TJob>(
-                    "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
-                    "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
-                    "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
-                    commands.Replace("$DEF", folder));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
-
         [Fact]
         public void TheFeatureReadsTheDefinitionNamedByAWebPropertyFromAGalleryAndReportsAMissingOne()
         {
-            string output = Run<ProvisioningFeaturesJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/pre.xml"
+            string output = ProvisioningTests.Run<ProvisioningFeaturesJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/pre.xml"
                 + " activate ByProperty DefinitionProperty=setup.definition GalleryType=Directory GalleryUrl=$DEF DefinitionParameters=setup."
                 + " activate NoDefinition dump",
-                "pre.xml", Head + "<Actions><a:WebProperty Key=\"setup.definition\" Value=\"site.xml\"/><a:WebProperty Key=\"setup.owner\" Value=\"Ann\"/></Actions></Setup>",
-                "site.xml", Head.Replace("Demo", "Site") + "<Parameters><p:String name=\"owner\" Value=\"nobody\"/></Parameters>"
+                "pre.xml", ProvisioningTests.Head + "<Actions><a:WebProperty Key=\"setup.definition\" Value=\"site.xml\"/><a:WebProperty Key=\"setup.owner\" Value=\"Ann\"/></Actions></Setup>",
+                "site.xml", ProvisioningTests.Head.Replace("Demo", "Site") + "<Parameters><p:String name=\"owner\" Value=\"nobody\"/></Parameters>"
                 + "<Actions><a:WebProperty Key=\"owner\" Value=\"$SetupParameter:owner\"/></Actions></Setup>");
             Assert.Contains("Reading setup site.xml from gallery", output);
             Assert.Contains("property owner = Ann", output);
@@ -166,7 +139,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void VerifyReportsTheActionsThatItWouldSkipAndChangesNothing()
         {
-            string output = Run<ProvisionerJob>("verify $DEF/setup.xml", "setup.xml", Head + "<Actions><a:WebProperty Key=\"run\" Value=\"1\"/>"
+            string output = ProvisioningTests.Run<ProvisionerJob>("verify $DEF/setup.xml", "setup.xml", ProvisioningTests.Head + "<Actions><a:WebProperty Key=\"run\" Value=\"1\"/>"
                 + "<a:WebProperty Key=\"skipped\" Value=\"1\"><c:HasList List=\"Nothing\"/></a:WebProperty></Actions></Setup>");
             Assert.StartsWith("level NoChange | WebProperty NoChange | Actions NoChange | properties\n", output.Replace("trace.log:", "\n"));
         }
@@ -230,7 +203,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void ElevatedWebsAndSitesRunWhenTheOptionsAllowElevation()
         {
-            string output = Run<ProvisionerJob>("elevated $DEF/setup.xml", "setup.xml", Head + "<Actions><a:ElevatedWeb><a:WebProperty Key=\"web\" Value=\"1\"/></a:ElevatedWeb>"
+            string output = ProvisioningTests.Run<ProvisionerJob>("elevated $DEF/setup.xml", "setup.xml", ProvisioningTests.Head + "<Actions><a:ElevatedWeb><a:WebProperty Key=\"web\" Value=\"1\"/></a:ElevatedWeb>"
                 + "<a:ElevatedSite><a:WebProperty Key=\"site\" Value=\"1\"/></a:ElevatedSite></Actions></Setup>");
             Assert.StartsWith("level Updated | WebProperty Updated | ElevatedWeb Updated | WebProperty Updated | ElevatedSite Updated | Actions Updated | properties", output);
             string properties = output.Substring(0, output.IndexOf("trace.log:")) + " ";
