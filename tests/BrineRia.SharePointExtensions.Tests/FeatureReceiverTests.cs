@@ -14,8 +14,7 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         protected override void Prepare(string dir)
         {
-            string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
-            SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
+            ProvisioningJob.CopyTemplates(dir);
             string setup = Path.Combine(dir, "TEMPLATE", "FEATURES", "BrineRia.Setup");
             Directory.CreateDirectory(Path.Combine(setup, "files", "layouts"));
             File.WriteAllText(Path.Combine(setup, "files", "a.txt"), "app data");

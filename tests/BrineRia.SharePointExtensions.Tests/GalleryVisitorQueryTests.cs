@@ -289,7 +289,7 @@ namespace BrineRia.SharePointExtensions.Tests
 
         protected override void Prepare(string dir)
         {
-            new ProvisioningJob().Run(dir, "");
+            ProvisioningJob.CopyTemplates(dir);
             string features = Path.Combine(dir, "TEMPLATE", "FEATURES");
             Directory.CreateDirectory(Path.Combine(features, "BrineRia.Gallery"));
             File.WriteAllText(Path.Combine(features, "BrineRia.Gallery", "feature.xml"), File.ReadAllText(Path.Combine(features, "BrineRia.Provisioning", "feature.xml"))

@@ -12,6 +12,11 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         protected override void Prepare(string dir)
         {
+            CopyTemplates(dir);
+        }
+
+        internal static void CopyTemplates(string dir)
+        {
             string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
             SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
             SharePointHost.Program.CopyDirectory(Path.Combine(root, "stubs", "Microsoft.SharePoint", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));

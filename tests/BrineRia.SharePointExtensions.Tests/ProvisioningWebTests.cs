@@ -21,7 +21,7 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         protected override void Prepare(string dir)
         {
-            CopyTemplate(dir);
+            ProvisioningJob.CopyTemplates(dir);
             foreach (string name in new[] { "ByProperty", "NoDefinition" })
             {
                 string folder = Path.Combine(dir, "TEMPLATE", "FEATURES", name);
@@ -30,12 +30,6 @@ namespace BrineRia.SharePointExtensions.Tests
                     + "\" Title=\"" + name + "\" Scope=\"Web\" ReceiverAssembly=\"BrineRia.SharePointExtensions, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null\""
                     + " ReceiverClass=\"BrineRia.SharePointExtensions.Provisioning.ProvisioningFeatureReceiver\"/>");
             }
-        }
-
-        internal static void CopyTemplate(string dir)
-        {
-            string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
-            SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
         }
     }
 
@@ -48,7 +42,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public string Run(string dir, string argument)
         {
             Directory.CreateDirectory(Path.Combine(dir, "LOGS"));
-            ProvisioningFeaturesJob.CopyTemplate(dir);
+            ProvisioningJob.CopyTemplates(dir);
             new SharePointHost.HostRunner().Run(dir, "http://localhost/", new string[0]);
             string[] parts = argument.Split(' ');
             SetupResult result = parts[0] == "verify" ? SetupProvisioner.Verify("http://localhost/", parts[1])
