@@ -48,6 +48,8 @@ namespace Microsoft.SharePoint
             m_fields.AddBuiltIn(SPBuiltInFieldId.FSObjType, "FSObjType", "Item Type", SPFieldType.Lookup, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId._ModerationStatus, "_ModerationStatus", "Approval Status", SPFieldType.ModStat, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId.LinkTitle, "LinkTitle", "Title", SPFieldType.Computed, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.File_x0020_Type, "File_x0020_Type", "File Type", SPFieldType.Text, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.DocIcon, "DocIcon", "Type", SPFieldType.Computed, true);
             foreach (SPField field in m_fields)
             {
                 field.Hidden = field.InternalName != "Title" && field.InternalName != "Created" && field.InternalName != "Modified"

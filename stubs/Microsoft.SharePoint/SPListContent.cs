@@ -357,6 +357,10 @@ namespace Microsoft.SharePoint
             row["Modified"] = now;
             SetFileRef(row, serverRelativeUrl);
             row["FSObjType"] = (int)type;
+            if (type == SPFileSystemObjectType.File)
+            {
+                SetFileType(row);
+            }
             SPContentType contentType = ContentTypes.BestMatch(contentTypeId) == SPContentTypeId.Empty ? null : ContentTypes[ContentTypes.BestMatch(contentTypeId)];
             row["ContentTypeId"] = contentType == null ? contentTypeId.ToString() : contentType.Id.ToString();
             row["ContentType"] = contentType == null ? null : contentType.Name;

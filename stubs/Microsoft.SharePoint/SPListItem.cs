@@ -85,6 +85,7 @@ namespace Microsoft.SharePoint
         public override void Update()
         {
             bool added = m_row == null;
+            ApplyContentTypeChange();
             FireItemEvent(added ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating);
             DateTime now = DateTime.Now;
             if (m_row == null && m_newFolderName != null)
@@ -294,7 +295,7 @@ namespace Microsoft.SharePoint
             get
             {
                 string id = GetRowValue("ContentTypeId") as string;
-                return id == null ? SPContentTypeId.Empty : new SPContentTypeId(id);
+                return id == null ? (m_row == null ? DefaultContentTypeId : SPContentTypeId.Empty) : new SPContentTypeId(id);
             }
         }
 

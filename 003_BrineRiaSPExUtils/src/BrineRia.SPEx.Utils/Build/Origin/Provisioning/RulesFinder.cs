@@ -189,6 +189,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(ItemValuesSetupAction));
             InspectType(typeof(ItemValueSetupAction));
             InspectType(typeof(CopyItemsSetupAction));
+            // items and scans
+            InspectType(typeof(GeneralItemContentTypeSetupAction));
             InspectType(typeof(GeneralPageSetupAction));
             InspectType(typeof(PublishingPageSetupAction));
             InspectType(typeof(PageContentSetupAction));

@@ -252,7 +252,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         protected override IEnumerable<SPFile> GetFiles(SetupContext ctx)
         {
             SPWeb web = ctx.Web;
-            SPList list = ctx.GetSubobject<SPList>();
+            SPList list = ctx.GetSubobject<SPList>() ?? GetDefaultList(ctx);
             if (list == null)
             {
                 throw new SetupException("ListPages needs list context");
