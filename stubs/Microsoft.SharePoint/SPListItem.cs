@@ -125,6 +125,12 @@ namespace Microsoft.SharePoint
             {
                 m_row[change.Key] = change.Value;
             }
+            if (m_changes.ContainsKey("ContentTypeId") && ContentType != null)
+            {
+                // a content type set by its id (string or SPContentTypeId) is kept as text, with its name
+                m_row["ContentTypeId"] = ContentType.Id.ToString();
+                m_row["ContentType"] = ContentType.Name;
+            }
             m_row["Modified"] = now;
             m_changes.Clear();
             FireItemEvent(added ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated);
@@ -293,8 +299,8 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                string id = GetRowValue("ContentTypeId") as string;
-                return id == null ? SPContentTypeId.Empty : new SPContentTypeId(id);
+                object id = GetRowValue("ContentTypeId");
+                return id == null ? SPContentTypeId.Empty : new SPContentTypeId(id.ToString());
             }
         }
 

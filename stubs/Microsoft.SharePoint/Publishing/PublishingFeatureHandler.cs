@@ -8,24 +8,68 @@ namespace Microsoft.SharePoint.Publishing
     /// The receiver of the publishing features in their plainest form. "PublishingSite" (site) activates the hidden
     /// "PublishingResources" it depends on and makes the root web's Style Library, Site Collection Documents and
     /// Site Collection Images; "PublishingWeb" (web) makes the web's Pages, Images and Documents libraries and marks
-    /// the web. The ids of the libraries go into the web's AllProperties, where SharePoint keeps them. Page layouts,
-    /// master pages, content types and navigation are left out; the image libraries are plain document libraries.
+    /// the web. The ids of the libraries go into the web's AllProperties, where SharePoint keeps them. The site gets the
+    /// "Page Layout" and "Page" content types with the few site columns that the code reads; PublishingResources'
+    /// module puts its page layouts (ArticleLeft.aspx, EnterpriseWiki.aspx) into the master page gallery, where they get
+    /// the Page Layout content type and their file name as title; the Pages library gets the Page content type.
+    /// Master pages, other layouts and content types, and navigation are left out; the image libraries are plain
+    /// document libraries.
     /// </summary>
     public sealed class PublishingFeatureHandler : SPFeatureReceiver
     {
         private static readonly Guid PublishingResourcesId = new Guid("aebc918d-b20f-4a11-a1db-9ed84d79c87e");
         private const SPListTemplateType PagesLibrary = (SPListTemplateType)850;
+        private static readonly SPContentTypeId PageLayoutId = new SPContentTypeId("0x01010007FF3E057FA8AB4AA42FCB67B453FFC100E214EEE741181F4E9F7ACC43278EE811");
+        internal static readonly SPContentTypeId PageId = new SPContentTypeId("0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF39");
+
+        private static readonly string[] PageLayoutFields =
+        {
+            "<Field ID='{9da97a8a-1da5-4a77-98d3-4bc10456e700}' Name='Comments' DisplayName='Description' Type='Note'/>",
+            "<Field ID='{b510aac1-bba3-4652-ab70-2d756c29540f}' Name='PublishingAssociatedContentType' DisplayName='Associated Content Type' Type='Text'/>",
+            "<Field ID='{d211d750-4fe6-4d92-90e8-eb16dff196c8}' Name='PublishingAssociatedVariations' DisplayName='Variations' Type='Text'/>",
+            "<Field ID='{bd51bbe5-9a06-4195-b385-e04fe47a33c8}' Name='AnonymousCacheProfile' DisplayName='Anonymous Cache Profile' Type='Lookup'/>",
+            "<Field ID='{9a36d6c6-f7d4-4cce-8923-ad99a44e2f5b}' Name='AuthenticatedCacheProfile' DisplayName='Authenticated Cache Profile' Type='Lookup'/>"
+        };
+
+        private static readonly string[] PageFields =
+        {
+            "<Field ID='{9da97a8a-1da5-4a77-98d3-4bc10456e700}' Name='Comments' DisplayName='Description' Type='Note'/>",
+            "<Field ID='{aea1a4dd-0f19-417d-8721-95a1d28762ab}' Name='PublishingContact' DisplayName='Contact' Type='User'/>",
+            "<Field ID='{51d39414-03dc-4bd0-b777-d3e20cb350f7}' Name='PublishingStartDate' DisplayName='Scheduling Start Date' Type='DateTime'/>",
+            "<Field ID='{a990e64f-faa3-49c1-aafa-885fda79de62}' Name='PublishingExpirationDate' DisplayName='Scheduling End Date' Type='DateTime'/>",
+            "<Field ID='{0f800910-b30d-4c8f-b011-8189b2297094}' Name='PublishingPageLayout' DisplayName='Page Layout' Type='URL'/>",
+            "<Field ID='{f55c4d88-1f2e-4ad9-aaa8-819af4ee7ee8}' Name='PublishingPageContent' DisplayName='Page Content' Type='HTML'/>"
+        };
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
             SPSite site = properties.Feature.Parent as SPSite;
             if (site != null)
             {
+                SPWeb root = site.RootWeb;
+                EnsureContentType(root, PageLayoutId, "Page Layout", PageLayoutFields);
+                EnsureContentType(root, PageId, "Page", PageFields);
+                SPList gallery = root.GetCatalog(SPListTemplateType.MasterPageCatalog);
+                EnsureListContentType(gallery, PageLayoutId);
+                if (!gallery.Fields.ContainsField("File_x0020_Type"))
+                {
+                    gallery.Fields.AddFieldAsXml("<Field ID='{39360f11-34cf-4356-9945-25c44e68dade}' Name='File_x0020_Type' DisplayName='File Type' Type='Text' Hidden='TRUE'/>");
+                }
                 if (site.Features[PublishingResourcesId] == null)
                 {
                     site.Features.Add(PublishingResourcesId);
                 }
-                SPWeb root = site.RootWeb;
+                foreach (SPFile file in gallery.RootFolder.Files)
+                {
+                    if (file.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase))
+                    {
+                        SPListItem layout = file.Item;
+                        layout["ContentTypeId"] = gallery.ContentTypes.BestMatch(PageLayoutId).ToString();
+                        layout["Title"] = layout["Title"] ?? System.IO.Path.GetFileNameWithoutExtension(file.Name);
+                        layout["File_x0020_Type"] = "aspx";
+                        layout.Update();
+                    }
+                }
                 EnsureLibrary(root, null, "Style Library", "Style Library", SPListTemplateType.DocumentLibrary);
                 EnsureLibrary(root, "__SiteColDocumentsListId", "Site Collection Documents", "SiteCollectionDocuments", SPListTemplateType.DocumentLibrary);
                 EnsureLibrary(root, "__SiteColImagesListId", "Site Collection Images", "SiteCollectionImages", SPListTemplateType.DocumentLibrary);
@@ -33,7 +77,8 @@ namespace Microsoft.SharePoint.Publishing
                 return;
             }
             SPWeb web = (SPWeb)properties.Feature.Parent;
-            EnsureLibrary(web, "__PagesListId", "Pages", "Pages", PagesLibrary);
+            SPList pages = EnsureLibrary(web, "__PagesListId", "Pages", "Pages", PagesLibrary);
+            EnsureListContentType(pages, PageId);
             EnsureLibrary(web, "__ImagesListId", "Images", "PublishingImages", SPListTemplateType.DocumentLibrary);
             EnsureLibrary(web, "__DocumentsListId", "Documents", "Documents", SPListTemplateType.DocumentLibrary);
             web.AllProperties["__PublishingFeatureActivated"] = "True";
@@ -43,7 +88,7 @@ namespace Microsoft.SharePoint.Publishing
         /// <summary>
         /// The library at the web-relative URL, made when the web has none, with its id in the property (if named).
         /// </summary>
-        private static void EnsureLibrary(SPWeb web, string idProperty, string title, string url, SPListTemplateType templateType)
+        private static SPList EnsureLibrary(SPWeb web, string idProperty, string title, string url, SPListTemplateType templateType)
         {
             SPList library = null;
             foreach (SPList list in web.Lists)
@@ -60,6 +105,42 @@ namespace Microsoft.SharePoint.Publishing
             if (idProperty != null)
             {
                 web.AllProperties[idProperty] = library.ID.ToString();
+            }
+            return library;
+        }
+
+        /// <summary>
+        /// The site content type with its site columns (each made from its schema when the web has none).
+        /// </summary>
+        private static void EnsureContentType(SPWeb root, SPContentTypeId id, string name, string[] fieldSchemas)
+        {
+            if (root.ContentTypes[id] != null)
+            {
+                return;
+            }
+            SPContentType contentType = new SPContentType(id, root.ContentTypes, name);
+            contentType.Group = "Publishing Content Types";
+            foreach (string schema in fieldSchemas)
+            {
+                Guid fieldId = new Guid(System.Xml.Linq.XElement.Parse(schema).Attribute("ID").Value);
+                if (!root.Fields.Contains(fieldId))
+                {
+                    root.Fields.AddFieldAsXml(schema);
+                }
+                contentType.FieldLinks.Add(new SPFieldLink(root.Fields[fieldId]));
+            }
+            root.ContentTypes.Add(contentType);
+        }
+
+        /// <summary>
+        /// The site content type in the list (where the site has it and the list has not yet).
+        /// </summary>
+        private static void EnsureListContentType(SPList list, SPContentTypeId id)
+        {
+            SPContentType siteType = list.ParentWeb.AvailableContentTypes[id];
+            if (siteType != null && !list.ContentTypes.BestMatch(id).IsChildOf(id))
+            {
+                list.ContentTypes.Add(siteType);
             }
         }
     }

@@ -97,7 +97,8 @@ namespace Microsoft.SharePoint.Publishing
         }
 
         /// <summary>
-        /// Adds a page on the layout: a file whose markup redirects to the layout, with the layout in PublishingPageLayout.
+        /// Adds a page on the layout: a file whose markup redirects to the layout, of the Pages library's Page content type,
+        /// with the layout in PublishingPageLayout.
         /// </summary>
         public PublishingPage Add(string name, PageLayout layout)
         {
@@ -117,6 +118,11 @@ namespace Microsoft.SharePoint.Publishing
                 + " <%@ Reference VirtualPath=\"~TemplatePageUrl\" %> <%@ Reference VirtualPath=\"~masterurl/custom.master\" %>";
             SPFile file = m_web.PagesList.RootFolder.Files.Add(name, Encoding.UTF8.GetBytes(markup));
             SPListItem item = file.Item;
+            SPContentTypeId page = m_web.PagesList.ContentTypes.BestMatch(PublishingFeatureHandler.PageId);
+            if (page.IsChildOf(PublishingFeatureHandler.PageId))
+            {
+                item["ContentTypeId"] = page.ToString();
+            }
             item["PublishingPageLayout"] = layout.ServerRelativeUrl + ", " + layout.Title;
             item.Update();
             return new PublishingPage(item);
