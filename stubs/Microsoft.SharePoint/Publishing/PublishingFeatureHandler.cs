@@ -1,6 +1,8 @@
 // Stand-in for SharePoint's server object model (Microsoft.SharePoint.dll): a plain in-memory farm.
 // (Microsoft.SharePoint.Publishing.dll's types live in this one stand-in assembly.)
 using System;
+using System.Collections.Generic;
+using System.Xml.Linq;
 
 namespace Microsoft.SharePoint.Publishing
 {
@@ -11,7 +13,8 @@ namespace Microsoft.SharePoint.Publishing
     /// the web. The ids of the libraries go into the web's AllProperties, where SharePoint keeps them. The site gets the
     /// "Page Layout" and "Page" content types with the few site columns that the code reads; PublishingResources'
     /// module puts its page layouts (ArticleLeft.aspx, EnterpriseWiki.aspx) into the master page gallery, where they get
-    /// the Page Layout content type and their file name as title; the Pages library gets the Page content type.
+    /// the Page Layout content type and their file name as title; the Pages library gets the Page content type. The root
+    /// web gets the Reusable Content list (Reusable HTML and Reusable Text) and the Device Channels list.
     /// Master pages, other layouts and content types, and navigation are left out; the image libraries are plain
     /// document libraries.
     /// </summary>
@@ -22,9 +25,13 @@ namespace Microsoft.SharePoint.Publishing
         private static readonly SPContentTypeId PageLayoutId = new SPContentTypeId("0x01010007FF3E057FA8AB4AA42FCB67B453FFC100E214EEE741181F4E9F7ACC43278EE811");
         internal static readonly SPContentTypeId PageId = new SPContentTypeId("0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF39");
 
+        private static readonly SPContentTypeId ReusableHtmlId = new SPContentTypeId("0x01002CF74A4DAE39480396EEA7A4BA2BE5FB");
+        private static readonly SPContentTypeId ReusableTextId = new SPContentTypeId("0x01004D5A79BAFA4A4576B79C56FF3D0D662D");
+        private const string CommentsField = "<Field ID='{9da97a8a-1da5-4a77-98d3-4bc10456e700}' Name='Comments' DisplayName='Description' Type='Note'/>";
+
         private static readonly string[] PageLayoutFields =
         {
-            "<Field ID='{9da97a8a-1da5-4a77-98d3-4bc10456e700}' Name='Comments' DisplayName='Description' Type='Note'/>",
+            CommentsField,
             "<Field ID='{b510aac1-bba3-4652-ab70-2d756c29540f}' Name='PublishingAssociatedContentType' DisplayName='Associated Content Type' Type='Text'/>",
             "<Field ID='{d211d750-4fe6-4d92-90e8-eb16dff196c8}' Name='PublishingAssociatedVariations' DisplayName='Variations' Type='Text'/>",
             "<Field ID='{bd51bbe5-9a06-4195-b385-e04fe47a33c8}' Name='AnonymousCacheProfile' DisplayName='Anonymous Cache Profile' Type='Lookup'/>",
@@ -33,12 +40,29 @@ namespace Microsoft.SharePoint.Publishing
 
         private static readonly string[] PageFields =
         {
-            "<Field ID='{9da97a8a-1da5-4a77-98d3-4bc10456e700}' Name='Comments' DisplayName='Description' Type='Note'/>",
+            CommentsField,
             "<Field ID='{aea1a4dd-0f19-417d-8721-95a1d28762ab}' Name='PublishingContact' DisplayName='Contact' Type='User'/>",
             "<Field ID='{51d39414-03dc-4bd0-b777-d3e20cb350f7}' Name='PublishingStartDate' DisplayName='Scheduling Start Date' Type='DateTime'/>",
             "<Field ID='{a990e64f-faa3-49c1-aafa-885fda79de62}' Name='PublishingExpirationDate' DisplayName='Scheduling End Date' Type='DateTime'/>",
             "<Field ID='{0f800910-b30d-4c8f-b011-8189b2297094}' Name='PublishingPageLayout' DisplayName='Page Layout' Type='URL'/>",
             "<Field ID='{f55c4d88-1f2e-4ad9-aaa8-819af4ee7ee8}' Name='PublishingPageContent' DisplayName='Page Content' Type='HTML'/>"
+        };
+
+        private static readonly string[] ReusableFields =
+        {
+            CommentsField,
+            "<Field ID='{3a4b7f98-8d14-4800-8bf5-9ad1dd6a82ee}' Name='ContentCategory' DisplayName='Content Category' Type='Text'/>",
+            "<Field ID='{e977ed93-da24-4fcc-b77d-ac34eea7288f}' Name='AutomaticUpdate' DisplayName='Automatic Update' Type='Boolean'/>",
+            "<Field ID='{32e03f99-6949-466a-a4a6-057c21d4b516}' Name='ShowInRibbon' DisplayName='Show in drop-down menu' Type='Boolean'/>"
+        };
+
+        private static readonly string[] DeviceChannelFields =
+        {
+            "<Field ID='{b5a4e101-ed09-42bb-b6ad-f1ac2d31a8b8}' Name='ChannelAlias' DisplayName='Alias' Type='Text'/>",
+            "<Field ID='{5e05a24c-35a3-4ab6-b68f-41a85d1892f9}' Name='ChannelDescription' DisplayName='Description' Type='Note'/>",
+            "<Field ID='{0c7cd3aa-a457-41b3-a76c-4ac09841a330}' Name='ChannelIsActive' DisplayName='Active' Type='Boolean'/>",
+            "<Field ID='{bc23a71f-2d3a-4b37-91e9-05ffbbf4bb77}' Name='UserAgentSubstrings' DisplayName='Device Inclusion Rules' Type='Note'/>",
+            "<Field ID='{f0d93c70-7d82-44c1-8f9c-b51312d30319}' Name='ChannelPriority' DisplayName='Priority' Type='Number'/>"
         };
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
@@ -73,6 +97,14 @@ namespace Microsoft.SharePoint.Publishing
                 EnsureLibrary(root, null, "Style Library", "Style Library", SPListTemplateType.DocumentLibrary);
                 EnsureLibrary(root, "__SiteColDocumentsListId", "Site Collection Documents", "SiteCollectionDocuments", SPListTemplateType.DocumentLibrary);
                 EnsureLibrary(root, "__SiteColImagesListId", "Site Collection Images", "SiteCollectionImages", SPListTemplateType.DocumentLibrary);
+                EnsureContentType(root, ReusableHtmlId, "Reusable HTML", ReusableFields,
+                    "<Field ID='{82dd22bf-433e-4260-b26e-5b8360dd9105}' Name='ReusableHtml' DisplayName='Reusable HTML' Type='HTML'/>");
+                EnsureContentType(root, ReusableTextId, "Reusable Text", ReusableFields,
+                    "<Field ID='{890e9d41-5a0e-4988-87bf-0fb9d80f60df}' Name='ReusableText' DisplayName='Reusable Text' Type='Note'/>");
+                SPList reusable = EnsureLibrary(root, null, "Reusable Content", "ReusableContent", SPListTemplateType.GenericList);
+                EnsureListContentType(reusable, ReusableHtmlId);
+                EnsureListContentType(reusable, ReusableTextId);
+                EnsureFields(EnsureLibrary(root, null, "Device Channels", "DeviceChannels", SPListTemplateType.GenericList).Fields, DeviceChannelFields);
                 root.Update();
                 return;
             }
@@ -112,7 +144,7 @@ namespace Microsoft.SharePoint.Publishing
         /// <summary>
         /// The site content type with its site columns (each made from its schema when the web has none).
         /// </summary>
-        private static void EnsureContentType(SPWeb root, SPContentTypeId id, string name, string[] fieldSchemas)
+        private static void EnsureContentType(SPWeb root, SPContentTypeId id, string name, string[] fieldSchemas, params string[] moreSchemas)
         {
             if (root.ContentTypes[id] != null)
             {
@@ -120,16 +152,31 @@ namespace Microsoft.SharePoint.Publishing
             }
             SPContentType contentType = new SPContentType(id, root.ContentTypes, name);
             contentType.Group = "Publishing Content Types";
-            foreach (string schema in fieldSchemas)
+            List<string> schemas = new List<string>(fieldSchemas);
+            schemas.AddRange(moreSchemas);
+            foreach (Guid fieldId in EnsureFields(root.Fields, schemas))
             {
-                Guid fieldId = new Guid(System.Xml.Linq.XElement.Parse(schema).Attribute("ID").Value);
-                if (!root.Fields.Contains(fieldId))
-                {
-                    root.Fields.AddFieldAsXml(schema);
-                }
                 contentType.FieldLinks.Add(new SPFieldLink(root.Fields[fieldId]));
             }
             root.ContentTypes.Add(contentType);
+        }
+
+        /// <summary>
+        /// The fields of the schemas, each made when the collection has none with its id; returns their ids.
+        /// </summary>
+        private static List<Guid> EnsureFields(SPFieldCollection fields, IEnumerable<string> fieldSchemas)
+        {
+            List<Guid> ids = new List<Guid>();
+            foreach (string schema in fieldSchemas)
+            {
+                Guid fieldId = new Guid(XElement.Parse(schema).Attribute("ID").Value);
+                if (!fields.Contains(fieldId))
+                {
+                    fields.AddFieldAsXml(schema);
+                }
+                ids.Add(fieldId);
+            }
+            return ids;
         }
 
         /// <summary>
