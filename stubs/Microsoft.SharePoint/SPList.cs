@@ -53,6 +53,10 @@ namespace Microsoft.SharePoint
                 field.Hidden = field.InternalName != "Title" && field.InternalName != "Created" && field.InternalName != "Modified"
                     && field.InternalName != "Author" && field.InternalName != "Editor" && field.InternalName != "ContentType";
             }
+            if (baseTemplate == SPListTemplateType.WebPageLibrary)
+            {
+                m_fields.AddBuiltIn(SPBuiltInFieldId.WikiField, "WikiField", "Wiki Content", SPFieldType.Note, false);
+            }
             m_views.Add(IsLibrary ? "All Documents" : "All Items", true).ViewFields.Add("Title");
         }
 

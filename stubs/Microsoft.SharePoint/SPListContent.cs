@@ -86,7 +86,8 @@ namespace Microsoft.SharePoint
                 if (m_contentTypes == null)
                 {
                     m_contentTypes = new SPContentTypeCollection(this);
-                    SPContentTypeId defaultId = IsLibrary ? SPBuiltInContentTypeId.Document : SPBuiltInContentTypeId.Item;
+                    SPContentTypeId defaultId = m_baseTemplate == SPListTemplateType.WebPageLibrary ? SPBuiltInContentTypeId.WikiDocument
+                        : IsLibrary ? SPBuiltInContentTypeId.Document : SPBuiltInContentTypeId.Item;
                     SPContentType siteType = m_parentWeb.AvailableContentTypes[defaultId];
                     if (siteType != null)
                     {

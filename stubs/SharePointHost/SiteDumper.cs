@@ -100,7 +100,7 @@ namespace SharePointHost
                 WriteHashtable(output, "      ", folder.Properties);
                 foreach (SPFile file in folder.Files)
                 {
-                    output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
+                    WriteFile(output, file);
                 }
             }
             return holdsList;
@@ -355,7 +355,7 @@ namespace SharePointHost
                 {
                     continue;
                 }
-                output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
+                WriteFile(output, file);
             }
             foreach (SPFolder subFolder in folder.SubFolders)
             {
@@ -366,6 +366,17 @@ namespace SharePointHost
                 }
                 WriteFiles(output, subFolder);
             }
+        }
+
+        /// <summary>
+        /// A file with its size, whether it is ghosted (uncustomized) or customized, and its properties.
+        /// </summary>
+        private static void WriteFile(TextWriter output, SPFile file)
+        {
+            string status = file.CustomizedPageStatus == SPCustomizedPageStatus.Uncustomized ? " ghosted"
+                : file.CustomizedPageStatus == SPCustomizedPageStatus.Customized ? " customized" : "";
+            output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes" + status);
+            WriteHashtable(output, "        ", file.Properties);
         }
 
         private static void WriteGroup(TextWriter output, string label, SPGroup group)

@@ -48,7 +48,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 			bool changed = false;
 			object origValue = item[fieldId];
 			object newValue = SetupProperty.GetValue(fieldProperty, ctx);
-			if (newValue != origValue)
+			if (!object.Equals(newValue, origValue))
 			{
 				item[fieldId] = newValue;
 				changed = true;
@@ -60,7 +60,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 		{
 			bool changed = false;
 			object origValue = item[fieldId];
-			if (fieldValue != origValue)
+			if (!object.Equals(fieldValue, origValue))
 			{
 				item[fieldId] = fieldValue;
 				changed = true;

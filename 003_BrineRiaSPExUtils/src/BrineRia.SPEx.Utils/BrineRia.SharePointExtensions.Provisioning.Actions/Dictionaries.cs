@@ -55,7 +55,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             object cval;
             foreach (var itm in dict)
             {
-                val = CommonUtility.GetValue<string>(ctx, itm.Key);
+                val = CommonUtility.GetValue<string>(ctx, itm.Value);
                 if (fileProps.ContainsKey(itm.Key))
                 {
                     cval = fileProps[itm.Key];

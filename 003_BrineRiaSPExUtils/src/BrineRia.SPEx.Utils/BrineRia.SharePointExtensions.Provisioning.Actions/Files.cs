@@ -208,7 +208,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (file == null)
             {
-                file = CreateFile(ctx, folder, fileServerRelUrl);
+                file = CreateFile(ctx, folder, fileUrl);
             }
             else if (Overwrite)
             {

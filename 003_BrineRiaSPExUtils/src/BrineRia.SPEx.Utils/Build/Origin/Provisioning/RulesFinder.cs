@@ -192,6 +192,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(GeneralPageSetupAction));
             InspectType(typeof(PublishingPageSetupAction));
             InspectType(typeof(PageContentSetupAction));
+            // files and pages
+            InspectType(typeof(FilePropertiesSetupAction));
+            InspectType(typeof(FilePropertySetupAction));
+            InspectType(typeof(PagesSetupAction));
+            InspectType(typeof(ExistingPageSetupAction));
             InspectType(typeof(QuicklaunchNavigationSetupAction));
             InspectType(typeof(TopbarNavigationSetupAction));
             InspectType(typeof(SearchNavigationSetupAction));
