@@ -17,7 +17,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         private static readonly ILog s_log = LogFactory.GetLogger(typeof(MoveWebPartSetupAction));
 
         public MoveWebPartSetupAction()
-            : base("WebPart-Hide")
+            : base("WebPart-Move")
         {
         }
 

@@ -256,6 +256,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(WebPartJsLinkSettingsSetupAction));
             InspectType(typeof(WebPartContentSetupAction));
             InspectType(typeof(WebPartPropertiesSetupAction));
+            // web parts
+            InspectType(typeof(ShowWebPartSetupAction));
+            InspectType(typeof(HideWebPartSetupAction));
+            InspectType(typeof(MoveWebPartSetupAction));
+            InspectType(typeof(WebPartCloseSetupAction));
             InspectType(typeof(CustomUserActionsSetupAction));
             InspectType(typeof(GeneralCustomUserActionSetupAction));
             InspectType(typeof(RibbonCustomUserActionSetupAction));
