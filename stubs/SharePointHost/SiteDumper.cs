@@ -12,7 +12,7 @@ namespace SharePointHost
     /// <summary>
     /// Prints the farm, the web application and the site collection as plain indented text.
     /// </summary>
-    public static class SiteDumper
+    public static partial class SiteDumper
     {
         public static void Dump(TextWriter output, SPFarm farm, SPWebApplication webApplication, SPSite site)
         {
@@ -101,6 +101,7 @@ namespace SharePointHost
                 foreach (SPFile file in folder.Files)
                 {
                     output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
+                    WriteWebParts(output, file, "        ");
                 }
             }
             return holdsList;
@@ -343,6 +344,7 @@ namespace SharePointHost
             foreach (SPNavigationNode node in nodes)
             {
                 output.WriteLine(indent + "node \"" + node.Title + "\" " + node.Url);
+                WriteHashtable(output, indent + "  ", node.Properties);
                 WriteNavigation(output, null, node.Children, indent + "  ");
             }
         }
@@ -356,6 +358,7 @@ namespace SharePointHost
                     continue;
                 }
                 output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes");
+                WriteWebParts(output, file, "        ");
             }
             foreach (SPFolder subFolder in folder.SubFolders)
             {
