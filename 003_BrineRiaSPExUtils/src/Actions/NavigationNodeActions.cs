@@ -196,7 +196,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 }
             }
 
-            return ExecuteSubactionsForObject(ctx, node.Children);
+            return ExecuteSubactionsForObject(new SetupContext(ctx, null, node), node.Children);
         }
 
         private bool UpdateTitle(SetupContext ctx, SPNavigationNode node)

@@ -223,10 +223,15 @@ namespace Microsoft.SharePoint.WebPartPages
     }
 
     /// <summary>
-    /// The list view web part of SharePoint 2010 and later.
+    /// The list view web part of SharePoint 2010 and later. Bound to a list, it gives its rows to related web parts.
     /// </summary>
-    public partial class XsltListViewWebPart : BaseXsltListWebPart
+    public partial class XsltListViewWebPart : BaseXsltListWebPart, IRelatedFormWebPart
     {
+        public bool SupportsRelatedWebPartConnections
+        {
+            get { return ListId != Guid.Empty; }
+        }
+
         private bool m_disableSaveAsNewViewButton;
         private bool m_disableViewSelectorMenu;
         private bool m_inplaceSearchEnabled;

@@ -261,7 +261,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (ExportMode != null)
             {
-                webpart.ExportMode = (WebPartExportMode)Enum.Parse(typeof(WebPartExportMode), ExportMode, true);
+                var exportMode = (WebPartExportMode)Enum.Parse(typeof(WebPartExportMode), ExportMode, true);
+                isDirty |= webpart.ExportMode != exportMode;
+                webpart.ExportMode = exportMode;
             }
             if (!whatif)
             {
