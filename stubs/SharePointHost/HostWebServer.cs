@@ -47,7 +47,8 @@ namespace SharePointHost
         /// <summary>
         /// Posts the form of the page back as a browser would (the page last answered for this URL, else a fresh GET):
         /// the form's fields with their values, the given ones (by name, or by the end of a name after '$') set or
-        /// added; a button is sent only when given (an image button with its click position).
+        /// added; a button is sent only when given (an image button with its click position). A form with file inputs
+        /// goes as multipart/form-data, a file input with the file at the path given as Name=@path.
         /// </summary>
         public HostWorkerRequest Post(string url, Dictionary<string, string> values)
         {
@@ -62,7 +63,7 @@ namespace SharePointHost
                 {
                     continue;
                 }
-                if (type == "submit" || type == "button" || type == "image" || type == "reset"
+                if (type == "submit" || type == "button" || type == "image" || type == "reset" || type == "file"
                     || ((type == "checkbox" || type == "radio") && !a.ContainsKey("checked")))
                 {
                     optional[a["name"]] = type;
@@ -95,10 +96,23 @@ namespace SharePointHost
                     fields.Add(new KeyValuePair<string, string>(a["name"], HttpUtility.HtmlDecode(textarea.Groups[2].Value)));
                 }
             }
+            Dictionary<string, string> files = new Dictionary<string, string>();
+            foreach (KeyValuePair<string, string> input in optional)
+            {
+                if (input.Value == "file")
+                {
+                    files[input.Key] = null;
+                }
+            }
             foreach (KeyValuePair<string, string> value in values)
             {
                 string name = FieldName(value.Key, fields, optional.Keys);
                 fields.RemoveAll(delegate(KeyValuePair<string, string> f) { return f.Key == name; });
+                if (files.ContainsKey(name))
+                {
+                    files[name] = value.Value.TrimStart('@');
+                    continue;
+                }
                 if (optional.ContainsKey(name) && optional[name] == "image")
                 {
                     fields.Add(new KeyValuePair<string, string>(name + ".x", value.Value));
@@ -106,14 +120,49 @@ namespace SharePointHost
                 }
                 fields.Add(new KeyValuePair<string, string>(name, value.Value));
             }
+            Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (files.Count > 0)
+            {
+                return Request("POST", url, headers, Multipart(fields, files, headers));
+            }
             StringBuilder body = new StringBuilder();
             foreach (KeyValuePair<string, string> field in fields)
             {
                 body.Append(body.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(field.Key)).Append('=').Append(HttpUtility.UrlEncode(field.Value));
             }
-            Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             headers["Content-Type"] = "application/x-www-form-urlencoded";
             return Request("POST", url, headers, Encoding.UTF8.GetBytes(body.ToString()));
+        }
+
+        /// <summary>
+        /// The form as multipart/form-data, as a browser sends a form with file inputs: each file input with the
+        /// content of the file at its path (given as Name=@path), or empty when none is given.
+        /// </summary>
+        private static byte[] Multipart(List<KeyValuePair<string, string>> fields, Dictionary<string, string> files, Dictionary<string, string> headers)
+        {
+            string boundary = "----HostFormBoundary" + Guid.NewGuid().ToString("N");
+            headers["Content-Type"] = "multipart/form-data; boundary=" + boundary;
+            MemoryStream body = new MemoryStream();
+            foreach (KeyValuePair<string, string> field in fields)
+            {
+                Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field.Key + "\"\r\n\r\n" + field.Value + "\r\n");
+            }
+            foreach (KeyValuePair<string, string> file in files)
+            {
+                Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + file.Key + "\"; filename=\"" + (file.Value == null ? "" : Path.GetFileName(file.Value))
+                    + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                byte[] content = file.Value == null ? new byte[0] : File.ReadAllBytes(file.Value);
+                body.Write(content, 0, content.Length);
+                Write(body, "\r\n");
+            }
+            Write(body, "--" + boundary + "--\r\n");
+            return body.ToArray();
+        }
+
+        private static void Write(Stream stream, string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         private static string FieldName(string key, List<KeyValuePair<string, string>> fields, IEnumerable<string> optional)
