@@ -468,6 +468,7 @@ namespace Microsoft.SharePoint
         public static readonly Guid ItemChildCount = new Guid("b824e17e-a1b3-426e-aecf-f0184d900485");
         public static readonly Guid UserInfoHidden = new Guid("e8a80787-5f99-459a-af9e-5b88fc60dc27");
         public static readonly Guid WikiField = new Guid("c33527b4-d920-4587-b791-45024d00068a");
+        public static readonly Guid ServerUrl = new Guid("105f76ce-724a-4bba-aece-f81f2fce58f5");
         public static readonly Guid _CopySource = new Guid("6b4e226d-3d88-4a36-808d-a129bf52bccf");
         public static readonly Guid _ModerationStatus = new Guid("fdc3b2ed-5bf2-4835-a4bc-b885f3396a61");
         public static readonly Guid _UIVersionString = new Guid("dce8262a-3ae9-45aa-aab4-83bd75fb738a");

@@ -48,10 +48,15 @@ namespace Microsoft.SharePoint
             m_fields.AddBuiltIn(SPBuiltInFieldId.FSObjType, "FSObjType", "Item Type", SPFieldType.Lookup, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId._ModerationStatus, "_ModerationStatus", "Approval Status", SPFieldType.ModStat, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId.LinkTitle, "LinkTitle", "Title", SPFieldType.Computed, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.ServerUrl, "ServerUrl", "Server Relative URL", SPFieldType.Computed, true);
             foreach (SPField field in m_fields)
             {
                 field.Hidden = field.InternalName != "Title" && field.InternalName != "Created" && field.InternalName != "Modified"
                     && field.InternalName != "Author" && field.InternalName != "Editor" && field.InternalName != "ContentType";
+            }
+            if (baseTemplate == SPListTemplateType.WebPageLibrary)
+            {
+                m_fields.AddBuiltIn(SPBuiltInFieldId.WikiField, "WikiField", "Wiki Content", SPFieldType.Note, false);
             }
             m_views.Add(IsLibrary ? "All Documents" : "All Items", true).ViewFields.Add("Title");
         }

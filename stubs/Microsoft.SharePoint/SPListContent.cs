@@ -378,6 +378,7 @@ namespace Microsoft.SharePoint
         {
             int slash = serverRelativeUrl.LastIndexOf('/');
             row["FileRef"] = serverRelativeUrl;
+            row["ServerUrl"] = serverRelativeUrl;
             row["FileLeafRef"] = serverRelativeUrl.Substring(slash + 1);
             row["FileDirRef"] = slash <= 0 ? "" : serverRelativeUrl.Substring(0, slash);
         }

@@ -67,6 +67,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
             if (split != SplitValue.UserDefined)
             {
                 rbSplitChoice.Enabled = false;
+                rbSplitChoice.SelectedValue = ((int)split).ToString();
             }
 
             if (coverStrip != StripMode.User)
@@ -189,8 +190,9 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
         {
             Directory.CreateDirectory(path);
             
-            //--->share this path with Everyone and give it Read-Write-Modify grants
-            AddDirectorySecurityToEveryone(path, FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions, AccessControlType.Allow);
+            //--->share this path with Everyone and give it Read-Write-Modify grants (Windows ACLs; under Mono on Unix the folder is the process user's)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                AddDirectorySecurityToEveryone(path, FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions, AccessControlType.Allow);
         }
 
 
