@@ -12,6 +12,7 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Aspose.Words;
 using Aspose.Words.Saving;
+using BrineRia.SharePointExtensions.Galleries;
 
 
 
@@ -417,7 +418,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                 return;
             }
         #region Take Input
-            string tempWorkDirectory = Path.GetTempPath() + Path.GetRandomFileName() + "\\";
+            string tempWorkDirectory = Path.GetTempPath() + Path.GetRandomFileName() + Path.DirectorySeparatorChar;
             try
             {
                 string uploadedWorkDocument = tempWorkDirectory + fuCheckStyles.FileName;

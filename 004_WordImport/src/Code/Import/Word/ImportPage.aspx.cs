@@ -15,6 +15,7 @@ using BrineRia.Common.Logging;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Collections.Generic;
+using BrineRia.SharePointExtensions.Galleries;
 
 namespace BrineRia.SharePointExtensions.Wiki.Import.Word
 {
@@ -214,7 +215,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
         private void MakeImport()
         {
             UrlWikiPagesCreated = new List<string>();
-            string tempWorkDirectory = Path.GetTempPath() + Path.GetRandomFileName() + @"\";
+            string tempWorkDirectory = Path.GetTempPath() + Path.GetRandomFileName() + Path.DirectorySeparatorChar;
 
             try
             {
@@ -256,7 +257,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                         
                         if (cfg.StripHeaderFooter)
                         {
-                            AsposeHelper.CleanFooterHeader(d);
+                            AsposeHelper.StripFooterHeader(d);
                         }
                         
                         if (cfg.StripTOC)
