@@ -50,6 +50,7 @@ namespace Microsoft.SharePoint
             m_fields.AddBuiltIn(SPBuiltInFieldId.LinkTitle, "LinkTitle", "Title", SPFieldType.Computed, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId.File_x0020_Type, "File_x0020_Type", "File Type", SPFieldType.Text, true);
             m_fields.AddBuiltIn(SPBuiltInFieldId.DocIcon, "DocIcon", "Type", SPFieldType.Computed, true);
+            m_fields.AddBuiltIn(SPBuiltInFieldId.ServerUrl, "ServerUrl", "Server Relative URL", SPFieldType.Computed, true);
             foreach (SPField field in m_fields)
             {
                 field.Hidden = field.InternalName != "Title" && field.InternalName != "Created" && field.InternalName != "Modified"

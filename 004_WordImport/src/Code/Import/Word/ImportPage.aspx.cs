@@ -15,6 +15,7 @@ using BrineRia.Common.Logging;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Collections.Generic;
+using BrineRia.SharePointExtensions.Galleries;
 
 namespace BrineRia.SharePointExtensions.Wiki.Import.Word
 {
@@ -67,6 +68,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
             if (split != SplitValue.UserDefined)
             {
                 rbSplitChoice.Enabled = false;
+                rbSplitChoice.SelectedValue = ((int)split).ToString();
             }
 
             if (coverStrip != StripMode.User)
@@ -189,8 +191,9 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
         {
             Directory.CreateDirectory(path);
             
-            //--->share this path with Everyone and give it Read-Write-Modify grants
-            AddDirectorySecurityToEveryone(path, FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions, AccessControlType.Allow);
+            //--->share this path with Everyone and give it Read-Write-Modify grants (Windows ACLs; under Mono on Unix the folder is the process user's)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                AddDirectorySecurityToEveryone(path, FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions, AccessControlType.Allow);
         }
 
 
@@ -214,7 +217,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
         private void MakeImport()
         {
             UrlWikiPagesCreated = new List<string>();
-            string tempWorkDirectory = Path.GetTempPath() + Path.GetRandomFileName() + @"\";
+            string tempWorkDirectory = Path.GetTempPath() + Path.GetRandomFileName() + Path.DirectorySeparatorChar;
 
             try
             {
@@ -256,7 +259,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                         
                         if (cfg.StripHeaderFooter)
                         {
-                            AsposeHelper.CleanFooterHeader(d);
+                            AsposeHelper.StripFooterHeader(d);
                         }
                         
                         if (cfg.StripTOC)
