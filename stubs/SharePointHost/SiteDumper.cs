@@ -82,6 +82,14 @@ namespace SharePointHost
                 WriteList(output, list);
             }
             WriteWebFolders(output, web.RootFolder);
+            if (web.RootFolder.Files.Count > 0)
+            {
+                output.WriteLine("    folder " + web.RootFolder.ServerRelativeUrl);
+            }
+            foreach (SPFile file in web.RootFolder.Files)
+            {
+                WriteFile(output, file);
+            }
         }
 
         /// <summary>
