@@ -2,6 +2,7 @@
 // Reads a .docx through DocumentFormat.OpenXml into the node tree; .doc and .rtf are refused.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -138,7 +139,7 @@ namespace Aspose.Words
                 if (run.Italic != null && (run.Italic.Val == null || run.Italic.Val.Value))
                     css.Append("font-style:italic;");
                 if (run.FontSize != null)
-                    css.AppendFormat("font-size:{0}pt;", double.Parse(run.FontSize.Val.Value) / 2);
+                    css.AppendFormat(CultureInfo.InvariantCulture, "font-size:{0}pt;", double.Parse(run.FontSize.Val.Value, CultureInfo.InvariantCulture) / 2);
                 if (run.Color != null && run.Color.Val != null && run.Color.Val.Value != "auto")
                     css.AppendFormat("color:#{0};", run.Color.Val.Value);
             }
