@@ -16,6 +16,7 @@ namespace Microsoft.SharePoint
                 file.SetProvisionedContent(new byte[0], true);
                 folder.FileList.Add(file);
             }
+            ProvisionViewPages();
         }
 
         /// <summary>

@@ -9,6 +9,42 @@ namespace Microsoft.SharePoint
     /// </summary>
     public partial class SPList
     {
+        private bool m_viewPagesProvisioned;
+
+        /// <summary>
+        /// Each view keeps its page as a file, as SharePoint provisions it (uncustomized): in a library's Forms folder,
+        /// else in the list's folder; the page goes with its view.
+        /// </summary>
+        internal void ProvisionViewPages()
+        {
+            m_viewPagesProvisioned = true;
+            foreach (SPView view in m_views)
+            {
+                ProvisionViewPage(view);
+            }
+        }
+
+        internal void ProvisionViewPage(SPView view)
+        {
+            SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
+            string name = view.Url.Substring(view.Url.LastIndexOf('/') + 1);
+            if (m_viewPagesProvisioned && folder.FindFile(name) == null)
+            {
+                SPFile file = new SPFile(m_parentWeb, folder, name, true);
+                file.SetProvisionedContent(new byte[0], true);
+                folder.FileList.Add(file);
+            }
+        }
+
+        internal void DeleteViewPage(SPView view)
+        {
+            SPFile file = m_parentWeb.GetFile(view.ServerRelativeUrl);
+            if (file.Exists)
+            {
+                file.Delete();
+            }
+        }
+
         internal static void SetFileType(Hashtable row)
         {
             string leaf = (string)row["FileLeafRef"];

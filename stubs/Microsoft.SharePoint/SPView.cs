@@ -268,6 +268,7 @@ namespace Microsoft.SharePoint
             view.RowLimit = 30;
             view.Paged = true;
             m_views.Add(view);
+            m_list.ProvisionViewPage(view);
             return view;
         }
 
@@ -352,6 +353,7 @@ namespace Microsoft.SharePoint
 
         public void Delete(Guid viewId)
         {
+            m_list.DeleteViewPage(this[viewId]);
             m_views.Remove(this[viewId]);
         }
 

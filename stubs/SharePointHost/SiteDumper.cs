@@ -224,7 +224,7 @@ namespace SharePointHost
         }
 
         /// <summary>
-        /// A list's form page as the list got it (not shown).
+        /// A list's form or view page as the list got it (not shown).
         /// </summary>
         private static bool IsUnchangedForm(SPFolder folder, SPFile file)
         {
@@ -232,9 +232,17 @@ namespace SharePointHost
             {
                 return false;
             }
-            foreach (SPForm form in folder.ParentWeb.Lists[folder.ParentListId].Forms)
+            SPList list = folder.ParentWeb.Lists[folder.ParentListId];
+            foreach (SPForm form in list.Forms)
             {
                 if (form.ServerRelativeUrl == file.ServerRelativeUrl)
+                {
+                    return true;
+                }
+            }
+            foreach (SPView view in list.Views)
+            {
+                if (view.ServerRelativeUrl == file.ServerRelativeUrl)
                 {
                     return true;
                 }
