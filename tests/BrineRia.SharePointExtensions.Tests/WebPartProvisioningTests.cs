@@ -80,11 +80,14 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string output = Provision(Page(Projects,
                 "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"News\" Zone=\"Left\"><a:WebPart-Content Value=\"Hello\"/>"
-                + "<a:WebPart-Settings ChromeType=\"TitleOnly\" Height=\"200px\"/><a:TargetAudiences Groups=\"Team Site Members\"/></a:WebPart>"
-                + "<a:WebPart List=\"Lists/Projects\" Type=\"" + ListView + "\" Zone=\"Right\" ViewName=\"All Items\"><a:WebPart-JSLink Url=\"/x.js\"/></a:WebPart>"
+                + "<a:WebPart-Settings ChromeType=\"TitleOnly\" Height=\"200px\"/><a:WebPart-Properties Description=\"Latest\"/>"
+                + "<a:TargetAudiences Groups=\"Team Site Members\"/></a:WebPart>"
+                + "<a:WebPart List=\"Lists/Projects\" Type=\"" + ListView + "\" Zone=\"Right\" ViewName=\"All Items\"><a:WebPart-JSLink Url=\"/x.js\"/>"
+                + "<a:WebPart-View RowLimit=\"5\"/></a:WebPart>"
                 + "<a:WebPart-Hide Type=\"" + ListView + "\"/>"), true);
             Assert.Equal("\"News\" zone Left#0\n          Content = Hello\n          Height = 200px\n"
-                + "          AuthorizationFilter = ;;;;Team Site Members\n          ChromeType = TitleOnly\n", Part(output, "News"));
+                + "          AuthorizationFilter = ;;;;Team Site Members\n          ChromeType = TitleOnly\n          Description = Latest\n", Part(output, "News"));
+            Assert.Contains("view \"All Items\" default fields Title rows 5 paged", output);
             Assert.StartsWith("\"Projects\" zone Right#0 hidden\n", Part(output, "Projects"));
             Assert.Contains("          JSLink = /x.js\n", Part(output, "Projects"));
             Assert.Equal(2, Regex.Matches(output, "        web part ").Count);
@@ -149,9 +152,9 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:WebPart-Hide Title=\"A\"/><a:WebPart-Hide Title=\"B\"/><a:WebPart-Show Title=\"B\"/>"
                 + "<a:WebPart-Move Title=\"C\" ToZone=\"Right\" ToZoneIndex=\"4\"/>"
                 + "<a:ExistingWebPart Title=\"D\"><a:WebPart-Position Zone=\"Right\" ZoneIndex=\"5\"/><a:WebPart-Close Close=\"true\"/><a:WebPart-Display Hidden=\"true\"/></a:ExistingWebPart>"
-                + "<a:WebPart-Remove Title=\"E\"/>"), true);
+                + "<a:WebPart-Remove Title=\"E\"/><a:ExistingWebPart Title=\"B\"><a:WebPart-Settings ExportMode=\"All\"/></a:ExistingWebPart>"), true);
             Assert.StartsWith("\"A\" zone Left#0 hidden\n", Part(output, "A"));
-            Assert.StartsWith("\"B\" zone Left#1\n", Part(output, "B"));
+            Assert.Equal("\"B\" zone Left#1\n          ExportMode = All\n", Part(output, "B"));
             Assert.StartsWith("\"C\" zone Right#4\n", Part(output, "C"));
             Assert.StartsWith("\"D\" zone Right#5 hidden closed\n", Part(output, "D"));
             Assert.DoesNotContain("\"E\" zone", output);
