@@ -28,27 +28,14 @@ namespace BrineRia.SharePointExtensions.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllText(file, files[i + 1]);
             }
-            StringBuilder arguments = new StringBuilder("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SharePointHost.exe") + "\" --data \"" + data + "\" --hive \"" + hive + "\"");
-            foreach (string command in commands)
+            string[] arguments = new string[commands.Length + 2];
+            arguments[0] = "--hive";
+            arguments[1] = hive;
+            for (int i = 0; i < commands.Length; i++)
             {
-                arguments.Append(" \"").Append(command.Replace("$HIVE", hive).Replace("\"", "\\\"")).Append('"');
+                arguments[i + 2] = commands[i].Replace("$HIVE", hive);
             }
-            ProcessStartInfo start = new ProcessStartInfo("mono", arguments.ToString());
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            try
-            {
-                using (Process host = Process.Start(start))
-                {
-                    string output = host.StandardOutput.ReadToEnd();
-                    host.WaitForExit();
-                    return output;
-                }
-            }
-            finally
-            {
-                Directory.Delete(data, true);
-            }
+            return BrineRia.Common.Tests.HostProcess.Run(data, arguments);
         }
 
         [Fact]
