@@ -36,6 +36,18 @@ namespace BrineRia.SharePointExtensions.Wiki.Tests
         }
 
         [Fact]
+        public void W14_in_a_publishing_web_the_import_makes_an_Enterprise_Wiki_page_in_the_Pages_library()
+        {
+            string output = Host("activate", "PublishingSite", "activate", "PublishingWeb",
+                "post", "/_layouts/15/ImportPage.aspx?list={ListId:Pages}", "FileUpload1=@$DATA/Sample.docx", "btImport=Import", "dump");
+
+            Assert.Contains("file /Pages/Sample.aspx", output);
+            Assert.Contains("ContentType = Page", output);
+            Assert.Contains("PublishingPageLayout = /_catalogs/masterpage/EnterpriseWiki.aspx, EnterpriseWiki", output);
+            Assert.Contains("<h1>Beta</h1>", Regex.Match(output, "PublishingPageContent = (.*)").Groups[1].Value);
+        }
+
+        [Fact]
         public void W15_harvested_and_edited_style_mappings_and_the_split_and_strip_defaults_are_used_by_the_import()
         {
             string output = Host("get", Config,
