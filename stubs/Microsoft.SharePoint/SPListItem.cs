@@ -126,12 +126,6 @@ namespace Microsoft.SharePoint
             {
                 m_row[change.Key] = change.Value;
             }
-            if (m_changes.ContainsKey("ContentTypeId") && ContentType != null)
-            {
-                // a content type set by its id (string or SPContentTypeId) is kept as text, with its name
-                m_row["ContentTypeId"] = ContentType.Id.ToString();
-                m_row["ContentType"] = ContentType.Name;
-            }
             m_row["Modified"] = now;
             m_changes.Clear();
             FireItemEvent(added ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated);

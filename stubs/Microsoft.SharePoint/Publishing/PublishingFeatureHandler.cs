@@ -75,10 +75,6 @@ namespace Microsoft.SharePoint.Publishing
                 EnsureContentType(root, PageId, "Page", PageFields);
                 SPList gallery = root.GetCatalog(SPListTemplateType.MasterPageCatalog);
                 EnsureListContentType(gallery, PageLayoutId);
-                if (!gallery.Fields.ContainsField("File_x0020_Type"))
-                {
-                    gallery.Fields.AddFieldAsXml("<Field ID='{39360f11-34cf-4356-9945-25c44e68dade}' Name='File_x0020_Type' DisplayName='File Type' Type='Text' Hidden='TRUE'/>");
-                }
                 if (site.Features[PublishingResourcesId] == null)
                 {
                     site.Features.Add(PublishingResourcesId);
@@ -90,7 +86,6 @@ namespace Microsoft.SharePoint.Publishing
                         SPListItem layout = file.Item;
                         layout["ContentTypeId"] = gallery.ContentTypes.BestMatch(PageLayoutId).ToString();
                         layout["Title"] = layout["Title"] ?? System.IO.Path.GetFileNameWithoutExtension(file.Name);
-                        layout["File_x0020_Type"] = "aspx";
                         layout.Update();
                     }
                 }
