@@ -9,14 +9,26 @@ namespace Microsoft.SharePoint
     {
         internal void ProvisionForms()
         {
-            SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
             foreach (SPForm form in Forms)
             {
-                SPFile file = new SPFile(m_parentWeb, folder, form.Url.Substring(form.Url.LastIndexOf('/') + 1), true);
+                ProvisionPage(form.Url);
+            }
+            ProvisionViewPages();
+        }
+
+        /// <summary>
+        /// The page file of a form or view (uncustomized), unless it is there.
+        /// </summary>
+        private void ProvisionPage(string url)
+        {
+            SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
+            string name = url.Substring(url.LastIndexOf('/') + 1);
+            if (folder.FindFile(name) == null)
+            {
+                SPFile file = new SPFile(m_parentWeb, folder, name, true);
                 file.SetProvisionedContent(new byte[0], true);
                 folder.FileList.Add(file);
             }
-            ProvisionViewPages();
         }
 
         /// <summary>

@@ -26,13 +26,9 @@ namespace Microsoft.SharePoint
 
         internal void ProvisionViewPage(SPView view)
         {
-            SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
-            string name = view.Url.Substring(view.Url.LastIndexOf('/') + 1);
-            if (m_viewPagesProvisioned && folder.FindFile(name) == null)
+            if (m_viewPagesProvisioned)
             {
-                SPFile file = new SPFile(m_parentWeb, folder, name, true);
-                file.SetProvisionedContent(new byte[0], true);
-                folder.FileList.Add(file);
+                ProvisionPage(view.Url);
             }
         }
 
