@@ -109,7 +109,6 @@ namespace SharePointHost
                 foreach (SPFile file in folder.Files)
                 {
                     WriteFile(output, file);
-                    WriteWebParts(output, file, "        ");
                 }
             }
             return holdsList;
@@ -374,7 +373,6 @@ namespace SharePointHost
                     continue;
                 }
                 WriteFile(output, file);
-                WriteWebParts(output, file, "        ");
             }
             foreach (SPFolder subFolder in folder.SubFolders)
             {
@@ -396,6 +394,7 @@ namespace SharePointHost
                 : file.CustomizedPageStatus == SPCustomizedPageStatus.Customized ? " customized" : "";
             output.WriteLine("      file " + file.ServerRelativeUrl + " " + file.Length + " bytes" + status);
             WriteHashtable(output, "        ", file.Properties);
+            WriteWebParts(output, file, "        ");
         }
 
         private static void WriteGroup(TextWriter output, string label, SPGroup group)
