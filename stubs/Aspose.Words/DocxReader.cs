@@ -47,8 +47,7 @@ namespace Aspose.Words
                 W.SectionProperties sectPr = element as W.SectionProperties;
                 if (section == null && sectPr == null)
                 {
-                    section = new Section(m_doc);
-                    section.AppendChild(new Body(m_doc));
+                    section = NewSection();
                 }
                 if (sectPr == null)
                 {
