@@ -17,16 +17,9 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 		/// </summary>
 		public enum TraceSeverity
 		{
-			Unassigned = 0,
-			CriticalEvent = 1,
-			WarningEvent = 2,
 			InformationEvent = 3,
 			Exception = 4,
-			Assert = 7,
-			Unexpected = 10,
-			Monitorable = 15,
 			High = 20,
-			Medium = 50,
 			Verbose = 100,
 		}
 
@@ -65,14 +58,8 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 		{
 			switch ( level )
 			{
-				case TraceSeverity.CriticalEvent:
 				case TraceSeverity.Exception:
-				case TraceSeverity.Assert:
-				case TraceSeverity.Unexpected:
 					return Microsoft.SharePoint.Administration.TraceSeverity.Unexpected;
-				case TraceSeverity.Monitorable:
-					return Microsoft.SharePoint.Administration.TraceSeverity.Monitorable;
-				case TraceSeverity.WarningEvent:
 				case TraceSeverity.High:
 					return Microsoft.SharePoint.Administration.TraceSeverity.High;
 				case TraceSeverity.Verbose:
