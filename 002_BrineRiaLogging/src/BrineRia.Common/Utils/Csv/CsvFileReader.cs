@@ -103,18 +103,11 @@ namespace BrineRia.Common.Utils.Csv
                             }
                             column.Append(line[pos++]);
                         }
-                        // text between the closing quote and the delimiter
-                        while (pos < line.Length && line[pos] != m_delimiter)
-                        {
-                            column.Append(line[pos++]);
-                        }
                     }
-                    else
+                    // the column's text up to the delimiter (after the closing quote of a quoted column)
+                    while (pos < line.Length && line[pos] != m_delimiter)
                     {
-                        while (pos < line.Length && line[pos] != m_delimiter)
-                        {
-                            column.Append(line[pos++]);
-                        }
+                        column.Append(line[pos++]);
                     }
                     result.Add(column.ToString());
                     if (pos >= line.Length)
