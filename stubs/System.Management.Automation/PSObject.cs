@@ -12,11 +12,6 @@ namespace System.Management.Automation
     {
         private readonly object m_baseObject;
 
-        public PSObject()
-        {
-            m_baseObject = PSCustomObject.SelfInstance;
-        }
-
         public PSObject(object obj)
         {
             if (obj == null)
@@ -38,12 +33,10 @@ namespace System.Management.Automation
     }
 
     /// <summary>
-    /// The base object of a PSObject made without one.
+    /// The base object of a PSObject made without one (never made here: the stand-in's scripts write only .NET objects).
     /// </summary>
     public class PSCustomObject
     {
-        internal static readonly PSCustomObject SelfInstance = new PSCustomObject();
-
         private PSCustomObject()
         {
         }

@@ -23,19 +23,12 @@ namespace System.Management.Automation.Runspaces
     /// </summary>
     public class Runspace : IDisposable
     {
-        private readonly InitialSessionState m_initialSessionState;
         private readonly SessionStateProxy m_sessionStateProxy = new SessionStateProxy();
         private bool m_opened;
         private bool m_disposed;
 
-        internal Runspace(InitialSessionState initialSessionState)
+        internal Runspace()
         {
-            m_initialSessionState = initialSessionState;
-        }
-
-        public InitialSessionState InitialSessionState
-        {
-            get { return m_initialSessionState; }
         }
 
         public SessionStateProxy SessionStateProxy
@@ -88,18 +81,13 @@ namespace System.Management.Automation.Runspaces
     /// </summary>
     public static class RunspaceFactory
     {
-        public static Runspace CreateRunspace()
-        {
-            return new Runspace(InitialSessionState.CreateDefault());
-        }
-
         public static Runspace CreateRunspace(InitialSessionState initialSessionState)
         {
             if (initialSessionState == null)
             {
                 throw new ArgumentNullException("initialSessionState");
             }
-            return new Runspace(initialSessionState);
+            return new Runspace();
         }
     }
 
@@ -160,11 +148,6 @@ namespace System.Management.Automation.Runspaces
             object value;
             return m_variables.TryGetValue((name ?? "").TrimStart('$'), out value) ? value : null;
         }
-
-        internal bool HasVariable(string name)
-        {
-            return m_variables.ContainsKey(name);
-        }
     }
 
     /// <summary>
@@ -179,11 +162,6 @@ namespace System.Management.Automation.Runspaces
         internal Pipeline(Runspace runspace)
         {
             m_runspace = runspace;
-        }
-
-        public Runspace Runspace
-        {
-            get { return m_runspace; }
         }
 
         public CommandCollection Commands
@@ -263,11 +241,6 @@ namespace System.Management.Automation.Runspaces
         {
         }
 
-        public void Add(string command)
-        {
-            Add(new Command(command));
-        }
-
         public void AddScript(string scriptContents)
         {
             Add(new Command(scriptContents, true));
@@ -281,10 +254,6 @@ namespace System.Management.Automation.Runspaces
     {
         private readonly string m_name;
         private readonly object m_value;
-
-        public CommandParameter(string name) : this(name, null)
-        {
-        }
 
         public CommandParameter(string name, object value)
         {
@@ -305,11 +274,6 @@ namespace System.Management.Automation.Runspaces
 
     public sealed class CommandParameterCollection : Collection<CommandParameter>
     {
-        public void Add(string name)
-        {
-            Add(new CommandParameter(name));
-        }
-
         public void Add(string name, object value)
         {
             Add(new CommandParameter(name, value));
@@ -324,16 +288,8 @@ namespace System.Management.Automation
     /// </summary>
     public sealed class PSSnapInInfo
     {
-        private readonly string m_name;
-
-        internal PSSnapInInfo(string name)
+        private PSSnapInInfo()
         {
-            m_name = name;
-        }
-
-        public string Name
-        {
-            get { return m_name; }
         }
     }
 }
