@@ -20,8 +20,8 @@ namespace Aspose.Words
         public Document() : base(null)
         {
             OwnerDocument = this;
-            m_styles = new StyleCollection(this);
-            m_styles.Add(new Style(m_styles, "Normal", StyleType.Paragraph));
+            m_styles = new StyleCollection();
+            m_styles.Add(new Style("Normal", StyleType.Paragraph));
             Section section = new Section(this);
             section.AppendChild(new Body(this));
             section.Body.AppendChild(new Paragraph(this));
@@ -34,7 +34,7 @@ namespace Aspose.Words
         public Document(Stream stream) : base(null)
         {
             OwnerDocument = this;
-            m_styles = new StyleCollection(this);
+            m_styles = new StyleCollection();
             DocxReader.Read(stream, this);
         }
 

@@ -104,7 +104,7 @@ namespace Aspose.Words
                     // Word keeps its built-in names in lower case ("heading 1") and shows them capitalized.
                     name = char.ToUpperInvariant(name[0]) + name.Substring(1);
                     m_styleNames[id] = name;
-                    Style style = new Style(m_doc.Styles, name, ReadStyleType(wStyle));
+                    Style style = new Style(name, ReadStyleType(wStyle));
                     style.Css = ReadCss(wStyle.StyleRunProperties, wStyle.StyleParagraphProperties);
                     m_doc.Styles.Add(style);
                     if (wStyle.LinkedStyle != null)
@@ -116,7 +116,7 @@ namespace Aspose.Words
             foreach (KeyValuePair<Style, string> link in links)
                 link.Key.LinkedStyleName = StyleName(link.Value);
             if (m_doc.Styles[m_defaultStyle] == null)
-                m_doc.Styles.Add(new Style(m_doc.Styles, m_defaultStyle, StyleType.Paragraph));
+                m_doc.Styles.Add(new Style(m_defaultStyle, StyleType.Paragraph));
         }
 
         private static StyleType ReadStyleType(W.Style wStyle)

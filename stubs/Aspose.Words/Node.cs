@@ -44,20 +44,13 @@ namespace Aspose.Words
 
         public Node NextSibling
         {
-            get { return Sibling(1); }
-        }
-
-        public Node PreviousSibling
-        {
-            get { return Sibling(-1); }
-        }
-
-        private Node Sibling(int offset)
-        {
-            if (ParentNode == null)
-                return null;
-            int index = ParentNode.Children.IndexOf(this) + offset;
-            return index >= 0 && index < ParentNode.Children.Count ? ParentNode.Children[index] : null;
+            get
+            {
+                if (ParentNode == null)
+                    return null;
+                int index = ParentNode.Children.IndexOf(this) + 1;
+                return index < ParentNode.Children.Count ? ParentNode.Children[index] : null;
+            }
         }
 
         public void Remove()
@@ -72,11 +65,6 @@ namespace Aspose.Words
         public virtual string GetText()
         {
             return string.Empty;
-        }
-
-        public Node Clone(bool isCloneChildren)
-        {
-            return CloneTo(OwnerDocument, isCloneChildren);
         }
 
         internal abstract Node CloneTo(Document doc, bool deep);

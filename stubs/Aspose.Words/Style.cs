@@ -17,11 +17,8 @@ namespace Aspose.Words
     /// </summary>
     public class Style
     {
-        private readonly StyleCollection m_styles;
-
-        internal Style(StyleCollection styles, string name, StyleType type)
+        internal Style(string name, StyleType type)
         {
-            m_styles = styles;
             Name = name;
             Type = type;
             LinkedStyleName = string.Empty;
@@ -39,9 +36,9 @@ namespace Aspose.Words
 
         internal string Css;
 
-        internal Style CopyTo(StyleCollection styles)
+        internal Style Copy()
         {
-            return new Style(styles, Name, Type) { LinkedStyleName = LinkedStyleName, Css = Css };
+            return new Style(Name, Type) { LinkedStyleName = LinkedStyleName, Css = Css };
         }
     }
 
@@ -49,21 +46,8 @@ namespace Aspose.Words
     {
         private readonly List<Style> m_styles = new List<Style>();
 
-        internal StyleCollection(Document doc)
+        internal StyleCollection()
         {
-            Document = doc;
-        }
-
-        public Document Document { get; private set; }
-
-        public int Count
-        {
-            get { return m_styles.Count; }
-        }
-
-        public Style this[int index]
-        {
-            get { return m_styles[index]; }
         }
 
         /// <summary>
@@ -79,7 +63,7 @@ namespace Aspose.Words
         /// </summary>
         public Style AddCopy(Style style)
         {
-            Style copy = style.CopyTo(this);
+            Style copy = style.Copy();
             m_styles.RemoveAll(s => s.Name == style.Name);
             m_styles.Add(copy);
             return copy;
