@@ -45,7 +45,7 @@ namespace Aspose.Words
             foreach (OpenXmlElement element in main.Document.Body.ChildElements)
             {
                 W.SectionProperties sectPr = element as W.SectionProperties;
-                if (section == null && sectPr == null)
+                if (section == null)
                 {
                     section = NewSection();
                 }
@@ -56,7 +56,7 @@ namespace Aspose.Words
                 }
                 if (sectPr != null)
                 {
-                    EndSection(section ?? NewSection(), sectPr, main);
+                    EndSection(section, sectPr, main);
                     section = null;
                 }
             }
