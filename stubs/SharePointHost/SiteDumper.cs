@@ -308,7 +308,7 @@ namespace SharePointHost
                 + (field.ShowInDisplayForm == false ? " not-in-display-form" : "") + (field.ShowInListSettings == false ? " not-in-list-settings" : "");
             if (field is SPFieldMultiChoice && ((SPFieldMultiChoice)field).Choices.Count > 0)
             {
-                details += " choices " + string.Join(";", new System.Collections.Generic.List<string>(System.Linq.Enumerable.Cast<string>(((SPFieldMultiChoice)field).Choices)).ToArray());
+                details += " choices " + string.Join(";", System.Linq.Enumerable.Cast<string>(((SPFieldMultiChoice)field).Choices));
             }
             if ((field is SPFieldChoice && ((SPFieldChoice)field).EditFormat == SPChoiceFormatType.RadioButtons) || (field is SPFieldUrl && ((SPFieldUrl)field).DisplayFormat == SPUrlFieldFormatType.Image))
             {
