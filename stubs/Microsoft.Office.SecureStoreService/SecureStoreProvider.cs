@@ -68,11 +68,7 @@ namespace Microsoft.Office.SecureStoreService.Server
         /// </summary>
         public void SetCredentials(string appId, SecureStoreCredentialCollection credentials)
         {
-            List<ISecureStoreCredential> copies = new List<ISecureStoreCredential>();
-            foreach (ISecureStoreCredential credential in credentials)
-            {
-                copies.Add(Copy(credential));
-            }
+            List<ISecureStoreCredential> copies = new List<ISecureStoreCredential>(credentials).ConvertAll(Copy);
             lock (m_applications)
             {
                 m_applications[appId] = copies;
