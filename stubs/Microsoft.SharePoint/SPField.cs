@@ -343,15 +343,6 @@ namespace Microsoft.SharePoint
             }
             Guid fieldId = id == null ? Guid.NewGuid() : new Guid(id);
             SPField field = SPField.Create(this, fieldId, internalName, title, type);
-            field.ReadSchema(schema);
-            field.StaticName = (string)schema.Attribute("StaticName") ?? internalName;
-            field.Required = string.Equals((string)schema.Attribute("Required"), "TRUE", StringComparison.OrdinalIgnoreCase);
-            field.ReadOnlyField = string.Equals((string)schema.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase);
-            XElement defaultValue = schema.Element("Default");
-            if (defaultValue != null)
-            {
-                field.DefaultValue = defaultValue.Value;
-            }
             field.SchemaXml = schemaXml;
             m_fields.Add(field);
             if ((addToDefaultView || (op & SPAddFieldOptions.AddFieldToDefaultView) != 0) && m_list != null && m_list.DefaultView != null)
