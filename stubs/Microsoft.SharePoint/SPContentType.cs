@@ -342,7 +342,7 @@ namespace Microsoft.SharePoint
             return copy;
         }
 
-        private static SPContentTypeId MakeChildId(SPContentTypeId parent)
+        internal static SPContentTypeId MakeChildId(SPContentTypeId parent)
         {
             return new SPContentTypeId(parent + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant());
         }
@@ -447,16 +447,9 @@ namespace Microsoft.SharePoint
 
         internal SPContentType AddCopy(SPContentType contentType)
         {
-            SPContentTypeId id = new SPContentTypeId(contentType.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant());
-            SPContentType copy = contentType.CopyFor(m_list, id);
+            SPContentType copy = contentType.CopyFor(m_list, SPContentType.MakeChildId(contentType.Id));
             m_contentTypes.Add(copy);
-            foreach (SPFieldLink link in contentType.FieldLinks)
-            {
-                if (!m_list.Fields.Contains(link.Id) && m_web.AvailableFields.Contains(link.Id))
-                {
-                    m_list.Fields.Add(m_web.AvailableFields[link.Id]);
-                }
-            }
+            copy.FieldLinks.AddListFields();
             return copy;
         }
 
