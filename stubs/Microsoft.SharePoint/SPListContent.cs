@@ -64,7 +64,7 @@ namespace Microsoft.SharePoint
                     string[] parts = m_url.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < parts.Length - 1; i++)
                     {
-                        parent = parent.FindSubFolder(parts[i]) ?? parent.AddSubFolder(parts[i]);
+                        parent = parent.AddSubFolder(parts[i]);
                     }
                     m_rootFolder = new SPFolder(m_parentWeb, parent, parts[parts.Length - 1], true);
                     m_rootFolder.List = this;

@@ -206,7 +206,7 @@ namespace Microsoft.SharePoint
             SPFolder folder = RootFolder;
             for (int i = 0; i < parts.Length - 1; i++)
             {
-                folder = folder.FindSubFolder(parts[i]) ?? folder.AddSubFolder(parts[i]);
+                folder = folder.AddSubFolder(parts[i]);
             }
             return folder;
         }
