@@ -169,9 +169,7 @@ namespace Microsoft.SharePoint
 
         public void SaveBinary(Stream file)
         {
-            MemoryStream copy = new MemoryStream();
-            file.CopyTo(copy);
-            SaveBinary(copy.ToArray());
+            SaveBinary(SPFileCollection.ReadAll(file));
         }
 
         /// <summary>
@@ -253,8 +251,7 @@ namespace Microsoft.SharePoint
         public void CopyTo(string strNewUrl, bool bOverWrite)
         {
             SPFolder target = m_web.GetParentFolderForAdd(strNewUrl);
-            string name = strNewUrl.TrimEnd('/').Substring(strNewUrl.TrimEnd('/').LastIndexOf('/') + 1);
-            SPFile copy = target.Files.Add(name, m_content, bOverWrite);
+            SPFile copy = target.Files.Add(SPFileCollection.LeafName(strNewUrl), m_content, bOverWrite);
             foreach (DictionaryEntry property in m_properties)
             {
                 copy.m_properties[property.Key] = property.Value;
@@ -465,13 +462,13 @@ namespace Microsoft.SharePoint
             }
         }
 
-        private static string LeafName(string url)
+        internal static string LeafName(string url)
         {
             string trimmed = url.TrimEnd('/');
             return trimmed.Substring(trimmed.LastIndexOf('/') + 1);
         }
 
-        private static byte[] ReadAll(Stream stream)
+        internal static byte[] ReadAll(Stream stream)
         {
             MemoryStream copy = new MemoryStream();
             stream.CopyTo(copy);

@@ -185,10 +185,9 @@ namespace Microsoft.SharePoint
                 throw new SPException("A file or folder with the name " + strNewUrl + " already exists.");
             }
             SPFolder target = m_web.GetParentFolderForAdd(strNewUrl);
-            string trimmed = strNewUrl.TrimEnd('/');
             m_parent.m_subFolders.Remove(this);
             m_parent = target;
-            m_name = trimmed.Substring(trimmed.LastIndexOf('/') + 1);
+            m_name = SPFileCollection.LeafName(strNewUrl);
             target.m_subFolders.Add(this);
             if (m_list != null)
             {
@@ -319,9 +318,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                string name = urlOfFolder.TrimEnd('/');
-                name = name.Substring(name.LastIndexOf('/') + 1);
-                SPFolder folder = m_folder.FindSubFolder(name);
+                SPFolder folder = m_folder.FindSubFolder(SPFileCollection.LeafName(urlOfFolder));
                 if (folder == null)
                 {
                     throw new ArgumentException("Value does not fall within the expected range.");

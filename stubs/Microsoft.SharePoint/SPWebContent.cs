@@ -63,11 +63,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         public string Name
         {
-            get
-            {
-                string url = m_serverRelativeUrl.TrimEnd('/');
-                return url.Substring(url.LastIndexOf('/') + 1);
-            }
+            get { return SPFileCollection.LeafName(m_serverRelativeUrl); }
         }
 
         /// <summary>
