@@ -339,13 +339,8 @@ namespace Microsoft.SharePoint
         /// </summary>
         public SPListItem AddItem(string folderUrl, SPFileSystemObjectType underlyingObjectType, string leafName)
         {
-            if (underlyingObjectType == SPFileSystemObjectType.Folder)
-            {
-                SPFolder parent = string.IsNullOrEmpty(folderUrl) ? RootFolder : m_parentWeb.GetFolder(folderUrl);
-                return new SPListItem(this, null, parent, leafName);
-            }
             SPFolder folder = string.IsNullOrEmpty(folderUrl) ? RootFolder : m_parentWeb.GetFolder(folderUrl);
-            return new SPListItem(this, null, folder, null);
+            return new SPListItem(this, null, folder, underlyingObjectType == SPFileSystemObjectType.Folder ? leafName : null);
         }
 
         internal Hashtable AddFileSystemRow(string serverRelativeUrl, SPFileSystemObjectType type, SPContentTypeId contentTypeId)
