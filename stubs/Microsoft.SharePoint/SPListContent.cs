@@ -357,7 +357,7 @@ namespace Microsoft.SharePoint
             {
                 SetFileType(row);
             }
-            SPContentType contentType = ContentTypes.BestMatch(contentTypeId) == SPContentTypeId.Empty ? null : ContentTypes[ContentTypes.BestMatch(contentTypeId)];
+            SPContentType contentType = ContentTypes.FindNearestParent(contentTypeId);
             row["ContentTypeId"] = contentType == null ? contentTypeId.ToString() : contentType.Id.ToString();
             row["ContentType"] = contentType == null ? null : contentType.Name;
             if (type == SPFileSystemObjectType.Folder)
