@@ -53,7 +53,7 @@ namespace Microsoft.SharePoint
 
         public SPBaseType BaseType
         {
-            get { return SPList.IsLibraryTemplate(m_type) || m_type == SPListTemplateType.PictureLibrary ? SPBaseType.DocumentLibrary : SPBaseType.GenericList; }
+            get { return SPList.IsLibraryTemplate(m_type) ? SPBaseType.DocumentLibrary : SPBaseType.GenericList; }
         }
     }
 
