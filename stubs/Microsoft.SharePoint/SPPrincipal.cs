@@ -393,12 +393,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         public void Remove(string loginName)
         {
-            SPUser user = Find(loginName);
-            if (user == null)
-            {
-                throw new SPException("User cannot be found.");
-            }
-            RemoveUser(user);
+            RemoveUser(this[loginName]);
         }
 
         public void Remove(int index)
