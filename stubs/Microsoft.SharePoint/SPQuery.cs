@@ -102,6 +102,7 @@ namespace Microsoft.SharePoint
         {
             XElement root = XElement.Parse("<Query>" + m_query + "</Query>");
             XElement where = root.Element("Where");
+            XElement condition = where == null ? null : FirstElement(where);
             SPViewScope scope = ReadScope();
             string folderUrl = (m_folder ?? list.RootFolder).ServerRelativeUrl.TrimEnd('/');
 
@@ -112,7 +113,7 @@ namespace Microsoft.SharePoint
                 {
                     continue;
                 }
-                if (where == null || FirstElement(where) == null || Evaluate(list, row, FirstElement(where)))
+                if (condition == null || Evaluate(list, row, condition))
                 {
                     selected.Add(row);
                 }
