@@ -440,12 +440,17 @@ namespace Microsoft.SharePoint
 
         public bool Contains(SPRoleDefinition roleDefinition)
         {
-            return m_definitions.Exists(d => ReferenceEquals(d, roleDefinition) || (d.Id != 0 && d.Id == roleDefinition.Id && d.Name == roleDefinition.Name));
+            return m_definitions.Exists(d => Same(d, roleDefinition));
         }
 
         public void Remove(SPRoleDefinition roleDefinition)
         {
-            m_definitions.RemoveAll(d => ReferenceEquals(d, roleDefinition) || (d.Id != 0 && d.Id == roleDefinition.Id && d.Name == roleDefinition.Name));
+            m_definitions.RemoveAll(d => Same(d, roleDefinition));
+        }
+
+        private static bool Same(SPRoleDefinition a, SPRoleDefinition b)
+        {
+            return ReferenceEquals(a, b) || (a.Id != 0 && a.Id == b.Id && a.Name == b.Name);
         }
 
         public void Remove(int index)
