@@ -141,6 +141,7 @@ namespace Microsoft.SharePoint
         private SPEventReceiverDefinitionCollection m_siteEventReceivers;
         private SPUserCustomActionCollection m_siteUserCustomActions;
         private SPFeatureDefinitionCollection m_siteFeatureDefinitions;
+        private SPAudit m_siteAudit;
 
         internal SPUser SiteOwner { get; set; }
 
@@ -149,6 +150,22 @@ namespace Microsoft.SharePoint
         internal bool SiteReadOnly { get; set; }
 
         internal bool SiteWriteLocked { get; set; }
+
+        internal string SitePortalName { get; set; }
+
+        internal string SitePortalUrl { get; set; }
+
+        internal SPAudit SiteAudit
+        {
+            get
+            {
+                if (m_siteAudit == null)
+                {
+                    m_siteAudit = new SPAudit();
+                }
+                return m_siteAudit;
+            }
+        }
 
         internal SPEventReceiverDefinitionCollection SiteEventReceivers
         {

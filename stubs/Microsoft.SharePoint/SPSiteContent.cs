@@ -10,8 +10,6 @@ namespace Microsoft.SharePoint
     /// </summary>
     public partial class SPSite
     {
-        private static readonly Dictionary<Guid, SPAudit> s_audits = new Dictionary<Guid, SPAudit>();
-        private static readonly Dictionary<Guid, string[]> s_portals = new Dictionary<Guid, string[]>();
         private bool m_allowUnsafeUpdates;
 
         /// <summary>
@@ -45,31 +43,19 @@ namespace Microsoft.SharePoint
 
         public SPAudit Audit
         {
-            get
-            {
-                lock (s_audits)
-                {
-                    SPAudit audit;
-                    if (!s_audits.TryGetValue(ID, out audit))
-                    {
-                        audit = new SPAudit();
-                        s_audits[ID] = audit;
-                    }
-                    return audit;
-                }
-            }
+            get { return RootWeb.SiteAudit; }
         }
 
         public string PortalName
         {
-            get { return Portal[0]; }
-            set { Portal[0] = value; }
+            get { return RootWeb.SitePortalName; }
+            set { RootWeb.SitePortalName = value; }
         }
 
         public string PortalUrl
         {
-            get { return Portal[1]; }
-            set { Portal[1] = value; }
+            get { return RootWeb.SitePortalUrl; }
+            set { RootWeb.SitePortalUrl = value; }
         }
 
         /// <summary>
@@ -124,23 +110,6 @@ namespace Microsoft.SharePoint
         internal void RemoveWeb(SPWeb web)
         {
             m_state.Webs.Remove(web);
-        }
-
-        private string[] Portal
-        {
-            get
-            {
-                lock (s_portals)
-                {
-                    string[] portal;
-                    if (!s_portals.TryGetValue(ID, out portal))
-                    {
-                        portal = new string[2];
-                        s_portals[ID] = portal;
-                    }
-                    return portal;
-                }
-            }
         }
 
         private static string FindUrl(Guid id)
