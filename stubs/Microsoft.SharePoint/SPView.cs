@@ -65,11 +65,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        internal void SetDefault(bool value)
-        {
-            m_defaultView = value;
-        }
-
         public SPViewFieldCollection ViewFields
         {
             get { return m_viewFields; }
