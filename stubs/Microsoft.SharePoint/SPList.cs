@@ -123,17 +123,7 @@ namespace Microsoft.SharePoint
 
         public SPView DefaultView
         {
-            get
-            {
-                foreach (SPView view in m_views)
-                {
-                    if (view.DefaultView)
-                    {
-                        return view;
-                    }
-                }
-                return null;
-            }
+            get { return m_views.DefaultView; }
         }
 
         /// <summary>

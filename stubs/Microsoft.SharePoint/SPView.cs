@@ -304,7 +304,7 @@ namespace Microsoft.SharePoint
             return view;
         }
 
-        private SPView DefaultView
+        internal SPView DefaultView
         {
             get { return m_views.Find(delegate(SPView v) { return v.DefaultView; }); }
         }
