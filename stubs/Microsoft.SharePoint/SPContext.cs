@@ -24,20 +24,7 @@ namespace Microsoft.SharePoint
 
         public static SPContext Current
         {
-            get
-            {
-                HttpContext http = HttpContext.Current;
-                if (http == null)
-                {
-                    return null;
-                }
-                SPContext context = http.Items[s_itemKey] as SPContext;
-                if (context == null)
-                {
-                    context = GetContext(http);
-                }
-                return context;
-            }
+            get { return GetContext(HttpContext.Current); }
         }
 
         public SPSite Site
