@@ -64,7 +64,7 @@ namespace Microsoft.SharePoint
                     string[] parts = m_url.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < parts.Length - 1; i++)
                     {
-                        parent = parent.FindSubFolder(parts[i]) ?? parent.AddSubFolder(parts[i]);
+                        parent = parent.AddSubFolder(parts[i]);
                     }
                     m_rootFolder = new SPFolder(m_parentWeb, parent, parts[parts.Length - 1], true);
                     m_rootFolder.List = this;
@@ -339,13 +339,8 @@ namespace Microsoft.SharePoint
         /// </summary>
         public SPListItem AddItem(string folderUrl, SPFileSystemObjectType underlyingObjectType, string leafName)
         {
-            if (underlyingObjectType == SPFileSystemObjectType.Folder)
-            {
-                SPFolder parent = string.IsNullOrEmpty(folderUrl) ? RootFolder : m_parentWeb.GetFolder(folderUrl);
-                return new SPListItem(this, null, parent, leafName);
-            }
             SPFolder folder = string.IsNullOrEmpty(folderUrl) ? RootFolder : m_parentWeb.GetFolder(folderUrl);
-            return new SPListItem(this, null, folder, null);
+            return new SPListItem(this, null, folder, underlyingObjectType == SPFileSystemObjectType.Folder ? leafName : null);
         }
 
         internal Hashtable AddFileSystemRow(string serverRelativeUrl, SPFileSystemObjectType type, SPContentTypeId contentTypeId)
@@ -362,7 +357,7 @@ namespace Microsoft.SharePoint
             {
                 SetFileType(row);
             }
-            SPContentType contentType = ContentTypes.BestMatch(contentTypeId) == SPContentTypeId.Empty ? null : ContentTypes[ContentTypes.BestMatch(contentTypeId)];
+            SPContentType contentType = ContentTypes.FindNearestParent(contentTypeId);
             row["ContentTypeId"] = contentType == null ? contentTypeId.ToString() : contentType.Id.ToString();
             row["ContentType"] = contentType == null ? null : contentType.Name;
             if (type == SPFileSystemObjectType.Folder)

@@ -65,11 +65,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        internal void SetDefault(bool value)
-        {
-            m_defaultView = value;
-        }
-
         public SPViewFieldCollection ViewFields
         {
             get { return m_viewFields; }
@@ -309,7 +304,7 @@ namespace Microsoft.SharePoint
             return view;
         }
 
-        private SPView DefaultView
+        internal SPView DefaultView
         {
             get { return m_views.Find(delegate(SPView v) { return v.DefaultView; }); }
         }

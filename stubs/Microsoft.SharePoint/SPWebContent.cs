@@ -63,11 +63,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         public string Name
         {
-            get
-            {
-                string url = m_serverRelativeUrl.TrimEnd('/');
-                return url.Substring(url.LastIndexOf('/') + 1);
-            }
+            get { return SPFileCollection.LeafName(m_serverRelativeUrl); }
         }
 
         /// <summary>
@@ -206,7 +202,7 @@ namespace Microsoft.SharePoint
             SPFolder folder = RootFolder;
             for (int i = 0; i < parts.Length - 1; i++)
             {
-                folder = folder.FindSubFolder(parts[i]) ?? folder.AddSubFolder(parts[i]);
+                folder = folder.AddSubFolder(parts[i]);
             }
             return folder;
         }
