@@ -191,8 +191,7 @@ namespace Microsoft.SharePoint.WebPartPages
         {
             if (type == typeof(XmlElement))
             {
-                XmlDocument doc = new XmlDocument();
-                return (XmlElement)doc.ImportNode(element, true);
+                return Copy(element);
             }
             string text = element.InnerText;
             if (type == typeof(string))
