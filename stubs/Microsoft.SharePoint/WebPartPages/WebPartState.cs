@@ -34,11 +34,6 @@ namespace Microsoft.SharePoint.WebPartPages
             m_type = type;
         }
 
-        public Type Type
-        {
-            get { return m_type; }
-        }
-
         public static WebPartState Capture(AspWebPart part)
         {
             WebPartState state = new WebPartState(part.GetType());
