@@ -23,13 +23,7 @@ namespace Microsoft.SharePoint.Administration
         /// </summary>
         public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail)
         {
-            string path = siteUrl;
-            Uri absolute;
-            if (Uri.TryCreate(siteUrl, UriKind.Absolute, out absolute))
-            {
-                path = absolute.AbsolutePath;
-            }
-            path = "/" + path.Trim('/');
+            string path = PathOf(siteUrl);
             if (Find(path) != null)
             {
                 throw new SPException("A site collection already exists at " + path + ".");
@@ -52,13 +46,7 @@ namespace Microsoft.SharePoint.Administration
         {
             get
             {
-                string path = url;
-                Uri absolute;
-                if (Uri.TryCreate(url, UriKind.Absolute, out absolute))
-                {
-                    path = absolute.AbsolutePath;
-                }
-                SPSite site = Find("/" + path.Trim('/'));
+                SPSite site = Find(PathOf(url));
                 if (site == null)
                 {
                     throw new ArgumentException("No site collection at " + url + ".", "url");
@@ -90,6 +78,16 @@ namespace Microsoft.SharePoint.Administration
                 }
             }
             return best;
+        }
+
+        /// <summary>
+        /// The server-relative path of a site collection's URL (absolute or server-relative), without a trailing slash.
+        /// </summary>
+        private static string PathOf(string url)
+        {
+            Uri absolute;
+            string path = Uri.TryCreate(url, UriKind.Absolute, out absolute) ? absolute.AbsolutePath : url;
+            return "/" + path.Trim('/');
         }
 
         private SPSite Find(string path)
