@@ -40,7 +40,7 @@ namespace Microsoft.SharePoint.Administration
             }
             foreach (SPWebApplication webApplication in service.WebApplications)
             {
-                if (string.Equals(webApplication.m_url.GetLeftPart(UriPartial.Authority), requestUri.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(webApplication.Authority, requestUri.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
                 {
                     return webApplication;
                 }
