@@ -63,8 +63,8 @@ namespace Microsoft.SharePoint.WebPartPages
                 List<SPWebPartConnection> connections = new List<SPWebPartConnection>();
                 foreach (StoredConnection stored in m_page.Connections)
                 {
-                    AspWebPart provider = FindById(stored.ProviderId);
-                    AspWebPart consumer = FindById(stored.ConsumerId);
+                    AspWebPart provider = WebParts[stored.ProviderId];
+                    AspWebPart consumer = WebParts[stored.ConsumerId];
                     connections.Add(new SPWebPartConnection(stored, provider, consumer,
                         FindPoint(GetProviderConnectionPoints(provider), stored.ProviderConnectionPointId),
                         FindPoint(GetConsumerConnectionPoints(consumer), stored.ConsumerConnectionPointId)));
@@ -82,7 +82,7 @@ namespace Microsoft.SharePoint.WebPartPages
             {
                 throw new ArgumentNullException("webPart");
             }
-            if (string.IsNullOrEmpty(webPart.ID) || FindById(webPart.ID) != null)
+            if (string.IsNullOrEmpty(webPart.ID) || WebParts[webPart.ID] != null)
             {
                 webPart.ID = "g_" + Guid.NewGuid().ToString().Replace('-', '_');
             }
@@ -221,18 +221,6 @@ namespace Microsoft.SharePoint.WebPartPages
         /// </summary>
         public void Dispose()
         {
-        }
-
-        private AspWebPart FindById(string id)
-        {
-            foreach (AspWebPart part in m_parts)
-            {
-                if (string.Equals(part.ID, id, StringComparison.OrdinalIgnoreCase))
-                {
-                    return part;
-                }
-            }
-            return null;
         }
 
         private static T FindPoint<T>(IList<T> points, string id) where T : ConnectionPoint
