@@ -121,8 +121,8 @@ namespace Microsoft.SharePoint.Utilities
         }
 
         /// <summary>
-        /// The URL of a file under LAYOUTS (images under LAYOUTS/IMAGES). SharePoint adds a ?rev= token for the
-        /// browser cache; nothing caches here, so the plain URL is returned.
+        /// The URL of a file under LAYOUTS (images under IMAGES), with a ?rev= token made from the file's content,
+        /// so that a browser fetches a changed file anew.
         /// </summary>
         public static string MakeBrowserCacheSafeLayoutsUrl(string name, bool isImage)
         {
