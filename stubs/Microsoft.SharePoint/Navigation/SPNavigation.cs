@@ -88,22 +88,6 @@ namespace Microsoft.SharePoint.Navigation
             return headingNode.Children.AddAsLast(node);
         }
 
-        /// <summary>
-        /// The node with the id anywhere in the web's navigation, or null.
-        /// </summary>
-        public SPNavigationNode GetNodeById(int id)
-        {
-            foreach (SPNavigationNodeCollection root in new[] { m_quickLaunch, m_topNavigationBar, m_searchNav })
-            {
-                SPNavigationNode found = root.FindById(id);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
-        }
-
         internal int NextNodeId()
         {
             m_lastNodeId++;
@@ -246,15 +230,6 @@ namespace Microsoft.SharePoint.Navigation
         {
             m_parentCollection = null;
         }
-
-        internal SPNavigationNode FindById(int id)
-        {
-            if (m_id == id)
-            {
-                return this;
-            }
-            return m_children == null ? null : m_children.FindById(id);
-        }
     }
 
     /// <summary>
@@ -344,19 +319,6 @@ namespace Microsoft.SharePoint.Navigation
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-
-        internal SPNavigationNode FindById(int id)
-        {
-            foreach (SPNavigationNode node in m_nodes)
-            {
-                SPNavigationNode found = node.FindById(id);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
         }
 
         private SPNavigationNode Insert(int index, SPNavigationNode node, int id)
