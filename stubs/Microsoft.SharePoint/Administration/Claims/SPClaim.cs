@@ -110,15 +110,6 @@ namespace Microsoft.SharePoint.Administration.Claims
             }
             return encodedValue.Substring(encodedValue.LastIndexOf('|') + 1);
         }
-
-        public SPClaim DecodeClaim(string encodedValue)
-        {
-            if (!IsEncodedClaim(encodedValue))
-            {
-                throw new ArgumentException("The value is not an encoded claim.", "encodedValue");
-            }
-            return new SPClaim(encodedValue.StartsWith("i:") ? SPClaimTypes.UserLogonName : SPClaimTypes.Role, ConvertClaimToIdentifier(encodedValue), encodedValue);
-        }
     }
 
     public enum SPIdentifierTypes
