@@ -26,11 +26,6 @@ namespace Microsoft.SharePoint.Utilities
             return urlToEncode == null ? null : Uri.EscapeDataString(urlToEncode);
         }
 
-        public static string UrlDecodeAsUrl(string urlToDecode)
-        {
-            return urlToDecode == null ? null : Uri.UnescapeDataString(urlToDecode);
-        }
-
         /// <summary>
         /// Escapes the text for a JavaScript string literal.
         /// </summary>
