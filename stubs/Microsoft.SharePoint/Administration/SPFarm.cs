@@ -34,7 +34,6 @@ namespace Microsoft.SharePoint.Administration
         {
             SPFarm farm = new SPFarm(setupPath);
             farm.m_services.Add(new SPWebService(farm));
-            farm.m_services.Add(new SPWebService(farm, SPWebService.AdministrationServiceName));
             SPDiagnosticsService diagnostics = new SPDiagnosticsService(farm);
             diagnostics.LogLocation = Path.Combine(farm.m_setupPath, "LOGS");
             farm.m_services.Add(diagnostics);

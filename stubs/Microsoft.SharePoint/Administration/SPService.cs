@@ -120,13 +120,7 @@ namespace Microsoft.SharePoint.Administration
         private readonly SPWebApplicationCollection m_webApplications;
         private readonly SPFeatureCollection m_features;
 
-        internal const string AdministrationServiceName = "WSS_Administration";
-
-        internal SPWebService(SPFarm farm) : this(farm, "")
-        {
-        }
-
-        internal SPWebService(SPFarm farm, string name) : base(farm, name)
+        internal SPWebService(SPFarm farm) : base(farm, "")
         {
             m_webApplications = new SPWebApplicationCollection(this);
             m_features = new SPFeatureCollection(this, SPFeatureScope.Farm);
@@ -141,18 +135,6 @@ namespace Microsoft.SharePoint.Administration
             {
                 SPFarm farm = SPFarm.Local;
                 return farm == null ? null : farm.Services.GetValue<SPWebService>("");
-            }
-        }
-
-        /// <summary>
-        /// The service of the administration web application (which this farm does not have).
-        /// </summary>
-        public static SPWebService AdministrationService
-        {
-            get
-            {
-                SPFarm farm = SPFarm.Local;
-                return farm == null ? null : farm.Services.GetValue<SPWebService>(AdministrationServiceName);
             }
         }
 
