@@ -34,11 +34,6 @@ namespace Microsoft.SharePoint.WebPartPages
             m_type = type;
         }
 
-        public Type Type
-        {
-            get { return m_type; }
-        }
-
         public static WebPartState Capture(AspWebPart part)
         {
             WebPartState state = new WebPartState(part.GetType());
@@ -191,8 +186,7 @@ namespace Microsoft.SharePoint.WebPartPages
         {
             if (type == typeof(XmlElement))
             {
-                XmlDocument doc = new XmlDocument();
-                return (XmlElement)doc.ImportNode(element, true);
+                return Copy(element);
             }
             string text = element.InnerText;
             if (type == typeof(string))
