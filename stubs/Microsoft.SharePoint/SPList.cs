@@ -144,6 +144,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         public void Update()
         {
+            CountUpdate();
         }
 
         /// <summary>
