@@ -33,11 +33,19 @@ namespace BrineRia.SharePointExtensions.Tests
         /// </summary>
         internal static string Provision(string definition, bool twice, params string[] files)
         {
+            return Provision<ProvisioningJob>(definition, twice, files);
+        }
+
+        /// <summary>
+        /// <see cref="Provision(string, bool, string[])"/> with another job that runs the host.
+        /// </summary>
+        internal static string Provision<TJob>(string definition, bool twice, params string[] files) where TJob : MarshalByRefObject, IDomainJob
+        {
             string[] all = new string[files.Length + 2];
             all[0] = "setup.xml";
             all[1] = Head + definition + "</Setup>";
             files.CopyTo(all, 2);
-            return Run<ProvisioningJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml DefinitionParameters=setup."
+            return Run<TJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml DefinitionParameters=setup."
                 + (twice ? " upgrade BrineRia.Provisioning setup" : string.Empty) + " dump", all);
         }
 

@@ -56,16 +56,6 @@ namespace BrineRia.SharePointExtensions.Tests
         }
 
         /// <summary>
-        /// Activates the provisioning feature with the definition (and runs its upgrade action setup once more when asked) in
-        /// a web application's AppDomain, then dumps the site; returns the host's output and the trace.
-        /// </summary>
-        private static string Provision(string definition, bool twice)
-        {
-            return ProvisioningTests.Run<HostedProvisioningJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml DefinitionParameters=setup."
-                + (twice ? " upgrade BrineRia.Provisioning setup" : string.Empty) + " dump", "setup.xml", ProvisioningTests.Head + definition + "</Setup>");
-        }
-
-        /// <summary>
         /// The dump's lines of the web part with the title: its head (zone#index, hidden, closed) and its changed settings.
         /// </summary>
         private static string Part(string output, string title)
@@ -78,7 +68,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void WebPartsAreAddedAndSetOnAPageAndASecondRunFindsThemByTitle()
         {
-            string output = Provision(Page(Projects,
+            string output = ProvisioningTests.Provision<HostedProvisioningJob>(Page(Projects,
                 "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"News\" Zone=\"Left\"><a:WebPart-Content Value=\"Hello\"/>"
                 + "<a:WebPart-Settings ChromeType=\"TitleOnly\" Height=\"200px\"/><a:WebPart-Properties Description=\"Latest\"/>"
                 + "<a:TargetAudiences Groups=\"Team Site Members\"/></a:WebPart>"
@@ -100,7 +90,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public void AWebPartIsFoundByTitleTypeZoneAndListAndOnlyWhereAllOfThemMatch()
         {
             string mark = "<a:TargetAudiences Replace=\"false\" DistributionLists=\"{0}\"/>";
-            string output = Provision(Page(Projects,
+            string output = ProvisioningTests.Provision<HostedProvisioningJob>(Page(Projects,
                 "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"A\" Zone=\"Left\"/><a:WebPart Type=\"SCRIPTEDITOR\" Title=\"S\" Zone=\"Left\"/>"
                 + "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"B\" Zone=\"Right\"/><a:WebPart List=\"Lists/Projects\" Zone=\"Right\"/>"
                 + "<a:ExistingWebPart Title=\"b\">" + string.Format(mark, "title") + "</a:ExistingWebPart>"
@@ -125,7 +115,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void ActionsOnAWebPartThatIsNotOnThePageOrOfAnotherKindChangeNothing()
         {
-            string output = Provision(Page(Projects,
+            string output = ProvisioningTests.Provision<HostedProvisioningJob>(Page(Projects,
                 "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"A\" Zone=\"Left\"><a:WebPart-JSLink Url=\"/x.js\"/><a:WebPart-XsltSettings XslLink=\"/x.xsl\"/></a:WebPart>"
                 + "<a:WebPart List=\"Lists/Projects\" Zone=\"Right\"><a:WebPart-Content Value=\"text\"/></a:WebPart>"
                 + "<a:WebPart-Remove Title=\"Nothing\"/><a:WebPart-Hide Title=\"Nothing\"/><a:WebPart-Show Title=\"Nothing\"/>"
@@ -145,7 +135,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void WebPartsAreHiddenShownMovedClosedAndRemovedAndAMoveIsNotRepeated()
         {
-            string output = Provision(Page(string.Empty,
+            string output = ProvisioningTests.Provision<HostedProvisioningJob>(Page(string.Empty,
                 "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"A\" Zone=\"Left\"/><a:WebPart Type=\"CONTENTEDITOR\" Title=\"B\" Zone=\"Left\" ZoneIndex=\"1\"/>"
                 + "<a:WebPart Type=\"CONTENTEDITOR\" Title=\"C\"/><a:WebPart Type=\"SCRIPTEDITOR\" Title=\"D\"/>"
                 + "<a:WebPart Type=\"SCRIPTEDITOR\" Title=\"E\"/>"
@@ -165,7 +155,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public void ARelatedWebPartIsConnectedToTheListViewOnThePageThroughItsLookupOnce()
         {
             string lookup = "<a:List-Field Name=\"{0}\" Title=\"{0}\" Type=\"Lookup\" LookupList=\"Lists/Projects\" LookupField=\"Title\"/>";
-            string output = Provision(Page(Projects + "<a:List Url=\"Lists/Tasks\" ListType=\"100\" Title=\"Tasks\">" + string.Format(lookup, "Project") + "</a:List>"
+            string output = ProvisioningTests.Provision<HostedProvisioningJob>(Page(Projects + "<a:List Url=\"Lists/Tasks\" ListType=\"100\" Title=\"Tasks\">" + string.Format(lookup, "Project") + "</a:List>"
                 + "<a:List Url=\"Lists/Notes\" ListType=\"100\" Title=\"Notes\">" + string.Format(lookup, "Parent") + "</a:List>",
                 "<a:WebPart List=\"Lists/Projects\" Zone=\"Right\"/>"
                 + "<a:RelatedWebPart List=\"Lists/Tasks\" Zone=\"Right\" ZoneIndex=\"1\" RelatedField=\"Project\"/>"
@@ -184,7 +174,7 @@ namespace BrineRia.SharePointExtensions.Tests
             string imported = "<a:WebPart Title=\"{0}\" Zone=\"Left\"><Definition><![CDATA[<webParts><webPart xmlns=\"http://schemas.microsoft.com/WebPart/v3\">"
                 + "<metaData><type name=\"Microsoft.SharePoint.WebPartPages.ContentEditorWebPart, Microsoft.SharePoint\"/></metaData><data><properties>"
                 + "<property name=\"AuthorizationFilter\">{1}</property></properties></data></webPart></webParts>]]></Definition>{2}</a:WebPart>";
-            string output = Provision("<Actions><a:List Url=\"Lists/Tasks\" ListType=\"100\" Title=\"Tasks\">"
+            string output = ProvisioningTests.Provision<HostedProvisioningJob>("<Actions><a:List Url=\"Lists/Tasks\" ListType=\"100\" Title=\"Tasks\">"
                 + "<a:List-Field Id=\"61cbb965-1e04-4273-b658-eedaa662f48d\" Name=\"Target_x0020_Audiences\" Title=\"Target Audiences\" Type=\"Note\"/>"
                 + "<a:ListItem Title=\"Task\"><a:TargetAudiences Groups=\"Team Site Members;Nobody\"/></a:ListItem></a:List>"
                 + "<a:QuicklaunchNavigation><a:NavigationNode Title=\"Tasks\" Url=\"/Lists/Tasks/AllItems.aspx\"><a:TargetAudiences Audiences=\"aud1;aud2\"/></a:NavigationNode></a:QuicklaunchNavigation>"
