@@ -241,10 +241,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void VisitorsWalkTheFarmAWebApplicationADatabaseAFileASiteAnIndexListWebsAndItems()
         {
-            string output = ConfiguredDomain.Run<VisitorJob>(
-                "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
-                "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
-                "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>", "");
+            string output = ProvisioningTests.Run<VisitorJob>(string.Empty);
             Assert.StartsWith("/,/sites/b 2|/,/sites/b 2|/,/sites/b 2|/sites/b,/ 2|/sites/b 1|/sites/b,/,/sites/b,/sites/b/sub,delta,epsilon", output);
             Assert.Contains("*** TEST MODE (no updates!) ***", output);
             Assert.Contains("=== start site 'http://localhost/sites/b' (Incremental)", output);

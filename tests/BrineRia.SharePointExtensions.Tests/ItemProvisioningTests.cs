@@ -108,22 +108,8 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void ItemsGetValuesAndContentTypesAndEachScanRunsItsActionsOnTheItemsItSelects()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "setup.xml"), ProvisioningTests.Head + Definition + "</Setup>");
-            string output;
-            try
-            {
-                output = ConfiguredDomain.Run<ProvisioningJob>(
-                    "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
-                    "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
-                    "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
-                    "activate BrineRia.Provisioning DefinitionPath=" + folder + "/setup.xml dump", Gallery).Replace("\r\n", "\n");
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+            string output = ProvisioningTests.RunWithSections<ProvisioningJob>(Gallery, "activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml dump",
+                "setup.xml", ProvisioningTests.Head + Definition + "</Setup>").Replace("\r\n", "\n");
             Assert.Contains("ContentType = Item\n        Budget = 10\n      item 2", output);
             Assert.Contains("Title = Beta project\n", output);
             Assert.Contains("ContentType = Project\n        Budget = 30\n        Done = True\n        Note = big\n", output);

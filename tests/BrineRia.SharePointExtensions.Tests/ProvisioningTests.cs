@@ -54,6 +54,14 @@ namespace BrineRia.SharePointExtensions.Tests
         /// </summary>
         internal static string Run<TJob>(string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
         {
+            return RunWithSections<TJob>(string.Empty, commands, files);
+        }
+
+        /// <summary>
+        /// <see cref="Run"/> with configuration sections (configSections first, then the sections) at the head of the configuration.
+        /// </summary>
+        internal static string RunWithSections<TJob>(string sections, string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
+        {
             string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             for (int i = 0; i < files.Length; i += 2)
@@ -66,7 +74,7 @@ namespace BrineRia.SharePointExtensions.Tests
                     "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
                     "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
                     "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
-                    commands.Replace("$DEF", folder));
+                    commands.Replace("$DEF", folder), sections);
             }
             finally
             {
