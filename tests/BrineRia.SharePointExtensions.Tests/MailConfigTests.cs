@@ -175,8 +175,15 @@ namespace BrineRia.SharePointExtensions.Tests
         /// </summary>
         private static string Call(string method, SmtpListener listener, string providers = Providers)
         {
-            return ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, method,
-                providers + "<system.net><mailSettings><smtp><network host=\"127.0.0.1\" port=\"" + listener.Port + "\"/></smtp></mailSettings></system.net>");
+            return Call(method, providers + "<system.net><mailSettings><smtp><network host=\"127.0.0.1\" port=\"" + listener.Port + "\"/></smtp></mailSettings></system.net>");
+        }
+
+        /// <summary>
+        /// Runs the job method in a domain whose configuration has the sections; returns what it returned.
+        /// </summary>
+        private static string Call(string method, string sections = "")
+        {
+            return ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, method, sections);
         }
 
         private static TextMessage Message(string to)
@@ -347,7 +354,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void TemplatesComeFromWebFilesTheFeatureFolderOrFeatureProperties()
         {
-            string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "FillTemplates");
+            string output = Call("FillTemplates");
             Assert.Contains("welcome: Welcome Ann <A> | ann@example.com |  | True | <p>Hello Ann &lt;A&gt;, {literal}</p>", output);
             Assert.Contains("reminder: Reminder for Ann <A> |  | boss@example.com | False | Due 2026-12-24, Ann <A>.", output);
             Assert.Contains("note: Note for Ann <A> |  |  | False | Dear Ann <A>", output);
@@ -447,7 +454,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<BrineRia.List list=\"Tasks\" user=\"BrineRia.Access\"><Field key=\"Due\" name=\"DueDate\"/><View key=\"all\" name=\"All Items\"/></BrineRia.List>"
                 + "<BrineRia.Mapping><list name=\"tasks\" list=\"Tasks\"/><list list=\"Default\"/></BrineRia.Mapping>"
                 + "<BrineRia.Galleries defaultGallery=\"definitions\"><add name=\"other\" type=\"Directory\" url=\"/tmp\"/><add name=\"definitions\" type=\"Directory\" url=\"/tmp\"/></BrineRia.Galleries>";
-            string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "ReadSections", sections);
+            string output = Call("ReadSections", sections);
             Assert.Contains("BrineRia.Access: CORP\\svc* farmuser windows CORP\\svc", output);
             Assert.Contains("BrineRia.AccessProperty: farmuser* pw  \\farmuser", output);
             Assert.Contains("BrineRia.SecureStore: payroll* pay  \\payroll", output);
@@ -551,7 +558,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void UtilitiesTransformReadPropertiesAndCacheConfigurations()
         {
-            string output = ConfiguredDomain.Run<HostCall>("<add key=\"SharePointHost.DataFolder\" value=\"$DIR/data\"/>", string.Empty, string.Empty, "UseUtilities");
+            string output = Call("UseUtilities");
             Assert.Contains("file: disk low | web: disk low", output);
             Assert.Contains("XslTransform: web: disk low", output);
             Assert.Contains("access: websvc* websvc* False", output);
