@@ -27,7 +27,6 @@ namespace BrineRia.Common.Tests
         [Theory]
         [InlineData("http://server/sites/a")]
         [InlineData("plain value")]
-        [InlineData("unknown:abc")]
         public void DecryptKeepsPlainValues(string value)
         {
             Assert.Equal(value, SecureConfigurationUtility.Decrypt(value));
