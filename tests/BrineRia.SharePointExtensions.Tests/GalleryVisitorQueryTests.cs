@@ -375,11 +375,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "setup.xml"), string.Format(GalleryJob.Setup, "Prep",
                 "<a:DocumentLibrary Url=\"Setups\" Title=\"Setups\"><a:File Name=\"demo.xml\" SourcePath=\"setup.xml\"/></a:DocumentLibrary>"));
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SharePointHost.exe") + "\" --data \""
-                + Path.Combine(folder, "data") + "\" activate BrineRia.Provisioning \"DefinitionPath=" + folder + "/setup.xml\" serve " + port);
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process host = Process.Start(start))
+            using (Process host = HostProcess.Start(Path.Combine(folder, "data"), "activate", "BrineRia.Provisioning", "DefinitionPath=" + folder + "/setup.xml", "serve", port.ToString()))
             {
                 try
                 {

@@ -13,17 +13,9 @@ namespace BrineRia.Common.Tests
     {
         internal static string Run(string data, params string[] arguments)
         {
-            StringBuilder line = new StringBuilder("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SharePointHost.exe") + "\" --data \"" + data + "\"");
-            foreach (string argument in arguments)
-            {
-                line.Append(" \"").Append(argument.Replace("\"", "\\\"")).Append('"');
-            }
-            ProcessStartInfo start = new ProcessStartInfo("mono", line.ToString());
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
             try
             {
-                using (Process host = Process.Start(start))
+                using (Process host = Start(data, arguments))
                 {
                     string output = host.StandardOutput.ReadToEnd();
                     host.WaitForExit();
@@ -34,6 +26,22 @@ namespace BrineRia.Common.Tests
             {
                 Directory.Delete(data, true);
             }
+        }
+
+        /// <summary>
+        /// Starts the host program with its data in the folder and the arguments, its output redirected.
+        /// </summary>
+        internal static Process Start(string data, params string[] arguments)
+        {
+            StringBuilder line = new StringBuilder("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SharePointHost.exe") + "\" --data \"" + data + "\"");
+            foreach (string argument in arguments)
+            {
+                line.Append(" \"").Append(argument.Replace("\"", "\\\"")).Append('"');
+            }
+            ProcessStartInfo start = new ProcessStartInfo("mono", line.ToString());
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            return Process.Start(start);
         }
     }
 }
