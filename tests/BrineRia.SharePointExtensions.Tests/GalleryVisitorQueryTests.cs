@@ -241,10 +241,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void VisitorsWalkTheFarmAWebApplicationADatabaseAFileASiteAnIndexListWebsAndItems()
         {
-            string output = ConfiguredDomain.Run<VisitorJob>(
-                "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
-                "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
-                "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>", "");
+            string output = ProvisioningTests.Run<VisitorJob>(string.Empty);
             Assert.StartsWith("/,/sites/b 2|/,/sites/b 2|/,/sites/b 2|/sites/b,/ 2|/sites/b 1|/sites/b,/,/sites/b,/sites/b/sub,delta,epsilon", output);
             Assert.Contains("*** TEST MODE (no updates!) ***", output);
             Assert.Contains("=== start site 'http://localhost/sites/b' (Incremental)", output);
@@ -378,11 +375,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "setup.xml"), string.Format(GalleryJob.Setup, "Prep",
                 "<a:DocumentLibrary Url=\"Setups\" Title=\"Setups\"><a:File Name=\"demo.xml\" SourcePath=\"setup.xml\"/></a:DocumentLibrary>"));
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SharePointHost.exe") + "\" --data \""
-                + Path.Combine(folder, "data") + "\" activate BrineRia.Provisioning \"DefinitionPath=" + folder + "/setup.xml\" serve " + port);
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process host = Process.Start(start))
+            using (Process host = HostProcess.Start(Path.Combine(folder, "data"), "activate", "BrineRia.Provisioning", "DefinitionPath=" + folder + "/setup.xml", "serve", port.ToString()))
             {
                 try
                 {

@@ -33,11 +33,19 @@ namespace BrineRia.SharePointExtensions.Tests
         /// </summary>
         internal static string Provision(string definition, bool twice, params string[] files)
         {
+            return Provision<ProvisioningJob>(definition, twice, files);
+        }
+
+        /// <summary>
+        /// <see cref="Provision(string, bool, string[])"/> with another job that runs the host.
+        /// </summary>
+        internal static string Provision<TJob>(string definition, bool twice, params string[] files) where TJob : MarshalByRefObject, IDomainJob
+        {
             string[] all = new string[files.Length + 2];
             all[0] = "setup.xml";
             all[1] = Head + definition + "</Setup>";
             files.CopyTo(all, 2);
-            return Run<ProvisioningJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml DefinitionParameters=setup."
+            return Run<TJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml DefinitionParameters=setup."
                 + (twice ? " upgrade BrineRia.Provisioning setup" : string.Empty) + " dump", all);
         }
 
@@ -45,6 +53,14 @@ namespace BrineRia.SharePointExtensions.Tests
         /// Writes the files (name, content, ...) into a folder ($DEF in the commands), runs the job there with the trace of the provisioning tests.
         /// </summary>
         internal static string Run<TJob>(string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
+        {
+            return RunWithSections<TJob>(string.Empty, commands, files);
+        }
+
+        /// <summary>
+        /// <see cref="Run"/> with configuration sections (configSections first, then the sections) at the head of the configuration.
+        /// </summary>
+        internal static string RunWithSections<TJob>(string sections, string commands, params string[] files) where TJob : MarshalByRefObject, IDomainJob
         {
             string folder = Path.Combine(Path.GetTempPath(), "brineria-def-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -58,7 +74,7 @@ namespace BrineRia.SharePointExtensions.Tests
                     "<add key=\"BrineRia.Logging.Factory\" value=\"default\"/><add key=\"BrineRia.Logging.Simple.Format\" value=\"{3}\"/>",
                     "<add name=\"BrineRia.Logging.Simple\" value=\"3\"/>",
                     "<add name=\"trace\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"$DIR/trace.log\"/>",
-                    commands.Replace("$DEF", folder));
+                    commands.Replace("$DEF", folder), sections);
             }
             finally
             {
