@@ -46,7 +46,17 @@ namespace BrineRia.Common.Tests
             string first = helper.EncryptData(farmKey, "secret");
             Assert.NotEqual(first, helper.EncryptData(farmKey, "secret"));
             Assert.Equal("secret", helper.DecryptData(farmKey, first));
-            Assert.ThrowsAny<CryptographicException>(() => helper.DecryptData(Guid.NewGuid().ToString("N"), first));
+            // another key gives a padding error, or (about once in 256 tries) a valid padding over other bytes
+            string other;
+            try
+            {
+                other = helper.DecryptData(Guid.NewGuid().ToString("N"), first);
+            }
+            catch (CryptographicException)
+            {
+                other = null;
+            }
+            Assert.NotEqual("secret", other);
         }
 
         [Fact]
