@@ -19,8 +19,10 @@ namespace SharePointHost
             output.WriteLine("farm " + farm.Id);
             WriteHashtable(output, "  ", farm.Properties);
             WriteFeatures(output, "  ", SPWebService.ContentService.Features);
+            WriteDocumentParsers(output, SPWebService.ContentService);
             output.WriteLine("web application " + webApplication.Name);
             WriteHashtable(output, "  ", webApplication.Properties);
+            WriteWebApplicationSettings(output, webApplication);
             WriteFeatures(output, "  ", webApplication.Features);
             foreach (SPJobDefinition job in webApplication.JobDefinitions)
             {

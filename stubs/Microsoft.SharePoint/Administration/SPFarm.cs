@@ -120,10 +120,11 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>
-        /// The farm's objects are kept in memory; Update keeps what was set.
+        /// The farm's objects are kept in memory, so what was set stays; Update refuses a user who is not a farm administrator.
         /// </summary>
         public void Update()
         {
+            DemandAdministrator();
         }
 
         internal string SetupPath

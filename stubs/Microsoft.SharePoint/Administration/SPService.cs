@@ -52,6 +52,7 @@ namespace Microsoft.SharePoint.Administration
 
         public virtual void Update()
         {
+            SPFarm.DemandAdministrator();
         }
     }
 

@@ -89,10 +89,11 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>
-        /// The web application is kept in memory; Update keeps what was set.
+        /// The web application is kept in memory, so what was set stays; Update refuses a user who is not a farm administrator.
         /// </summary>
         public void Update()
         {
+            SPFarm.DemandAdministrator();
         }
 
         /// <summary>

@@ -106,8 +106,8 @@ namespace Microsoft.SharePoint.Administration
                 if (m_prefixes == null)
                 {
                     m_prefixes = new SPPrefixCollection();
-                    m_prefixes.Add("", SPPrefixType.ExplicitInclusion);
-                    m_prefixes.Add("sites", SPPrefixType.WildcardInclusion);
+                    m_prefixes.Insert("", SPPrefixType.ExplicitInclusion);
+                    m_prefixes.Insert("sites", SPPrefixType.WildcardInclusion);
                 }
                 return m_prefixes;
             }
@@ -284,9 +284,15 @@ namespace Microsoft.SharePoint.Administration
         private readonly List<SPPrefix> m_prefixes = new List<SPPrefix>();
 
         /// <summary>
-        /// Adds the managed path; throws SPException when it is there already.
+        /// Adds the managed path (for a farm administrator); throws SPException when it is there already.
         /// </summary>
         public SPPrefix Add(string strPrefix, SPPrefixType type)
+        {
+            SPFarm.DemandAdministrator();
+            return Insert(strPrefix, type);
+        }
+
+        internal SPPrefix Insert(string strPrefix, SPPrefixType type)
         {
             if (Contains(strPrefix))
             {

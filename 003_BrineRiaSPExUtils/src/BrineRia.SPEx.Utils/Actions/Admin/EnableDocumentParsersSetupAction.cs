@@ -7,7 +7,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions.Admin
     public sealed class EnableDocumentParsersSetupAction : DocumentParsersSetupAction
     {
         public EnableDocumentParsersSetupAction()
-            : base("Disable-DocumentParsers")
+            : base("Enable-DocumentParsers")
         {
         }
 

@@ -73,6 +73,17 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(ContextSetupAction));
             InspectType(typeof(GeneralProvisioningSetupAction));
             InspectType(typeof(Actions.Admin.WebApplicationPropertiesSetupAction));
+            // farm and web application
+            InspectType(typeof(Actions.Admin.FarmSetupAction));
+            InspectType(typeof(Actions.Admin.FarmPropertiesSetupAction));
+            InspectType(typeof(Actions.Admin.WebApplicationSetupAction));
+            InspectType(typeof(Actions.Admin.AnonymousWebApplicationSetupAction));
+            InspectType(typeof(Actions.Admin.DesignerWebApplicationSetupAction));
+            InspectType(typeof(Actions.Admin.BlockedFileExtensionsWebApplicationSetupAction));
+            InspectType(typeof(Actions.Admin.LimitsWebApplicationSetupAction));
+            InspectType(typeof(Actions.Admin.ManagedPathSetupAction));
+            InspectType(typeof(Actions.Admin.EnableDocumentParsersSetupAction));
+            InspectType(typeof(Actions.Admin.DisableDocumentParsersSetupAction));
             InspectType(typeof(PowershellScriptSetupAction));
             InspectType(typeof(SiteSetupAction));
             InspectType(typeof(ElevatedSiteSetupAction));
