@@ -1,7 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using System.Configuration;
+using System.Data.Common;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -9,7 +10,9 @@ using System.Text.RegularExpressions;
 namespace BrineRia.Common.Data
 {
     /// <summary>
-    /// Runs SQL setup scripts against a SQL Server database.
+    /// Runs SQL setup scripts against a database, through the ADO.NET provider that the appSetting
+    /// <c>BrineRia.Data.Provider</c> names (an invariant name registered in system.data/DbProviderFactories;
+    /// default System.Data.SqlClient, SharePoint's SQL Server).
     /// </summary>
     public static class DbSetupService
     {
@@ -33,8 +36,10 @@ namespace BrineRia.Common.Data
                 scripts.Add(setupPath);
             }
 
-            using (SqlConnection connection = new SqlConnection(connectionString))
+            DbProviderFactory factory = DbProviderFactories.GetFactory(ConfigurationManager.AppSettings["BrineRia.Data.Provider"] ?? "System.Data.SqlClient");
+            using (DbConnection connection = factory.CreateConnection())
             {
+                connection.ConnectionString = connectionString;
                 connection.Open();
                 foreach (string script in scripts)
                 {
@@ -45,8 +50,9 @@ namespace BrineRia.Common.Data
                         {
                             continue;
                         }
-                        using (SqlCommand command = new SqlCommand(batch, connection))
+                        using (DbCommand command = connection.CreateCommand())
                         {
+                            command.CommandText = batch;
                             command.CommandTimeout = 0;
                             command.ExecuteNonQuery();
                         }

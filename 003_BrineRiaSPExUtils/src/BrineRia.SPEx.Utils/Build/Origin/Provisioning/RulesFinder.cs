@@ -81,6 +81,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(ContentTypeFieldsSetupAction));
             InspectType(typeof(ContentTypeFieldSetupAction));
             InspectType(typeof(DocIdFieldsSetupAction));
+            // database
+            InspectType(typeof(Actions.Admin.DatabaseSetupAction));
             InspectType(typeof(ContentTypeInfoSetupAction));
             InspectType(typeof(ContentTypeSettingsSetupAction));
             InspectType(typeof(ContentTypeFormsSetupAction));

@@ -8,6 +8,7 @@ using BrineRia.SharePointExtensions.Provisioning.Utilities;
 
 namespace BrineRia.SharePointExtensions.Provisioning.Actions.Admin
 {
+    [SetupAction("Database")]
     public sealed class DatabaseSetupAction : SetupAction, IDynamicProperties
     {
         private Dictionary<string, object> properties = new Dictionary<string, object>();
