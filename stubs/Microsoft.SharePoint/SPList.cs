@@ -60,6 +60,11 @@ namespace Microsoft.SharePoint
             {
                 m_fields.AddBuiltIn(SPBuiltInFieldId.WikiField, "WikiField", "Wiki Content", SPFieldType.Note, false);
             }
+            else if (baseTemplate == SPListTemplateType.UserInformation)
+            {
+                m_fields.AddBuiltIn(SPBuiltInFieldId.UserInfoHidden, "UserInfoHidden", "Hidden", SPFieldType.Boolean, false);
+                m_fields[SPBuiltInFieldId.UserInfoHidden].Hidden = true;
+            }
             m_views.Add(IsLibrary ? "All Documents" : "All Items", true).ViewFields.Add("Title");
         }
 

@@ -116,6 +116,7 @@ namespace Microsoft.SharePoint
                     m_row["Author"] = user.ID + ";#" + user.Name;
                 }
                 m_list.AddRow(m_row);
+                KeptSecurityState();
             }
             SPUser editor = m_list.ParentWeb.CurrentUser;
             if (editor != null)

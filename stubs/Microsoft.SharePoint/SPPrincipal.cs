@@ -134,11 +134,11 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The system account (SHAREPOINT\system) is hidden in the UI.
+        /// The system account (SHAREPOINT\system) is hidden in the UI, and so is a user whose item in the User Information List says so.
         /// </summary>
         public bool IsHiddenInUI
         {
-            get { return string.Equals(m_loginName, SPUserCollection.SystemAccountLogin, StringComparison.OrdinalIgnoreCase); }
+            get { return string.Equals(m_loginName, SPUserCollection.SystemAccountLogin, StringComparison.OrdinalIgnoreCase) || InfoHidden; }
         }
 
         /// <summary>
@@ -327,6 +327,7 @@ namespace Microsoft.SharePoint
             else
             {
                 m_users.Add(new SPUser(m_site, m_site.NextPrincipalId(), loginName, email, name, notes));
+                SPUser.AddInfoItem(m_site, m_users[m_users.Count - 1]);
             }
         }
 
@@ -444,6 +445,7 @@ namespace Microsoft.SharePoint
                 {
                     group.Users.m_users.Remove(user);
                 }
+                SPUser.RemoveInfoItem(m_site.RootWeb.SiteUserInfoList, user);
             }
         }
 

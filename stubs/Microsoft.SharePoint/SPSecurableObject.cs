@@ -10,9 +10,6 @@ namespace Microsoft.SharePoint
     /// </summary>
     public abstract partial class SPSecurableObject
     {
-        private SPRoleAssignmentCollection m_ownAssignments;
-        private bool m_hasUniqueRoleAssignments;
-
         /// <summary>
         /// The object whose role assignments this one inherits: the parent web, the list, the parent folder's item...;
         /// null for the root web.
@@ -26,7 +23,7 @@ namespace Microsoft.SharePoint
 
         public bool HasUniqueRoleAssignments
         {
-            get { return SecurableParent == null || m_hasUniqueRoleAssignments; }
+            get { return SecurableParent == null || SecurityState.Unique; }
         }
 
         public SPRoleAssignmentCollection RoleAssignments
@@ -70,7 +67,7 @@ namespace Microsoft.SharePoint
                     OwnAssignments.Add(copy);
                 }
             }
-            m_hasUniqueRoleAssignments = true;
+            SecurityState.Unique = true;
         }
 
         /// <summary>
@@ -82,7 +79,7 @@ namespace Microsoft.SharePoint
             {
                 return;
             }
-            m_hasUniqueRoleAssignments = false;
+            SecurityState.Unique = false;
             OwnAssignments.Clear();
         }
 
@@ -173,14 +170,7 @@ namespace Microsoft.SharePoint
 
         private SPRoleAssignmentCollection OwnAssignments
         {
-            get
-            {
-                if (m_ownAssignments == null)
-                {
-                    m_ownAssignments = new SPRoleAssignmentCollection(this);
-                }
-                return m_ownAssignments;
-            }
+            get { return SecurityState.Own; }
         }
     }
 

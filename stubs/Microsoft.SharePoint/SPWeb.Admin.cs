@@ -16,6 +16,7 @@ namespace Microsoft.SharePoint
         private SPUserCustomActionCollection m_userCustomActions;
         private string m_requestAccessEmail;
         private SPWeb.WebAnonymousState m_anonymousState = SPWeb.WebAnonymousState.Disabled;
+        private List<SPGroup> m_associatedGroups;
 
         internal override SPSecurableObject SecurableParent
         {
@@ -106,21 +107,25 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The owner, member and visitor groups of the web, those that are set.
+        /// The groups shown on the web's people and groups page (its quick launch of groups): at first the owner,
+        /// member and visitor groups, those that are set; what is added or removed is kept.
         /// </summary>
         public IList<SPGroup> AssociatedGroups
         {
             get
             {
-                List<SPGroup> groups = new List<SPGroup>();
-                foreach (SPGroup group in new SPGroup[] { AssociatedOwnerGroup, AssociatedMemberGroup, AssociatedVisitorGroup })
+                if (m_associatedGroups == null)
                 {
-                    if (group != null && !groups.Contains(group))
+                    m_associatedGroups = new List<SPGroup>();
+                    foreach (SPGroup group in new SPGroup[] { AssociatedOwnerGroup, AssociatedMemberGroup, AssociatedVisitorGroup })
                     {
-                        groups.Add(group);
+                        if (group != null && !m_associatedGroups.Contains(group))
+                        {
+                            m_associatedGroups.Add(group);
+                        }
                     }
                 }
-                return groups;
+                return m_associatedGroups;
             }
         }
 

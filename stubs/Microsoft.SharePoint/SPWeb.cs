@@ -209,7 +209,7 @@ namespace Microsoft.SharePoint
                 m_associatedVisitorGroup = AddAssociatedGroup(title + " Visitors", owner, SPRoleType.Reader);
                 m_associatedOwnerGroup.AddUser(owner);
 
-                m_lists.Add("User Information List", "", "_catalogs/users", SPListTemplateType.UserInformation);
+                SPUser.AddInfoItem(m_lists.Add("User Information List", "", "_catalogs/users", SPListTemplateType.UserInformation), owner);
                 m_lists.Add("Master Page Gallery", "", "_catalogs/masterpage", SPListTemplateType.MasterPageCatalog);
                 m_lists.Add("Web Part Gallery", "", "_catalogs/wp", SPListTemplateType.WebPartCatalog);
                 m_lists.Add("List Template Gallery", "", "_catalogs/lt", SPListTemplateType.ListTemplateCatalog);

@@ -56,8 +56,9 @@ namespace SharePointHost
             output.WriteLine("  users");
             foreach (SPUser user in site.RootWeb.SiteUsers)
             {
-                output.WriteLine("    " + user.ID + " " + user.LoginName + " \"" + user.Name + "\"" + (user.IsSiteAdmin ? " site admin" : ""));
+                output.WriteLine("    " + user.ID + " " + user.LoginName + " \"" + user.Name + "\"" + (user.IsSiteAdmin ? " site admin" : "") + (user.IsHiddenInUI ? " hidden" : ""));
             }
+            WriteAppPrincipals(output, site);
         }
 
         private static void WriteWeb(TextWriter output, SPWeb web)
@@ -73,7 +74,11 @@ namespace SharePointHost
             WriteGroup(output, "owner group", web.AssociatedOwnerGroup);
             WriteGroup(output, "member group", web.AssociatedMemberGroup);
             WriteGroup(output, "visitor group", web.AssociatedVisitorGroup);
-            WriteRoleAssignments(output, "    ", web.RoleAssignments);
+            WriteWebSecurity(output, web);
+            if (web.HasUniqueRoleAssignments)
+            {
+                WriteRoleAssignments(output, "    ", web.RoleAssignments);
+            }
             WriteNavigation(output, "quick launch", web.Navigation.QuickLaunch, "      ");
             WriteNavigation(output, "top bar", web.Navigation.TopNavigationBar, "      ");
             WriteSiteColumnsAndContentTypes(output, web);
@@ -194,6 +199,10 @@ namespace SharePointHost
             foreach (SPListItem item in list.Items)
             {
                 output.WriteLine("      item " + item.ID);
+                if (item.HasUniqueRoleAssignments)
+                {
+                    WriteRoleAssignments(output, "        ", item.RoleAssignments);
+                }
                 foreach (SPField field in list.Fields)
                 {
                     object value = item[field.Id];
@@ -414,7 +423,7 @@ namespace SharePointHost
                 {
                     roles += (roles.Length == 0 ? "" : ", ") + definition.Name;
                 }
-                output.WriteLine(indent + "permission \"" + assignment.Member.Name + "\": " + roles);
+                output.WriteLine(indent + "permission \"" + assignment.Member.LoginName + "\": " + roles);
             }
         }
 

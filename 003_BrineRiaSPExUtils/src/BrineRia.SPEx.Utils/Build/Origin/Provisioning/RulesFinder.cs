@@ -113,6 +113,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(GenericGroupMemberSetupAction));
             InspectType(typeof(RemoveUserFromGroupMembersSetupAction));
             InspectType(typeof(RemoveAllUsersFromGroupMembersSetupAction));
+            // security
+            InspectType(typeof(GeneralAppSetupAction));
             InspectType(typeof(GenericListContentTypesSetupAction));
             InspectType(typeof(ListContentTypeSetupAction));
             InspectType(typeof(RemoveListContentTypeSetupAction));

@@ -17,6 +17,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             var web = ctx.Web;
             ResolveUser(ctx, web, out user, out userName);
+            bool found = user != null;
 
             if (user == null)
             {
@@ -35,7 +36,6 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             else
             {
                 ctx.Log.Debug($"User found {userName}");
-                return SetupActionResult.Create(SetupResultLevel.NoChange);
             }
 
             if (ContextKey != null)
@@ -47,7 +47,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 }
             }
 
-            return SetupActionResult.Create(SetupResultLevel.Success);
+            return SetupActionResult.Create(found ? SetupResultLevel.NoChange : SetupResultLevel.Success);
         }
     }
 }
