@@ -36,6 +36,16 @@ namespace SharePointHost
         }
 
         /// <summary>
+        /// The group's description and the settings that differ from a new group's.
+        /// </summary>
+        private static string GroupSettings(SPGroup group)
+        {
+            return (string.IsNullOrEmpty(group.Description) ? "" : " description \"" + group.Description + "\"")
+                + (group.OnlyAllowMembersViewMembership ? "" : " everyone-views-members") + (group.AllowMembersEditMembership ? " members-edit" : "")
+                + (group.AllowRequestToJoinLeave ? " request-join-leave" : "");
+        }
+
+        /// <summary>
         /// SharePoint has no public list of a site's app principals; the stand-in keeps them on the root web (AppPrincipals).
         /// </summary>
         private static void WriteAppPrincipals(TextWriter output, SPSite site)

@@ -47,7 +47,7 @@ namespace SharePointHost
             output.WriteLine("  groups");
             foreach (SPGroup group in site.RootWeb.SiteGroups)
             {
-                output.WriteLine("    " + group.ID + " \"" + group.Name + "\" owner \"" + (group.Owner == null ? "" : group.Owner.Name) + "\"");
+                output.WriteLine("    " + group.ID + " \"" + group.Name + "\" owner \"" + (group.Owner == null ? "" : group.Owner.Name) + "\"" + GroupSettings(group));
                 foreach (SPUser user in group.Users)
                 {
                     output.WriteLine("      member " + user.LoginName);

@@ -11,7 +11,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public void GroupsUsersRolesAndAppPrincipalsAreSetAndASecondRunChangesNothing()
         {
             string output = ProvisioningTests.Provision("<Actions><a:Groups>"
-                + "<a:Group Name=\"Auditors\" Description=\"Audit\" AddToQuicklaunch=\"true\"><a:GroupMember-CurrentUser/><a:GroupMember Login=\"CONTOSO\\ann;CONTOSO\\bob\"/>"
+                + "<a:Group Name=\"Auditors\" Description=\"Audit\" EditMembership=\"true\" AddToQuicklaunch=\"true\"><a:GroupMember-CurrentUser/><a:GroupMember Login=\"CONTOSO\\ann;CONTOSO\\bob\"/>"
                 + "<a:GroupMember-Everyone/><a:GroupMember-Remove Login=\"CONTOSO\\bob\"/><a:GroupRoleAssignment Roles=\"Read\"/></a:Group>"
                 + "<a:Group-Rename Name=\"Sales Old\" NewName=\"Sales\"/><a:PrefixGroup GroupPrefix=\"Sales\" Name=\"Old\"/><a:Group Name=\"Temp\"/><a:Group-Remove Name=\"Temp\"/>"
                 + "</a:Groups><a:User-Ensure Name=\"CONTOSO\\carl\" ClaimType=\"User\" ContextKey=\"carl\"/><a:User-Hide Name=\"CONTOSO\\bob\"/>"
@@ -25,7 +25,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:AppPrincipal-SitePermissions Role=\"Read\"/></a:AppPrincipal>"
                 + "<a:ElevatedWeb><a:Group Name=\"Elevated\"/></a:ElevatedWeb></Actions>", true).Replace("\r", "");
             Assert.Contains("    associated groups \"Team Site Owners\", \"Team Site Members\", \"Team Site Visitors\", \"Auditors\"\n", output);
-            Assert.Contains("\"Auditors\" owner \"Team Site Owners\"\n      member " + System.Environment.UserDomainName + "\\" + System.Environment.UserName
+            Assert.Contains("\"Auditors\" owner \"Team Site Owners\" description \"Audit\" members-edit\n      member " + System.Environment.UserDomainName + "\\" + System.Environment.UserName
                 + "\n      member CONTOSO\\ann\n      member c:0(.s|true\n", output);
             Assert.Contains("\"Sales\" owner \"Team Site Owners\"\n", output);
             Assert.DoesNotContain("\"Temp\"", output);
