@@ -96,6 +96,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(UpgradeFeatureSetupAction));
             InspectType(typeof(FeaturePropertiesSetupAction));
             InspectType(typeof(FeaturePropertiesRemoveSetupAction));
+            // features of the farm and the web application
+            InspectType(typeof(Actions.Admin.FarmFeaturesSetupAction));
+            InspectType(typeof(Actions.Admin.WebApplicationFeaturesSetupAction));
             InspectType(typeof(AppPrincipalSetupAction));
             InspectType(typeof(AppPrincipalAppOnlyPolicySetupAction));
             InspectType(typeof(AppPrincipalSitePermissionsSetupAction));

@@ -288,6 +288,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 try
                 {
                     featureCollection.Remove(def.Id, Force);
+                    res = SetupActionResult.Create(true, "Deactivated feature '{0}'", def.Name);
                 }
                 catch (Exception ex)
                 {
