@@ -14,8 +14,9 @@ namespace Microsoft.SharePoint
         private readonly Guid m_id;
         private string m_name;
         private SPEventReceiverType m_type;
-        private string m_assembly;
-        private string m_class;
+        // Empty, not null, for a remote receiver, as SharePoint keeps them.
+        private string m_assembly = "";
+        private string m_class = "";
         private string m_data;
         private string m_url;
         private int m_sequenceNumber = 10000;

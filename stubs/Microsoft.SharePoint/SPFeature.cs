@@ -34,9 +34,13 @@ namespace Microsoft.SharePoint
             get { return m_definition.Id; }
         }
 
+        /// <summary>
+        /// The definition installed in the farm now: after a feature is installed again (as a solution upgrade does)
+        /// its Version may be above this feature's, which keeps its own until it is upgraded.
+        /// </summary>
         public SPFeatureDefinition Definition
         {
-            get { return m_definition; }
+            get { return SPFarm.Local.FeatureDefinitions[m_definition.Id] ?? m_definition; }
         }
 
         /// <summary>
@@ -67,11 +71,11 @@ namespace Microsoft.SharePoint
         public ICollection<Exception> Upgrade(bool force)
         {
             List<Exception> errors = new List<Exception>();
-            if (!force && m_version >= m_definition.Version)
+            if (!force && m_version >= Definition.Version)
             {
                 return errors;
             }
-            foreach (SPFeatureDefinition.UpgradeAction action in m_definition.UpgradeActions)
+            foreach (SPFeatureDefinition.UpgradeAction action in Definition.UpgradeActions)
             {
                 if (force || action.Applies(m_version))
                 {
@@ -87,7 +91,7 @@ namespace Microsoft.SharePoint
             }
             if (errors.Count == 0)
             {
-                m_version = m_definition.Version;
+                m_version = Definition.Version;
             }
             return errors;
         }
@@ -100,7 +104,7 @@ namespace Microsoft.SharePoint
         public void Upgrade(string upgradeActionName, IDictionary<string, string> parameters)
         {
             Dictionary<string, string> all = new Dictionary<string, string>();
-            foreach (SPFeatureDefinition.UpgradeAction action in m_definition.UpgradeActions)
+            foreach (SPFeatureDefinition.UpgradeAction action in Definition.UpgradeActions)
             {
                 if (action.Name == upgradeActionName)
                 {
@@ -122,7 +126,7 @@ namespace Microsoft.SharePoint
 
         private void RunUpgradeAction(string name, IDictionary<string, string> parameters)
         {
-            SPFeatureReceiver receiver = m_definition.CreateReceiver();
+            SPFeatureReceiver receiver = Definition.CreateReceiver();
             if (receiver == null)
             {
                 return;
@@ -130,7 +134,7 @@ namespace Microsoft.SharePoint
             SPManager.BeginUpgrade();
             try
             {
-                receiver.FeatureUpgrading(new SPFeatureReceiverProperties(m_definition, this), name, parameters);
+                receiver.FeatureUpgrading(new SPFeatureReceiverProperties(Definition, this), name, parameters);
             }
             finally
             {

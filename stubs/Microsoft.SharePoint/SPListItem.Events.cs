@@ -18,6 +18,11 @@ namespace Microsoft.SharePoint
             }
             foreach (SPEventReceiverDefinition definition in m_list.EventReceivers.OfType(type))
             {
+                if (!string.IsNullOrEmpty(definition.Url))
+                {
+                    // A remote event receiver is a web service elsewhere; the stand-in does not call it.
+                    continue;
+                }
                 Type receiverType = SPFeatureDefinition.LoadReceiverAssembly(definition.Assembly).GetType(definition.Class, true);
                 SPItemEventReceiver receiver = (SPItemEventReceiver)Activator.CreateInstance(receiverType);
                 SPItemEventProperties properties = new SPItemEventProperties(type, m_list, this, ID);

@@ -14,7 +14,7 @@ namespace SharePointHost
     /// </summary>
     public sealed class HostRunner : MarshalByRefObject
     {
-        private static readonly string[] Commands = { "activate", "upgrade", "deactivate", "job", "dump", "get", "post", "serve", "uninstall" };
+        private static readonly string[] Commands = { "activate", "upgrade", "deactivate", "job", "dump", "get", "post", "serve", "uninstall", "install" };
 
         private SPFarm m_farm;
         private SPWebApplication m_webApplication;
@@ -53,28 +53,9 @@ namespace SharePointHost
 
             int result = 0;
             string features = SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES");
-            if (Directory.Exists(features))
+            if (Directory.Exists(features) && !InstallFeatures(features, false))
             {
-                string[] folders = Directory.GetDirectories(features);
-                Array.Sort(folders, StringComparer.Ordinal);
-                foreach (string folder in folders)
-                {
-                    string name = Path.GetFileName(folder);
-                    if (!File.Exists(Path.Combine(folder, "feature.xml")))
-                    {
-                        continue;
-                    }
-                    try
-                    {
-                        SPFeatureDefinition definition = m_farm.FeatureDefinitions.Add(name + @"\feature.xml", Guid.Empty, false);
-                        Console.WriteLine("installed feature " + name + " (" + definition.Scope + ", " + definition.Id + ", version " + definition.Version + ")");
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("error installing feature " + name + ": " + ex);
-                        result = 1;
-                    }
-                }
+                result = 1;
             }
 
             foreach (string[] command in commands)
@@ -141,6 +122,19 @@ namespace SharePointHost
                     Console.WriteLine("ran job " + job.Name);
                     break;
                 }
+                case "install":
+                {
+                    // As a solution upgrade does: the features of DIR/TEMPLATE/FEATURES are copied over the hive's and
+                    // installed again; activated features keep their version until they are upgraded.
+                    if (command.Length < 2)
+                    {
+                        throw new ArgumentException("usage: install DIR");
+                    }
+                    string features = Path.Combine(Path.GetFullPath(command[1]), "TEMPLATE", "FEATURES");
+                    Program.CopyDirectory(features, SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES"));
+                    InstallFeatures(features, true);
+                    break;
+                }
                 case "uninstall":
                 {
                     SPFeatureDefinition definition = Definition(command, 1);
@@ -174,6 +168,36 @@ namespace SharePointHost
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Installs the features of the folders under TEMPLATE\FEATURES that the given folder holds (the hive's, or
+        /// one copied over it); forced, a feature installed before is installed again from its new feature.xml.
+        /// </summary>
+        private bool InstallFeatures(string features, bool force)
+        {
+            bool ok = true;
+            string[] folders = Directory.GetDirectories(features);
+            Array.Sort(folders, StringComparer.Ordinal);
+            foreach (string folder in folders)
+            {
+                string name = Path.GetFileName(folder);
+                if (!File.Exists(Path.Combine(folder, "feature.xml")))
+                {
+                    continue;
+                }
+                try
+                {
+                    SPFeatureDefinition definition = m_farm.FeatureDefinitions.Add(name + @"\feature.xml", Guid.Empty, force);
+                    Console.WriteLine("installed feature " + name + " (" + definition.Scope + ", " + definition.Id + ", version " + definition.Version + ")");
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error installing feature " + name + ": " + ex);
+                    ok = false;
+                }
+            }
+            return ok;
         }
 
         /// <summary>

@@ -40,6 +40,12 @@ namespace SharePointHost
         {
             output.WriteLine("site " + site.Url + (site.Audit.AuditFlags == SPAuditMaskType.None ? "" : " audit " + site.Audit.AuditFlags));
             WriteFeatures(output, "  ", site.Features);
+            WriteEventReceivers(output, "  ", site.EventReceivers);
+            WriteCustomActions(output, "  ", site.UserCustomActions);
+            if (site.PortalUrl != null || site.PortalName != null)
+            {
+                output.WriteLine("  portal \"" + site.PortalName + "\" " + site.PortalUrl);
+            }
             foreach (SPWeb web in site.AllWebs)
             {
                 WriteWeb(output, web);
@@ -70,12 +76,14 @@ namespace SharePointHost
             }
             WriteFeatures(output, "    ", web.Features);
             WriteEventReceivers(output, "    ", web.EventReceivers);
+            WriteCustomActions(output, "    ", web.UserCustomActions);
             WriteGroup(output, "owner group", web.AssociatedOwnerGroup);
             WriteGroup(output, "member group", web.AssociatedMemberGroup);
             WriteGroup(output, "visitor group", web.AssociatedVisitorGroup);
             WriteRoleAssignments(output, "    ", web.RoleAssignments);
             WriteNavigation(output, "quick launch", web.Navigation.QuickLaunch, "      ");
             WriteNavigation(output, "top bar", web.Navigation.TopNavigationBar, "      ");
+            WriteNavigation(output, "search", web.Navigation.SearchNav, "      ");
             WriteSiteColumnsAndContentTypes(output, web);
             foreach (SPList list in web.Lists)
             {
@@ -190,6 +198,7 @@ namespace SharePointHost
                 WriteRoleAssignments(output, "      ", list.RoleAssignments);
             }
             WriteEventReceivers(output, "      ", list.EventReceivers);
+            WriteCustomActions(output, "      ", list.UserCustomActions);
             WriteFiles(output, list.RootFolder);
             foreach (SPListItem item in list.Items)
             {
@@ -295,6 +304,7 @@ namespace SharePointHost
                 + (contentType.Sealed ? " sealed" : "") + (contentType.ReadOnly ? " read-only" : "") + " fields " + fields
                 + Setting("new form", contentType.NewFormTemplateName) + Setting("edit form", contentType.EditFormTemplateName)
                 + Setting("display form", contentType.DisplayFormTemplateName) + documents);
+            WriteEventReceivers(output, indent + "  ", contentType.EventReceivers);
         }
 
         /// <summary>
@@ -434,7 +444,9 @@ namespace SharePointHost
         {
             foreach (SPEventReceiverDefinition receiver in receivers)
             {
-                output.WriteLine(indent + "event receiver " + receiver.Type + " " + receiver.Class + ", " + receiver.Assembly);
+                output.WriteLine(indent + "event receiver " + receiver.Type + " " + (string.IsNullOrEmpty(receiver.Url) ? receiver.Class + ", " + receiver.Assembly : "remote " + receiver.Url)
+                    + Setting("name", receiver.Name) + " sequence " + receiver.SequenceNumber
+                    + (receiver.Synchronization == SPEventReceiverSynchronization.Default ? "" : " " + receiver.Synchronization) + Setting("data", receiver.Data));
             }
         }
 
