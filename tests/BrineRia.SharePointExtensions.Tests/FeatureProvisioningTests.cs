@@ -51,6 +51,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\"><a:EventReceivers><a:EventReceiver" + ItemReceiver + " EventTypes=\"ItemAdding;ItemAdded\"/>"
                 + "<a:RemoteEventReceiver Name=\"Remote\" Url=\"https://remote.example.com/r.svc\" EventTypes=\"ItemUpdated\"/></a:EventReceivers>"
                 + "<a:UserActions><a:UserAction Name=\"Open\" Location=\"EditControlBlock\" Group=\"Actions\" Url=\"/open.aspx\"/></a:UserActions></a:List>"
+                + "<a:EventReceivers Scope=\"site\"><a:RemoteEventReceiver Name=\"Audit\" Url=\"https://remote.example.com/audit.svc\" EventTypes=\"WebDeleting\"/></a:EventReceivers>"
                 + "<a:UserActions><a:RibbonUserAction Name=\"Ribbon\" CommandUI=\"&lt;CommandUIExtension/&gt;\"/><a:ScriptLinkUserAction Name=\"Script\" ScriptSrc=\"/x.js\"/></a:UserActions>"
                 + "<a:QuicklaunchNavigation><a:NavigationNode Title=\"Home\" Url=\"/\"><a:NavigationNode Title=\"Child\" Url=\"/child.aspx\"/></a:NavigationNode></a:QuicklaunchNavigation>"
                 + "<a:TopbarNavigation><a:NavigationNode Title=\"Top\" Url=\"/top.aspx\"/></a:TopbarNavigation>"
@@ -65,6 +66,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.DoesNotContain("\n  feature BrineRia.ScriptExtensions", output);
             Assert.Contains("      event receiver ItemAdding Microsoft.SharePoint.SPItemEventReceiver, Microsoft.SharePoint, ", output);
             Assert.Contains("      event receiver ItemUpdated remote https://remote.example.com/r.svc name \"Remote\"", output);
+            Assert.Contains("\n  event receiver WebDeleting remote https://remote.example.com/audit.svc name \"Audit\"", output);
             Assert.Contains("      custom action Open at EditControlBlock group \"Actions\" url \"/open.aspx\"", output);
             Assert.Contains("    custom action Ribbon at CommandUI.Ribbon command UI \"<CommandUIExtension/>\"", output);
             Assert.Contains("    custom action Script at ScriptLink script \"/x.js\"", output);

@@ -227,16 +227,16 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             {
                 return SetupActionResult.CreateWarning("Invalid receiver types");
             }
-            SPEventReceiverDefinitionCollection coll;
-            if (ct != null)
+            SPEventReceiverDefinitionCollection coll = ctx.GetSubobject<SPEventReceiverDefinitionCollection>();
+            if (coll == null && ct != null)
             {
                 coll = ct.EventReceivers;
             }
-            else if (list != null)
+            else if (coll == null && list != null)
             {
                 coll = list.EventReceivers;
             }
-            else
+            else if (coll == null)
             {
                 coll = ctx.Web.EventReceivers;
             }
