@@ -11,7 +11,7 @@ namespace SharePointHost
     /// Deploys the parts (TEMPLATE folders into the hive, assemblies into the web application's bin),
     /// then runs the commands inside the web application's AppDomain, where the farm lives.
     /// Usage: SharePointHost.exe [--data DIR] [--hive DIR]... [activate NAME [Key=Value...]] [upgrade NAME ACTION [Key=Value...]]
-    ///        [deactivate NAME] [job NAME] [dump] [get URL] [post URL [Name=Value...]] [serve PORT] [uninstall NAME]
+    ///        [deactivate NAME] [job NAME] [dump] [get URL] [post URL [Name=Value...]] [serve PORT] [uninstall NAME] [install DIR]
     /// </summary>
     public static class Program
     {
