@@ -5,7 +5,6 @@ namespace BrineRia.SharePointExtensions.Tests
     using System.Security.Principal;
     using System.Text.RegularExpressions;
     using System.Web;
-    using System.Web.Hosting;
     using BrineRia.Common.Tests;
     using Xunit;
 
@@ -17,15 +16,7 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         public string Run(string dir, string commands)
         {
-            ProvisioningJob.CopyTemplates(dir);
-            string root = Path.Combine(dir, "wwwroot");
-            Directory.CreateDirectory(Path.Combine(root, "bin"));
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
-            }
-            File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(root, "web.config"));
-            return ((IDomainJob)ApplicationHost.CreateApplicationHost(typeof(PlainUserJob), "/", root)).Run(dir, commands);
+            return HostedProvisioningJob.RunHosted(typeof(PlainUserJob), dir, commands);
         }
 
         public sealed class PlainUserJob : HostJob

@@ -15,6 +15,14 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         public string Run(string dir, string commands)
         {
+            return RunHosted(typeof(WebApplicationJob), dir, commands);
+        }
+
+        /// <summary>
+        /// Runs the commands through a <see cref="HostJob"/> of the type in a web application's AppDomain on dir/wwwroot.
+        /// </summary>
+        internal static string RunHosted(Type jobType, string dir, string commands)
+        {
             ProvisioningJob.CopyTemplates(dir);
             string bin = Path.Combine(dir, "wwwroot", "bin");
             Directory.CreateDirectory(bin);
@@ -23,7 +31,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             }
             File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(dir, "wwwroot", "web.config"));
-            IDomainJob job = (IDomainJob)ApplicationHost.CreateApplicationHost(typeof(WebApplicationJob), "/", Path.Combine(dir, "wwwroot"));
+            IDomainJob job = (IDomainJob)ApplicationHost.CreateApplicationHost(jobType, "/", Path.Combine(dir, "wwwroot"));
             return job.Run(dir, commands);
         }
 
