@@ -10,20 +10,6 @@ namespace Microsoft.SharePoint
     /// </summary>
     public sealed partial class SPUser
     {
-        /// <summary>
-        /// Adds the user's item, unless the root web is being made and has no User Information List yet.
-        /// </summary>
-        internal static void AddInfoItem(SPSite site, SPUser user)
-        {
-            foreach (SPList list in site.RootWeb == null ? new SPList[0] : (IEnumerable)site.RootWeb.Lists)
-            {
-                if (list.BaseTemplate == SPListTemplateType.UserInformation)
-                {
-                    AddInfoItem(list, user);
-                }
-            }
-        }
-
         internal static void AddInfoItem(SPList userInfoList, SPUser user)
         {
             Hashtable row = new Hashtable(StringComparer.Ordinal);

@@ -327,7 +327,7 @@ namespace Microsoft.SharePoint
             else
             {
                 m_users.Add(new SPUser(m_site, m_site.NextPrincipalId(), loginName, email, name, notes));
-                SPUser.AddInfoItem(m_site, m_users[m_users.Count - 1]);
+                SPUser.AddInfoItem(m_site.RootWeb.SiteUserInfoList, m_users[m_users.Count - 1]);
             }
         }
 

@@ -200,6 +200,8 @@ namespace Microsoft.SharePoint
                 m_roleDefinitions.Add(new SPRoleDefinition("Read", SPRoleType.Reader));
                 m_roleDefinitions.Add(new SPRoleDefinition("Limited Access", SPRoleType.Guest));
 
+                // first, so that each user added, the owner too, gets an item in it
+                m_lists.Add("User Information List", "", "_catalogs/users", SPListTemplateType.UserInformation);
                 m_siteUsers.Add(ownerLogin, ownerEmail, ownerName, "");
                 SPUser owner = m_siteUsers[ownerLogin];
                 owner.IsSiteAdmin = true;
@@ -209,7 +211,6 @@ namespace Microsoft.SharePoint
                 m_associatedVisitorGroup = AddAssociatedGroup(title + " Visitors", owner, SPRoleType.Reader);
                 m_associatedOwnerGroup.AddUser(owner);
 
-                SPUser.AddInfoItem(m_lists.Add("User Information List", "", "_catalogs/users", SPListTemplateType.UserInformation), owner);
                 m_lists.Add("Master Page Gallery", "", "_catalogs/masterpage", SPListTemplateType.MasterPageCatalog);
                 m_lists.Add("Web Part Gallery", "", "_catalogs/wp", SPListTemplateType.WebPartCatalog);
                 m_lists.Add("List Template Gallery", "", "_catalogs/lt", SPListTemplateType.ListTemplateCatalog);
