@@ -7,7 +7,7 @@ using Microsoft.SharePoint;
 namespace SharePointHost
 {
     /// <summary>
-    /// Security: a web's own permission levels, the groups on its people and groups page, and the app principals.
+    /// Security: a web's own permission levels, the groups on its people and groups page, its permissions, and the app principals.
     /// </summary>
     public static partial class SiteDumper
     {
@@ -29,7 +29,11 @@ namespace SharePointHost
                     output.WriteLine("    role definition \"" + definition.Name + "\" " + definition.Type + ": " + definition.BasePermissions);
                 }
             }
-            if (!web.HasUniqueRoleAssignments)
+            if (web.HasUniqueRoleAssignments)
+            {
+                WriteRoleAssignments(output, "    ", web.RoleAssignments);
+            }
+            else
             {
                 output.WriteLine("    permissions inherited");
             }

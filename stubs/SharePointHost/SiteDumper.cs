@@ -84,10 +84,6 @@ namespace SharePointHost
             WriteGroup(output, "member group", web.AssociatedMemberGroup);
             WriteGroup(output, "visitor group", web.AssociatedVisitorGroup);
             WriteWebSecurity(output, web);
-            if (web.HasUniqueRoleAssignments)
-            {
-                WriteRoleAssignments(output, "    ", web.RoleAssignments);
-            }
             WriteNavigation(output, "quick launch", web.Navigation.QuickLaunch, "      ");
             WriteNavigation(output, "top bar", web.Navigation.TopNavigationBar, "      ");
             WriteNavigation(output, "search", web.Navigation.SearchNav, "      ");
