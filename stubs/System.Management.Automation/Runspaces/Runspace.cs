@@ -8,8 +8,8 @@
 //   - return:                 return <expression>   (writes the value and stops the script)
 //   - Write-Host, Write-Verbose, Write-Debug, Write-Warning: accepted, written nowhere
 // where an expression is a 'single-quoted' or "double-quoted" string ($name and ${name} are put into
-// double-quoted ones), a number, $true, $false, $null, or a variable with optional .Property steps
-// ($setupctx.Web.Title). Commands added as Command objects run the same way: Write-Output with its
+// double-quoted ones, as is the value of $(expression)), a number, $true, $false, $null, or a variable
+// with optional .Property steps ($setupctx.Web.Title). Commands added as Command objects run the same way: Write-Output with its
 // arguments, a script command as a script. Any other command throws CommandNotFoundException, as
 // PowerShell does for a command it does not know; no snap-in or module can be loaded.
 using System;

@@ -195,7 +195,7 @@ namespace System.Management.Automation.Runspaces
         }
 
         /// <summary>
-        /// Puts the values of $name, ${name} and $name.Property into a double-quoted string; `$ and `" are escapes.
+        /// Puts the values of $name, ${name} and $(expression) into a double-quoted string; `$ and `" are escapes.
         /// </summary>
         private string Expand(string text)
         {
@@ -215,6 +215,21 @@ namespace System.Management.Automation.Runspaces
                 {
                     result.Append('"');
                     i += 2;
+                    continue;
+                }
+                if (c == '$' && i + 1 < text.Length && text[i + 1] == '(')
+                {
+                    // A subexpression $( … ) up to its closing parenthesis.
+                    int end = i + 2;
+                    int depth = 1;
+                    while (end < text.Length && (text[end] != ')' || --depth > 0))
+                    {
+                        depth += text[end] == '(' ? 1 : 0;
+                        end++;
+                    }
+                    object value = Evaluate(text.Substring(i + 2, end - i - 2));
+                    result.Append(value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture));
+                    i = end + 1;
                     continue;
                 }
                 if (c == '$' && i + 1 < text.Length && (text[i + 1] == '{' || char.IsLetter(text[i + 1]) || text[i + 1] == '_'))
