@@ -93,6 +93,13 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
 
             if (val == null)
                 return null;
+
+            System.Collections.IList list = val as System.Collections.IList;
+            if (list != null)
+            {
+                int ind = context.Eval<int>(this.Index);
+                return ind < list.Count ? list[ind] : null;
+            }
             return val;
         }
 

@@ -469,6 +469,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(StringLowerCaseValue));
             InspectType(typeof(StringUpperCaseValue));
             InspectType(typeof(StringTitleCaseValue));
+            // values of strings, formats and URLs
+            InspectType(typeof(DoubleValue));
+            InspectType(typeof(StringIndexValue));
             InspectType(typeof(PlaceHolderValue));
             InspectType(typeof(HtmlEncodeValue));
             InspectType(typeof(HtmlAsTextValue));
