@@ -184,9 +184,9 @@ namespace Microsoft.SharePoint
         /// </summary>
         internal void Provision(string title, string description, uint language, string webTemplate, string ownerLogin, string ownerName, string ownerEmail)
         {
-            m_title = title;
-            m_description = description;
             m_language = language;
+            Title = title;
+            Description = description;
             string[] template = (webTemplate ?? "STS#0").Split('#');
             m_webTemplate = template[0];
             m_configuration = template.Length > 1 ? short.Parse(template[1]) : (short)0;

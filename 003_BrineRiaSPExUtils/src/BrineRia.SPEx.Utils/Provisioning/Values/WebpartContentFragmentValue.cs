@@ -5,7 +5,7 @@ using BrineRia.SharePointExtensions.Provisioning.Utilities;
 namespace BrineRia.SharePointExtensions.Provisioning.Values
 {
     [SetupValue("WebPartFragment")]
-    [DefaultValue("Id")]
+    [DefaultProperty("Id")]
     public sealed class WebpartContentFragmentValue : BaseValue
     {
         private SetupProperty id;

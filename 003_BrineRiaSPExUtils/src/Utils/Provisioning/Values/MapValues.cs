@@ -63,7 +63,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 
 				context.Log.Debug($"Loading mapping from {path} ...");
 
-				mapping = IOUtility.ReadAsDictionary(path, this.Separator ?? "=", this.Comments ?? "#");
+				this.Read(context);
 			}
 
 			return this.mapping;
