@@ -272,7 +272,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
 
             SetupContext ctx = new SetupContext(definition, spctx, log);
             ctx.Options = options;
-            FillContext(ctx, definition, null, options != null ? options.Parameters : null);
+            FillContext(ctx, definition, null, parameters);
 
             //
             // Evaluate properties for fetched properties which are the current list and/or item

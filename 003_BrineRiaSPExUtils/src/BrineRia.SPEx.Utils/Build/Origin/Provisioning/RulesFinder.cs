@@ -70,6 +70,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(ForeachElementLoopSetupAction));
             InspectType(typeof(ForeachDataRowLoopSetupAction));
             InspectType(typeof(LogSetupAction));
+            // flow
+            InspectType(typeof(ContextParametersSetupAction));
             InspectType(typeof(ContextSetupAction));
             InspectType(typeof(GeneralProvisioningSetupAction));
             InspectType(typeof(Actions.Admin.WebApplicationPropertiesSetupAction));
