@@ -42,7 +42,7 @@ namespace BrineRia.SharePointExtensions.Tests
         }
 
         [Fact]
-        public void LoopsRunFromStartToEndInclusiveAndTheirContextKeysStayInsideUnlessStoredInAnOuterScope()
+        public void LoopsRunFromStartToEndInclusiveHandOnTheLevelsOfTheirSubactionsAndTheirContextKeysStayInsideUnlessStoredInAnOuterScope()
         {
             string output = ProvisioningTests.Provision("<Actions>"
                 + "<a:Loop End=\"2\" ContextKey=\"i\"><a:WebProperty Value=\"loop\"><Key><v:Context Key=\"i\"/></Key></a:WebProperty>"
@@ -51,7 +51,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:For ContextKey=\"i\"><a:WebProperty Key=\"never\" Value=\"1\"/></a:For>"
                 + "<a:For Start=\"3\" End=\"2\" ContextKey=\"i\"><a:WebProperty Key=\"never\" Value=\"1\"/></a:For>"
                 + "<a:WebProperty Key=\"kept\" Value=\"$SetupContext:kept\"/><a:WebProperty Key=\"lost\" Value=\"$SetupContext:lost\"/>"
-                + "<a:WebProperty Key=\"afterloop\" Value=\"$SetupContext:i\"/></Actions>", false);
+                + "<a:WebProperty Key=\"afterloop\" Value=\"$SetupContext:i\"/></Actions>", true);
             Assert.Contains("property 1 = loop", output);
             Assert.Contains("property 2 = loop", output);
             Assert.DoesNotContain("property 0 ", output);
@@ -61,6 +61,8 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("property lost = \n", output.Replace("\r", string.Empty));
             Assert.Contains("property afterloop = \n", output.Replace("\r", string.Empty));
             Assert.Contains("Target scope nosuch not found.", output);
+            Assert.Contains("Result of action For: [Updated]", output);
+            Assert.Contains("Result of action For: [NoChange]", output);
         }
 
         [Fact]
