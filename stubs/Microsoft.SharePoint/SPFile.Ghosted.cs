@@ -18,6 +18,7 @@ namespace Microsoft.SharePoint
             byte[] content = File.ReadAllBytes(SPUtility.GetGenericSetupPath(Path.Combine("TEMPLATE", setupPath.Replace('\\', '/'))));
             SPFile file = Add(url, content, overwrite);
             file.SetProvisionedContent(content, true);
+            file.Properties["vti_setuppath"] = setupPath;
             return file;
         }
     }

@@ -94,12 +94,17 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The file's list item in its library; throws SPException for a file outside a library, as SharePoint does.
+        /// The file's list item in its library (null for a page there that is no item, such as a form); throws SPException
+        /// for a file outside a library, as SharePoint does.
         /// </summary>
         public SPListItem Item
         {
             get
             {
+                if (m_row == null && InDocumentLibrary)
+                {
+                    return null;
+                }
                 if (m_row == null)
                 {
                     throw new SPException("The object specified does not belong to a list.");

@@ -11,15 +11,15 @@ namespace Microsoft.SharePoint
         {
             foreach (SPForm form in Forms)
             {
-                ProvisionPage(form.Url);
+                ProvisionPage(form.Url, @"pages\form.aspx");
             }
             ProvisionViewPages();
         }
 
         /// <summary>
-        /// The page file of a form or view (uncustomized), unless it is there.
+        /// The page file of a form or view (uncustomized, ghosted from the setup path), unless it is there.
         /// </summary>
-        private void ProvisionPage(string url)
+        private void ProvisionPage(string url, string setupPath)
         {
             SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
             string name = url.Substring(url.LastIndexOf('/') + 1);
@@ -27,6 +27,7 @@ namespace Microsoft.SharePoint
             {
                 SPFile file = new SPFile(m_parentWeb, folder, name, true);
                 file.SetProvisionedContent(new byte[0], true);
+                file.Properties["vti_setuppath"] = setupPath;
                 folder.FileList.Add(file);
             }
         }

@@ -28,7 +28,7 @@ namespace Microsoft.SharePoint
         {
             if (m_viewPagesProvisioned)
             {
-                ProvisionPage(view.Url);
+                ProvisionPage(view.Url, @"pages\viewpage.aspx");
             }
         }
 

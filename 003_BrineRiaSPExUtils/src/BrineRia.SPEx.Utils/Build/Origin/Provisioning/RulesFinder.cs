@@ -415,6 +415,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(IsCompatibilityLevelCondition));
             InspectType(typeof(IsPublishingSiteCondition));
             InspectType(typeof(IsPublishingWebCondition));
+            // conditions of lists, files, web parts and views
+            InspectType(typeof(ListItemCountCondition));
+            InspectType(typeof(IsExternalListCondition));
+            InspectType(typeof(HasViewFieldCondition));
             InspectType(typeof(ValueSequence));
             InspectType(typeof(PowershellScriptValue));
             InspectType(typeof(ServerRelativeUrlValue));
