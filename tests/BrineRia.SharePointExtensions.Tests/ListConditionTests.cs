@@ -80,9 +80,9 @@ namespace BrineRia.SharePointExtensions.Tests
             string definition = "<Actions><a:WebContentType Id=\"0x0100A1B2C3D4E5F60718293A4B5C6D7E8F90\" Name=\"Project\"/>"
                 + "<a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\"><a:ListApproval EnableModeration=\"true\"/>"
                 + "<a:ListContentTypes Allow=\"true\"><a:ListContentType Id=\"0x0100A1B2C3D4E5F60718293A4B5C6D7E8F90\"/></a:ListContentTypes><a:ListItems>"
-                + "<a:ListItem Title=\"Alpha\">" + Steer("yes.new", "<c:IsNewItem/>") + Steer("yes.approved", "<c:IsApproved/>")
+                + "<a:ListItem Title=\"Alpha\"><Approve><c:True/></Approve>" + Steer("yes.new", "<c:IsNewItem/>")
                 + Steer("yes.item-ct", "<c:HasContentType Type=\"Item\"/>") + Steer("no.item-ct", "<c:HasContentType Type=\"Project\"/>") + "</a:ListItem>"
-                + "<a:ListItem Title=\"Alpha\">" + Steer("no.new", "<c:IsNewItem/>") + "</a:ListItem>"
+                + "<a:ListItem Title=\"Alpha\">" + Steer("no.new", "<c:IsNewItem/>") + Steer("yes.approved", "<c:IsApproved/>") + "</a:ListItem>"
                 + "<a:ListItem Title=\"Beta\"><a:ItemContentType ContentType=\"Project\"/><a:ItemValue Field=\"_ModerationStatus\" Value=\"1\"/>"
                 + Steer("yes.rejected", "<c:IsRejected/>") + Steer("no.draft", "<c:IsDraft/>") + Steer("no.approved", "<c:IsApproved/>")
                 + Steer("yes.item-project", "<c:HasContentType Type=\"Project\"/>") + Steer("no.item-project-exact", "<c:HasContentType Type=\"Project\" ExactMatch=\"true\"/>") + "</a:ListItem>"
