@@ -495,9 +495,12 @@ namespace Microsoft.SharePoint
             get { return m_provisioned; }
         }
 
+        /// <summary>
+        /// An app web is made from the APP template.
+        /// </summary>
         public bool IsAppWeb
         {
-            get { return false; }
+            get { return m_webTemplate == "APP"; }
         }
 
         /// <summary>

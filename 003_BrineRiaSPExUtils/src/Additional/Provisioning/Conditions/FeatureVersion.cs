@@ -61,7 +61,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
                     Version vmin = new Version(Min);
                     if (feature.Version < vmin)
                     {
-                        ctx.Log.Info(string.Format("Version of feature {0} is less than {2}",feature.DefinitionId, feature.Version, vmin.ToString(4)));
+                        ctx.Log.Info(string.Format("Version of feature {0} is less than {2}",feature.DefinitionId, feature.Version, vmin));
                         return false;
                     }
                 }
@@ -71,7 +71,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
                     Version vmax = new Version(Max);
                     if (feature.Version > vmax)
                     {
-                        ctx.Log.Info(string.Format("Version of feature {0} is greater than {2}", feature.DefinitionId, feature.Version, vmax.ToString(4)));
+                        ctx.Log.Info(string.Format("Version of feature {0} is greater than {2}", feature.DefinitionId, feature.Version, vmax));
                         return false;
                     }
                 }

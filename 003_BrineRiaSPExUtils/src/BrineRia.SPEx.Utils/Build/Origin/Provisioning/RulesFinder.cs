@@ -415,6 +415,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(IsCompatibilityLevelCondition));
             InspectType(typeof(IsPublishingSiteCondition));
             InspectType(typeof(IsPublishingWebCondition));
+            // conditions of the definition, the site and the web
+            InspectType(typeof(DefaultCondition));
             InspectType(typeof(ValueSequence));
             InspectType(typeof(PowershellScriptValue));
             InspectType(typeof(ServerRelativeUrlValue));
