@@ -421,6 +421,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             InspectType(typeof(ListItemCountCondition));
             InspectType(typeof(IsExternalListCondition));
             InspectType(typeof(HasViewFieldCondition));
+            // conditions of the definition, the site and the web
+            InspectType(typeof(DefaultCondition));
             InspectType(typeof(ValueSequence));
             InspectType(typeof(PowershellScriptValue));
             InspectType(typeof(ServerRelativeUrlValue));
