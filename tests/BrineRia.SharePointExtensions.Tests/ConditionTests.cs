@@ -42,12 +42,12 @@ namespace BrineRia.SharePointExtensions.Tests
     /// </summary>
     public class ConditionTests
     {
-        private static string Set(string key, string conditions)
+        internal static string Set(string key, string conditions)
         {
             return "<a:WebProperty Key=\"" + key + "\" Value=\"1\">" + conditions + "</a:WebProperty>";
         }
 
-        private static string Check(string definition, string output)
+        internal static string Check(string definition, string output)
         {
             MatchCollection keys = Regex.Matches(definition, "Key=\"([tf]-[^\"]+)\"");
             Assert.NotEqual(0, keys.Count);
