@@ -29,10 +29,9 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
             }
             if (!autogeneratePictureLibrary)
                 return null;
-            bool allowUnsafeUpdates = web.AllowUnsafeUpdates;
-            web.AllowUnsafeUpdates = true;
-            Guid id = web.Lists.Add(WikiPictureLibraryTitle, "Images of the wiki pages", SPListTemplateType.PictureLibrary);
-            web.AllowUnsafeUpdates = allowUnsafeUpdates;
+            Guid id;
+            using (UnsafeUpdates.Allow(web))
+                id = web.Lists.Add(WikiPictureLibraryTitle, "Images of the wiki pages", SPListTemplateType.PictureLibrary);
             return web.Lists[id];
         }
     }
