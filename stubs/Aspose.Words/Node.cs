@@ -8,7 +8,6 @@ namespace Aspose.Words
 {
     public enum NodeType
     {
-        Any = 0,
         Document,
         Section,
         Body,
@@ -70,7 +69,7 @@ namespace Aspose.Words
         internal abstract Node CloneTo(Document doc, bool deep);
     }
 
-    public abstract class CompositeNode : Node, IEnumerable
+    public abstract class CompositeNode : Node
     {
         internal readonly List<Node> Children = new List<Node>();
 
@@ -135,7 +134,7 @@ namespace Aspose.Words
         {
             foreach (Node child in parent.Children)
             {
-                if (nodeType == NodeType.Any || child.NodeType == nodeType)
+                if (child.NodeType == nodeType)
                     found.Add(child);
                 if (isDeep && child is CompositeNode)
                     Collect((CompositeNode)child, nodeType, true, found);
@@ -148,11 +147,6 @@ namespace Aspose.Words
             foreach (Node child in Children)
                 text.Append(child.GetText());
             return text.ToString();
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return Children.ToArray().GetEnumerator();
         }
 
         internal abstract CompositeNode CreateEmpty(Document doc);
