@@ -22,7 +22,7 @@ namespace Microsoft.SharePoint
         private void ProvisionPage(string url, string setupPath)
         {
             SPFolder folder = IsLibrary ? RootFolder.AddSubFolder("Forms") : RootFolder;
-            string name = url.Substring(url.LastIndexOf('/') + 1);
+            string name = SPFileCollection.LeafName(url);
             if (folder.FindFile(name) == null)
             {
                 SPFile file = new SPFile(m_parentWeb, folder, name, true);
