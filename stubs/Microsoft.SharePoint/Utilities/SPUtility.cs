@@ -128,7 +128,6 @@ namespace Microsoft.SharePoint.Utilities
         {
             string path = (name ?? "").TrimStart('/');
             string url = isImage ? "/_layouts/15/images/" + path : "/_layouts/15/" + path;
-            // As SharePoint does, the URL carries a hash of the file, so that a changed file is fetched anew.
             string file = GetGenericSetupPath(Path.Combine("TEMPLATE", isImage ? "IMAGES" : "LAYOUTS", path));
             using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
             {
