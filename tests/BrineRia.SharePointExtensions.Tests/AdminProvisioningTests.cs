@@ -57,9 +57,8 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void WithoutFarmRightsSavingTheFarmAndWebApplicationIsRefused()
         {
-            string output = ProvisioningTests.Run<PlainUserProvisioningJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml dump", "setup.xml", ProvisioningTests.Head
-                + "<Actions><a:FarmProperties region=\"north\"/><a:WebApplication><a:WebApplication-Limits MaximumFileSize=\"500\"/></a:WebApplication>"
-                + "<a:ManagedPath Path=\"teams\"/><a:Enable-DocumentParsers Extensions=\"abc\" ProgId=\"Demo.Parser\"/></Actions></Setup>");
+            string output = ProvisioningTests.Provision<PlainUserProvisioningJob>("<Actions><a:FarmProperties region=\"north\"/><a:WebApplication><a:WebApplication-Limits MaximumFileSize=\"500\"/></a:WebApplication>"
+                + "<a:ManagedPath Path=\"teams\"/><a:Enable-DocumentParsers Extensions=\"abc\" ProgId=\"Demo.Parser\"/></Actions>", false);
             Assert.Contains("Unhandled error in action FarmProperties. Access denied.", output);
             Assert.Contains("Unhandled error in action WebApplication. Access denied.", output);
             Assert.Contains("Unhandled error in action Enable-DocumentParsers. Access denied.", output);

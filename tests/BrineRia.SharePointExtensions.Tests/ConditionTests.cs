@@ -208,8 +208,7 @@ namespace BrineRia.SharePointExtensions.Tests
 
             string actions = Users + Set("f-ann-owner", "<c:IsGroupMember Group=\"#OWNER\"/>") + Set("f-ann-permission", "<c:HasPermission Permissions=\"ManageWeb\"/>")
                 + Set("f-ann-role", "<c:HasRole Role=\"Full Control\"/>") + Set("t-ann-no-role", "<c:Not><c:HasRole Role=\"Read\"/></c:Not>");
-            Check(actions, ProvisioningTests.Run<PlainUserProvisioningJob>("activate BrineRia.Provisioning DefinitionPath=$DEF/setup.xml dump", "setup.xml",
-                ProvisioningTests.Head + "<Actions>" + actions + "</Actions></Setup>"));
+            Provision<PlainUserProvisioningJob>(actions, false);
         }
     }
 }
