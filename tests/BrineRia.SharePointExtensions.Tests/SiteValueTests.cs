@@ -74,10 +74,10 @@ namespace BrineRia.SharePointExtensions.Tests
             }
             Assert.Contains("property fragment = <span><span><div class=\"ms-rtestate-read ms-rte-wpbox\"><div class=\"ms-rtestate-notify ms-rtestate-read 6e0ac4e2-8a4b-4a3c-9d5f-1a2b3c4d5e6f\"", output);
             Assert.Contains("The specified webpart's ID (bad) was not in the proper format", output);
-            string rootId = Between(output, "property rootid = ");
+            string rootId = ValueTests.Property(output, "rootid");
             Assert.Matches("^[0-9a-f]{32}$", rootId);
-            Assert.Equal(rootId, Between(output, "property subrootid = "));
-            Assert.Equal(Between(output, "property listid = "), Between(output, "property listbyurl = "));
+            Assert.Equal(rootId, ValueTests.Property(output, "subrootid"));
+            Assert.Equal(ValueTests.Property(output, "listid"), ValueTests.Property(output, "listbyurl"));
             Assert.Contains("Microsoft.SharePoint.SPList has no property 'Nope'.", output);
             Assert.DoesNotContain("property noprop", output);
             Assert.Contains("field Used \"Used\" Choice choices North;West\n", output);
@@ -103,9 +103,9 @@ namespace BrineRia.SharePointExtensions.Tests
             {
                 Assert.Contains("property " + expected, output);
             }
-            Assert.Matches("^([0-9]+);#\\1$", Between(output, "property userid = "));
-            Assert.Matches("^([0-9]+);#\\1$", Between(output, "property everyoneafter = "));
-            Assert.Matches("^[0-9]+;#Team Site Visitors$", Between(output, "property visitors = "));
+            Assert.Matches("^([0-9]+);#\\1$", ValueTests.Property(output, "userid"));
+            Assert.Matches("^([0-9]+);#\\1$", ValueTests.Property(output, "everyoneafter"));
+            Assert.Matches("^[0-9]+;#Team Site Visitors$", ValueTests.Property(output, "visitors"));
         }
 
         [Fact]
@@ -190,14 +190,6 @@ namespace BrineRia.SharePointExtensions.Tests
             }
             Assert.DoesNotContain("property nocolumn", output);
             Assert.Contains("Column 'nope' does not belong to table", output);
-        }
-
-        private static string Between(string output, string start)
-        {
-            int index = output.IndexOf(start, StringComparison.Ordinal);
-            Assert.True(index >= 0, start + " missing");
-            index += start.Length;
-            return output.Substring(index, output.IndexOf('\n', index) - index);
         }
     }
 }

@@ -36,7 +36,10 @@ namespace BrineRia.SharePointExtensions.Tests
             }
         }
 
-        private static string Property(string output, string key)
+        /// <summary>
+        /// The value of the web property with the key in the dump.
+        /// </summary>
+        internal static string Property(string output, string key)
         {
             Match match = Regex.Match(output, "property " + Regex.Escape(key) + " = ([^\r\n]*)");
             Assert.True(match.Success, "no property " + key);
