@@ -30,7 +30,10 @@ namespace BrineRia.SharePointExtensions.Tests
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><root><data name=\"" + name + "\" xml:space=\"preserve\"><value>" + value + "</value></data></root>";
         }
 
-        private static string Property(string key, string value)
+        /// <summary>
+        /// A WebProperty action whose Value element holds the value.
+        /// </summary>
+        internal static string Property(string key, string value)
         {
             return "<a:WebProperty Key=\"" + key + "\"><Value>" + value + "</Value></a:WebProperty>";
         }

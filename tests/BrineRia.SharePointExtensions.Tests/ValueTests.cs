@@ -20,7 +20,7 @@ namespace BrineRia.SharePointExtensions.Tests
             StringBuilder actions = new StringBuilder();
             for (int i = 0; i < cases.Length; i += 3)
             {
-                actions.Append("<a:WebProperty Key=\"").Append(cases[i]).Append("\"><Value>").Append(cases[i + 1]).Append("</Value></a:WebProperty>");
+                actions.Append(SiteValueTests.Property(cases[i], cases[i + 1]));
             }
             return actions.ToString();
         }
