@@ -72,8 +72,7 @@ namespace BrineRia.SharePointExtensions.Tests
         [Fact]
         public void NewSitePanelRunsTheChosenDefinitionOnTheNewWeb()
         {
-            string definition = "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Demo\" version=\"1.0\">"
-                + "<Actions><a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\" /></Actions></Setup>";
+            string definition = ProvisioningTests.Head + "<Actions><a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\" /></Actions></Setup>";
             string output = PageTests.Host(new[] { "definitions/Demo/setup.xml", definition }, AddSetupGallery.Concat(new[] {
                 "activate", "BrineRia New Site",
                 "post", "http://localhost/_layouts/15/newsbweb.aspx", "TxtTitle=Team", "TxtName=team", "TxtDepartment=Sales", "LstTemplate=Demo", "BtnCreate=Create",
