@@ -96,8 +96,8 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// Runs the host's commands, then the library calls of the setup job (queueing the definition written to setup.xml
-    /// and running the job) and of the event receiver disabler; returns the host's output and what the calls gave.
+    /// Runs the host's commands, then the library calls of the event receiver disabler and the feature receivers;
+    /// returns the host's output and what the calls gave.
     /// </summary>
     public sealed class LibraryJob : MarshalByRefObject, IDomainJob
     {
@@ -113,20 +113,6 @@ namespace BrineRia.SharePointExtensions.Tests
             result.AppendLine("updated disabled " + CountingReceiver.Updated);
             item.Update();
             result.AppendLine("updated enabled " + CountingReceiver.Updated);
-
-            File.WriteAllText(Path.Combine(dir, "setup.xml"), "<Setup xmlns=\"urn:brineria-provisioning\" xmlns:a=\"urn:brineria-provisioning:actions\" name=\"Job\" version=\"1.0\">"
-                + "<Actions><a:WebProperty Key=\"fromJob\" Value=\"yes\"/></Actions></Setup>");
-            using (SharePointContext spctx = SharePointContext.OpenAsSystem("http://localhost/"))
-            {
-                result.AppendLine("queued " + Provisioning.Jobs.SetupJobProcessor.StartJob(spctx, Provisioning.SetupProvisioner.Read(Path.Combine(dir, "setup.xml"))));
-            }
-            result.AppendLine("work items " + Microsoft.SharePoint.SPWorkItemCollection.GetWorkItemCount(site.ContentDatabase, new Guid("5895B677-6D52-41E0-938E-AA8C65DDAB29")));
-            foreach (Microsoft.SharePoint.Administration.SPJobDefinition job in site.WebApplication.JobDefinitions)
-            {
-                job.RunNow();
-            }
-            result.AppendLine("work items " + Microsoft.SharePoint.SPWorkItemCollection.GetWorkItemCount(site.ContentDatabase, new Guid("5895B677-6D52-41E0-938E-AA8C65DDAB29")));
-            result.AppendLine("fromJob " + site.RootWeb.Properties["fromJob"]);
 
             Microsoft.SharePoint.SPWeb web = site.RootWeb;
             Microsoft.SharePoint.SPFile page = web.Files.Add("dv.aspx", Encoding.UTF8.GetBytes("<html/>"));
@@ -158,17 +144,6 @@ namespace BrineRia.SharePointExtensions.Tests
         private static string Host(string commands)
         {
             return ConfiguredDomain.Run<FeatureJob>("", "", "", commands);
-        }
-
-        [Fact]
-        public void SetupJobIsInstalledUnderItsNameAndProcessesTheQueuedDefinitions()
-        {
-            string output = ConfiguredDomain.Run<LibraryJob>("", "", "", "activate BrineRia.SetupJob dump");
-            Assert.Contains("job BrineRia.SetupJob \"BrineRia Setup Job\"", output);
-            Assert.Contains("queued True", output);
-            Assert.Contains("work items 1", output);
-            Assert.Contains("work items 0", output);
-            Assert.Contains("fromJob yes", output);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using System.Text;
     using System.Text.RegularExpressions;
     using BrineRia.Common.Security;
@@ -63,6 +64,22 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("<td>Job installed</td><td>True</td>", answers[2]);
             Assert.Contains("<span id=\"LblMessage\">Job started</span>", answers[3]);
             Assert.DoesNotContain("<td>Last run</td><td>01/01/0001", answers[4]);
+        }
+
+        [Fact]
+        public void SetupRunPageQueuesTheChosenDefinitionForTheSetupJob()
+        {
+            string page = "/_layouts/15/BrineRia/SetupRunPage.aspx";
+            string output = Host(new[] { "definitions/First/setup.xml", ProjectsList, "definitions/Second/setup.xml", ProvisioningTests.Head
+                + "<Actions><a:WebProperty Key=\"fromJob\" Value=\"yes\"/></Actions></Setup>" }, PropertyPageTests.AddSetupGallery.Concat(new[] {
+                "activate", "BrineRia.SetupJob", "post", page, "LstOperation=Second", "BtnRun=Run", "job", "BrineRia.SetupJob", "get", page, "dump" }).ToArray());
+            Assert.Contains("<option value=\"First\">Lists</option>", output);
+            Assert.Contains("<span id=\"LblMessage\">Successfully created a job entry.</span>", output);
+            Assert.Contains("<td>Queued work items</td><td>1</td>", output);
+            Assert.Contains("<td>Queued work items</td><td>0</td>", output.Substring(output.LastIndexOf("HTTP 200")));
+            Assert.Contains("job BrineRia.SetupJob \"BrineRia Setup Job\"", output);
+            Assert.Contains("property fromjob = yes", output);
+            Assert.DoesNotContain("list \"Projects\"", output);
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace BrineRia.SharePointExtensions.Tests
         /// <summary>
         /// Commands that add the gallery "Setup" of the definitions in the hive's folder "definitions" and write it to web.config.
         /// </summary>
-        private static readonly string[] AddSetupGallery =
+        internal static readonly string[] AddSetupGallery =
         {
             "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox=$HIVE/definitions", "buttonOk=OK",
             "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave"

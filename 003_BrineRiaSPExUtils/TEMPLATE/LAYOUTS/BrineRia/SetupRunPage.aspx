@@ -10,7 +10,7 @@
 <tr><td>Queued work items</td><td><%# JobWorkItems %></td></tr>
 </table>
 <asp:Label ID="LblMessage" runat="server" />
-<p><asp:DropDownList ID="LstOperation" runat="server"><asp:ListItem Text="Setup" Value="Setup" /></asp:DropDownList></p>
+<p><asp:DropDownList ID="LstOperation" runat="server" DataTextField="Title" DataValueField="Key" DataSource='<%# Gallery?.GetGalleryItems() %>' /></p>
 <asp:Button ID="BtnInstall" runat="server" Text="Install job" />
 <asp:Button ID="BtnRun" runat="server" Text="Run" />
 <asp:Button ID="BtnRunNow" runat="server" Text="Run now" />

@@ -2,6 +2,7 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using BrineRia.Common.Logging;
+using BrineRia.SharePointExtensions.Galleries;
 using BrineRia.SharePointExtensions.Provisioning.Engine;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -27,6 +28,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         #region Properties
 
         public bool JobInstalled { get; private set; }
+
+        public SetupGallery Gallery => SetupGallery.Create(null, GalleryService.GetConfiguration(GalleryContext.GetContext(), "BrineRia.Provisioning/Galleries", "Setup"));
 
         public string JobLastRun => (lastRun != null) ? lastRun.Value.ToString("g") : "(Unknown)";
 
@@ -115,6 +118,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         private void Run(string method, bool runNow) {
             try {
                 var ctx = SharePointContext.GetContext(Context);
+                if (!SetupJobProcessor.StartJob(ctx, Gallery.GetSetup(method))) {
+                    ShowMessage("Job NOT added to queue.");
+                    return;
+                }
                 ShowMessage("Successfully created a job entry.");
                 var webApp = GetWebApplication();
                 if (runNow) {
