@@ -19,20 +19,23 @@ namespace BrineRia.SharePointExtensions.Wiki.Tests
         {
             string output = Host("post", Import, "btImport=Import",
                 "post", Import, "FileUpload1=@$DATA/notes.txt", "btImport=Import",
-                "post", Import, "FileUpload1=@$DATA/Sample.docx", "cbStripCover=on", "cbStripTOC=on", "btImport=Import", "dump");
+                "post", Import, "FileUpload1=@$DATA/Sample.docx", "cbStripCover=on", "cbStripTOC=on", "btImport=Import",
+                "post", Import, "FileUpload1=@$DATA/Second.docx", "btImport=Import", "dump");
 
             Assert.Contains("<span id=\"lblMessage\">please specify a file</span>", output);
             Assert.Contains("<span id=\"lblMessage\">File extension '.txt' is not a valid word document extension</span>", output);
             Assert.Contains("<span id=\"lblMessage\">Import has succeeded.</span>", output);
             Assert.Contains("file /SitePages/Sample.aspx", output);
-            string page = Pages(output).Single();
+            string[] pages = Pages(output);
+            string page = pages[0];
             foreach (string part in new[] { "<h1>Alpha</h1>", "<p>B2</p>", "<h1>Beta</h1>", "<p>Last line</p>" })
                 Assert.Contains(part, page);
             foreach (string stripped in new[] { "Cover title", "Contents", "Footer text" })
                 Assert.DoesNotContain(stripped, page);
-            string image = Regex.Match(output, @"file /WikiPictures/(\S+\.jpg) 9 bytes").Groups[1].Value;
-            Assert.NotEqual("", image);
-            Assert.Contains("<img src=\"http://localhost/WikiPictures/" + image + "\"", page);
+            string[] images = Regex.Matches(output, @"file /WikiPictures/(\S+\.jpg) 9 bytes").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(2, images.Length);
+            Assert.Contains("<img src=\"http://localhost/WikiPictures/" + images[0] + "\"", page);
+            Assert.Contains("<img src=\"http://localhost/WikiPictures/" + images[1] + "\"", pages[1]);
         }
 
         [Fact]
@@ -50,20 +53,23 @@ namespace BrineRia.SharePointExtensions.Wiki.Tests
         [Fact]
         public void W15_harvested_and_edited_style_mappings_and_the_split_and_strip_defaults_are_used_by_the_import()
         {
-            string output = Host("get", Config,
-                "post", Config, "ddlSplitValue=4", "__EVENTTARGET=ddlSplitValue",
+            string output = Host("get", Config, "post", Config, "__EVENTTARGET=gvMapping", "__EVENTARGUMENT=Delete$3", "post", Config, "btAdd=Add",
+                "post", Config, "__EVENTTARGET=gvMapping", "__EVENTARGUMENT=Edit$1",
+                "get", Config, "post", Config, "ddlSplitValue=4", "__EVENTTARGET=ddlSplitValue",
                 "post", Config, "ddlStripFooter=2", "__EVENTTARGET=ddlStripFooter",
                 "post", Config, "fuCheckStyles=@$DATA/Sample.docx", "btCheck=Read styles",
                 "post", Config, "ctl07$RowLevelCheckBox=on", "btTake=1",
-                "get", Config, "post", Config, "__EVENTTARGET=gvMapping", "__EVENTARGUMENT=Edit$6",
-                "post", Config, "__EVENTTARGET=gvMapping$ctl08$ctl02", "gvMapping$ctl08$ctl00=Callout", "gvMapping$ctl08$ctl01=callout",
+                "get", Config, "post", Config, "__EVENTTARGET=gvMapping", "__EVENTARGUMENT=Edit$5",
+                "post", Config, "__EVENTTARGET=gvMapping$ctl07$ctl02", "gvMapping$ctl07$ctl00=Callout", "gvMapping$ctl07$ctl01=callout",
                 "get", Config, "post", Config, "__EVENTTARGET=gvMapping", "__EVENTARGUMENT=Delete$0",
                 "post", Import, "FileUpload1=@$DATA/Sample.docx", "rbSplitChoice=3", "btImport=Import", "dump");
 
+            Assert.Contains("<input type=\"text\" value=\"Heading 2\"", output);
             Assert.Contains("<td>Intense Quote</td><td>Intense Quote</td>", output);
             Assert.Contains("property bbwiki_style.Intense Quote = Callout|callout|Sample.docx", output);
             Assert.Contains("property bbwiki_style.Heading 2 = Heading 2|<h2>|[builtin]", output);
             Assert.DoesNotContain("property bbwiki_style.Heading 1 ", output);
+            Assert.DoesNotContain("property bbwiki_style.Heading 4 ", output);
             Assert.Contains("property bbwiki_config.SplitMode = 4", output);
             Assert.Contains("property bbwiki_config.StripFooter = 2", output);
             string[] pages = Pages(output);
@@ -80,13 +86,14 @@ namespace BrineRia.SharePointExtensions.Wiki.Tests
         }
 
         /// <summary>
-        /// Runs the host program with a data folder of its own holding Sample.docx and notes.txt ("$DATA" in the commands).
+        /// Runs the host program with a data folder of its own holding Sample.docx, a copy of it Second.docx, and notes.txt ("$DATA" in the commands).
         /// </summary>
         private static string Host(params string[] commands)
         {
             string data = Path.Combine(Path.GetTempPath(), "brineria-wiki-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
             File.WriteAllBytes(Path.Combine(data, "Sample.docx"), WordConversionTests.Sample());
+            File.Copy(Path.Combine(data, "Sample.docx"), Path.Combine(data, "Second.docx"));
             File.WriteAllText(Path.Combine(data, "notes.txt"), "not a Word document");
             return BrineRia.Common.Tests.HostProcess.Run(data, commands.Select(c => c.Replace("$DATA", data)).ToArray());
         }

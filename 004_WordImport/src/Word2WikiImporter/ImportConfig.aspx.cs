@@ -192,8 +192,9 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
 
         protected void gvMapping_RowEditing(object sender, GridViewEditEventArgs e)
         {
-            gvMapping.EditIndex = e.NewEditIndex;
+            int id = (int)gvMapping.DataKeys[e.NewEditIndex].Value;
             List<StyleMapping> mapping = ReSortList();
+            gvMapping.EditIndex = mapping.FindIndex(w => w.Id == id);
             BindGridViewMapping(mapping);
         }
 

@@ -157,12 +157,12 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
         }
 
         /// <summary>
-        /// Saves the document as XHTML into the temp folder and gives the body's content (with an embedded
-        /// style sheet) as one div element after the xml declaration
+        /// Saves the document as XHTML into the temp folder, named after the folder (one to an import, so its pictures keep
+        /// names of their own), and gives the body's content (with an embedded style sheet) as one div element after the xml declaration
         /// </summary>
         public static Stream CreateXHtmlFromDocument(Document doc, string xmlDeclaration, HtmlSaveOptions options, string tempDir, int docNo)
         {
-            string file = Path.Combine(tempDir, String.Format("document{0}.html", docNo));
+            string file = Path.Combine(tempDir, String.Format("{0}_{1}.html", Path.GetFileName(Path.GetFullPath(tempDir).TrimEnd(Path.DirectorySeparatorChar)), docNo));
             doc.Save(file, options);
             XmlDocument html = new XmlDocument();
             html.Load(file);

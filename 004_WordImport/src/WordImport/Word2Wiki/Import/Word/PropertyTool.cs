@@ -69,11 +69,11 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                 {
                     new StyleMapping() { WordStyleName = "Heading 1", CSSName = "<h1>", Id = 1, Title = "Heading 1", OriginFile = "[builtin]"},
                     new StyleMapping() { WordStyleName = "Heading 2", CSSName = "<h2>", Id = 2, Title = "Heading 2", OriginFile = "[builtin]"},
-                    new StyleMapping() { WordStyleName = "Heading 3", CSSName = "<h3>", Id = 2, Title = "Heading 3", OriginFile = "[builtin]"},
-                    new StyleMapping() { WordStyleName = "Heading 4", CSSName = "<h4>", Id = 2, Title = "Heading 4", OriginFile = "[builtin]"},
-                    new StyleMapping() { WordStyleName = "Heading 5", CSSName = "<h5>", Id = 2, Title = "Heading 5", OriginFile = "[builtin]"},
-                    new StyleMapping() { WordStyleName = "Heading 6", CSSName = "<h6>", Id = 2, Title = "Heading 6", OriginFile = "[builtin]"},
-                    new StyleMapping() { WordStyleName = "Standardtext", CSSName = "<p>", Id = 2, Title = "Standardtext", OriginFile = "[builtin]"}
+                    new StyleMapping() { WordStyleName = "Heading 3", CSSName = "<h3>", Id = 3, Title = "Heading 3", OriginFile = "[builtin]"},
+                    new StyleMapping() { WordStyleName = "Heading 4", CSSName = "<h4>", Id = 4, Title = "Heading 4", OriginFile = "[builtin]"},
+                    new StyleMapping() { WordStyleName = "Heading 5", CSSName = "<h5>", Id = 5, Title = "Heading 5", OriginFile = "[builtin]"},
+                    new StyleMapping() { WordStyleName = "Heading 6", CSSName = "<h6>", Id = 6, Title = "Heading 6", OriginFile = "[builtin]"},
+                    new StyleMapping() { WordStyleName = "Standardtext", CSSName = "<p>", Id = 7, Title = "Standardtext", OriginFile = "[builtin]"}
                 };
             return list;
         }
