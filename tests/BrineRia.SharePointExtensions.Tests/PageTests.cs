@@ -104,10 +104,12 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             string page = "/_layouts/15/BrineRia/FieldValueDialogPage.aspx?List={ListId:Projects}&field=Budget&value=12";
             string output = Host(new[] { "lists.xml", ProjectsList }, "activate", "BrineRia.Provisioning", "DefinitionPath=$HIVE/lists.xml",
-                "get", page, "post", page, "TextField=42.5", "BtnOK=OK", "get", "/_layouts/15/BrineRia/FieldValueDialogPage.aspx?field=Budget");
+                "get", page, "post", page, "TextField=42.5", "BtnOK=OK", "get", "/_layouts/15/BrineRia/FieldValueDialogPage.aspx?field=Budget",
+                "get", page.Replace("field=Budget&value=12", "field=LinkTitle&value=3"));
             Assert.Contains("<span id=\"ctl00_PlaceHolderMain_lblColumnName\">Budget</span> (<span id=\"ctl00_PlaceHolderMain_lblColumnType\">Number</span>)", output);
             Assert.Contains("value=\"12\" name=\"ctl00$PlaceHolderMain$spRenderControl$TextField\"", output);
             Assert.Contains("HandleOkClicked('42.5');", output);
+            Assert.Matches("_tbox\"[^>]*>\\s*3</textarea>", output);
             Assert.Contains("HTTP 500", output);
             Assert.Contains("List not found.", output);
         }

@@ -51,22 +51,22 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("property BrineRia.Scripts = jquery#1.9;forms#2.0-3.0", output);
             Assert.Contains("href=\"/_layouts/15/t/site.css?rev=", output);
             int jquery = output.IndexOf("<script src=\"/_layouts/15/jquery-1.9.js\"", StringComparison.Ordinal);
-            Assert.True(jquery > 0 && output.IndexOf("<script src=\"/_layouts/15/forms-3.0.js\"", StringComparison.Ordinal) > jquery);
+            Assert.True(jquery > 0 && output.IndexOf("<script src=\"/_layouts/15/forms-2.1.js\"", StringComparison.Ordinal) > jquery);
         }
     
         [Fact]
         public void GallerySettingsPagesAddEditAndDeleteEntriesAndWriteThemWhereTheReadersLook()
         {
             string reader = "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"BrineRia.SharePointExtensions.Galleries\" %><html><body><% foreach (GalleryConfiguration g in "
-                + "GalleryService.GetAllConfigurations(\"BrineRia.Provisioning/Galleries\")) { %>[<%= g.Name %>|<%= g.Title %>|<%= g.GalleryType %>]<% } %></body></html>";
+                + "GalleryService.GetAllConfigurations(\"BrineRia.Provisioning/Galleries\")) { %>[<%= g.Name %>|<%= g.Title %>|<%= g.GalleryType %>|<%= g.View %>]<% } %></body></html>";
             string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/galleries.aspx", reader },
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Setup", "typeTextBox=DirectoryList", "targetPageTextBox=/tmp", "buttonOk=OK",
-                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Other", "typeTextBox=Server", "buttonOk=OK",
+                "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Add", "nameTextBox=Other", "typeTextBox=Server", "viewTextBox=All Items", "buttonOk=OK",
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Edit&gallery=Other", "titleTextBox=Other setups", "buttonOk=OK",
                 "post", Layouts + "ModifyGallerySettingsPage.aspx?Mode=Delete&gallery=Setup", "buttonOk=Delete",
                 "post", Layouts + "GalleriesSettingsPage.aspx", "__EVENTTARGET=buttonSave",
                 "get", "http://localhost/_layouts/15/t/galleries.aspx");
-            Assert.Contains("<html><body>[Other|Other setups|Server]</body></html>", output);
+            Assert.Contains("<html><body>[Other|Other setups|Server|All Items]</body></html>", output);
         }
     
         [Fact]
@@ -115,11 +115,13 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "  protected override void RenderContents(HtmlTextWriter writer) { writer.Write(\"[gallery:\" + Gallery + \"]\"); } }"
                 + "protected override void OnInit(EventArgs e) { GalleryPart part = new GalleryPart(); Holder.Controls.Add(part); Pane.SelectedWebPart = part; base.OnInit(e); }"
                 + "</script><html><body><form runat=\"server\"><asp:PlaceHolder ID=\"Holder\" runat=\"server\" /><wp:ToolPane ID=\"Pane\" runat=\"server\" /></form></body></html>";
-            string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/toolpane.aspx", page, "definitions/Demo/setup.xml", "<Setup />" }, AddSetupGallery.Concat(new[] {
-                "post", "http://localhost/_layouts/15/t/toolpane.aspx", "galleryList=Setup", "OK=OK" }).ToArray());
+            string output = PageTests.Host(new[] { "TEMPLATE/LAYOUTS/t/toolpane.aspx", page, "TEMPLATE/LAYOUTS/t/plainpart.aspx", page.Replace(", IGalleryToolPart", ""),
+                "definitions/Demo/setup.xml", "<Setup />" }, AddSetupGallery.Concat(new[] {
+                "post", "http://localhost/_layouts/15/t/toolpane.aspx", "galleryList=Setup", "OK=OK", "get", "http://localhost/_layouts/15/t/plainpart.aspx" }).ToArray());
             Assert.Contains("<option value=\"\">Site</option>", output);
             Assert.Contains("<option selected=\"selected\" value=\"Setup\">Setup</option>", output);
             Assert.Contains("[gallery:Setup]", output);
+            Assert.Contains("<td align='left' width='100%')>Unexpected error.</td>", output);
         }
 
         private static string Shown(string html)

@@ -80,12 +80,13 @@ namespace BrineRia.SharePointExtensions.Galleries
                 foreach (GalleryConfigurationContainer config in GalleryConfigurations)
                 {
                     builder.AppendLine();
-                    builder.AppendFormat(@"<add name=""{0}"" title=""{1}"" type=""{2}"" url=""{3}"" list=""{4}""/>",
+                    builder.AppendFormat(@"<add name=""{0}"" title=""{1}"" type=""{2}"" url=""{3}"" list=""{4}"" view=""{5}""/>",
                         System.Security.SecurityElement.Escape(config.Name),
                         System.Security.SecurityElement.Escape(config.Title),
                         System.Security.SecurityElement.Escape(config.GalleryType),
                         System.Security.SecurityElement.Escape(config.Url),
-                        System.Security.SecurityElement.Escape(config.List));
+                        System.Security.SecurityElement.Escape(config.List),
+                        System.Security.SecurityElement.Escape(config.View));
                 }
 
                 builder.AppendLine("</Galleries>");

@@ -181,14 +181,14 @@ namespace BrineRia.SharePointExtensions.Pages
                 _control.Field = _spField;
                 _control.List = _list;
 
+                //Should set the initial value only in the first time the page is rendered.
+                if (!this.Page.IsPostBack)
+                    _control.Value = InitialValue;
+
                 //Will dinamicaly add a control to the collection of controls in the page
                 //This is responsible for rendering an edit control according to the type 
                 //of the field.
                 pnlEditContainer.Controls.Add(_control);
-
-                //Should set the initial value only in the first time the page is rendered.
-                if (!this.Page.IsPostBack)
-                    _control.Value = InitialValue;
             }
             else
                 throw new Exception(String.Format("Field {0} could not be found.", EditField));

@@ -27,6 +27,7 @@ namespace BrineRia.SharePointExtensions.WebControls
         private readonly List<ScriptRegistration> m_scripts = new List<ScriptRegistration>();
         private readonly List<string> m_loadedFeatures = new List<string>();
         private string m_scriptBase;
+        private Page m_page;
         #endregion
 
 
@@ -159,9 +160,21 @@ namespace BrineRia.SharePointExtensions.WebControls
 
         /// <summary>
         /// Adds a script include for each module to the page of <paramref name="control"/>,
-        /// each after the module it names.
+        /// each after the module it names, once every control of the page has registered
+        /// (on the page's PreRenderComplete); once for a page.
         /// </summary>
         public void RegisterScripts(Control control)
+        {
+            if (m_page == control.Page)
+                return;
+            m_page = control.Page;
+            m_page.PreRenderComplete += delegate { EmitScripts(); };
+        }
+        #endregion
+
+
+        #region -- Private methods --------------------------------------------
+        private void EmitScripts()
         {
             var done = new List<string>();
             var pending = new List<ScriptRegistration>(m_scripts);
@@ -177,13 +190,11 @@ namespace BrineRia.SharePointExtensions.WebControls
                 var url = GetScriptUrl(next);
                 if (s_log.IsDebugEnabled)
                     s_log.Debug(string.Format("Registering script {0}: {1}", next.Module, url));
-                control.Page.ClientScript.RegisterClientScriptInclude(typeof(ScriptExtensionsManager), next.Module, url);
+                m_page.ClientScript.RegisterClientScriptInclude(typeof(ScriptExtensionsManager), next.Module, url);
             }
         }
-        #endregion
 
 
-        #region -- Private methods --------------------------------------------
         private ScriptRegistration RegisterScript(string module, VersionRange versionRange)
         {
             if (string.IsNullOrEmpty(module))
