@@ -166,9 +166,16 @@ namespace Microsoft.SharePoint
             return new MemoryStream(m_content, false);
         }
 
+        /// <summary>
+        /// Saves new content: a ghosted file is customized from then on.
+        /// </summary>
         public void SaveBinary(byte[] file)
         {
             m_content = (byte[])file.Clone();
+            if (m_ghostContent != null)
+            {
+                m_customizedPageStatus = SPCustomizedPageStatus.Customized;
+            }
             Touch();
         }
 
@@ -299,10 +306,6 @@ namespace Microsoft.SharePoint
         private void Touch()
         {
             m_timeLastModified = DateTime.UtcNow;
-            if (m_ghostContent != null)
-            {
-                m_customizedPageStatus = SPCustomizedPageStatus.Customized;
-            }
             if (m_row != null)
             {
                 m_row["Modified"] = DateTime.Now;

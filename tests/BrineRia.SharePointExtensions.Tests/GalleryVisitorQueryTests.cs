@@ -365,6 +365,22 @@ namespace BrineRia.SharePointExtensions.Tests
         }
 
         [Fact]
+        public void AFeatureActivatedOnAPageReadsItsDefinitionFromASiteGalleryRelativeToTheWeb()
+        {
+            string output = PageTests.Host(new[] {
+                "prep.xml", string.Format(GalleryJob.Setup, "Prep", "<a:DocumentLibrary Url=\"Setups\" Title=\"Setups\"><a:File Name=\"demo.xml\"/></a:DocumentLibrary>"
+                    + "<a:WebApplicationProperties SiteGallery=\"&lt;add name='s' type='Site' url='.' list='Setups' /&gt;\"/>"),
+                "demo.xml", string.Format(GalleryJob.Setup, "Demo", "<a:WebProperty Key=\"fromGallery\" Value=\"site\"/>"),
+                "TEMPLATE/FEATURES/BrineRia.SiteGallery/feature.xml", "<Feature xmlns=\"http://schemas.microsoft.com/sharepoint/\" Id=\"3c1f7e52-8d0a-4c61-9b7e-5a2f4d6e8b12\" Scope=\"Web\""
+                    + " ReceiverAssembly=\"BrineRia.SharePointExtensions\" ReceiverClass=\"BrineRia.SharePointExtensions.Provisioning.ProvisioningFeatureReceiver\"><Properties>"
+                    + "<Property Key=\"Definition\" Value=\"demo.xml\"/><Property Key=\"GalleryConfiguration\" Value=\"SiteGallery\"/></Properties></Feature>",
+                "TEMPLATE/LAYOUTS/t/activate.aspx", "<%@ Page Language=\"C#\" %><% Microsoft.SharePoint.SPContext.Current.Web.Features.Add(new Guid(\"3c1f7e52-8d0a-4c61-9b7e-5a2f4d6e8b12\")); %>" },
+                "activate", "BrineRia.Provisioning", "DefinitionPath=$HIVE/prep.xml", "get", "/_layouts/15/t/activate.aspx", "dump");
+            Assert.Contains("HTTP 200", output);
+            Assert.Contains("property fromgallery = site", output);
+        }
+
+        [Fact]
         public void ARemoteGalleryListsTheItemsThatTheHostsWebServicesGive()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);

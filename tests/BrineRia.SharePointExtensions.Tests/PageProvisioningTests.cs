@@ -80,11 +80,12 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:DocumentLibrary Url=\"Docs\" Title=\"Docs\"><a:Files>"
                 + "<a:TextFile Name=\"readme.txt\" Content=\"Hello\"><a:FileProperties owner=\"sales\"/><a:FileProperty Key=\"reviewed\" Value=\"yes\"/></a:TextFile>"
                 + "<a:File Name=\"source.txt\"/>"
-                + "<a:GhostedFile Name=\"layout.aspx\" SetupPath=\"FEATURES\\PublishingResources\\PageLayouts\\ArticleLeft.aspx\"/>"
+                + "<a:GhostedFile Name=\"layout.aspx\" SetupPath=\"FEATURES\\PublishingResources\\PageLayouts\\ArticleLeft.aspx\"><a:FileProperty Key=\"layout\" Value=\"yes\"/></a:GhostedFile>"
                 + "</a:Files><a:Pages><a:Page Name=\"Dashboard\"/></a:Pages></a:DocumentLibrary>"
                 + "<a:WikiLibrary Url=\"Wiki\" Title=\"Wiki\"><a:Pages><a:Page Name=\"Home\"><a:PageContent Content=\"&lt;p&gt;Welcome&lt;/p&gt;\"/></a:Page></a:Pages></a:WikiLibrary>"
                 + "<a:PublishingPagesLibrary><a:Pages><a:PublishingPage Name=\"News\" Layout=\"EnterpriseWiki\"><a:PageContent Content=\"Salt\"/></a:PublishingPage>"
-                + "</a:Pages></a:PublishingPagesLibrary></Actions>", true, "source.txt", "from the source");
+                + "<a:PublishingPage Name=\"Article\" Layout=\"ArticleLeft\"/></a:Pages>"
+                + "<a:PublishingPages PageLayouts=\"EnterpriseWiki\"><a:Log Message=\"wiki page\"/></a:PublishingPages></a:PublishingPagesLibrary></Actions>", true, "source.txt", "from the source");
             Assert.Contains("file /Docs/readme.txt 5 bytes", output);
             Assert.Contains("property owner = sales", output);
             Assert.Contains("property reviewed = yes", output);
@@ -95,6 +96,8 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("WikiField = <p>Welcome</p>", output);
             Assert.Contains("PublishingPageLayout = /_catalogs/masterpage/EnterpriseWiki.aspx, EnterpriseWiki", output);
             Assert.Contains("PublishingPageContent = Salt", output);
+            Assert.Contains("Run for page 'Pages/News.aspx'", output);
+            Assert.DoesNotContain("Run for page 'Pages/Article.aspx'", output);
             Assert.Contains("Result of action Files: [NoChange]", output);
             Assert.Contains("Result of action Page: [NoChange]", output);
             Assert.Contains("Result of action PublishingPage: [NoChange]", output);

@@ -13,7 +13,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public void SiteColumnsGoIntoAContentTypeAndAListWithAViewAndASecondRunChangesNothing()
         {
             string output = ProvisioningTests.Provision("<Actions>"
-                + "<a:WebField Name=\"Region\" Title=\"Region\" Type=\"Choice\" Group=\"Demo\"><a:Field-Choices Choices=\"North;South\"/></a:WebField>"
+                + "<a:WebField Name=\"Region\" Title=\"Region\" Type=\"Choice\" Group=\"Demo\"><a:Field-Choices Choices=\"North;South\"/><a:Field-Properties Owner=\"sales\"/></a:WebField>"
                 + "<a:WebContentType Id=\"" + ProjectId + "\" Name=\"Project\"><a:ContentType-Field Name=\"Region\" Mandatory=\"true\"/></a:WebContentType>"
                 + "<a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\">"
                 + "<a:ListContentTypes Allow=\"true\"><a:ListContentType Id=\"" + ProjectId + "\"/></a:ListContentTypes>"
@@ -27,6 +27,8 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("view \"By region\" fields Title,Region,Budget rows 50 paged scope Recursive", output);
             Assert.Contains("Result of action ContentType-Field: [Updated]", output);
             Assert.Contains("Result of action ContentType-Field: [NoChange]", output);
+            Assert.Contains("Result of action Field-Properties: [Updated] Owner=sales;", output);
+            Assert.Contains("Result of action Field-Properties: [NoChange]", output);
             Assert.Contains("Result of action WebField: [NoChange]", output);
             Assert.Contains("Result of action List-Field: [NoChange]", output);
         }

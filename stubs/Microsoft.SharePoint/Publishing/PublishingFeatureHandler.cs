@@ -11,9 +11,11 @@ namespace Microsoft.SharePoint.Publishing
     /// "PublishingResources" it depends on and makes the root web's Style Library, Site Collection Documents and
     /// Site Collection Images; "PublishingWeb" (web) makes the web's Pages, Images and Documents libraries and marks
     /// the web. The ids of the libraries go into the web's AllProperties, where SharePoint keeps them. The site gets the
-    /// "Page Layout" and "Page" content types with the few site columns that the code reads; PublishingResources'
-    /// module puts its page layouts (ArticleLeft.aspx, EnterpriseWiki.aspx) into the master page gallery, where they get
-    /// the Page Layout content type and their file name as title; the Pages library gets the Page content type. The root
+    /// "Page Layout" and "Page" content types, and the Page's children "Article Page" and "Enterprise Wiki Page", with the
+    /// few site columns that the code reads; PublishingResources' module puts its page layouts (ArticleLeft.aspx,
+    /// EnterpriseWiki.aspx) into the master page gallery, where they get the Page Layout content type, their file name as
+    /// title and, as associated content type, Article Page resp. Enterprise Wiki Page; the Pages library gets the three
+    /// page content types. The root
     /// web gets the Reusable Content list (Reusable HTML and Reusable Text) and the Device Channels list.
     /// Master pages, other layouts and content types, and navigation are left out; the image libraries are plain
     /// document libraries.
@@ -24,6 +26,8 @@ namespace Microsoft.SharePoint.Publishing
         private const SPListTemplateType PagesLibrary = (SPListTemplateType)850;
         private static readonly SPContentTypeId PageLayoutId = new SPContentTypeId("0x01010007FF3E057FA8AB4AA42FCB67B453FFC100E214EEE741181F4E9F7ACC43278EE811");
         internal static readonly SPContentTypeId PageId = new SPContentTypeId("0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF39");
+        private static readonly SPContentTypeId ArticlePageId = new SPContentTypeId(PageId + "00242457EFB8B24247815D688C526CD44D");
+        private static readonly SPContentTypeId EnterpriseWikiPageId = new SPContentTypeId(PageId + "004C1F8B46085B4D22B1CDC3DE08CFFB9C");
 
         private static readonly SPContentTypeId ReusableHtmlId = new SPContentTypeId("0x01002CF74A4DAE39480396EEA7A4BA2BE5FB");
         private static readonly SPContentTypeId ReusableTextId = new SPContentTypeId("0x01004D5A79BAFA4A4576B79C56FF3D0D662D");
@@ -73,6 +77,8 @@ namespace Microsoft.SharePoint.Publishing
                 SPWeb root = site.RootWeb;
                 EnsureContentType(root, PageLayoutId, "Page Layout", PageLayoutFields);
                 EnsureContentType(root, PageId, "Page", PageFields);
+                EnsureContentType(root, ArticlePageId, "Article Page", new string[0]);
+                EnsureContentType(root, EnterpriseWikiPageId, "Enterprise Wiki Page", new string[0]);
                 SPList gallery = root.GetCatalog(SPListTemplateType.MasterPageCatalog);
                 EnsureListContentType(gallery, PageLayoutId);
                 if (site.Features[PublishingResourcesId] == null)
@@ -86,6 +92,8 @@ namespace Microsoft.SharePoint.Publishing
                         SPListItem layout = file.Item;
                         layout["ContentTypeId"] = gallery.ContentTypes.BestMatch(PageLayoutId).ToString();
                         layout["Title"] = layout["Title"] ?? System.IO.Path.GetFileNameWithoutExtension(file.Name);
+                        SPContentType associated = root.ContentTypes[file.Name.StartsWith("ArticleLeft", StringComparison.OrdinalIgnoreCase) ? ArticlePageId : EnterpriseWikiPageId];
+                        layout["PublishingAssociatedContentType"] = new SPFieldMultiColumnValue(";#" + associated.Name + ";#" + associated.Id + ";#");
                         layout.Update();
                     }
                 }
@@ -106,6 +114,8 @@ namespace Microsoft.SharePoint.Publishing
             SPWeb web = (SPWeb)properties.Feature.Parent;
             SPList pages = EnsureLibrary(web, "__PagesListId", "Pages", "Pages", PagesLibrary);
             EnsureListContentType(pages, PageId);
+            EnsureListContentType(pages, ArticlePageId);
+            EnsureListContentType(pages, EnterpriseWikiPageId);
             EnsureLibrary(web, "__ImagesListId", "Images", "PublishingImages", SPListTemplateType.DocumentLibrary);
             EnsureLibrary(web, "__DocumentsListId", "Documents", "Documents", SPListTemplateType.DocumentLibrary);
             web.AllProperties["__PublishingFeatureActivated"] = "True";

@@ -164,6 +164,13 @@ namespace BrineRia.SharePointExtensions.Galleries
                     return relativeUrl;
                 case GalleryType.Download:
                     return BrineRia.Common.Utils.UrlUtility.CombineUrl(GetBaseUrl(), relativeUrl);
+                case GalleryType.Site:
+                    // the url names a web relative to the context web, as the site gallery manager opens it
+                    GalleryContext gctx = GalleryContext.GetContext();
+                    using (SharePointContext spctx = SharePointContext.OpenRelative(gctx.Site, gctx.Web, Url))
+                    {
+                        return BrineRia.Common.Utils.UrlUtility.CombineUrls(spctx.Web.Url, List, relativeUrl);
+                    }
                 default:
                     return BrineRia.Common.Utils.UrlUtility.CombineUrls(GetBaseUrl(), List, relativeUrl);
             }

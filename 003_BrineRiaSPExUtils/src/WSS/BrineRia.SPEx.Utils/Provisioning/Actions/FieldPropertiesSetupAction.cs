@@ -65,7 +65,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                     }
                     var oldVal = field.GetCustomProperty(pkv.Key);
                     var newVal = Utilities.CommonUtility.GetValue(ctx, pkv.Value);
-                    if (oldVal != newVal)
+                    if (!object.Equals(oldVal, newVal))
                     {
                         field.SetCustomProperty(pkv.Key, newVal);
                         results.AppendFormat("{0}={1};", pkv.Key, newVal);
