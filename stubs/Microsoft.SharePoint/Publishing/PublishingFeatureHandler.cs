@@ -15,8 +15,8 @@ namespace Microsoft.SharePoint.Publishing
     /// few site columns that the code reads; PublishingResources' module puts its page layouts (ArticleLeft.aspx,
     /// EnterpriseWiki.aspx) into the master page gallery, where they get the Page Layout content type, their file name as
     /// title and, as associated content type, Article Page resp. Enterprise Wiki Page; the Pages library gets the three
-    /// page content types. The root
-    /// web gets the Reusable Content list (Reusable HTML and Reusable Text) and the Device Channels list.
+    /// page content types. The root web gets the Reusable Content list (Reusable HTML and Reusable Text) and the Device
+    /// Channels list.
     /// Master pages, other layouts and content types, and navigation are left out; the image libraries are plain
     /// document libraries.
     /// </summary>
