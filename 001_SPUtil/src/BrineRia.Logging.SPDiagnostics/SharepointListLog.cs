@@ -322,7 +322,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 					true, SPAddFieldOptions.AddToDefaultContentType );
 				result.Fields.AddFieldAsXml(
 					@"<Field Type=""Note"" DisplayName=""Details"" Required=""FALSE""  NumLines=""10"" RichText=""FALSE"" StaticName=""LogDetails"" Name=""LogDetails"" />",
-					false, SPAddFieldOptions.AddToDefaultContentType );
+					false, SPAddFieldOptions.AddToDefaultContentType | SPAddFieldOptions.AddFieldInternalNameHint );
 
 				SPView view = result.DefaultView;
 				view.ViewFields.Add( result.Fields[SPBuiltInFieldId.Created] );
