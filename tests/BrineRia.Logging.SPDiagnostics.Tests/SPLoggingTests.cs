@@ -61,7 +61,7 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
         public void FileLogWritesEntriesIntoTheFileUnderTheDiagnosticsFolder()
         {
             string output = ConfiguredDomain.Run<LogDemoJob>(string.Format(Factory, "splog")
-                + "<add key=\"BrineRia.Logging.SPLog.Name\" value=\"%spdiagnostics%/brineria.log\"/><add key=\"BrineRia.Logging.SPLog.Level\" value=\"2\"/>",
+                + "<add key=\"BrineRia.Logging.SPLog.Level\" value=\"2\"/>",
                 string.Empty, string.Empty, "activate LogDemo");
             Assert.Contains("brineria.log:WARN|Demo.Feature|warned" + Environment.NewLine, output);
             Assert.DoesNotContain("INFO|", output);

@@ -90,7 +90,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 		private StreamWriter CreateWriter()
 		{
 			StreamWriter sw;
-			string logFileName = GetConfigurationValue(CfgFileName, "brineria.log");
+			string logFileName = GetConfigurationValue(CfgFileName, DefaultFileName);
 			bool append = !GetConfigurationValue(CfgOverwrite, false);
 
 			if (logFileName == null)
