@@ -74,7 +74,7 @@ namespace BrineRia.Logging.SPDiagnostics.Tests
                 string.Empty, string.Empty, "activate LogDemo");
             Assert.Contains("Demo.Feature", output.Substring(output.IndexOf(Environment.MachineName + "-")));
             Assert.Contains("activated LogDemo", output);
-            Assert.Contains("warned", output);
+            Assert.Contains("warned System.InvalidOperationException: boom", output);
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 				TraceProvider.TraceSeverity.Verbose,
 				Guid.Empty,
 				"BrineRia", ProductName, m_name,
-				message.ToString() );
+				message.ToString() + ( t != null ? Environment.NewLine + t.ToString() : string.Empty ) );
 		}
 
 		/// <summary>
@@ -144,7 +144,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 				TraceProvider.TraceSeverity.InformationEvent,
 				Guid.Empty,
 				"BrineRia", ProductName, m_name,
-				message.ToString() );
+				message.ToString() + ( t != null ? Environment.NewLine + t.ToString() : string.Empty ) );
 		}
 
 		/// <summary>
@@ -191,7 +191,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 				TraceProvider.TraceSeverity.High,
 				Guid.Empty,
 				"BrineRia", ProductName, m_name,
-				message.ToString() );
+				message.ToString() + ( t != null ? Environment.NewLine + t.ToString() : string.Empty ) );
 		}
 
 		/// <summary>
@@ -238,7 +238,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 				TraceProvider.TraceSeverity.Exception,
 				Guid.Empty,
 				"BrineRia", ProductName, m_name,
-				message.ToString() );
+				message.ToString() + ( t != null ? Environment.NewLine + t.ToString() : string.Empty ) );
 		}
 	}
 }
