@@ -76,7 +76,7 @@ namespace BrineRia.Common.Expressions
             {
                 return descriptor.GetValue(instance);
             }
-            PropertyInfo indexer = FindIndexer(instance.GetType(), typeof(string));
+            PropertyInfo indexer = dictionary == null ? FindIndexer(instance.GetType(), typeof(string)) : null;
             if (indexer != null)
             {
                 return indexer.GetValue(instance, new object[] { name });
