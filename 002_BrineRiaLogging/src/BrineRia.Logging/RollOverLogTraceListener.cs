@@ -16,6 +16,8 @@ namespace BrineRia.Common.Logging
 
         private StreamWriter _traceWriter;
 
+        private readonly object _syncRoot = new object();
+
         public RollOverLogTraceListener(string fileName)
         {
             this._fileName = fileName;
@@ -28,8 +30,11 @@ namespace BrineRia.Common.Logging
         {
             try
             {
-                this.CheckRollover();
-                this._traceWriter.Write(value);
+                lock (this._syncRoot)
+                {
+                    this.CheckRollover();
+                    this._traceWriter.Write(value);
+                }
             }
             catch (Exception)
             {
@@ -40,8 +45,11 @@ namespace BrineRia.Common.Logging
         {
             try
             {
-                this.CheckRollover();
-                this._traceWriter.WriteLine(value);
+                lock (this._syncRoot)
+                {
+                    this.CheckRollover();
+                    this._traceWriter.WriteLine(value);
+                }
             }
             catch (Exception)
             {
