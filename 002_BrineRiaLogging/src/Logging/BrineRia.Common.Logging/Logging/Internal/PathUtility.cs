@@ -27,7 +27,7 @@ namespace BrineRia.Common.Utils
                 return String.Empty;
             }
             int end = path.LastIndexOf("\\");
-            return path.Substring(0, end);
+            return end < 0 ? String.Empty : path.Substring(0, end);
         }
 
         public static string ResolvePath(string path)
