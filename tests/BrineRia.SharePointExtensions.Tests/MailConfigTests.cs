@@ -309,9 +309,11 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
             const string to = "a@example.com,b@example.com;c@example.com,d@example.com,e@example.com";
-            MailService.Create("split").Send(Message(to));
+            string result = Result(MailService.Create("split").Send(Message(to)));
             MailService.Create("sharepoint").Send(Message(to));
-            return string.Empty;
+            TextMessage withCc = Message("a@example.com,b@example.com,c@example.com");
+            withCc.Cc.AddEmails("d@example.com,e@example.com");
+            return result + " | " + Result(MailService.Create("split").Send(withCc));
         }
 
         [Fact]
@@ -319,7 +321,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             using (SmtpListener listener = new SmtpListener())
             {
-                Call("SplitByRecipientCount", listener);
+                Assert.Contains(":True  | False Splitting message with multipe to/cc/bcc is not supported.", Call("SplitByRecipientCount", listener));
                 Assert.Equal(new[] { "a b", "c d", "e", "a b", "c d", "e" }, listener.Mails.Select(mail => string.Join(" ", mail.Split('\n')
                     .Where(line => line.StartsWith("RCPT")).Select(line => line.Substring(9, 1)))));
             }

@@ -348,7 +348,7 @@ namespace BrineRia.SharePointExtensions.Mail
 			{
                 var numRecipients = msg.To.Count + msg.CC.Count + msg.Bcc.Count;
 				noCmod = numRecipients <= MaxRecipientPerMail;
-                if (!noCmod && msg.To.Count > 1 && msg.CC.Count > 1 && msg.Bcc.Count > 1)
+                if (!noCmod && (msg.To.Count > 1 ? 1 : 0) + (msg.CC.Count > 1 ? 1 : 0) + (msg.Bcc.Count > 1 ? 1 : 0) > 1)
                 {
                     throw new ApplicationException("Splitting message with multipe to/cc/bcc is not supported.");
                 }
@@ -412,6 +412,7 @@ namespace BrineRia.SharePointExtensions.Mail
 
                     client.Send(msg);
                 }
+                rv = new MessageResult(MessageResult.Level.Done);
             }
 
         	return rv;
