@@ -342,6 +342,8 @@ namespace BrineRia.SharePointExtensions.Tests
                 result.AppendLine(name + ": " + message.Subject + " | " + message.To + " | " + message.Cc + " | " + message.IsBodyHtml + " | " + message.Body);
                 context.Culture = new CultureInfo("de-DE");
             }
+            web.Files.Add("memo.txt", Encoding.UTF8.GetBytes("Subject: Memo\nDue {Due:yyyy-MM-dd}\nThanks, {Name}"));
+            result.AppendLine("memo: " + MessageTemplate.NewTextMessage(context, "memo").Body);
             try
             {
                 MessageTemplate.NewTextMessage(context, "missing");
@@ -361,6 +363,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("reminder: Reminder for Ann <A> |  | boss@example.com | False | Due 2026-12-24, Ann <A>.", output);
             Assert.Contains("note: Note for Ann <A> |  |  | False | Dear Ann <A>", output);
             Assert.Contains("welcome: Willkommen Ann <A> |  |  | True | <p>Hallo Ann &lt;A&gt;</p>", output);
+            Assert.Contains("memo: Due 2026-12-24\nThanks, Ann <A>\n", output);
             Assert.Contains("No message template 'missing' found.", output);
         }
 

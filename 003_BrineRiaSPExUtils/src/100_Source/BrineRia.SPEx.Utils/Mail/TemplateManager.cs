@@ -15,7 +15,7 @@ namespace BrineRia.SharePointExtensions.Mail
 
 		private static readonly ILog s_log = LogFactory.GetLogger(typeof (TemplateManager));
         private static readonly TemplateManager s_templateManager = new TemplateManager();
-        private static readonly Regex HeaderRegex = new Regex("(?'key'\\w*):[ ]*(?'val'.*)", RegexOptions.Compiled);
+        private static readonly Regex HeaderRegex = new Regex("^(?'key'\\w+):[ ]*(?'val'.*)", RegexOptions.Compiled);
 
         internal const string FeaturePropertyPrefix = "mails.";
 		#endregion
@@ -422,7 +422,7 @@ namespace BrineRia.SharePointExtensions.Mail
                             break;
                     }
                 }
-                body = line + reader.ReadToEnd();
+                body = String.IsNullOrEmpty(line) ? reader.ReadToEnd() : line + Environment.NewLine + reader.ReadToEnd();
             }
 
 		    rv.Body = body;
