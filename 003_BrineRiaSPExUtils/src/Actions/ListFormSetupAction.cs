@@ -113,6 +113,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                     return SetupActionResult.Create(SetupResultLevel.Warn, "Form file {0} not found", formUrl);
                 }
                 formFile = CopyFormFile(ctx, list, formPageType, formUrl);
+                if (formFile == null)
+                {
+                    return SetupActionResult.Create(SetupResultLevel.Error, "Base form file for {0} not found, cannot create {1}", formPageType, formUrl);
+                }
             }
 
             if (formFile != null && !IsEmpty)
