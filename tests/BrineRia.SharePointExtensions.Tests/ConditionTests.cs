@@ -182,6 +182,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + Set("t-site-version", "<c:HasSiteFeatureVersion FeatureId=\"f6924d36-2fa8-4f0b-b16d-06b7250180fa\" Min=\"15.0\" Max=\"15.1\"/>")
                 + Set("f-site-version-max", "<c:HasSiteFeatureVersion FeatureId=\"f6924d36-2fa8-4f0b-b16d-06b7250180fa\" Max=\"14.0\"/>")
                 + Set("f-site-version-min", "<c:HasSiteFeatureVersion FeatureId=\"f6924d36-2fa8-4f0b-b16d-06b7250180fa\" Min=\"16.0\"/>")
+                + Set("f-site-version-major", "<c:HasSiteFeatureVersion FeatureId=\"f6924d36-2fa8-4f0b-b16d-06b7250180fa\" Min=\"16\"/>")
                 + Set("t-web-version", "<c:HasWebFeatureVersion FeatureId=\"5a0c6f7e-1b2d-4c3e-9f40-112233445566\" Max=\"1.0.0.0\"/>")
                 + Set("f-web-version", "<c:HasWebFeatureVersion FeatureId=\"94c94ca6-b32f-4da9-a9e3-1f3d343d7ecb\"/>")
                 + Set("t-publishing-site", "<c:IsPublishingSite/>") + Set("f-publishing-web", "<c:IsPublishingWeb/>")

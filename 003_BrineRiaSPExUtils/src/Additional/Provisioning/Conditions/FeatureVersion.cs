@@ -78,7 +78,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
             }
             catch (Exception)
             {
-
+                result = false;
             }
 
             return result;
