@@ -52,19 +52,22 @@ namespace BrineRia.SharePointExtensions
         {
             try
             {
-                if (!Items.ContainsKey(urlOfItem.ToLower()))
+                lock (Items)
                 {
-                    ItemDetails details = new ItemDetails();
-                    details.LastModified = DateTime.UtcNow;
-                    details.Dependencies.Add(owner);
-                    Items.Add(urlOfItem.ToLower(), details);
+                    if (!Items.ContainsKey(urlOfItem.ToLower()))
+                    {
+                        ItemDetails details = new ItemDetails();
+                        details.LastModified = DateTime.UtcNow;
+                        details.Dependencies.Add(owner);
+                        Items.Add(urlOfItem.ToLower(), details);
+                    }
+                    else
+                    {
+                        ItemDetails details = Items[urlOfItem.ToLower()];
+                        details.Dependencies.Add(owner);
+                    }
+                    EnsureStarted();
                 }
-                else
-                {
-                    ItemDetails details = Items[urlOfItem.ToLower()];
-                    details.Dependencies.Add(owner);
-                }
-                EnsureStarted();
             }
             catch (Exception ex)
             {
@@ -77,28 +80,31 @@ namespace BrineRia.SharePointExtensions
 
         public void RemoveDependentItem(SharePointFileCacheDependency owner, string urlOfItem)
         {
-            if (!Items.ContainsKey(urlOfItem.ToLower()))
+            lock (Items)
             {
-                return;
-            }
+                if (!Items.ContainsKey(urlOfItem.ToLower()))
+                {
+                    return;
+                }
 
-            ItemDetails details = Items[urlOfItem.ToLower()];
+                ItemDetails details = Items[urlOfItem.ToLower()];
 
-            if (details.Dependencies.Contains(owner))
-            {
-                details.Dependencies.Remove(owner);
-            }
+                if (details.Dependencies.Contains(owner))
+                {
+                    details.Dependencies.Remove(owner);
+                }
 
-            if (details.Dependencies.Count == 0)
-            {
-                Items.Remove(urlOfItem.ToLower());
-            }
+                if (details.Dependencies.Count == 0)
+                {
+                    Items.Remove(urlOfItem.ToLower());
+                }
 
-            if (Items.Count == 0)
-            {
-                _timer.Stop();
-                _timer.Dispose();
-                _timer = null;
+                if (Items.Count == 0)
+                {
+                    _timer.Stop();
+                    _timer.Dispose();
+                    _timer = null;
+                }
             }
         }
 
@@ -122,9 +128,13 @@ namespace BrineRia.SharePointExtensions
                 site = new SPSite(_siteUrl);
                 web = site.OpenWeb();
 
-                string[] keys = new string[Items.Keys.Count];
-                Items.Keys.CopyTo(keys, 0);
-                for (int index = Items.Count - 1; index >= 0; index--)
+                string[] keys;
+                lock (Items)
+                {
+                    keys = new string[Items.Keys.Count];
+                    Items.Keys.CopyTo(keys, 0);
+                }
+                for (int index = keys.Length - 1; index >= 0; index--)
                 {
                     string url = keys[index];
 
@@ -133,7 +143,14 @@ namespace BrineRia.SharePointExtensions
                         SPFile file = web.GetFile(url);
                         if (file.Exists)
                         {
-                            ItemDetails details = Items[url];
+                            ItemDetails details;
+                            lock (Items)
+                            {
+                                if (!Items.TryGetValue(url, out details))
+                                {
+                                    continue;
+                                }
+                            }
 
                             if (details.LastModified < file.TimeLastModified)
                             {
@@ -142,10 +159,13 @@ namespace BrineRia.SharePointExtensions
                                     s_log.Debug(string.Format("Raising dependency changed: {0}", url));
                                 }
 
-                                SharePointFileCacheDependency[] deps =
-                                    new SharePointFileCacheDependency[details.Dependencies.Count];
+                                SharePointFileCacheDependency[] deps;
+                                lock (Items)
+                                {
+                                    deps = new SharePointFileCacheDependency[details.Dependencies.Count];
 
-                                details.Dependencies.CopyTo(deps);
+                                    details.Dependencies.CopyTo(deps);
+                                }
                                 foreach (SharePointFileCacheDependency dep in deps)
                                 {
                                     dep.RaiseChangedEvent(this, new SharePointFileCacheEventArgs());
