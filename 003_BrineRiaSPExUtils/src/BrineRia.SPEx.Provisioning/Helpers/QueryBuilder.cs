@@ -171,8 +171,8 @@ namespace BrineRia.SharePointExtensions
             string opAttr = currentNode.Attributes["operator"].Value;
 
             object operatorValue =
-                queryParameters != null && !string.IsNullOrEmpty(opAttr) && opAttr.Contains("$") ?
-                queryParameters[opAttr] : opAttr;
+                !string.IsNullOrEmpty(opAttr) && opAttr.Contains("$") ?
+                (queryParameters != null ? queryParameters[opAttr] : null) : opAttr;
 
             if (operatorValue == null)
             {
@@ -335,9 +335,12 @@ namespace BrineRia.SharePointExtensions
 				else if (subnodes.Count > 2)
 				{
 					XmlElement child = node.OwnerDocument.CreateElement(node.LocalName);
-					child.AppendChild(subnodes[1]);
-					child.AppendChild(subnodes[2]);
+					for (int i = 1; i < subnodes.Count; i++)
+					{
+						child.AppendChild(subnodes[i]);
+					}
 					node.AppendChild(child);
+					this.BuildQueryPop(child);
 				}
 			}
 		}
