@@ -77,7 +77,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 "activate", "BrineRia New Site",
                 "post", "http://localhost/_layouts/15/newsbweb.aspx", "TxtTitle=Team", "TxtName=team", "TxtDepartment=Sales", "LstTemplate=Demo", "BtnCreate=Create",
                 "dump" }).ToArray());
-            Assert.Contains("HTTP 302 Location: http://localhost/team", output);
+            Assert.Contains("HTTP 302 Location: /team", output);
             string web = output.Substring(output.IndexOf("web /team \"Team\"", StringComparison.Ordinal));
             Assert.Contains("property department = Sales", web);
             Assert.Contains("property bbprovisioning.demo = 1.0", web);

@@ -185,9 +185,17 @@ namespace BrineRia.SharePointExtensions.Provisioning.WebControls
 
                 SPUtility.Redirect(spctx.Web.ServerRelativeUrl, SPRedirectFlags.Trusted, this.Context, null);
             }
+            catch(System.Threading.ThreadAbortException)
+            {
+                throw;
+            }
             catch(Exception ex)
             {
                 s_log.Error(string.Format("Running operation failed."), ex);
+                if (!string.IsNullOrEmpty(definitionName))
+                {
+                    throw;
+                }
             }
 		}
 	}
