@@ -486,6 +486,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Null(((SharePointMappingConfiguration)new SharePointMappingConfigurationHandler().Create(null, null, Node("<s uri=\"/nowhere/mapping.xml\"/>"))).GetMappingNames());
             var access = AccessUtility.GetConfiguration("<a user=\"" + SecureConfigurationUtility.Encrypt("svc", "crypt") + "\" domain=\"CORP\" password=\"plain\"/>");
             Assert.Equal("CORP\\svc plain", access.FullUser + " " + access.Password);
+            Assert.Equal("pa:ss", AccessUtility.GetConfiguration("<a user=\"svc\" domain=\"CORP\" password=\"pa:ss\"/>").Password);
             Assert.Contains("Could not parse access configuration", Assert.Throws<ApplicationException>(() => AccessUtility.GetConfiguration("<a user=")).Message);
             var defaults = (BrineRia.SharePointExtensions.AccessConfiguration)new AccessPropertyConfigurationSectionHandler().Create(null, null,
                 Node("<s encryption=\"false\" user=\"svc.missing\" userDefault=\"crypt:kept\" domainDefault=\"CORP\"/>"));

@@ -129,7 +129,7 @@ namespace BrineRia.SharePointExtensions
 					result = DecryptFarm(suffix);
 					break;
 				default:
-					result = suffix;
+					result = (prefix != null && prefix.Length > 0) ? prefix + ":" + suffix : suffix;
 					break;
 			}
 		return result;
