@@ -33,7 +33,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (changed)
             {
-                item[SPBuiltInFieldId.ContentType] = mppCT;
+                item[SPBuiltInFieldId.ContentTypeId] = mppCT.Id;
 
                 item.SystemUpdate(false);
             }
