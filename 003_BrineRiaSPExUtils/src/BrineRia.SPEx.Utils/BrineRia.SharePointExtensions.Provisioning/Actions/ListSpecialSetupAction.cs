@@ -78,7 +78,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override bool IsRootWebOnly(SetupContext ctx)
         {
-            return false;
+            return RootWebOnly;
         }
 
         protected override SPList GetList(SetupContext ctx)
