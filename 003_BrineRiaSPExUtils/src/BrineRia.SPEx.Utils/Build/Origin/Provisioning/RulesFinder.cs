@@ -24,13 +24,18 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
         private const string PrefixSeparator = ":";
 
         private static RuleFinder s_finder = null;
+        private static readonly object s_finderLock = new object();
 
         internal static RuleFinder GetInstance()
         {
-            if (s_finder == null)
+            lock (s_finderLock)
             {
-                s_finder = new RuleFinder();
-                s_finder.Init();
+                if (s_finder == null)
+                {
+                    RuleFinder finder = new RuleFinder();
+                    finder.Init();
+                    s_finder = finder;
+                }
             }
             return s_finder;
         }
@@ -597,7 +602,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
                 {
                     foreach (Type t in rex.Types)
                     {
-                        InspectType(t, prefix);
+                        if (t != null)
+                        {
+                            InspectType(t, prefix);
+                        }
                     }
                 }
 
