@@ -55,7 +55,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
                 StringBuilder sb = new StringBuilder();
                 foreach (ICondition c in this.conditions)
                 {
-                    if (c.Check(context) && c is BaseCondition)
+                    if (c.Check(context) == (this is NotAndCondition || this is NotOrCondition) && c is BaseCondition)
                     {
                         string mm = ((BaseCondition)c).GetMessage(context);
                         if (mm != null)
