@@ -58,10 +58,10 @@ public sealed class ExceptionExplainer {
                 s_log.Debug(String.Format("HttpException, error code {0}, message {1} ",httpException.ErrorCode,httpException.Message));
             }
             
-            if(httpException.ErrorCode == 404) {
+            if(httpException.GetHttpCode() == 404) {
                 result = new RemoteException(String.Format(LoadResourceString("error.404"),url),e);
             }
-            else if(httpException.ErrorCode == 401) {
+            else if(httpException.GetHttpCode() == 401) {
                 result = new RemoteException(String.Format(LoadResourceString("error.401"),url),e);
             }
             else {
