@@ -142,10 +142,15 @@ namespace BrineRia.SharePointExtensions.Galleries
                     WebApp.Properties[ConfigurationSectionName] = result;
                     WebApp.Update();
                 }
+                else
+                {
+                    throw new InvalidOperationException("Failed to serialize gallery configuration.");
+                }
             }
             catch (Exception ex)
             {
                 if (s_log.IsErrorEnabled) s_log.Error(string.Format("Failed to store gallery configuration '{0}'.", gc.Name), ex);
+                throw;
             }
         }
 
