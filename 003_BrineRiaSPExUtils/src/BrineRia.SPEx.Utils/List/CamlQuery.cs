@@ -1158,7 +1158,7 @@ namespace BrineRia.SharePointExtensions
 
         public void CombineWithView(SPView view)
         {
-            CombineWithQueryXml(view.Query);
+            CombineWithQueryXml("<Query>" + view.Query + "</Query>");
         }
 
         public void CombineWithQueryXml(string queryXml)
@@ -1201,7 +1201,15 @@ namespace BrineRia.SharePointExtensions
                 {
                     foreach (XmlElement node in orderByXmlNode.SelectNodes("FieldRef"))
                     {
-                        m_orderBy.Add(new CamlFieldRef(node.GetAttribute("Name")));
+                        string ascending = node.GetAttribute("Ascending");
+                        if (string.IsNullOrEmpty(ascending))
+                        {
+                            m_orderBy.Add(new CamlFieldRef(node.GetAttribute("Name")));
+                        }
+                        else
+                        {
+                            m_orderBy.Add(new CamlFieldRef(node.GetAttribute("Name"), !ascending.Equals("FALSE", StringComparison.OrdinalIgnoreCase)));
+                        }
                     }
                 }
             }
@@ -1248,7 +1256,7 @@ namespace BrineRia.SharePointExtensions
             if (m_list != null)
             {
                 SPField spField = GetField(fieldName);
-                field = new CamlFieldRef(spField.InternalName);
+                field = new CamlFieldRef(spField != null ? spField.InternalName : fieldName);
             }
             else
             {
@@ -1267,7 +1275,7 @@ namespace BrineRia.SharePointExtensions
             if (m_list != null)
             {
                 SPField spField = GetField(fieldName);
-                field = new CamlFieldRef(spField.InternalName, isAscending);
+                field = new CamlFieldRef(spField != null ? spField.InternalName : fieldName, isAscending);
             }
             else
             {
