@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 
@@ -113,7 +114,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
         private void ReplaceIncludes(XmlDocument xdoc, string baseUri)
         {
             XmlNodeList includeElements = xdoc.SelectNodes(AllIncludesElementXpath, this.NamespaceManager);
-            foreach (XmlElement includeElement in includeElements)
+            foreach (XmlElement includeElement in includeElements.Cast<XmlElement>().ToList())
             {
                 string href = includeElement.GetAttribute("href");
                 if (!String.IsNullOrEmpty(href))
