@@ -64,7 +64,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             if (!IsEmpty)
             {
                 ctx.Log.Debug(string.Format("Execute actions for item {0}", p.ID));
-                result = ExecuteSubactionsForObject(ctx, p);
+                result = SetupActionResult.Combine(result, ExecuteSubactionsForObject(ctx, p));
                 if (SetupActionResult.HasChanges(result) || p.ID == 0)
                 {
                     result = SetupActionResult.Combine(result, SetModerationStatus(ctx, p));
