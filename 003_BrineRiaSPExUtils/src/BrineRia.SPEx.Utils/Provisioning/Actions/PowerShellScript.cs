@@ -135,6 +135,13 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 ctx.Log.Error("Failed to execute Script", ex);
                 result = SetupActionResult.CreateError("Failed to execute script: {0}", ex.Message);
             }
+            finally
+            {
+                if (runspace != null)
+                {
+                    runspace.Dispose();
+                }
+            }
             return result;
         }
 
