@@ -225,6 +225,11 @@ namespace BrineRia.SharePointExtensions.Provisioning
             catch (Exception e)
             {
                 s_log.Error(string.Format("Running operation failed."), e);
+                if (uiLoop != null)
+                {
+                    uiLoop.End("default.aspx", SPRedirectFlags.Static, this.Context,
+                        "lvl=" + SPEncode.UrlEncode(SetupResultLevel.ActionFailed.ToString()) + "&msg=" + SPEncode.UrlEncode(e.Message));
+                }
             }
             finally
             {
