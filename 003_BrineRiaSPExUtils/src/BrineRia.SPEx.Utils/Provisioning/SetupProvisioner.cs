@@ -118,8 +118,8 @@ namespace BrineRia.SharePointExtensions.Provisioning
             if (string.IsNullOrEmpty(url))
                 throw new SetupException("Missing URL for context");
 
-            if (log.IsInfoEnabled)
-                log.Info(string.Format("Provisioning URL {0} ...", url));
+            if ((log ?? s_log).IsInfoEnabled)
+                (log ?? s_log).Info(string.Format("Provisioning URL {0} ...", url));
 
             using (SharePointContext spctx = SharePointContext.Open(url))
             {
@@ -135,7 +135,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
             if (string.IsNullOrEmpty(url))
                 throw new SetupException("Missing URL for context");
 
-            var log = options.Log ?? s_log;
+            var log = (options != null && options.Log != null) ? options.Log : s_log;
 
             if (log.IsInfoEnabled)
                 log.Info(string.Format("Provisioning URL {0} ...", url));
