@@ -51,7 +51,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
                     return GetValue<DateTime>(ctx, val);
 
                 case SPFieldType.Boolean:
-                    return GetValue<DateTime>(ctx, val);
+                    return GetValue<bool>(ctx, val);
 
                 case SPFieldType.Number:
                     return GetValue<double>(ctx, val);
