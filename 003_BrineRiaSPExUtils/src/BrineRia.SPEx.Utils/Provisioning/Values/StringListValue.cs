@@ -42,7 +42,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
                 foreach (IValue v in this.Values)
                 {
                     object item = v.GetValue(context, oldValue);
-                    if (item != null)
+                    if (item != null && !(this.ignoreEmpty && item.ToString().Length == 0))
                         list.Add(item.ToString());
                 }
             }
