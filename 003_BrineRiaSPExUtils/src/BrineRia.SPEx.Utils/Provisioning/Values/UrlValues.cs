@@ -260,6 +260,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
 
         protected override object ProcessValue(SetupContext context, object value)
         {
+            if (value == null)
+                return null;
+
             string url = value.ToString();
             if (!url.StartsWith("/") && BrineRia.Common.Utils.UrlUtility.IsUrlFull(url))
                 url = BrineRia.Common.Utils.UrlUtility.MakeServerRelativeUrl(url);
