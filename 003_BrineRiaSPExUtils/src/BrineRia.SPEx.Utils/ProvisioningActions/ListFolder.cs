@@ -136,7 +136,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         {
             bool changed = false;
 
-            if (Title != null)
+            if (Title != null || ContentType != null)
             {
                 SPListItem item = folder.Item;
                 if (item != null)
@@ -184,7 +184,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
                 if (updatect)
                 {
-                    item[SPBuiltInFieldId.ContentType] = newcontenttype;
+                    item[SPBuiltInFieldId.ContentTypeId] = newcontenttype.Id;
                     changed = true;
                 }
             }
