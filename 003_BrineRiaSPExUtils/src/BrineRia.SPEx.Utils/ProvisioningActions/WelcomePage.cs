@@ -85,7 +85,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             if (file == null)
             {
                 SPListItem item = ctx.GetSubobject<SPListItem>();
-                url = item.Url;
+                if (item != null)
+                {
+                    url = item.Url;
+                }
             }
             else
             {
