@@ -2325,9 +2325,9 @@ namespace BrineRia.SharePointExtensions {
             SPFile file = null;
 
             int len = xml.Length;
-            byte[] bytes = new byte[len];
+            UTF8Encoding encoding = new UTF8Encoding();
+            byte[] bytes = new byte[encoding.GetByteCount(xml)];
 
-            ASCIIEncoding encoding = new ASCIIEncoding();
             encoding.GetBytes(xml, 0, len, bytes, 0); // write the page content
             file = folder.Files.Add(id, bytes, true);
 
@@ -3199,6 +3199,9 @@ namespace BrineRia.SharePointExtensions {
                     }
                     sb.Append (list.RootFolder.ServerRelativeUrl);
                     prefixLen = "~list/".Length;
+                }
+                if (prefixLen < 0) {
+                    return prefixedUrl;
                 }
                 if (sb.Length <= 0 || sb[sb.Length-1] != '/') {
                     sb.Append ('/');
