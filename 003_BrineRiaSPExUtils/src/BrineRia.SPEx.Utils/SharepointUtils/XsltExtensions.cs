@@ -12,7 +12,7 @@ namespace BrineRia.SharePointExtensions.Xslt{
 		private Control control;
 		private Page page;
 		private System.Text.StringBuilder _script;
-		private int counter;
+		private static int counter;
 		
 		public static void Add(System.Xml.Xsl.XsltArgumentList args, Control control) {
 			args.AddExtensionObject(Namespace, new PageContentManagerXsltExtension(control));
@@ -52,7 +52,7 @@ namespace BrineRia.SharePointExtensions.Xslt{
 		}
 		
 		private string GetUniqueKey() {
-			return string.Concat(typeof(PageContentManagerXsltExtension).Name, "pcm", counter++);
+			return string.Concat(typeof(PageContentManagerXsltExtension).Name, "pcm", System.Threading.Interlocked.Increment(ref counter));
 		}
 	
 	}
