@@ -130,9 +130,13 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 				var pnpweb = this.GetWebTemplate(ctx);
 				ctx.Log.Info(string.Format("Applying template {0} ...", pnpweb));
 
+				bool isContextWeb = web == ctx.Web;
 				web.ApplyWebTemplate(pnpweb);
 				ctx.Reopen();
-				web = ctx.Web;
+				if (isContextWeb)
+				{
+					web = ctx.Web;
+				}
 			}
 
 			string title = null;
