@@ -85,7 +85,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
 							continue;
 					}
 
-					if (webpart.IsClosed ? this.IgnoreClosed : this.IgnoreVisible)
+					if (webpart.IsClosed ? this.IgnoreClosed : (this.IgnoreVisible && webpart.Hidden))
 						continue;
 
 					count++;
