@@ -100,9 +100,9 @@ namespace BrineRia.SharePointExtensions
 				string itemName = null;
 				if (item != null){
 					if (item.ParentList.BaseType == SPBaseType.DocumentLibrary)
-						itemName = item[SPBuiltInFieldId.Name].ToString();
+						itemName = Convert.ToString(item[SPBuiltInFieldId.Name]);
 					else
-						itemName = item[SPBuiltInFieldId.Title].ToString();
+						itemName = Convert.ToString(item[SPBuiltInFieldId.Title]);
 				}
 				return itemName;
 			}
