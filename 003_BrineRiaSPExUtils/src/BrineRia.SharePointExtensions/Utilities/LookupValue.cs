@@ -73,7 +73,7 @@ namespace BrineRia.SharePointExtensions
         {
             if (obj == null) { throw new ArgumentNullException("obj");}
             if (!(obj is LookupValue)){throw new ArgumentException("Compare object is wrong type", "obj");}
-            return Key.CompareTo(((LookupValue) obj).Key);
+            return CompareKey(this, (LookupValue) obj);
         }
 
         /// <summary>Helper for sorting</summary>
