@@ -117,6 +117,7 @@ namespace BrineRia.SharePointExtensions{
 				} catch(Exception) {
 					if (stream != null)
 						stream.Close();
+					throw;
 				}
 			}
 			return reader;
