@@ -61,7 +61,7 @@ namespace BrineRia.SharePointExtensions
                 if (url.StartsWith(spctx.Web.Url, StringComparison.OrdinalIgnoreCase))
                 {
                     // Check Current Sharpeoint web (because this is fastest, it only checks for path in webs return null if not found...)
-                    content = GetFileFromWeb(currentWeb, url.Substring(currentWeb.Url.Length + 1), true);
+                    content = GetFileFromWeb(currentWeb, url.Substring(currentWeb.Url.Length).TrimStart('/'), true);
                 }
                 else
                 {
@@ -249,20 +249,23 @@ namespace BrineRia.SharePointExtensions
         private byte[] GetFileFromLayoutsPath(string fileUrl)
         {
             string filename = null;
+            string baseDir = null;
             byte[] content = null;
 
             try
             {
                 if (fileUrl.StartsWith("images/", StringComparison.OrdinalIgnoreCase))
                 {
-                    filename = Path.Combine(SharePointUtility.GetGenericSetupPath("TEMPLATE\\Images"), fileUrl.Substring(7));
+                    baseDir = SharePointUtility.GetGenericSetupPath("TEMPLATE\\Images");
+                    filename = Path.Combine(baseDir, fileUrl.Substring(7));
                 }
                 else
                 {
-                    filename = Path.Combine(SharePointUtility.GetGenericSetupPath("TEMPLATE\\Layouts"), fileUrl);
+                    baseDir = SharePointUtility.GetGenericSetupPath("TEMPLATE\\Layouts");
+                    filename = Path.Combine(baseDir, fileUrl);
                 }
 
-                if (File.Exists(filename))
+                if (IsPathUnder(filename, baseDir) && File.Exists(filename))
                 {
                     content = File.ReadAllBytes(filename);
                 }
@@ -287,6 +290,19 @@ namespace BrineRia.SharePointExtensions
             return content;
         }
 
+
+        private static bool IsPathUnder(string path, string baseDir)
+        {
+            try
+            {
+                string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
 
         private byte[] GetFileFromLocalPath(string fileUrl)
         {
