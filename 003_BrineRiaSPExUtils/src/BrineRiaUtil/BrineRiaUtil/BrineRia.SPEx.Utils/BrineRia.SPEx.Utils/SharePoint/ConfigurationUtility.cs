@@ -287,7 +287,7 @@ namespace BrineRia.SharePointExtensions
             SPSite site = null;
             if (cfg != null && cfg.SiteUrl != null)
             {
-                site = new SPSite(cfg.SiteUrl);
+                site = GetSite(cfg);
             }
             else if (web != null)
             {
