@@ -23,7 +23,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:ForeachLanguage ContextKey=\"k\"><a:WebProperty Value=\"language\"><Key><v:Context Key=\"k\"/></Key></a:WebProperty></a:ForeachLanguage>"
                 + "<a:ForeachDataRow Path=\"rows.csv\" ContextKey=\"row\">" + Row + "</a:ForeachDataRow>"
                 + "<a:List Url=\"Docs\" ListType=\"101\" Title=\"Docs\"><a:ForeachFile Path=\".\" Pattern=\"*.txt\"><a:File/></a:ForeachFile></a:List>"
-                + "<a:Context-Actions/><a:Log Message=\"flow logged\"/><a:Provision Definition=\"nested.xml\" Color=\"green\"/></a:Actions></Actions></Setup>",
+                + "<a:Context-Actions/><a:Log Message=\"flow logged\"/><a:Provision Definition=\"nested.xml\" Color=\"green\"/><a:Provision Definition=\"missing.xml\"/></a:Actions></Actions></Setup>",
                 "nested.xml", ProvisioningTests.Head.Replace("Demo", "Nested") + "<Parameters><p:String name=\"Color\" Value=\"red\"/></Parameters>"
                 + "<Actions><a:WebProperty Key=\"nested\" Value=\"$SetupParameter:Color\"/></Actions></Setup>",
                 "lines.txt", "alpha\nbeta\n", "rows.csv", "Name,Count\nred,1\n");
@@ -39,6 +39,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("flow logged", output);
             Assert.Contains("property nested = green", output);
             Assert.Contains("Result of action Provision: [Updated]", output);
+            Assert.Contains("Result of action Provision: [Error] Missing definition missing.xml", output);
         }
 
         [Fact]

@@ -196,7 +196,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
 
                     s_log.Info(string.Format("Reading setup {1} from gallery {0} ...", gallery, definitionName));
                     definitionReader = gallery.GetSetupReader(definitionName);
-                    setupDef = definitionReader.Read();
+                    setupDef = definitionReader != null ? definitionReader.Read() : null;
                 }
                 #endregion
 

@@ -38,6 +38,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             SetupResult result = null;
             using(SetupDefinitionReader reader = gallery.GetSetupReader(definition))
             {
+                if (reader == null)
+                    return SetupActionResult.Create(SetupResultLevel.Error, "Missing definition {0}", definition);
+
                 IDictionary props = new Dictionary<string, string>();
                 foreach (KeyValuePair<string, object> prop in this.properties)
                 {

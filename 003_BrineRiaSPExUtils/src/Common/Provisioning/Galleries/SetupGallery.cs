@@ -306,6 +306,8 @@ namespace BrineRia.SharePointExtensions.Provisioning
 			IGalleryManager gmgr =
 				GalleryService.Create(galleryCtx, galleryCfg);
 			GalleryItem item = GetGalleryItem(galleryCtx, gmgr, definitionName);
+			if (item == null)
+				return null;
 			string url = galleryCfg.BuildUrl(item.Url);
 
 			return SetupDefinitionReaderFactory.Create(
