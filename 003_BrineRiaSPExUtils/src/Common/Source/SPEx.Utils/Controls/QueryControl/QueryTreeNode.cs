@@ -190,7 +190,11 @@ namespace BrineRia.SharePointExtensions.Pages {
 
         private SPField GetField() {
             SPList list = GetList();
-            return list.Fields.GetFieldByInternalName(InternalName);
+            try {
+                return list.Fields.GetFieldByInternalName(InternalName);
+            } catch (ArgumentException) {
+                return null;
+            }
         }
 
         private void WriteChildren(StringBuilder sb) {
