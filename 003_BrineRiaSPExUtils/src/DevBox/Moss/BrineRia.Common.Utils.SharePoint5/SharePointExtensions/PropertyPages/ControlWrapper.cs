@@ -86,7 +86,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
             else if (c is CheckBox)
             {
                 CheckBox cb = c as CheckBox;
-                str = cb.Text;
+                str = cb.Checked.ToString();
             }
             else if (c is ListControl)
             {
@@ -151,7 +151,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
             else if (c is CheckBox)
             {
                 CheckBox cb = (CheckBox)c;
-                cb.Text = propValue;
+                cb.Checked = string.Equals(propValue, bool.TrueString, StringComparison.OrdinalIgnoreCase);
                 done = true;
             }
             else if (c is AccessConfigurationUserControl)
@@ -166,6 +166,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
                 {
                     // Find the value and select it
                     ListControl dropDownList = (ListControl)c;
+                    dropDownList.ClearSelection();
                     ListItem item = dropDownList.Items.FindByValue(propValue);
                     if (item != null)
                     {
