@@ -50,6 +50,8 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 
         private DataUtility m_dataUtil;
 
+        private bool m_saveFailed;
+
         private void Page_Load(object sender, System.EventArgs e)
         {
             SPWeb web = SPControl.GetContextWeb(Context);
@@ -148,6 +150,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 
         protected void SaveProperties()
         {
+            m_saveFailed = false;
             this.EnsureChildControls();
             if (propertyMapping == null)
             {
@@ -246,7 +249,9 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
                 }
                 catch (Exception exc)
                 {
+                    m_saveFailed = true;
                     DisplayError(exc.Message);
+                    return;
                 }
             }
             SetProperties(props);
@@ -295,7 +300,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 
             SaveProperties();
 
-            if (OnPropertiesSaved())
+            if (!m_saveFailed && OnPropertiesSaved())
             {
                 ForwardPage();
             }
@@ -313,7 +318,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
             if (!string.IsNullOrEmpty(redir) && redir.StartsWith("/"))
             {
                 // No use the root site one
-                SPUtility.Redirect(redir, SPRedirectFlags.RelativeToLayoutsPage, Context);
+                SPUtility.Redirect(redir, SPRedirectFlags.Static, Context);
             }
             else
             {
