@@ -45,6 +45,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:List-Field Name=\"Budget\" Title=\"Budget\" Type=\"Number\"/><a:List-Field Name=\"Budget\" Hidden=\"true\">"
                 + ConditionTests.Set("f-field-name", "<c:IsFieldId InternalName=\"Title\" Id=\"fa564e0f-0c70-4ab9-b863-0177e6ddd247\"/>") + ConditionTests.Set("f-field-type", "<c:IsFieldType Type=\"Text\"/>")
                 + ConditionTests.Set("t-field-hidden", "<c:FieldStatus Hidden=\"true\"/>") + ConditionTests.Set("f-field-sealed", "<c:FieldStatus Hidden=\"true\" Sealed=\"true\"/>") + "</a:List-Field>"
+                + "<a:List-Field Name=\"Secret\" Title=\"Secret\" Type=\"Text\" Hidden=\"true\">" + ConditionTests.Set("t-new-field-hidden", "<c:FieldStatus Hidden=\"true\"/>") + "</a:List-Field>"
                 + "<a:List-Field Name=\"Created\">" + ConditionTests.Set("t-field-readonly", "<c:FieldStatus ReadOnly=\"true\" AllowDeletion=\"false\"/>")
                 + ConditionTests.Set("f-field-deletable", "<c:FieldStatus AllowDeletion=\"true\"/>") + "</a:List-Field>"
                 + ConditionTests.Set("f-field-outside", "<c:IsFieldType Type=\"Text\"/>") + "</a:List></Actions>";

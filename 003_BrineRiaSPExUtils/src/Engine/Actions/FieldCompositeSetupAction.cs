@@ -142,6 +142,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                         }
                     }
 
+                    if (Hidden != null)
+                    {
+                        listfield.Hidden = Hidden.Value;
+                    }
+
                     ConfigureField(ctx, listfield);
                     SetFieldFormat(ctx, listfield);
                     
