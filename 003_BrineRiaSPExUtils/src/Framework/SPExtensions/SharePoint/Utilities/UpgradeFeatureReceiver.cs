@@ -67,6 +67,7 @@ namespace BrineRia.SharePointExtensions
             catch (Exception e)
             {
                 if (s_log.IsWarnEnabled) { s_log.Warn(string.Format("Resetting MasterUrl {1} or CustomMasterUrl {2}  for web {0} failed.", web.Url, web.MasterUrl, web.CustomMasterUrl), e); }
+                throw;
             }
         }
 
