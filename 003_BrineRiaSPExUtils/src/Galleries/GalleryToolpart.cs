@@ -306,7 +306,7 @@ namespace BrineRia.SharePointExtensions.Galleries
                 else
                 {
                     output.Write("<tr><td align='left' colspan='2'>");
-                    output.Write(LoadResource("description." + m_configType), (m_config.GalleryConfiguration));
+                    output.Write(LoadResource("description." + m_configType), SPEncode.HtmlEncode(m_config.GalleryConfiguration));
                     output.Write("</td></tr>");
                 }
                 if (galleryList != null && galleryList.Visible == true )
@@ -325,7 +325,7 @@ namespace BrineRia.SharePointExtensions.Galleries
                     output.Write("</td></tr>");
 
                     output.Write("<tr><td align='left' colspan='2'>");
-                    output.Write(LoadResource("txtInternalGallery.Hint"), (m_config.GalleryConfiguration));
+                    output.Write(LoadResource("txtInternalGallery.Hint"), SPEncode.HtmlEncode(m_config.GalleryConfiguration));
                     output.Write("</td></tr>");
                 }
 
