@@ -99,6 +99,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             #region Checkout SPFile if need
             bool canceledCheckout = false;
+            bool checkedOut = false;
             FileStatus fs = FileStatus.GetFileStatus(file);
             bool forceCheckout = RequiresCheckout(ctx);
             if (forceCheckout && FileUtilityEx.RequiresFileCheckoutOrOverwrite(file)) {
@@ -106,6 +107,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 if (!canceledCheckout) {
                     try {
                         file.CheckOut();
+                        checkedOut = true;
                     } catch (Exception ex) {
                         ctx.Log.Warn(String.Format("File {0} checkout failed. {1}", file.ServerRelativeUrl, ex.Message));
                     }
@@ -157,6 +159,14 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 if (originalWebPartManager != null) {
                     originalWebPartManager.Web.Dispose();
                     originalWebPartManager.Dispose();
+                }
+
+                if (checkedOut) {
+                    try {
+                        file.CheckIn(String.Empty);
+                    } catch (Exception ex) {
+                        ctx.Log.Warn(String.Format("File {0} checkin failed. {1}", file.ServerRelativeUrl, ex.Message));
+                    }
                 }
 
                 if (webServerContext) {
