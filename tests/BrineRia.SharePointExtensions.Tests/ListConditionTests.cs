@@ -20,9 +20,9 @@ namespace BrineRia.SharePointExtensions.Tests
                 + ConditionTests.Set("t-template-name", "<c:IsListTemplate Template=\"genericlist\"/>") + ConditionTests.Set("f-template-name", "<c:IsListTemplate Template=\"DocumentLibrary\"/>")
                 + ConditionTests.Set("t-template-id", "<c:IsListTemplate Template=\"100\"/>") + ConditionTests.Set("f-template-id", "<c:IsListTemplate Template=\"101\"/>")
                 + ConditionTests.Set("t-listtype", "<c:IsListType Type=\"GenericList\"/>") + ConditionTests.Set("f-doclib", "<c:IsDocumentLibrary/>")
-                + ConditionTests.Set("f-infopath", "<c:IsInfopathLibrary/>") + ConditionTests.Set("t-visible", "<c:IsListVisible/>") + "</a:List>"
+                + ConditionTests.Set("f-infopath", "<c:IsInfopathLibrary/>") + ConditionTests.Set("t-visible", "<c:IsListVisible/>") + ConditionTests.Set("f-hidden-list", "<c:IsListVisible Type=\"false\"/>") + "</a:List>"
                 + "<a:List Url=\"Empty\" ListType=\"100\" Title=\"Empty\"><a:ListConfiguration Hidden=\"true\"/>"
-                + ConditionTests.Set("t-listempty", "<c:ListEmpty/>") + ConditionTests.Set("f-visible", "<c:IsListVisible/>") + "</a:List>"
+                + ConditionTests.Set("t-listempty", "<c:ListEmpty/>") + ConditionTests.Set("f-visible", "<c:IsListVisible/>") + ConditionTests.Set("t-hidden-list", "<c:IsListVisible Type=\"false\"/>") + "</a:List>"
                 + "<a:DocumentLibrary Url=\"Docs\" Title=\"Docs\">" + ConditionTests.Set("t-doclib", "<c:IsDocumentLibrary/>")
                 + ConditionTests.Set("t-listtype-library", "<c:IsListType Type=\"DocumentLibrary\"/>") + ConditionTests.Set("f-formtemplates", "<c:IsInfopathTemplatesLibrary/>") + "</a:DocumentLibrary>"
                 + "<a:DocumentLibrary Url=\"FormServerTemplates\" Title=\"Form templates\">" + ConditionTests.Set("t-formtemplates", "<c:IsInfopathTemplatesLibrary/>") + "</a:DocumentLibrary>"

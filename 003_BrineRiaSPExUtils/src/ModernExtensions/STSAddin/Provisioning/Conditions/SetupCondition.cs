@@ -534,7 +534,13 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
                 return false;
             }
 
-            bool result = !list.Hidden;
+            bool expected;
+            if (!bool.TryParse(this.Type, out expected))
+            {
+                expected = true;
+            }
+
+            bool result = !list.Hidden == expected;
             return result;
         }
         #endregion Methods
