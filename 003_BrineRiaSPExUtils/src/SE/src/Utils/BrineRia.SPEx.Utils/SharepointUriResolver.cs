@@ -105,14 +105,15 @@ namespace BrineRia.SharePointExtensions {
 
             SPWeb resolved = null;
             SPSite newsite = null;
+            bool openedWeb = false;
             try {
                 if(SplitPath(path, out siteGuid, out webUrl, out pathUrl)) {
                     if(siteGuid != null) {
                         newsite = new SPSite(new Guid(siteGuid));
-                        resolved = SharePointUtility.GetWeb(newsite.RootWeb, webUrl);
+                        resolved = SharePointUtility.GetWeb(newsite.RootWeb, webUrl, out openedWeb);
                     }
                     else {
-                        resolved = SharePointUtility.GetWeb(web, webUrl);
+                        resolved = SharePointUtility.GetWeb(web, webUrl, out openedWeb);
                     }
                     Uri resolvedWeb = SharePointUtility.GetUrl(resolved);
                     uriString = SharePointUtility.ConcatUrl(resolvedWeb, pathUrl);
@@ -129,7 +130,8 @@ namespace BrineRia.SharePointExtensions {
                 throw e;
             }
             finally {
-                SharePointUtility.DisposeWeb(resolved);
+                if(openedWeb)
+                    SharePointUtility.DisposeWeb(resolved);
                 if(newsite != null)
                     newsite.Dispose();
             }
@@ -303,6 +305,7 @@ namespace BrineRia.SharePointExtensions {
                 string resourceUrl = null;
                 SPWeb resolved = web;
                 SPSite newsite = null;
+                bool openedWeb = false;
                 try {
                     if(SplitPath(path, out siteGuid, out webUrl, out pathUrl)) {
                         if(siteGuid != null) {
@@ -310,13 +313,13 @@ namespace BrineRia.SharePointExtensions {
                                 s_log.Debug(String.Format("Try to get '{1}' in site {0}", siteGuid, webUrl));
                             }
                             newsite = new SPSite(new Guid(siteGuid));
-                            resolved = SharePointUtility.GetWeb(newsite.RootWeb, webUrl);
+                            resolved = SharePointUtility.GetWeb(newsite.RootWeb, webUrl, out openedWeb);
                             if(s_log.IsDebugEnabled) {
                                 s_log.Debug(String.Format("Opened Web '{1}' in site {0}", siteGuid, resolved.ID));
                             }
                         }
                         else {
-                            resolved = SharePointUtility.GetWeb(web, webUrl);
+                            resolved = SharePointUtility.GetWeb(web, webUrl, out openedWeb);
                         }
                         Uri resolvedWeb = SharePointUtility.GetUrl(resolved);
                         resourceUrl = SharePointUtility.ConcatUrl(resolvedWeb, pathUrl);
@@ -328,7 +331,9 @@ namespace BrineRia.SharePointExtensions {
                     result = new MemoryStream(file.OpenBinary());
                 }
                 finally {                    
-                    SharePointUtility.DisposeWeb(web);
+                    if(openedWeb) {
+                        SharePointUtility.DisposeWeb(resolved);
+                    }
                     if(newsite != null) {
                         SharePointUtility.DisposeSite(newsite);
                     }
