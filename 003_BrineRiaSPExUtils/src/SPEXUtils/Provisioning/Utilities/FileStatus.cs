@@ -61,7 +61,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
         {
             // if file is currently checked in, check it
             if (!oldStatus.IsCheckedOut) {
-                SPCheckinType ct = oldStatus.IsPublished.GetValueOrDefault(true) ? SPCheckinType.MajorCheckIn : SPCheckinType.MinorCheckIn;
+                SPCheckinType ct = oldStatus.IsPublished.HasValue ? SPCheckinType.MinorCheckIn : SPCheckinType.MajorCheckIn;
                 if (!whatif) {
                     file.CheckIn(comment, ct);
                 }
