@@ -285,11 +285,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
         {
             // Use the item url when referring document libraries
             if (item.ParentList.BaseType == SPBaseType.DocumentLibrary) {
-                return item.Url;
+                return SPUrlUtility.CombineUrl(item.ParentList.ParentWeb.ServerRelativeUrl, item.Url);
             }
 
             // Else use default items urls
-            return FileUtilityEx.GetWebRelativeUrl(item, false);
+            return SPUrlUtility.CombineUrl(item.ParentList.ParentWeb.ServerRelativeUrl, FileUtilityEx.GetWebRelativeUrl(item, false));
         }
 
         public static string GetWebRelativeUrl(SPListItem item)
