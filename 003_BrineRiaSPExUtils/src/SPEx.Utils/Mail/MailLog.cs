@@ -17,7 +17,7 @@ namespace BrineRia.SharePointExtensions.Mail
 
         //Eigenschaften
         private LogLevel m_threshold = LogLevel.All;
-        private string m_logFormat = "[{0:hh:MM},{2}] {3}";
+        private string m_logFormat = "[{0:HH:mm},{2}] {3} {4}";
         private TraceSwitch m_switch;
 
         private StringBuilder m_buffer;
