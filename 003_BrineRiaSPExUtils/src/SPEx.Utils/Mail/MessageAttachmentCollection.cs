@@ -91,7 +91,7 @@ namespace BrineRia.SharePointExtensions.Mail
             var attachmentKey = Path.GetFileName(fileName) ?? GetNextKey();
 
             m_attachments.Add(attachmentKey, new Attachment(fileName, (string)null));
-            return false;
+            return true;
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace BrineRia.SharePointExtensions.Mail
             {
                 s_log.Debug(string.Format(@"Adding file '{1}' with name '{0}'.", attachmentKey, file.ServerRelativeUrl));
             }
-            m_attachments.Add(attachmentKey, new Attachment(file.OpenBinaryStream(), attachmentKey, null));
+            m_attachments.Add(m_attachments.ContainsKey(attachmentKey) ? GetNextKey() : attachmentKey, new Attachment(file.OpenBinaryStream(), attachmentKey, null));
             return true;
         }
 
