@@ -455,12 +455,15 @@ namespace BrineRia.SharePointExtensions
             switch (association.ToUpper())
             {
                 case "OWNER":
+                case "OWNERS":
                     return GetGroupId(web.AssociatedOwnerGroup);
 
                 case "MEMBER":
+                case "MEMBERS":
                     return GetGroupId(web.AssociatedMemberGroup);
 
                 case "VISITOR":
+                case "VISITORS":
                     return GetGroupId(web.AssociatedVisitorGroup);
             }
 
@@ -579,7 +582,7 @@ namespace BrineRia.SharePointExtensions
                             }
                         }
                     }
-                    else
+                    else if (principal != null)
                     {
                         principals.Add(principal);
                     }
