@@ -84,9 +84,19 @@ namespace BrineRia.SharePointExtensions
             {
                 SPRoleDefinition roleDefinition = FindRoleDefinition(web, roleName);
 
-                SPRoleAssignment roleAssignment = web.RoleAssignments.GetAssignmentByPrincipal(principal);
-
-                hasRole = roleAssignment.RoleDefinitionBindings.Contains(roleDefinition);
+                SPUser user = principal as SPUser;
+                foreach (SPRoleAssignment roleAssignment in web.RoleAssignments)
+                {
+                    bool assigned = roleAssignment.Member.ID == principal.ID;
+                    if (user != null)
+                    {
+                        foreach (SPGroup group in user.Groups)
+                        {
+                            assigned = assigned || roleAssignment.Member.ID == group.ID;
+                        }
+                    }
+                    hasRole = hasRole || (assigned && roleAssignment.RoleDefinitionBindings.Contains(roleDefinition));
+                }
             }
             catch (Exception)
             { }
