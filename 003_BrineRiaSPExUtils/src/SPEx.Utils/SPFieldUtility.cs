@@ -521,7 +521,7 @@ namespace BrineRia.SharePointExtensions
                 if ((Options & CopyOptions.Checkin) == CopyOptions.Checkin)
                 {
                     SPFile file = targetItem.File;
-                    if (file != null)
+                    if (file != null && file.CheckOutType != SPFile.SPCheckOutType.None)
                     {
                         file.CheckIn(string.Empty, SPCheckinType.MinorCheckIn);
                     }
