@@ -161,6 +161,7 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:WebInfo Cultures=\"de-DE\" Title=\"Portail\"/><a:ExistingList Url=\"SitePages\"><a:TextFile Name=\"Home.aspx\" Content=\"home\"><a:HomePage/></a:TextFile></a:ExistingList></a:RootWeb>"
                 + "<a:Web Url=\"team\" Title=\"Team\" Template=\"BLOG#0\" Language=\"1031\" Description=\"Team web\"><a:WelcomePage Url=\"SitePages/Home.aspx\"/></a:Web>"
                 + "<a:Site Url=\"http://localhost/sites/docs\" Title=\"Docs\" Template=\"STS#0\" Language=\"1036\"><a:WebProperty Key=\"insite\" Value=\"1\"/></a:Site>"
+                + "<a:Site Url=\"http://localhost/sites/docs\"><a:WebProperty Key=\"again\" Value=\"1\"/></a:Site>"
                 + "<a:LoopSubWebs><a:WebProperty Key=\"looped\" Value=\"1\"/></a:LoopSubWebs>"
                 + "<a:ElevatedWeb Required=\"false\"><a:WebProperty Key=\"elevated\" Value=\"1\"/></a:ElevatedWeb><a:ElevatedWeb><a:WebProperty Key=\"refused\" Value=\"1\"/></a:ElevatedWeb></Actions>", true);
             string[] expected = { "site http://localhost audit View, Update", "web / \"Portal\" STS#0", "description \"The portal\"", "property srch_enh_ftr_url_web = /search",

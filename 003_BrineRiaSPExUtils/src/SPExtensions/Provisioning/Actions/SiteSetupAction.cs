@@ -145,7 +145,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions {
             var web = site.RootWeb;
 
             var title = ctx.Eval(Title);
-            if (web.Title != title) {
+            if (title != null && web.Title != title) {
                 web.Title = title;
                 dirty = true;
             }
