@@ -84,12 +84,13 @@ namespace BrineRia.SharePointExtensions.Tests
             string output = ProvisioningTests.Provision<FeatureProvisioningJob>("<Actions>"
                 + "<a:Features><a:Feature Name=\"BrineRia.ScriptExtensions\"/><a:Feature Id=\"83847404-3324-49f8-a962-4107b0369dad\"/></a:Features>"
                 + "<a:WebFeatures><a:Feature Id=\"0e5ffc31-cbab-4305-98ba-cf1824c4d7dd\"/><a:Feature Id=\"0e5ffc31-cbab-4305-98ba-cf1824c4d7dd\" Mandatory=\"true\"/></a:WebFeatures>"
-                + "</Actions>", false);
+                + "<a:Feature-Disabled Name=\"Missing\"/></Actions>", false);
             Assert.Contains("site http://localhost\n  feature BrineRia.ScriptExtensions 43c8c480-a708-4247-b442-0e74199a6f85", output);
             Assert.Contains("Unhandled error in action Feature. Wrong feature scope", output);
             Assert.Contains("Result of action Feature: [Warn] Failed to activate feature '0e5ffc31-cbab-4305-98ba-cf1824c4d7dd'", output);
             Assert.Contains("Result of action Feature: [Error] Failed to activate feature '0e5ffc31-cbab-4305-98ba-cf1824c4d7dd'", output);
             Assert.DoesNotMatch("\n +feature BrineRia.SiteProvisioning", output);
+            Assert.Contains("Result of action Feature-Disabled: [NoChange] Feature Missing not found", output);
         }
 
         [Fact]

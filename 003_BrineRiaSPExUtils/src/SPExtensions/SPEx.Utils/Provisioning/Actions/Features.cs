@@ -265,6 +265,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         {
             SetupActionResult res = null;
             SPFeatureDefinition def = GetFeature(ctx);
+            if (def == null)
+            {
+                return SetupActionResult.Create(false, "Feature {0} not found", Name ?? Id.ToString());
+            }
             SPFeatureCollection featureCollection = null;
             if (def.Scope == SPFeatureScope.Site)
             {
@@ -324,6 +328,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         {
             SetupActionResult res = null;
             SPFeatureDefinition def = GetFeature(ctx);
+            if (def == null)
+            {
+                return SetupActionResult.Create(false, "Feature {0} not found", Name ?? Id.ToString());
+            }
             SPFeatureCollection featureCollection = null;
             if (def.Scope == SPFeatureScope.Site)
             {
@@ -402,6 +410,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         protected override SetupActionResult Execute(SetupContext ctx)
         {
             SPFeatureDefinition def = this.GetFeature(ctx);
+            if (def == null)
+            {
+                return SetupActionResult.Create(false, "Feature {0} not found", Name ?? Id.ToString());
+            }
             Guid id = def.Id;
             ctx.Log.Debug(string.Format("set feature properties {0}", id));
             bool force = this.Force;
@@ -474,6 +486,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         protected override SetupActionResult Execute(SetupContext ctx)
         {
             SPFeatureDefinition def = this.GetFeature(ctx);
+            if (def == null)
+            {
+                return SetupActionResult.Create(false, "Feature {0} not found", Name ?? Id.ToString());
+            }
             Guid id = def.Id;
             ctx.Log.Debug(string.Format("set feature properties ", id));
             bool force = this.Force;
