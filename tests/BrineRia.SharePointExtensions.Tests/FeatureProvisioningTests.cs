@@ -49,7 +49,8 @@ namespace BrineRia.SharePointExtensions.Tests
                 + "<a:WebApplicationFeatures><a:Feature Name=\"BrineRia.SetupJob\"/></a:WebApplicationFeatures>"
                 + "<a:SiteFeatures><a:Feature Name=\"BrineRia.ScriptExtensions\"/></a:SiteFeatures><a:Feature-Disabled Name=\"BrineRia.ScriptExtensions\"/>"
                 + "<a:List Url=\"Projects\" ListType=\"100\" Title=\"Projects\"><a:EventReceivers><a:EventReceiver" + ItemReceiver + " EventTypes=\"ItemAdding;ItemAdded\"/>"
-                + "<a:RemoteEventReceiver Name=\"Remote\" Url=\"https://remote.example.com/r.svc\" EventTypes=\"ItemUpdated\"/></a:EventReceivers>"
+                + "<a:RemoteEventReceiver Name=\"Remote\" Url=\"https://remote.example.com/r.svc\" EventTypes=\"ItemUpdated\"/>"
+                + "<a:EventReceiver" + ItemReceiver + " EventTypes=\"ItemDeleted\"/><a:RemoteEventReceiver Url=\"https://remote.example.com/d.svc\" EventTypes=\"ItemDeleted\"/></a:EventReceivers>"
                 + "<a:UserActions><a:UserAction Name=\"Open\" Location=\"EditControlBlock\" Group=\"Actions\" Url=\"/open.aspx\"/></a:UserActions></a:List>"
                 + "<a:EventReceivers Scope=\"site\"><a:RemoteEventReceiver Name=\"Audit\" Url=\"https://remote.example.com/audit.svc\" EventTypes=\"WebDeleting\"/></a:EventReceivers>"
                 + "<a:UserActions><a:RibbonUserAction Name=\"Ribbon\" CommandUI=\"&lt;CommandUIExtension/&gt;\"/><a:ScriptLinkUserAction Name=\"Script\" ScriptSrc=\"/x.js\"/></a:UserActions>"
@@ -66,6 +67,8 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.DoesNotContain("\n  feature BrineRia.ScriptExtensions", output);
             Assert.Contains("      event receiver ItemAdding Microsoft.SharePoint.SPItemEventReceiver, Microsoft.SharePoint, ", output);
             Assert.Contains("      event receiver ItemUpdated remote https://remote.example.com/r.svc name \"Remote\"", output);
+            Assert.Contains("      event receiver ItemDeleted Microsoft.SharePoint.SPItemEventReceiver, Microsoft.SharePoint, ", output);
+            Assert.Contains("      event receiver ItemDeleted remote https://remote.example.com/d.svc", output);
             Assert.Contains("\n  event receiver WebDeleting remote https://remote.example.com/audit.svc name \"Audit\"", output);
             Assert.Contains("      custom action Open at EditControlBlock group \"Actions\" url \"/open.aspx\"", output);
             Assert.Contains("    custom action Ribbon at CommandUI.Ribbon command UI \"<CommandUIExtension/>\"", output);

@@ -76,7 +76,13 @@ namespace BrineRia.SharePointExtensions
 				receiverType == SPEventReceiverType.ItemCheckingOut ||
 				receiverType == SPEventReceiverType.ItemFileMoving ||
 				receiverType == SPEventReceiverType.ItemAttachmentAdding ||
-				receiverType == SPEventReceiverType.ItemAttachmentDeleting);
+				receiverType == SPEventReceiverType.ItemAttachmentDeleting ||
+				receiverType == SPEventReceiverType.WebAdding ||
+				receiverType == SPEventReceiverType.WebDeleting ||
+				receiverType == SPEventReceiverType.WebMoving ||
+				receiverType == SPEventReceiverType.ListAdding ||
+				receiverType == SPEventReceiverType.ListDeleting ||
+				receiverType == SPEventReceiverType.SiteDeleting);
 		}
 		#endregion
 		#region Checkin event determination
@@ -481,7 +487,7 @@ namespace BrineRia.SharePointExtensions
 		/// is updated.
 		/// </summary>
 		/// <param name="receivers">event receiver definitions</param>
-		/// <param name="name">event receiver name, if null then naming by Assembly type</param>
+		/// <param name="name">event receiver name, if null then named and matched by url</param>
 		/// <param name="url">remote event receiver url</param>
 		/// <param name="receiverTypes">event receiver types</param>
 		/// <param name="sequenceNumberStart">order of execution (sequence number)</param>
@@ -496,13 +502,13 @@ namespace BrineRia.SharePointExtensions
 					bool changed = false;
 					
 					// find recevier
-					Guid[] ids = EventReceiverUtility.FindRemoteEventReceiverIds(receivers, name, null, receiverType, 0);
+					Guid[] ids = EventReceiverUtility.FindRemoteEventReceiverIds(receivers, name, name == null ? url : null, receiverType, 0);
 					SPEventReceiverDefinition receiver = null;
 
 					if(ids==null || ids.Length == 0) {
 						// not existing, create a new one.
 						receiver = receivers.Add();
-						receiver.Name			= name;
+						receiver.Name			= name ?? url;
 						receiver.Type			= receiverType;
 						receiver.Url			= url;
 						changed					= true;
@@ -1468,14 +1474,14 @@ namespace BrineRia.SharePointExtensions
 				if(string.IsNullOrEmpty(field.InternalName)) {
 					throw new ApplicationException("Field's title is empty");
 				}
-				object valueBefore = other[field.Title];
+				object valueBefore = other[field.InternalName];
 				if(valueBefore == null) {
-					if(s_log.IsDebugEnabled) { s_log.Debug(string.Format("IsChanged: 'Other' valueset has no field with internalName \"{0}\"", field.Title)); }
+					if(s_log.IsDebugEnabled) { s_log.Debug(string.Format("IsChanged: 'Other' valueset has no field with internalName \"{0}\"", field.InternalName)); }
 					return false;
 				}
 
-                string strvalueBefore = other[field.InternalName].ToString();
-				string strvalueAfter = item[field.Id].ToString();
+                string strvalueBefore = valueBefore.ToString();
+				string strvalueAfter = Convert.ToString(item[field.Id]);
 				if(field is SPFieldLookup) {
 					int lookupIdBefore = ((SPFieldLookupValue)field.GetFieldValue(strvalueBefore)).LookupId;
 					int lookupIdAfter  = ((SPFieldLookupValue)field.GetFieldValue(strvalueAfter )).LookupId;
@@ -1500,10 +1506,10 @@ namespace BrineRia.SharePointExtensions
 			foreach(SPField field in item.Fields) {
 				if(EventReceiverUtility.HasItemFieldChanged(item, field, other)) {
 					if(!isBefore) {
-						ret.Add(new EventReceiverUtility.FieldChange(field, item[field.Id].ToString(), other[field.Title].ToString()));
+						ret.Add(new EventReceiverUtility.FieldChange(field, Convert.ToString(item[field.Id]), other[field.InternalName].ToString()));
 					}
 					else {
-						ret.Add(new EventReceiverUtility.FieldChange(field, other[field.Title].ToString(), item[field.Id].ToString()));
+						ret.Add(new EventReceiverUtility.FieldChange(field, other[field.InternalName].ToString(), Convert.ToString(item[field.Id])));
 					}
 				}
 			}
