@@ -14,11 +14,6 @@ namespace BrineRia.SharePointExtensions.Mail
             {
                 return base.Name;
             }
-
-            set
-            {
-                base.Name = value;
-            }
         }
 
         /// <summary>
