@@ -858,6 +858,10 @@ namespace BrineRia.SharePointExtensions
 				{
 					s_log.Error(string.Format(@"Applying web.config modifications from file '{0}' failed.", path), e);
 				}
+				if (operation != 2)
+				{
+					throw;
+				}
 			}
 			return -1;
 		}
