@@ -95,7 +95,7 @@ namespace BrineRia.SharePointExtensions {
 		}
 
 		private static SPSite GetCurrentSite(bool throwException, bool compatibilityMode) {
-			SharePointContext spctx = GetContext();
+			SharePointContext spctx = GetContext(compatibilityMode);
 			if (spctx == null) {
 				if (throwException)
 					throw new Exception("Missing SharePoint Context");
@@ -251,7 +251,9 @@ namespace BrineRia.SharePointExtensions {
 
 		public static SharePointContext CreateItemContext(SharePointContext spctx, int itemId) {
 			if (spctx == null) throw new ArgumentNullException("spctx");
-			return new SharePointContext(spctx.Site, spctx.Web, spctx.List, itemId);
+			SharePointContext ctx = new SharePointContext(spctx.Site, spctx.Web, spctx.List, itemId);
+			ctx.m_shouldDispose = false;
+			return ctx;
 		}
 
 		/// <summary>
