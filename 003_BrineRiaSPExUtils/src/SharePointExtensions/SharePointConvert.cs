@@ -114,7 +114,13 @@ namespace BrineRia.SharePointExtensions {
 		}
 
 		private static string GetTextOfLookupField(string value) {
-			return value.Substring(value.IndexOf(ValueSeparator) + ValueSeparator.Length);
+			string[] parts = value.Split(new string[] { ValueSeparator }, StringSplitOptions.None);
+			if (parts.Length < 2)
+				return value;
+			string[] titles = new string[parts.Length / 2];
+			for (int n = 0; n < titles.Length; n++)
+				titles[n] = parts[2 * n + 1];
+			return string.Join(ValueSeparator, titles);
 		}
 
 		private static string GetIdOfLookupField(string value) {
