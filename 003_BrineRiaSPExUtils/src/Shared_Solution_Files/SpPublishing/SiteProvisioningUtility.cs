@@ -378,8 +378,8 @@ namespace BrineRia.SharePointExtensions
                 if (file == null)
                     continue; // File doesn't exist.
 
-                //store original file name
-                string filename = file.Name;
+                //store original file url
+                string filename = file.Url;
                 string fileContent = string.Empty;
 
                 StreamReader reader = new StreamReader(file.OpenBinaryStream());
