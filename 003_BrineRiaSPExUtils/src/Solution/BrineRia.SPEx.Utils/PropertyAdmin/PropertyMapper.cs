@@ -11,7 +11,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 {
 	[PersistChildren(false), ParseChildren(true, "Settings")]
 	[DefaultProperty("Settings")]
-	[ProvideProperty("Property", typeof(Control))]
+	[ProvideProperty("WebProperty", typeof(Control))]
 	public class PropertyMapper : 
 		System.Web.UI.Control,
 		IExtenderProvider
