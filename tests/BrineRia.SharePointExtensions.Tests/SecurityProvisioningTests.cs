@@ -78,7 +78,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Contains("role definition \"Hex\" None: ManageLists\n", output);
             Assert.Contains("role definition \"Decimal\" None: Open\n", output);
             Assert.Contains("Result of action RoleDefinition: [Updated] Updated role Hex with permissions ManageLists", output);
-            Assert.Contains("role definition \"Read\" Reader: ViewListItems, OpenItems", output);
+            Assert.Contains("role definition \"Read\" Reader: ViewListItems\n", output);
             Assert.Contains("permission \"Team Site Visitors\": Read, Full Control\n", output);
             Assert.Contains("permission \"Team Site Members\": Limited Access, Contribute\n", output);
             Assert.Contains("permission \"Team Site Owners\": Full Control\n", output);

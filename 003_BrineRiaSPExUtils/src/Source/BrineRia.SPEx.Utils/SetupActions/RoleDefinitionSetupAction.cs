@@ -73,7 +73,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                     }
                 }
 
-                if ((roleDef.BasePermissions & perms) != perms)
+                if (roleDef.BasePermissions != perms)
                 {
                     roleDef.BasePermissions = perms;
                     changed = true;
