@@ -107,7 +107,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public void PageTypeFollowsTheLibraryAndThePagesContentType()
         {
             string output = ConfiguredDomain.Run<PageTypeJob>("", "", "", "");
-            Assert.Equal("Wiki,Standard,Wiki,EnterpriseWiki,Wiki|Wiki,Standard,EnterpriseWiki,Standard|<p>Home.aspx</p>,none,<p>News.aspx</p>", output);
+            Assert.Equal("Wiki,Standard,Wiki,EnterpriseWiki,EnterpriseWiki|Wiki,Standard,EnterpriseWiki,Standard|<p>Home.aspx</p>,none,<p>News.aspx</p>", output);
         }
 
         [Fact]

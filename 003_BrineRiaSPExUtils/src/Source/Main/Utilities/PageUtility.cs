@@ -145,7 +145,7 @@ namespace BrineRia.SharePointExtensions {
                 if (list.BaseTemplate == SPListTemplateType.WebPageLibrary) {
                     return PageType.Wiki;
                 } else if ((int)list.BaseTemplate == PublishingPageLibraryTemplate) {
-                    return PageType.Wiki;
+                    return PageType.EnterpriseWiki;
                 }
 
                 if (ContentTypeUtility.HasListContentType(list, SPBuiltInContentTypeId.WikiDocument)) {
