@@ -51,6 +51,7 @@ namespace BrineRia.SharePointExtensions {
         CacheDependency m_dependency;
         string m_uri;
         SharePointListConfiguration m_defaultConfig;
+        readonly object m_lock = new object();
         #endregion
 
         #region Properties
@@ -65,6 +66,7 @@ namespace BrineRia.SharePointExtensions {
 
         public SharePointListConfiguration GetMapping(string key) {
             SharePointListConfiguration result = null;
+            lock(m_lock) {
             if(IsFileChanged()) {                
                 m_mappings.Clear();
                 m_mappings = new Hashtable();
@@ -78,6 +80,7 @@ namespace BrineRia.SharePointExtensions {
                 if(m_mappings.ContainsKey(key)) {
                     result = (SharePointListConfiguration)m_mappings[key];
                 }
+            }
             }
             return result;
         }
