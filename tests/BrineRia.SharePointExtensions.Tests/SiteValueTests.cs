@@ -124,14 +124,14 @@ namespace BrineRia.SharePointExtensions.Tests
                 + MappedWeb("c4", "A1", "<v:CsvFileMap Path=\"plain.csv\" Headers=\"Code,Name\" ValueColumn=\"Name\"/>")
                 + MappedWeb("c5", "Zed", "<v:CsvFileMap Path=\"map.csv\" Delimiter=\";\"/>")
                 + MappedWeb("c6", "A1", "<v:CsvFileMap Path=\"map.csv\" KeyColumn=\"Nope\" Delimiter=\";\"/>")
-                + MappedWeb("c7", "A1", "<v:CsvFileMap Path=\"missing.csv\"/>")
+                + MappedWeb("c7", "A1", "<v:CsvFileMap Path=\"missing.csv\"/>") + MappedWeb("c8", "A1", "<v:CsvFileMap Path=\"empty.csv\"/>")
                 + MappedWeb("o1", "Old", "<v:Format Format=\"{0} (was)\"><v:Original/></v:Format>") + "</Actions>", false,
                 "map.txt", "# Alpha=Commented\nAlpha = First\nbeta=Second=More\n",
                 "a.map", "Gamma:Third\n", "b.map", "Delta:Fourth\n",
-                "map.csv", "Code;Name;Region\nA1;\"Anchor; Bay\";North\nb2;Bridge;South\n", "plain.csv", "A1,Plain\n");
+                "map.csv", "Code;Name;Region\nA1;\"Anchor; Bay\";North\nb2;Bridge;South\n", "plain.csv", "A1,Plain\n", "empty.csv", "");
 
             foreach (string expected in new[] { "f1 \"First\"", "f2 \"Second=More\"", "f3 \"none\"", "f4 \"Third\"", "f5 \"none\"",
-                "c1 \"Anchor; Bay\"", "c2 \"South\"", "c3 \"Bridge\"", "c4 \"Plain\"", "c5 \"none\"", "c6 \"A1\"", "c7 \"A1\"", "o1 \"Old (was)\"" })
+                "c1 \"Anchor; Bay\"", "c2 \"South\"", "c3 \"Bridge\"", "c4 \"Plain\"", "c5 \"none\"", "c6 \"A1\"", "c7 \"A1\"", "c8 \"none\"", "o1 \"Old (was)\"" })
             {
                 Assert.Contains("web /" + expected + " STS#0", output);
             }

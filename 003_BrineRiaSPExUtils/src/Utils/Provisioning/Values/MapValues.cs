@@ -50,7 +50,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 
 			string result;
 
-			if (!mapping.TryGetValue(oldValue.ToString(), out result)) {
+			if (oldValue == null || !mapping.TryGetValue(oldValue.ToString(), out result)) {
 				result = null;
 			}
 
@@ -153,9 +153,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 
 			string result;
 
-			var oldV = oldValue.ToString();
+			var oldV = oldValue?.ToString();
 
-			if (!mapping.TryGetValue(oldV, out result)) {
+			if (oldV == null || !mapping.TryGetValue(oldV, out result)) {
 				result = null;
 			}
 			if (context.Log.IsDebugEnabled) {
@@ -179,7 +179,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 
 				if (this.Headers == null) {
 					if (!reader.ReadRow(out headers)) {
-						return null;
+						this.mapping = new Dictionary<string, string>(this.IgnoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+						return this.mapping;
 					}
 				}
 				else {
