@@ -68,7 +68,8 @@ namespace BrineRia.SharePointExtensions.Visitors
 					if (regUrlPattern == null || regUrlPattern.IsMatch(site.ServerRelativeUrl))
 						ProcessSite(site, status);
 				} catch (AbortVisitorException) {
-					break;
+					status.Finished();
+					throw;
 				} catch (VisitorException) {
 					// Already handled;
 				} catch (UnauthorizedAccessException) {
@@ -111,6 +112,8 @@ namespace BrineRia.SharePointExtensions.Visitors
 				foreach (SPWebApplication webapp in service.WebApplications) {
                     RunForWebApplication(webapp, status);
 				}
+			} catch (AbortVisitorException) {
+				// Processing aborted; skip remaining web applications.
 			} catch (Exception ex) {
 				if (status.Log.IsErrorEnabled)
 					status.Log.Error(string.Format("Processing web applications failed. {0}", ex.Message), ex);
