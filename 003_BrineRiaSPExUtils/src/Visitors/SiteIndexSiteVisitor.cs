@@ -107,6 +107,7 @@ namespace BrineRia.SharePointExtensions.Visitors
 				throw new Exception(msg, ex);
 			}
 
+			try {
 			if (this.IndexId > 0) {
 				status.EstimatedObjects = 1;
 				SPListItem indexItem = list.GetItemById(this.IndexId);
@@ -130,6 +131,9 @@ namespace BrineRia.SharePointExtensions.Visitors
 			status.EstimatedObjects = items.Count;
 			foreach(SPListItem item in items){
 				SyncItem(item, status);
+			}
+			} finally {
+				this.DisposeIndexWeb();
 			}
 		}
 
@@ -157,6 +161,7 @@ namespace BrineRia.SharePointExtensions.Visitors
                     s_log.Error(msg, ex);
                 throw new Exception(msg, ex);
             }
+            try {
             if (this.IndexId > 0) {
                 status.EstimatedObjects = 1;
                 return;
@@ -171,6 +176,9 @@ namespace BrineRia.SharePointExtensions.Visitors
                 return;
             }
             status.EstimatedObjects = items.Count;
+            } finally {
+                this.DisposeIndexWeb();
+            }
         }
 
 		internal static SPListItemCollection GetDataItems(SPList list, string viewName, string queryString, int maxRows, string viewFields) {
