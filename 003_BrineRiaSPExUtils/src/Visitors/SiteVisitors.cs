@@ -267,7 +267,7 @@ namespace BrineRia.SharePointExtensions.Visitors
                         throw new VisitorException(String.Format("Operation mode '{0}' unknown", operation));
                 }
 
-                opt.Url = GetValueFromDictionary(optionsDict, "u", "url", string.Empty);
+                opt.Url = GetValueFromDictionary(optionsDict, "u", "url", (string)null);
                 opt.WhatIf = GetValueFromDictionary(optionsDict, "w", "whatif", false);
                 opt.Incremental = GetValueFromDictionary(optionsDict, "i", "incremental", false);
 
