@@ -113,6 +113,7 @@ namespace BrineRia.SharePointExtensions.Visitors
         /// <summary>Initializes a new instance of the <c>WebVisitorOptions</c> class.</summary>
         /// <param name="parentOptions">Parent options.</param>
         public WebVisitorOptions(VisitorOptions parentOptions)
+            : base(parentOptions)
         {
         }
         #endregion
