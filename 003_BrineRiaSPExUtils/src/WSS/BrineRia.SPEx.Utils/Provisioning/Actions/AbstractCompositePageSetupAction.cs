@@ -55,9 +55,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 {
                     fileUrl = SPUrlUtility.CombineUrl(folder.ServerRelativeUrl, "default.aspx");
                 }
-                else
+                else if (!fileUrl.StartsWith("/"))
                 {
-                    fileUrl = SPUrlUtility.CombineUrl(web.ServerRelativeUrl, fileUrl);
+                    fileUrl = SPUrlUtility.CombineUrl(folder.ServerRelativeUrl, fileUrl);
                 }
                 ctx.Log.Debug(String.Format("Configure welcome page {0}", fileUrl));
             }
