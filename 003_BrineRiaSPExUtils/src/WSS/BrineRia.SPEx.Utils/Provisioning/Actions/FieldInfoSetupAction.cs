@@ -100,6 +100,15 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 {
                     updateRequired |= CultureUtilityEx.UpdateUserResource(ctx, Description, field.DescriptionResource, cultures);
                 }
+                if (Group != null)
+                {
+                    string val = ctx.Eval(Group);
+                    if (field.Group != val)
+                    {
+                        field.Group = val;
+                        updateRequired = true;
+                    }
+                }
             }
 
             return SetupActionResult.Create(updateRequired? SetupResultLevel.Default : SetupResultLevel.NoChange );
