@@ -37,7 +37,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// P11: conditions of the definition, the context, the site, the web, features, properties, users and groups. Each
+    /// Conditions of the definition, the context, the site, the web, features, properties, users and groups. Each
     /// WebProperty (or ListProperty) with a key "t-..." must be set by the run, each with a key "f-..." must not.
     /// </summary>
     public class ConditionTests

@@ -72,7 +72,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// P5 items: list, file and folder items with their values and content types, CopyItems and the item and page scans,
+    /// Items: list, file and folder items with their values and content types, CopyItems and the item and page scans,
     /// run through the provisioning feature as the host joins it.
     /// </summary>
     public class ItemProvisioningTests

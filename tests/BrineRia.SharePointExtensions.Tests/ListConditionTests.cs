@@ -3,7 +3,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// P11 conditions of lists, fields, content types, files, pages, items, web parts and views, each in the action
+    /// Conditions of lists, fields, content types, files, pages, items, web parts and views, each in the action
     /// that makes its object the context: a web property keyed "t-…" must be set, one keyed "f-…" must not.
     /// </summary>
     public class ListConditionTests

@@ -65,7 +65,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// P5 files and pages: files from text, from a source file and ghosted from a feature, with their properties; pages of
+    /// Files and pages: files from text, from a source file and ghosted from a feature, with their properties; pages of
     /// each kind with their content; device channels and reusable content.
     /// </summary>
     public class PageProvisioningTests

@@ -5,7 +5,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// Jobs W8-W13: the property, script, gallery and new-site pages and the trimmed controls, through the host.
+    /// The property, script, gallery and new-site pages and the trimmed controls, through the host.
     /// </summary>
     public class PropertyPageTests
     {

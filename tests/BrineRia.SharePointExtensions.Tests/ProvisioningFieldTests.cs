@@ -3,7 +3,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// P4: fields, content types and views, run through the provisioning feature.
+    /// Fields, content types and views, run through the provisioning feature.
     /// </summary>
     public class ProvisioningFieldTests
     {

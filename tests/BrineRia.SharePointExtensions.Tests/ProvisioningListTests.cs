@@ -23,7 +23,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// P3: lists and libraries, run through the provisioning feature as the host joins it.
+    /// Lists and libraries, run through the provisioning feature as the host joins it.
     /// </summary>
     public class ProvisioningListTests
     {

@@ -3,7 +3,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// P3: the publishing libraries, found by the ids that the publishing features keep in the web's properties.
+    /// The publishing libraries, found by the ids that the publishing features keep in the web's properties.
     /// </summary>
     public class ProvisioningSweepTests
     {

@@ -3,7 +3,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// P7: groups, users, permission levels, role assignments and app principals, run through the provisioning feature as the host joins it.
+    /// Groups, users, permission levels, role assignments and app principals, run through the provisioning feature as the host joins it.
     /// </summary>
     public class SecurityProvisioningTests
     {

@@ -20,7 +20,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// P12 values of the site, users, groups, properties, files, resources and the context, each shown through the
+    /// Values of the site, users, groups, properties, files, resources and the context, each shown through the
     /// web property (or web title, field choices) that it feeds.
     /// </summary>
     public class SiteValueTests

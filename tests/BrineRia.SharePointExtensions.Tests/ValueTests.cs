@@ -7,7 +7,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// P12, the values of strings, formats, numbers, dates, culture, random, URLs, conditions and evaluation: each feeds a WebProperty
+    /// The values of strings, formats, numbers, dates, culture, random, URLs, conditions and evaluation: each feeds a WebProperty
     /// action of a definition run by the provisioning feature, and the test reads its result from the host's dump.
     /// </summary>
     public class ValueTests

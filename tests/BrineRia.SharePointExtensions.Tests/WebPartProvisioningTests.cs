@@ -47,7 +47,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// P6: web parts on a page and target audiences, run through the provisioning feature as the host joins it.
+    /// Web parts on a page and target audiences, run through the provisioning feature as the host joins it.
     /// </summary>
     public class WebPartProvisioningTests
     {
