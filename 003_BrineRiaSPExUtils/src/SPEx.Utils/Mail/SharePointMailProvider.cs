@@ -45,10 +45,10 @@ namespace BrineRia.SharePointExtensions.Mail
         private MessageResult Send(ISimpleMessageObject messageObject)
         {
             MessageResult result = null;
-            var isHtmlMail = false;
+            var htmlEncode = false;
             if (messageObject is BaseMessageObject)
             {
-                isHtmlMail = !(((BaseMessageObject)messageObject).IsBodyHtml);
+                htmlEncode = !(((BaseMessageObject)messageObject).IsBodyHtml);
             }
 
             var to = messageObject.To;
@@ -66,7 +66,7 @@ namespace BrineRia.SharePointExtensions.Mail
                 }
 
                 var web = SharePointContext.GetCurrentWeb(true);
-                SPUtility.SendEmail(web, false, isHtmlMail, stringBuilder.ToString(), messageObject.Subject, messageObject.Body);
+                SPUtility.SendEmail(web, false, htmlEncode, stringBuilder.ToString(), messageObject.Subject, messageObject.Body);
             }
 
 
@@ -87,7 +87,7 @@ namespace BrineRia.SharePointExtensions.Mail
                     i++;
                     if (i >= MaxRecipientPerMail || j * MaxRecipientPerMail + i == to.Count)
                     {
-                        SPUtility.SendEmail(web, false, isHtmlMail, stringBuilder.ToString(), messageObject.Subject, messageObject.Body);
+                        SPUtility.SendEmail(web, false, htmlEncode, stringBuilder.ToString(), messageObject.Subject, messageObject.Body);
                         j++;
                         i = 0;
                         stringBuilder = new StringBuilder();
