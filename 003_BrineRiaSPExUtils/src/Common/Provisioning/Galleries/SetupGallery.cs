@@ -320,7 +320,7 @@ namespace BrineRia.SharePointExtensions.Provisioning
 		private static GalleryItem GetGalleryItem(
 			GalleryContext gctx, IGalleryManager gmgr, string id)
 		{
-			return gmgr.GetItemByKey(gctx, id, /*throwIfNotFound:*/ false);
+			return gmgr.GetItemByKey(gctx, id, /*completeUrls:*/ false);
 		}
 
 		#endregion
