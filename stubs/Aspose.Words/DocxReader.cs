@@ -1,4 +1,4 @@
-// Small working replacement for Aspose.Words (a paid product that can't be had here): only the members 004_WordImport calls.
+// Small working replacement for Aspose.Words (a paid product that can't be had here): only the members BrineRia.SharePointExtensions.Wiki calls.
 // Reads a .docx through DocumentFormat.OpenXml into the node tree; .doc and .rtf are refused.
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,7 @@ namespace SharePointHost
     /// </summary>
     public static class Program
     {
-        private static readonly string[] Parts = { "stubs/Microsoft.SharePoint", "001_SPUtil", "002_BrineRiaLogging", "003_BrineRiaSPExUtils", "004_WordImport" };
+        private static readonly string[] Parts = { "stubs/Microsoft.SharePoint", "BrineRia.Logging.SPDiagnostics", "BrineRia.Common", "BrineRia.SharePointExtensions", "BrineRia.SharePointExtensions.Wiki" };
 
         public static int Main(string[] args)
         {

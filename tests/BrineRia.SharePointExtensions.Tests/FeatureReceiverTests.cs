@@ -7,7 +7,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// The features of 003 with the user's data of each: file copy, web.config patch, site provisioning, a definition that
+    /// The features of BrineRia.SharePointExtensions with the user's data of each: file copy, web.config patch, site provisioning, a definition that
     /// registers event receivers, modules; and a web root with its web.config.
     /// </summary>
     public sealed class FeatureHive : HostJob

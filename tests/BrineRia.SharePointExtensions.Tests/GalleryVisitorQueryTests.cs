@@ -276,7 +276,7 @@ namespace BrineRia.SharePointExtensions.Tests
     }
 
     /// <summary>
-    /// The hive of 003, a second feature "BrineRia.Gallery" with the same receiver, and a folder gallery "list" whose
+    /// The hive of BrineRia.SharePointExtensions, a second feature "BrineRia.Gallery" with the same receiver, and a folder gallery "list" whose
     /// definition "prep" makes a library Setups with the definition demo.xml and a web application property
     /// ServerGallery that configures the library as a Server gallery.
     /// </summary>

@@ -6,7 +6,7 @@ namespace BrineRia.SharePointExtensions.Tests
     using Xunit;
 
     /// <summary>
-    /// Copies the features of 003 and of the stand-in (TEMPLATE/FEATURES) into the hive, as the host does.
+    /// Copies the features of BrineRia.SharePointExtensions and of the stand-in (TEMPLATE/FEATURES) into the hive, as the host does.
     /// </summary>
     public sealed class ProvisioningJob : HostJob
     {
@@ -18,7 +18,7 @@ namespace BrineRia.SharePointExtensions.Tests
         internal static void CopyTemplates(string dir)
         {
             string root = SharePointHost.Program.FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
-            SharePointHost.Program.CopyDirectory(Path.Combine(root, "003_BrineRiaSPExUtils", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
+            SharePointHost.Program.CopyDirectory(Path.Combine(root, "BrineRia.SharePointExtensions", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
             SharePointHost.Program.CopyDirectory(Path.Combine(root, "stubs", "Microsoft.SharePoint", "TEMPLATE"), Path.Combine(dir, "TEMPLATE"));
         }
     }

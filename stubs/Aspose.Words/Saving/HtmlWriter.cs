@@ -1,4 +1,4 @@
-// Small working replacement for Aspose.Words (a paid product that can't be had here): only the members 004_WordImport calls.
+// Small working replacement for Aspose.Words (a paid product that can't be had here): only the members BrineRia.SharePointExtensions.Wiki calls.
 // Writes the node tree as XHTML: a div per section, a p per paragraph (class: its style name, spaces and other
 // characters outside [A-Za-z0-9_-] as '_'), tables, and img elements for the pictures saved beside it.
 using System.IO;
