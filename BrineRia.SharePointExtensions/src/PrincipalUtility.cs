@@ -678,8 +678,8 @@ namespace BrineRia.SharePointExtensions
                 return loginName.Equals(AllWindowsUsersClaim, StringComparison.OrdinalIgnoreCase);
             }
 
-            string clasic = SPUtility.GetAllAuthenticatedUsers(user.ParentWeb);
-            return loginName.Equals(clasic, StringComparison.OrdinalIgnoreCase);
+            string allAuthenticatedUsers = SPUtility.GetAllAuthenticatedUsers(user.ParentWeb);
+            return loginName.Equals(allAuthenticatedUsers, StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool IsEveryone(SPUser user)

@@ -155,7 +155,7 @@ namespace BrineRia.Common.Utils
         public static string GetRelativePath(string pcFrom, string pcTo)
         {
             //Dummy value for nullReference issue with Path class clipped below in 'IF' statement
-            string pcAbsolutePath = null;
+            string relativePath = null;
 
             //Clean up parameters in case they need it
             string pcF = (pcFrom == null?"":pcFrom.Trim());
@@ -223,10 +223,10 @@ namespace BrineRia.Common.Utils
                 }
 
                 //Pickup the filename from the original 'To' to finish the path
-                pcAbsolutePath = sTempToTail + sToFileName;
+                relativePath = sTempToTail + sToFileName;
             }
             //Return the value
-            return pcAbsolutePath;
+            return relativePath;
 
         }
 
@@ -240,7 +240,7 @@ namespace BrineRia.Common.Utils
         public static string GetRelativeDirectoryPath(string pcFrom, string pcTo)
         {
             //Dummy value for nullReference issue with Path class clipped below in 'IF' statement
-            string pcAbsolutePath = null;
+            string relativePath = null;
 
             //Clean up parameters in case they need it
             string pcF = (pcFrom == null ? "" : pcFrom.Trim());
@@ -311,10 +311,10 @@ namespace BrineRia.Common.Utils
                 }
 
                 //Return the value
-                pcAbsolutePath = string.IsNullOrEmpty(sTempToTail)?".":sTempToTail;
+                relativePath = string.IsNullOrEmpty(sTempToTail)?".":sTempToTail;
             }
 
-            return pcAbsolutePath;
+            return relativePath;
         }
 
 

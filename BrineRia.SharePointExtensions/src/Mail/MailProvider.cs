@@ -99,7 +99,7 @@ namespace BrineRia.SharePointExtensions.Mail
 
 			try 
 			{
-				string smptServer = null;
+				string smtpServer = null;
 
                 SPSecurity.RunWithElevatedPrivileges(delegate()
 				{
@@ -119,9 +119,9 @@ namespace BrineRia.SharePointExtensions.Mail
 
 					if (outboundMail != null)
 					{
-						smptServer = outboundMail.Server.Address;
+						smtpServer = outboundMail.Server.Address;
                         if (s_log.IsDebugEnabled)
-                            s_log.Debug(String.Format("EMailUtility: Obtained server address '{0}'", smptServer));
+                            s_log.Debug(String.Format("EMailUtility: Obtained server address '{0}'", smtpServer));
 					}
 					else
 					{
@@ -131,7 +131,7 @@ namespace BrineRia.SharePointExtensions.Mail
 
 				});
 
-				s_defaultSmtpServer = smptServer;
+				s_defaultSmtpServer = smtpServer;
 
 			}
 			catch (Exception e) 

@@ -138,12 +138,12 @@ namespace BrineRia.SharePointExtensions.Mail
 			if (users == null){
 				throw new ArgumentNullException("users","No user to add to this address list.");
 			}
-			bool alldone = false;
+			bool anyAdded = false;
 			foreach (SPUser tmp in users){
 				if (AddUser(tmp))
-					alldone = true;
+					anyAdded = true;
 			}
-			return alldone;
+			return anyAdded;
 		}
 		
 		/// <summary>
@@ -215,12 +215,12 @@ namespace BrineRia.SharePointExtensions.Mail
 				if (s_log.IsInfoEnabled) s_log.Info(string.Format("Current user cant see members of group {0}.",group.Name));
 				return false;
 			}
-			bool alldone = false;
+			bool anyAdded = false;
 			foreach (SPUser tmp in group.Users){
 				if (AddUser(tmp))
-					alldone = true;
+					anyAdded = true;
 			}
-			return alldone;			
+			return anyAdded;			
 		}
 		
 		/// <summary>
@@ -281,21 +281,21 @@ namespace BrineRia.SharePointExtensions.Mail
 		/// <param name="webApplication">An SPWebApplication</param>
 		public bool AddServerAdmin(SPWebApplication webApplication)
 		{
-			bool alladd = false;
+			bool added = false;
 			bool catchAccessDenied = SPSecurity.CatchAccessDeniedException;
 			try{
 				try{
 					SPSecurity.CatchAccessDeniedException = false;
 					if (!string.IsNullOrEmpty(webApplication.OutboundMailReplyToAddress))
-						alladd = AddEmail(webApplication.OutboundMailReplyToAddress);
+						added = AddEmail(webApplication.OutboundMailReplyToAddress);
 					else
-						alladd = AddEmail(webApplication.OutboundMailSenderAddress);
+						added = AddEmail(webApplication.OutboundMailSenderAddress);
 				}catch(Exception){
 				}
 			}finally{
 				SPSecurity.CatchAccessDeniedException = catchAccessDenied;
 			}
-			return alladd;
+			return added;
 		}
 		
 		/// <summary>

@@ -343,19 +343,19 @@ namespace BrineRia.SharePointExtensions.Mail
 
 			client.EnableSsl = SecureMail;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-			bool noCmod = true;
+			bool sendAsOne = true;
 			if (MaxRecipientPerMail > 0)
 			{
                 var numRecipients = msg.To.Count + msg.CC.Count + msg.Bcc.Count;
-				noCmod = numRecipients <= MaxRecipientPerMail;
-                if (!noCmod && (msg.To.Count > 1 ? 1 : 0) + (msg.CC.Count > 1 ? 1 : 0) + (msg.Bcc.Count > 1 ? 1 : 0) > 1)
+				sendAsOne = numRecipients <= MaxRecipientPerMail;
+                if (!sendAsOne && (msg.To.Count > 1 ? 1 : 0) + (msg.CC.Count > 1 ? 1 : 0) + (msg.Bcc.Count > 1 ? 1 : 0) > 1)
                 {
                     throw new ApplicationException("Splitting message with multipe to/cc/bcc is not supported.");
                 }
 			}
 
 			MessageResult rv = null;
-			if (noCmod)
+			if (sendAsOne)
 			{
 				// send the message
 				client.Send(msg);

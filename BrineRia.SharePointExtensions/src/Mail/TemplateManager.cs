@@ -139,23 +139,23 @@ namespace BrineRia.SharePointExtensions.Mail
                     return null;
                 }
                 MessageTemplate rv = null;
-                var recource = FeaturePropertyPrefix + templateName.ToLowerInvariant();
-                if (FeatureUtility.GetProperty(featureDefinition, recource, false))
+                var templateProperty = FeaturePropertyPrefix + templateName.ToLowerInvariant();
+                if (FeatureUtility.GetProperty(featureDefinition, templateProperty, false))
                 {
                     rv = new MessageTemplate();
 		            rv.IsBodyHtml = false;
 					if (mctx.AllowLocalize && !mctx.Culture.IsNeutralCulture)
 					{
-						rv.Subject = FeatureUtility.GetProperty(featureDefinition, recource + mctx.Culture.LCID + ".subject");
-						rv.Body = FeatureUtility.GetProperty(featureDefinition, recource + mctx.Culture.LCID + ".body");
+						rv.Subject = FeatureUtility.GetProperty(featureDefinition, templateProperty + mctx.Culture.LCID + ".subject");
+						rv.Body = FeatureUtility.GetProperty(featureDefinition, templateProperty + mctx.Culture.LCID + ".body");
 					}
 					if (rv.Subject == null)
 					{
-						rv.Subject = FeatureUtility.GetProperty(featureDefinition, recource + ".subject");
+						rv.Subject = FeatureUtility.GetProperty(featureDefinition, templateProperty + ".subject");
 					}
 					if (rv.Body == null)
 					{
-						rv.Body = FeatureUtility.GetProperty(featureDefinition, recource + ".body");
+						rv.Body = FeatureUtility.GetProperty(featureDefinition, templateProperty + ".body");
 					}
                 }
                 return rv;

@@ -59,7 +59,7 @@ namespace BrineRia.SharePointExtensions.Pages
             base.OnInit(e);
             var page = Page as ScriptExtensionsSettingsPage;
             if (page != null)
-                page.RegisterLibaryControl(this);
+                page.RegisterLibraryControl(this);
         }
 
 

@@ -318,10 +318,10 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 				for (int j = 0; j < this.Count; j++)
 				{
 					PropertyMapping setting = (PropertyMapping)this.settings[j];
-					object obj2 = ((IStateManager)setting).SaveViewState();
-					if (obj2 != null)
+					object settingState = ((IStateManager)setting).SaveViewState();
+					if (settingState != null)
 					{
-						second.Add(obj2);
+						second.Add(settingState);
 						first.Add(j);
 					}
 				}

@@ -373,7 +373,7 @@ namespace BrineRia.SharePointExtensions.Pages
         /// Called from the control itself and makes is possible to
         /// handle it when the page is saved/closed
         /// </summary>
-        internal void RegisterLibaryControl(ScriptExtensionsSettingsControl scriptExtensionsSettingsControl)
+        internal void RegisterLibraryControl(ScriptExtensionsSettingsControl scriptExtensionsSettingsControl)
         {
             this.libraryControls.Add(scriptExtensionsSettingsControl);
         }

@@ -356,20 +356,20 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                         StyleMapping styleChecked = data.Where(w => w.Id == ival).FirstOrDefault();
                         data.Remove(styleChecked);
 
-                        StyleMapping doebble = null;
+                        StyleMapping existingMapping = null;
                         if (mappings.Count > 0)
                         {
-                            doebble = mappings.Where(w => !String.IsNullOrEmpty(w.WordStyleName) && w.WordStyleName.ToLower().Equals(styleChecked.WordStyleName.ToLower())).FirstOrDefault();
+                            existingMapping = mappings.Where(w => !String.IsNullOrEmpty(w.WordStyleName) && w.WordStyleName.ToLower().Equals(styleChecked.WordStyleName.ToLower())).FirstOrDefault();
                         }
 
-                        if (doebble == null)
+                        if (existingMapping == null)
                         {
                             styleChecked.Id = GetNewID(mappings);
                             mappings.Add(styleChecked);
                         }
                         else
                         {
-                            lblError.Text += " Conflict: one or more styles exist already: " + doebble.Title + "/" + doebble.WordStyleName;
+                            lblError.Text += " Conflict: one or more styles exist already: " + existingMapping.Title + "/" + existingMapping.WordStyleName;
                         }
                     }
                 }

@@ -21,7 +21,7 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
 {
     public class ImportPage : BaseSettingsPage
     {
-        private static readonly string[] allowedExtensionsFoprUpload = { ".doc", ".docx", ".rtf" };
+        private static readonly string[] allowedExtensionsForUpload = { ".doc", ".docx", ".rtf" };
         private static readonly ILog s_log = LogFactory.GetLogger(typeof(ImportPage));
         protected List<string> UrlWikiPagesCreated;
         protected RadioButtonList rbSplitChoice;
@@ -156,9 +156,9 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
             if (ext.LastIndexOf(".") > 0)
                 ext = ext.Substring(ext.LastIndexOf("."));
             bool extVal = false;
-            for (int i = 0; i < ImportPage.allowedExtensionsFoprUpload.Length; i++)
+            for (int i = 0; i < ImportPage.allowedExtensionsForUpload.Length; i++)
             {
-                if (ext == ImportPage.allowedExtensionsFoprUpload[i])
+                if (ext == ImportPage.allowedExtensionsForUpload[i])
                 {
                     extVal = true;
                     break;
@@ -240,18 +240,18 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                 saveOptions.ImageSavingCallback = new HandleImageSaving();
 
                 WordImportConfig cfg = CreateConfiguration(tempWorkDirectory, uploadedWorkDocument, saveOptions);
-                Word2WikiImporter impt = new Word2WikiImporter(cfg);
-                impt.DoImport();
+                Word2WikiImporter importer = new Word2WikiImporter(cfg);
+                importer.DoImport();
 
                 List<StyleMapping> maps = PropertyTool.ReadStylesFromPropertyBag(GetFolder());
                 string tempFile = string.Empty;
 
-                if (impt.TargetDocuments != null)
+                if (importer.TargetDocuments != null)
                 {
                     int docNumber = 0;
-                    for (int i = 0; i < impt.TargetDocuments.Count; i++)
+                    for (int i = 0; i < importer.TargetDocuments.Count; i++)
                     {
-                        Aspose.Words.Document d = impt.TargetDocuments[i];
+                        Aspose.Words.Document d = importer.TargetDocuments[i];
                         if (cfg.StripCoverpage && docNumber == 0)
                         {
                             AsposeHelper.RemoveCoverpage(ref d);
@@ -296,16 +296,16 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
 
                                 string wikHtmlDocument = string.Empty;
 
-                                using (StreamReader depR = new StreamReader(wikiStream))
+                                using (StreamReader reader = new StreamReader(wikiStream))
                                 {
-                                    wikHtmlDocument = depR.ReadToEnd();
+                                    wikHtmlDocument = reader.ReadToEnd();
                                 }
 
                                 if (!string.IsNullOrEmpty(wikHtmlDocument))
                                 {
                                     logMessage += string.Format("content read", docNumber);
                                     this.lblMessage.Text = logMessage;
-                                    this.UrlWikiPagesCreated.Add(HandleImport(wikHtmlDocument, xmlDoc, docNumber, cfg,impt.TargetDocuments.Count));
+                                    this.UrlWikiPagesCreated.Add(HandleImport(wikHtmlDocument, xmlDoc, docNumber, cfg,importer.TargetDocuments.Count));
                                 }
                             }
                         }

@@ -55,18 +55,18 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
             List<LookupValue> list = new List<LookupValue>();
             try
             {
-                List<String> wps = GetSplittedPropertyFromList(wikiList, "bbwiki_reffoldernew", new Char[] { ';' });
-                if (wps != null && wps.Count > 0)
+                List<String> referencedListIds = GetSplittedPropertyFromList(wikiList, "bbwiki_reffoldernew", new Char[] { ';' });
+                if (referencedListIds != null && referencedListIds.Count > 0)
                 {
-                    SPList factlList;
-                    foreach (String guid in wps)
+                    SPList referencedList;
+                    foreach (String guid in referencedListIds)
                     {
                         try
                         {
                             if (String.IsNullOrEmpty(guid))
                                 continue;
-                            factlList = wikiList.ParentWeb.Lists[new Guid(guid)];
-                            list.Add(new LookupValue(guid, factlList.Title, "Referenced"));
+                            referencedList = wikiList.ParentWeb.Lists[new Guid(guid)];
+                            list.Add(new LookupValue(guid, referencedList.Title, "Referenced"));
                         }
                         catch (Exception ex)
                         {
@@ -82,14 +82,14 @@ namespace BrineRia.SharePointExtensions.Wiki.Import.Word
                         && list1.ID != wikiList.ID
                         && list1.BaseTemplate != SPListTemplateType.WebPageLibrary)//not hidden, no wikilist
                     {
-                        if (wps != null)
+                        if (referencedListIds != null)
                         {
-                            if (wps.Contains(list1.ID.ToString("B")))
+                            if (referencedListIds.Contains(list1.ID.ToString("B")))
                                 continue;
                         }
                         SPFolder rootfolder = list1.RootFolder;
                         String propval = rootfolder.Properties["bbwiki_reffolder"] as String;
-                        Boolean withfolder = (wps == null || wps.Count == 0) && !String.IsNullOrEmpty(propval);
+                        Boolean withfolder = (referencedListIds == null || referencedListIds.Count == 0) && !String.IsNullOrEmpty(propval);
                         list.Add(new LookupValue(list1.ID.ToString("B"), list1.Title, withfolder ? "Referenced" : ""));
 
                     }
