@@ -22,7 +22,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             return this.ExecuteFor(ctx, appPrincipal, appPermMgr, newRole);
         }
 
-        protected abstract SetupActionResult ExecuteFor(SetupContext ctx, SPAppPrincipal appPrincipal, SPAppPrincipalPermissionsManager appPermMgr, SPAppPrincipalPermissionKind webRole);
+        protected abstract SetupActionResult ExecuteFor(SetupContext ctx, SPAppPrincipal appPrincipal, SPAppPrincipalPermissionsManager appPermMgr, SPAppPrincipalPermissionKind newRole);
 
         private static SPAppPrincipalPermissionKind GetPermission(SetupContext ctx, SetupProperty val)
         {

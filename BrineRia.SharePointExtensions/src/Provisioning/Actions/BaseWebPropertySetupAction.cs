@@ -16,27 +16,27 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 		protected override SetupActionResult Execute(SetupContext ctx)
 		{
-			var web = ctx.GetSubobject<SPPropertyBag>();
-			if (web == null)
-				web = ctx.Web.Properties;
+			var properties = ctx.GetSubobject<SPPropertyBag>();
+			if (properties == null)
+				properties = ctx.Web.Properties;
 
 			bool changed = false;
 
 			string key = this.GetKey(ctx);
 			var value = this.GetValue(ctx);
 
-			if (web.ContainsKey(key))
+			if (properties.ContainsKey(key))
 			{
-				string oldValue = web[key];
+				string oldValue = properties[key];
 				if (oldValue != value)
 				{
-					web[key] = value;
+					properties[key] = value;
 					changed = true;
 				}
 			}
 			else
 			{
-				web[key] = value;
+				properties[key] = value;
 				changed = true;
 			}
 
@@ -44,7 +44,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 			{
 				if (!ctx.UpdateByParent.HasValue)
 				{
-					web.Update();
+					properties.Update();
 				}
 				else
 				{

@@ -54,27 +54,27 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         {
             SetupActionResult result = null;
 
-            SPListItem p;
-            result = FindItemOrCreate(ctx, out p);
-            if (p == null)
+            SPListItem item;
+            result = FindItemOrCreate(ctx, out item);
+            if (item == null)
             {
                 ctx.Log.Info(string.Format("No item found or created. "));
                 return result ?? SetupActionResult.Create(SetupResultLevel.Ignored);
             }
             if (!IsEmpty)
             {
-                ctx.Log.Debug(string.Format("Execute actions for item {0}", p.ID));
-                result = SetupActionResult.Combine(result, ExecuteSubactionsForObject(ctx, p));
-                if (SetupActionResult.HasChanges(result) || p.ID == 0)
+                ctx.Log.Debug(string.Format("Execute actions for item {0}", item.ID));
+                result = SetupActionResult.Combine(result, ExecuteSubactionsForObject(ctx, item));
+                if (SetupActionResult.HasChanges(result) || item.ID == 0)
                 {
-                    result = SetupActionResult.Combine(result, SetModerationStatus(ctx, p));
-                    result = SetupActionResult.Combine(result, UpdateItem(ctx, p, false));
+                    result = SetupActionResult.Combine(result, SetModerationStatus(ctx, item));
+                    result = SetupActionResult.Combine(result, UpdateItem(ctx, item, false));
                 }
             }
-            else if (SetupActionResult.HasChanges(result) || p.ID == 0)
+            else if (SetupActionResult.HasChanges(result) || item.ID == 0)
             {
-                result = SetupActionResult.Combine(result, SetModerationStatus(ctx, p));
-                result = SetupActionResult.Combine(result, UpdateItem(ctx, p, false));
+                result = SetupActionResult.Combine(result, SetModerationStatus(ctx, item));
+                result = SetupActionResult.Combine(result, UpdateItem(ctx, item, false));
             }
             return result;
         }
@@ -181,24 +181,24 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             if (items.Count == 1)
                 item = items[0];
 
-            bool newItem = false;
+            bool changed = false;
             if (item == null)
             {
                 item = list.Items.Add();
                 item[DeviceChannelFields.ChannelAlias] = aliasVal;
-                newItem = true;
+                changed = true;
                 ctx.Log.Info(string.Format("Created new device channel with alias {0}", aliasVal));
             }
             else
             {
                 ctx.Log.Info(string.Format("Updating device channel {1} with alias {0}", aliasVal, item.ID));
             }
-            newItem |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.Title, Title);
-            newItem |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelDescription, Description);
-            newItem |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.UserAgentSubstrings, UserAgents);
+            changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.Title, Title);
+            changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelDescription, Description);
+            changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.UserAgentSubstrings, UserAgents);
             if (IsActive != null)
-                newItem |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelIsActive, (object)ConditionUtility.Check(IsActive, ctx));
-            return SetupActionResult.Create(newItem);
+                changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelIsActive, (object)ConditionUtility.Check(IsActive, ctx));
+            return SetupActionResult.Create(changed);
         }
     }
 }

@@ -432,20 +432,20 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                     if (p.Value != null)
                     {
                         var val = CommonUtility.GetValue<string>(ctx, p.Value);
-                        var p2 = fprops[key];
-                        if (p2 != null)
+                        var featureProperty = fprops[key];
+                        if (featureProperty != null)
                         {
-                            if (p2.Value != val)
+                            if (featureProperty.Value != val)
                             {
-                                p2.Value = val;
+                                featureProperty.Value = val;
                                 ctx.Log.Debug(string.Format("Update feature property {0}={1}", key, val));
                                 cnt++;
                             }
                         }
                         else
                         {
-                            p2 = new SPFeatureProperty(key, val);
-                            fprops.Add(p2);
+                            featureProperty = new SPFeatureProperty(key, val);
+                            fprops.Add(featureProperty);
                             ctx.Log.Debug(string.Format("Added feature property {0}={1}", key, val));
                             cnt++;
                         }

@@ -335,10 +335,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (AllowRequest != null)
             {
-                bool newAllowMemberJoineLeave = ctx.Check(AllowRequest);
-                if (group.AllowRequestToJoinLeave != newAllowMemberJoineLeave)
+                bool newAllowRequestToJoinLeave = ctx.Check(AllowRequest);
+                if (group.AllowRequestToJoinLeave != newAllowRequestToJoinLeave)
                 {
-                    group.AllowRequestToJoinLeave = newAllowMemberJoineLeave;
+                    group.AllowRequestToJoinLeave = newAllowRequestToJoinLeave;
                     changed = true;
                 }
             }

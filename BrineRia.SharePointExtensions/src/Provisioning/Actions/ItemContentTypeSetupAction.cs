@@ -21,7 +21,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             SPList list = item.ParentList;
 
             SPContentTypeId ctid = GetContentTypeId(ctx);
-            SPContentType mppCT = ContentTypeUtility.GetContentTypeFromList(list, ctid);
+            SPContentType listContentType = ContentTypeUtility.GetContentTypeFromList(list, ctid);
 
             bool changed = false;
 
@@ -33,7 +33,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (changed)
             {
-                item[SPBuiltInFieldId.ContentTypeId] = mppCT.Id;
+                item[SPBuiltInFieldId.ContentTypeId] = listContentType.Id;
 
                 item.SystemUpdate(false);
             }

@@ -65,7 +65,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
                 if (ShowInNew != null)
                 {
-                    ChangeContentTypeVisiblity(ctx, list, listCt, ShowInNew.Value);
+                    ChangeContentTypeVisibility(ctx, list, listCt, ShowInNew.Value);
                 }
             }
 
@@ -74,7 +74,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         #region Helper Content Types
 
-        private bool ChangeContentTypeVisiblity(SetupContext ctx, SPList list, SPContentType listCt, bool addToList)
+        private bool ChangeContentTypeVisibility(SetupContext ctx, SPList list, SPContentType listCt, bool addToList)
         {
             bool changed = false;
 

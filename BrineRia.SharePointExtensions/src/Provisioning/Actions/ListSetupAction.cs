@@ -168,11 +168,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override string GetListUrl(SetupContext ctx)
         {
-            string title = ctx.Eval(Url);
+            string url = ctx.Eval(Url);
 
-            if (title.IndexOf('/') >= 0)
+            if (url.IndexOf('/') >= 0)
             {
-                return title;
+                return url;
             }
 
             switch ((SPListTemplateType)ListType)
@@ -182,9 +182,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 case SPListTemplateType.XMLForm:
                 case SPListTemplateType.WebPageLibrary:
                 case SPListTemplateType.DataConnectionLibrary:
-                    return title;
+                    return url;
                 default:
-                    return SPUrlUtility.CombineUrl("Lists", title);
+                    return SPUrlUtility.CombineUrl("Lists", url);
             }
         }
     }

@@ -114,10 +114,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             if (list == null && Template != null)
             {
-                int webTemplateType = ListUtilityEx.GetListType(Template);
-                if (webTemplateType > 0)
+                int listTemplateType = ListUtilityEx.GetListType(Template);
+                if (listTemplateType > 0)
                 {
-                    list = ListUtility.GetListByType(ctx.Web, (SPListTemplateType)webTemplateType);
+                    list = ListUtility.GetListByType(ctx.Web, (SPListTemplateType)listTemplateType);
                 }
                 else
                 {

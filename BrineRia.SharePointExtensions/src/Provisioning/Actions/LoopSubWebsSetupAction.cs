@@ -19,8 +19,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override IEnumerable<SPWeb> GetWebs(SetupContext ctx)
         {
-            SPWeb webOld = ctx.Web;
-            foreach (SPWeb web in webOld.GetSubwebsForCurrentUser())
+            SPWeb parentWeb = ctx.Web;
+            foreach (SPWeb web in parentWeb.GetSubwebsForCurrentUser())
             {
                 if (IsIncluded(ctx, web))
                 {

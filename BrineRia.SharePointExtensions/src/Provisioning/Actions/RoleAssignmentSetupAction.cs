@@ -48,7 +48,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
             IEnumerable<SPRoleDefinition> roledefinitions = GetRoles(ctx);
 
-            return ConfigureAssigment(ctx, securableObject, principal, roledefinitions);
+            return ConfigureAssignment(ctx, securableObject, principal, roledefinitions);
         }
 
 
@@ -58,7 +58,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         }
 
 
-        private SetupActionResult ConfigureAssigment(SetupContext ctx, SPSecurableObject secObj, SPPrincipal principal, IEnumerable<SPRoleDefinition> roledefinitions)
+        private SetupActionResult ConfigureAssignment(SetupContext ctx, SPSecurableObject secObj, SPPrincipal principal, IEnumerable<SPRoleDefinition> roledefinitions)
         {
             bool changed = false;
             bool removeRoles = ConditionUtility.Check(RemoveAdditional, ctx, false);

@@ -114,7 +114,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions {
             string description = ctx.Eval(Description);
 
             const string DefaultSite = "STS#1";
-            string teamplate = ctx.Eval(Template) ?? DefaultSite;
+            string template = ctx.Eval(Template) ?? DefaultSite;
 
             string owner = ctx.Eval(this.Owner);
             if (string.IsNullOrEmpty(owner)) {
@@ -124,7 +124,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions {
                 owner = PrincipalUtility.ConvertWindowToClaimsLogin(owner);
             }
             try {
-                site = webApp.Sites.Add(url.AbsolutePath, title, description, lcid, teamplate, owner, owner, null);
+                site = webApp.Sites.Add(url.AbsolutePath, title, description, lcid, template, owner, owner, null);
             } catch (Exception ex) {
                 ctx.Log.Error("Failed to create site");
                 throw new SetupException("Failed to create site", ex);

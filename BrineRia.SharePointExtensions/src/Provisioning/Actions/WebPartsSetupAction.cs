@@ -87,7 +87,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         /// <returns></returns>
         private SetupActionResult ExecuteWebParts(SetupContext ctx, SPFile file) {
             SPLimitedWebPartManager originalWebPartManager = null;
-            Boolean webServerContext = false;
+            Boolean createdHttpContext = false;
 
             #region Check SPFile exists or not
             String fileUrl = file.Url;
@@ -118,7 +118,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             SetupActionResult value = null;
             try {
                 if (HttpContext.Current == null) {
-                    webServerContext = true;
+                    createdHttpContext = true;
                     HttpRequest dummyRequest = new HttpRequest(String.Empty, ctx.Web.Url, String.Empty);
                     HttpContext.Current = new HttpContext(dummyRequest, new HttpResponse(new StringWriter()));
                     HttpContext.Current.Items["HttpHandlerSPWeb"] = ctx.Web;
@@ -169,7 +169,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                     }
                 }
 
-                if (webServerContext) {
+                if (createdHttpContext) {
                     HttpContext.Current.Items.Clear();
                     HttpContext.Current = null;
                 }

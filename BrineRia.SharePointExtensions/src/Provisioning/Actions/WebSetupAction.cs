@@ -127,11 +127,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 			if (applyTemplateIfRequired && (this.Template != null && !web.Provisioned))
 			{
-				var pnpweb = this.GetWebTemplate(ctx);
-				ctx.Log.Info(string.Format("Applying template {0} ...", pnpweb));
+				var webTemplate = this.GetWebTemplate(ctx);
+				ctx.Log.Info(string.Format("Applying template {0} ...", webTemplate));
 
 				bool isContextWeb = web == ctx.Web;
-				web.ApplyWebTemplate(pnpweb);
+				web.ApplyWebTemplate(webTemplate);
 				ctx.Reopen();
 				if (isContextWeb)
 				{
@@ -191,12 +191,12 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 			{
 				var language = ctx.Eval(this.Language, baseWeb.Language);
 				var title = ctx.Eval(this.Title);
-				var pnpWebTemplate = this.GetWebTemplate(ctx);
+				var webTemplate = this.GetWebTemplate(ctx);
 				var uniquePermissions = ctx.Check(this.UniquePermissions, false);
 
 				try
 				{
-					subWeb = baseWeb.Webs.Add(url, title, ctx.Eval(this.Description), language, pnpWebTemplate, uniquePermissions, useExisting: false);
+					subWeb = baseWeb.Webs.Add(url, title, ctx.Eval(this.Description), language, webTemplate, uniquePermissions, useExisting: false);
 				}
 				catch (Exception ex)
 				{
@@ -236,10 +236,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 		private void AddToQuickLaunch(SPWeb web, SPWeb parentWeb)
 		{
-			var pnpNode = new SPNavigationNode(web.Title, web.ServerRelativeUrl);
+			var node = new SPNavigationNode(web.Title, web.ServerRelativeUrl);
 
 			var relatedHeading = SPQuickLaunchHeading.Sites;
-			parentWeb.Navigation.AddToQuickLaunch(pnpNode, relatedHeading);
+			parentWeb.Navigation.AddToQuickLaunch(node, relatedHeading);
 		}
 
 		private void AddToTopNav(SPWeb web)
@@ -256,10 +256,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 			if (nodes != null)
 			{
-				var pnpNode = new SPNavigationNode(web.Title, web.ServerRelativeUrl);
+				var node = new SPNavigationNode(web.Title, web.ServerRelativeUrl);
 				try
 				{
-					nodes.AddAsLast(pnpNode);
+					nodes.AddAsLast(node);
 				}
 				catch (SPException)
 				{

@@ -44,18 +44,18 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 		private bool ApplyTemplate(SetupContext ctx, SPWeb web)
 		{
-			string pnpTemplate = ctx.Eval(this.Template);
+			string template = ctx.Eval(this.Template);
 
 			bool updated = false;
 			try
 			{
-				web.ApplyWebTemplate(pnpTemplate);
+				web.ApplyWebTemplate(template);
 				updated = true;
 			}
 			catch (Exception ex)
 			{
 				// this is not a critical error.
-				ctx.Log.Error(string.Format("Failed to apply template {0}. {1}", pnpTemplate, ex.Message), ex);
+				ctx.Log.Error(string.Format("Failed to apply template {0}. {1}", template, ex.Message), ex);
 			}
 
 			return updated;

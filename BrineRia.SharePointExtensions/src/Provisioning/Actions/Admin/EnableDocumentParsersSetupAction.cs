@@ -13,8 +13,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions.Admin
 
         protected override SetupActionResult Execute(SetupContext ctx)
         {
-            var extens = GetExtensions(ctx);
-            EnableDocumentParsers(ctx.Log, extens, this.ProgId, Guid.Empty);
+            var extensions = GetExtensions(ctx);
+            EnableDocumentParsers(ctx.Log, extensions, this.ProgId, Guid.Empty);
             return SetupActionResult.Create(SetupResultLevel.NoChange);
 
         }
