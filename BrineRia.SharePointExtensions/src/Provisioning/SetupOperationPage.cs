@@ -187,13 +187,13 @@ namespace BrineRia.SharePointExtensions.Provisioning
             return this.AllowElevatedProperty;
         }
 
-        private void Run(string method, string setupPath)
+        private void Run(string setupTitle, string setupPath)
         {
             SPLongOperation uiLoop = null;
             try
             {
                 uiLoop = new SPLongOperation(this);
-                uiLoop.LeadingHTML = string.Format("Running <b>{0}</b> Setup", method);
+                uiLoop.LeadingHTML = string.Format("Running <b>{0}</b> Setup", setupTitle);
                 uiLoop.TrailingHTML = string.Format("Please wait until the operation finished");
                 uiLoop.Begin();
                 LongOperationStatusUpdate.PrepareForStatusUpdateSupport(this);

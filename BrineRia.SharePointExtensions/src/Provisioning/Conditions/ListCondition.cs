@@ -26,7 +26,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
             return result;
         }
 
-        protected abstract bool CheckList(SetupContext ctx, SPList view);
+        protected abstract bool CheckList(SetupContext ctx, SPList list);
 
         private static readonly ILog s_log = LogFactory.GetLogger(typeof(ListCondition));
     }

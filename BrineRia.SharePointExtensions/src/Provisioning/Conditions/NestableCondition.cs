@@ -57,10 +57,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
                 {
                     if (c.Check(context) == (this is NotAndCondition || this is NotOrCondition) && c is BaseCondition)
                     {
-                        string mm = ((BaseCondition)c).GetMessage(context);
-                        if (mm != null)
+                        string conditionMessage = ((BaseCondition)c).GetMessage(context);
+                        if (conditionMessage != null)
                         {
-                            sb.Append(mm);
+                            sb.Append(conditionMessage);
                             sb.Append("\n");
                         }
                     }

@@ -33,15 +33,15 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
             bool result = false;
             try
             {
-                SPFeatureDefinitionScope definition = feature.FeatureDefinitionScope;
+                SPFeatureDefinitionScope featureScope = feature.FeatureDefinitionScope;
                 if (Scope != SPFeatureDefinitionScope.None)
-                    result = definition == Scope;
+                    result = featureScope == Scope;
                 else
-                    result = definition != SPFeatureDefinitionScope.None;
+                    result = featureScope != SPFeatureDefinitionScope.None;
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
-                ctx.Log.Warn(string.Format("Failed to check feature scope {0}",feature.DefinitionId), f);
+                ctx.Log.Warn(string.Format("Failed to check feature scope {0}",feature.DefinitionId), ex);
             }
 
             return result;

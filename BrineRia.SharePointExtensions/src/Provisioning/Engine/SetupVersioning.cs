@@ -30,20 +30,20 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             SPPropertyBag propBag = ctx.Web.Properties;
 
             // Current version
-            string vk = GetDefinitionProperty(setupDef);
-            if (String.IsNullOrEmpty(vk))
+            string versionKey = GetDefinitionProperty(setupDef);
+            if (String.IsNullOrEmpty(versionKey))
             {
                 return null;
             }
 
-            string vs = propBag[vk];
-            if (string.IsNullOrEmpty(vs))
+            string versionString = propBag[versionKey];
+            if (string.IsNullOrEmpty(versionString))
             {
                 return null;
             }
 
             Version v;
-            if (!Version.TryParse(vs, out v))
+            if (!Version.TryParse(versionString, out v))
             {
                 return null;
             }
@@ -61,28 +61,28 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             // Write new version to web properties
 
             // Current version
-            string vk = GetDefinitionProperty(setupDef);
-            if (vk == null)
+            string versionKey = GetDefinitionProperty(setupDef);
+            if (versionKey == null)
             {                
                 return;
             }
 
             // Setup version.
-            string vs = setupDef.Version;
-            if (string.IsNullOrEmpty(vs))
+            string versionString = setupDef.Version;
+            if (string.IsNullOrEmpty(versionString))
             {
                 return;
             }
 
             Version v;
-            if (!Version.TryParse(vs, out v))
+            if (!Version.TryParse(versionString, out v))
             {
                 return;
             }
 
             // Update current version
             SPPropertyBag propBag = ctx.Web.Properties;
-            propBag[vk] = v.ToString();
+            propBag[versionKey] = v.ToString();
             propBag.Update();
 
             ctx.Log.Info(string.Format("Updated Version of template to {0}", v.ToString()));

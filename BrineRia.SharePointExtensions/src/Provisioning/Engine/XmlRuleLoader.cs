@@ -454,13 +454,13 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
             return guard;
         }
         /// <summary>
-        /// PARAMETERS ( Fix = filters)
+        /// PARAMETERS
         /// </summary>
-        /// <param name="guardElement"></param>
+        /// <param name="rootElement"></param>
 
-        private void LoadGlobalParameters(XmlElement guardElement)
+        private void LoadGlobalParameters(XmlElement rootElement)
         {
-            XmlNodeList parameterElements = guardElement.SelectNodes("p:*", this.NamespaceManager);
+            XmlNodeList parameterElements = rootElement.SelectNodes("p:*", this.NamespaceManager);
             foreach (XmlNode childElement in parameterElements)
             {
                 this.LoadParameter((XmlElement)childElement);
@@ -479,19 +479,19 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
                 }
             }
         }
-        private ISetupParameter LoadParameter(XmlElement fixElement)
+        private ISetupParameter LoadParameter(XmlElement parameterElement)
         {
-            if (this.IgnoreLoad(fixElement))
+            if (this.IgnoreLoad(parameterElement))
             {
                 return null;
             }
 
-            if (fixElement.HasAttribute(RefAttrName))
+            if (parameterElement.HasAttribute(RefAttrName))
             {
-                return this.FindParameter(fixElement.GetAttribute(RefAttrName));
+                return this.FindParameter(parameterElement.GetAttribute(RefAttrName));
             }
 
-            ISetupParameter fix = this.ParseParameter(fixElement);
+            ISetupParameter fix = this.ParseParameter(parameterElement);
 
             return fix;
         }
@@ -666,19 +666,19 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
         }
         private String ParseChildText(XmlElement element, string childName)
         {
-            string command = String.Empty;
+            string text = String.Empty;
 
-            var cmdNode = element.SelectSingleNode("def:" + childName, this.NamespaceManager);
-            if (cmdNode != null)
+            var childNode = element.SelectSingleNode("def:" + childName, this.NamespaceManager);
+            if (childNode != null)
             {
-                var textNode = cmdNode.FirstChild;
+                var textNode = childNode.FirstChild;
                 if (textNode != null)
                 {
-                    command = textNode.Value;
+                    text = textNode.Value;
                 }
             }
 
-            return command;
+            return text;
         }
 
         private void SetProperties(object instance, XmlElement element)

@@ -43,24 +43,24 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
             sji.Uninstall();
         }
 
-        public static void RunNow(SPWebApplication site)
+        public static void RunNow(SPWebApplication webApp)
         {
-            SetupJobInstaller sji = new SetupJobInstaller(site);
+            SetupJobInstaller sji = new SetupJobInstaller(webApp);
             sji.RunNow();
         }
 
-        public static void RunOnce(SPWebApplication site, string weburl)
+        public static void RunOnce(SPWebApplication webApp, string weburl)
         {
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
-                SetupJobInstaller sji = new SetupJobInstaller(site);
+                SetupJobInstaller sji = new SetupJobInstaller(webApp);
                 sji.RunOnce(weburl);
             });
         }
 
-        public static void ClearQuery(SPWebApplication site)
+        public static void ClearQuery(SPWebApplication webApp)
         {
-            SetupJobInstaller sji = new SetupJobInstaller(site);
+            SetupJobInstaller sji = new SetupJobInstaller(webApp);
             sji.ClearWorkItems();
         }
 

@@ -23,7 +23,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
 
         private DateTime? lastRun;
         private DateTime? nextRun;
-        private int? jobQueue;
+        private int? workItemCount;
 
         #region Properties
 
@@ -38,10 +38,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         public int JobWorkItems {
             get {
                 // lazy loading
-                if (jobQueue == null) {
-                    jobQueue = GetWorkitemCount();
+                if (workItemCount == null) {
+                    workItemCount = GetWorkitemCount();
                 }
-                return jobQueue.GetValueOrDefault();
+                return workItemCount.GetValueOrDefault();
             }
         }
         #endregion
@@ -115,10 +115,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
             DataBind();
         }
 
-        private void Run(string method, bool runNow) {
+        private void Run(string definitionName, bool runNow) {
             try {
                 var ctx = SharePointContext.GetContext(Context);
-                if (!SetupJobProcessor.StartJob(ctx, Gallery.GetSetup(method))) {
+                if (!SetupJobProcessor.StartJob(ctx, Gallery.GetSetup(definitionName))) {
                     ShowMessage("Job NOT added to queue.");
                     return;
                 }
@@ -127,7 +127,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
                 if (runNow) {
                     SetupJobInstaller.RunNow(webApp);
                 }
-                jobQueue = null;
+                workItemCount = null;
                 SetupJobInstaller.IsJobActivated(webApp, out lastRun, out nextRun);
                 DataBind();
             } catch (Exception ex) {

@@ -46,9 +46,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 			if (audienceTextRepresentation == null)
 				throw new ArgumentNullException("audienceTextRepresentation");
 
-			string[] audienes = Regex.Split(audienceTextRepresentation, AudienceSeparator);
+			string[] audiences = Regex.Split(audienceTextRepresentation, AudienceSeparator);
 
-			if (audienes.Length > 3)
+			if (audiences.Length > 3)
 				throw new ArgumentException(
 					String.Format(CultureInfo.InvariantCulture,
 					"Invalid audience",
@@ -62,19 +62,19 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 
 			if (audienceTextRepresentation.Contains(";;"))  // 2010
 			{
-				if (audienes.Length > 0 && audienes[0].Trim().Length > 0)
+				if (audiences.Length > 0 && audiences[0].Trim().Length > 0)
 				{
-					string[] globalAudienceIDList = audienes[0].Split(',');
+					string[] globalAudienceIDList = audiences[0].Split(',');
 					globalAudienceIDs = globalAudienceIDList;
 				}
-				if (audienes.Length > 1 && audienes[1].Trim().Length > 0)
+				if (audiences.Length > 1 && audiences[1].Trim().Length > 0)
 				{
-					string[] dlDistinguishedNameList = Regex.Split(audienes[1], "\n");
+					string[] dlDistinguishedNameList = Regex.Split(audiences[1], "\n");
 					dlDistinguishedNames = dlDistinguishedNameList;
 				}
-				if (audienes.Length > 2 && audienes[2].Trim().Length > 0)
+				if (audiences.Length > 2 && audiences[2].Trim().Length > 0)
 				{
-					string[] sharePointGroupNameList = audienes[2].Split(',');
+					string[] sharePointGroupNameList = audiences[2].Split(',');
 					sharePointGroupNames = sharePointGroupNameList;
 				}
 			}

@@ -103,8 +103,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 			if (codeToRun == null)
 				throw new ArgumentNullException("codeToRun");
 
-			CultureInfo curCulture = web.UICulture;
-			return RunWithWebCulture<T>(web.Locale, curCulture, codeToRun);
+			CultureInfo uiCulture = web.UICulture;
+			return RunWithWebCulture<T>(web.Locale, uiCulture, codeToRun);
 		}
 
 		/// <summary>
@@ -200,15 +200,15 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 			CultureInfo oldCulture = ctx.Culture;
 			try
 			{
-				bool bval;
+				bool valueChanged;
 				string val, evalResult;
 				foreach (CultureInfo culture in cultures)
 				{
 					val = resource.GetValueForUICulture(culture);
 					ctx.Culture = culture;
 					// Eval Property
-					evalResult = ctx.Eval(prop, val, out bval);
-					if (bval)
+					evalResult = ctx.Eval(prop, val, out valueChanged);
+					if (valueChanged)
 					{
 						resource.SetValueForUICulture(culture, evalResult);
 						ctx.Log.Debug(String.Format(

@@ -101,8 +101,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
         {
             FileInfo foundFile = null;
             FileInfo file = null;
-            foreach (string FullTheme in FileNames) {
-                file = new FileInfo(FullTheme);
+            foreach (string fileName in FileNames) {
+                file = new FileInfo(fileName);
                 if ((null == foundFile) && file.Exists)
                     foundFile = file;
                 if (file.Exists && null != foundFile && file.LastWriteTime > foundFile.LastWriteTime)
@@ -357,11 +357,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
                 return false;
             }
 
-            string[] statii = compareStatus.Split(Separators);
-            foreach (string s in statii) {
-                SPCustomizedPageStatus status2 = (SPCustomizedPageStatus)Enum.Parse(typeof(SPCustomizedPageStatus), s, true);
+            string[] statuses = compareStatus.Split(Separators);
+            foreach (string s in statuses) {
+                SPCustomizedPageStatus parsedStatus = (SPCustomizedPageStatus)Enum.Parse(typeof(SPCustomizedPageStatus), s, true);
 
-                if (status2 == status) {
+                if (parsedStatus == status) {
                     return true;
                 }
             }

@@ -210,26 +210,26 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 
 		internal static bool AddToAssociatedGroupList(SPWeb web, SPGroup group, bool addAtBegin)
 		{
-			IList<SPGroup> gs = web.AssociatedGroups;
-			if (gs == null || group == null)
+			IList<SPGroup> associatedGroups = web.AssociatedGroups;
+			if (associatedGroups == null || group == null)
 				return false;
 
-			for (int i = 0; i < gs.Count; i++)
-				if (gs[i].ID == group.ID)
+			for (int i = 0; i < associatedGroups.Count; i++)
+				if (associatedGroups[i].ID == group.ID)
 				{
 					if (addAtBegin == true)
 					{
-						gs.RemoveAt(i);
+						associatedGroups.RemoveAt(i);
 
-						gs.Insert(0, group);
+						associatedGroups.Insert(0, group);
 						return true;
 					}
 					return false;
 				}
 			if (addAtBegin)
-				gs.Insert(0, group);
+				associatedGroups.Insert(0, group);
 			else
-				gs.Add(group);
+				associatedGroups.Add(group);
 			return true;
 		}
 		#endregion
@@ -237,14 +237,14 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 		#region RemoveFromAssociatedGroupList
 		internal static bool RemoveFromAssociatedGroupList(SPWeb web, SPGroup group)
 		{
-			IList<SPGroup> gs = web.AssociatedGroups;
-			if (gs == null || group == null)
+			IList<SPGroup> associatedGroups = web.AssociatedGroups;
+			if (associatedGroups == null || group == null)
 				return false;
 
-			for (int i = 0; i < gs.Count; i++)
-				if (gs[i].ID == group.ID)
+			for (int i = 0; i < associatedGroups.Count; i++)
+				if (associatedGroups[i].ID == group.ID)
 				{
-					gs.RemoveAt(i);
+					associatedGroups.RemoveAt(i);
 					return true;
 				}
 			return false;

@@ -82,16 +82,16 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 				if (field is SPFieldLookup)
 				{
 					//Forzo il valore multiplo senza controlli perchÃ¨ probabilmente il ValueSeparator era mal configurato.
-					bool ignoreEmptyVal = false;
+					bool hasLookupValues = false;
 					foreach (string val in (IEnumerable<string>)value)
 					{
 						if (!string.IsNullOrEmpty(val) && val.IndexOf(";#") >= 0)
 						{
-							ignoreEmptyVal = true;
+							hasLookupValues = true;
 							break;
 						}
 					}
-					if (ignoreEmptyVal)
+					if (hasLookupValues)
 					{
 						convertedValue = string.Join(ValueSeparator, (IEnumerable<string>)value);
 						convertedValue = string.Format(";#{0};#", convertedValue);

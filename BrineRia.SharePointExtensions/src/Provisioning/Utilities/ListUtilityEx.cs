@@ -22,11 +22,11 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
             {
                 if (!String.IsNullOrEmpty(template))
                 {
-                    SPListTemplateType ltype2;
+                    SPListTemplateType templateType;
 
-                    if (Enum.TryParse<SPListTemplateType>(template, true, out ltype2))
+                    if (Enum.TryParse<SPListTemplateType>(template, true, out templateType))
                     {
-                        ltype = (int)ltype2;
+                        ltype = (int)templateType;
                     }
                     else
                     {
@@ -91,14 +91,14 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
         #region HasContentType
         internal static bool HasContentType(SPList list, SPContentTypeId contentType)
         {
-            bool hcf = false;
+            bool found = false;
             try
             {
                 foreach (SPContentType ct in list.ContentTypes)
                 {
                     if (ct.Id.IsChildOf(contentType))
                     {
-                        hcf = true;
+                        found = true;
                         break;
                     }
                 }
@@ -106,17 +106,17 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
             catch (Exception)
             {
             }
-            return hcf;
+            return found;
         }
         #endregion
 
         #region IsInfopathLibrary
         internal static bool IsInfopathLibrary(SPList list)
         {
-            bool hip = false;
+            bool isInfopathLibrary = false;
             if ((int)list.BaseTemplate == 115)
             {
-                hip = true;
+                isInfopathLibrary = true;
             }
             else
             {
@@ -126,7 +126,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
                     {
                         if (ct.Id.IsChildOf(SPBuiltInContentTypeId.XMLDocument))
                         {
-                            hip = true;
+                            isInfopathLibrary = true;
                             break;
                         }
                     }
@@ -135,7 +135,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
                 {
                 }
             }
-            return hip;
+            return isInfopathLibrary;
         }
         #endregion
 

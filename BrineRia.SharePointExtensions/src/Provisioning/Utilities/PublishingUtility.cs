@@ -581,28 +581,28 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
             {
                 file = files.Add(name, page, sPFileCollectionAddParameter);
             }
-            catch (FileLoadException exception3)
+            catch (FileLoadException ex)
             {
-                exception = exception3;
+                exception = ex;
             }
-            catch (SPException exception4)
+            catch (SPException ex)
             {
-                exception = exception4;
+                exception = ex;
             }
-            catch (DirectoryNotFoundException exception5)
+            catch (DirectoryNotFoundException ex)
             {
-                exception = exception5;
+                exception = ex;
             }
-            catch (PathTooLongException exception6)
+            catch (PathTooLongException ex)
             {
-                exception = exception6;
+                exception = ex;
             }
-            catch (COMException exception7)
+            catch (COMException ex)
             {
-                var errorCode = exception7.ErrorCode;
+                var errorCode = ex.ErrorCode;
                 if (errorCode != -2130575209)
                     throw;
-                exception = exception7;
+                exception = ex;
             }
             if (exception == null)
             {
@@ -686,16 +686,16 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 			{
 				return defaultValue;
 			}
-			var empty = defaultValue;
+			var result = defaultValue;
 			try
 			{
-				empty = new Guid(str);
+				result = new Guid(str);
 			}
 			catch (FormatException)
 			{
-				empty = defaultValue;
+				result = defaultValue;
 			}
-			return empty;
+			return result;
 		}
 
         private class QueryBuilderHelper

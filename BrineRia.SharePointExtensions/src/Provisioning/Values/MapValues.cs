@@ -79,9 +79,9 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 			}
 			// policies diretory
 			if (path.Contains("*")) {
-				var pdir = System.IO.Path.GetDirectoryName(path);
-				var pn = System.IO.Path.GetFileName(path);
-				foreach (var f in System.IO.Directory.GetFiles(pdir, pn)) {
+				var directory = System.IO.Path.GetDirectoryName(path);
+				var filePattern = System.IO.Path.GetFileName(path);
+				foreach (var f in System.IO.Directory.GetFiles(directory, filePattern)) {
 					this.ReadFile(f);
 				}
 			}
@@ -199,19 +199,19 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 					keyIndex = Array.IndexOf(headers, KeyColumn);
 				}
 
-				int vallueIndex;
+				int valueIndex;
 
 				if (string.IsNullOrEmpty(ValueColumn)) {
-					vallueIndex = 1;
+					valueIndex = 1;
 				}
-				else if (int.TryParse(this.ValueColumn, out vallueIndex)) {
-					vallueIndex = vallueIndex - 1;
+				else if (int.TryParse(this.ValueColumn, out valueIndex)) {
+					valueIndex = valueIndex - 1;
 				}
 				else {
-					vallueIndex = Array.IndexOf(headers, this.ValueColumn);
+					valueIndex = Array.IndexOf(headers, this.ValueColumn);
 				}
 
-				if (keyIndex < 0 || vallueIndex < 0) {
+				if (keyIndex < 0 || valueIndex < 0) {
 					throw new SetupException("CSV Mapping has no Key or Value Column");
 				}
 
@@ -233,10 +233,10 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 						continue;
 					}
 
-					if (columns.GetUpperBound(0) < vallueIndex) {
+					if (columns.GetUpperBound(0) < valueIndex) {
 						continue;
 					}
-					var val = columns[vallueIndex];
+					var val = columns[valueIndex];
 
 					mapping.Add(key, val);
 				}

@@ -128,8 +128,8 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
 
             if (BrineRia.Common.Utils.UrlUtility.IsUrlRelative(url))
             {
-                string webUrl = this.ServerRelative ? list.RootFolder.ServerRelativeUrl : SharePointUtility.GetFullUrl(list.ParentWeb, list.RootFolder.Url);
-                url = SPUrlUtility.CombineUrl(webUrl, url);
+                string listUrl = this.ServerRelative ? list.RootFolder.ServerRelativeUrl : SharePointUtility.GetFullUrl(list.ParentWeb, list.RootFolder.Url);
+                url = SPUrlUtility.CombineUrl(listUrl, url);
             }
 
             return url;

@@ -1152,14 +1152,14 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
     {
       int ind = context.Eval<int>(this.Index);
 
-      object set = null;
+      object result = null;
       if (this.Values != null && ind < this.Values.Count)
       {
         IValue val = this.Values[ind];
-        set = val.GetValue(context, oldValue);
+        result = val.GetValue(context, oldValue);
       }
 
-      return set;
+      return result;
     }
   }
 
