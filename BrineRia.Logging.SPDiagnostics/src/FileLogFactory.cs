@@ -64,8 +64,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 
 			string levelValue = GetConfigurationValue(CfgLevel);
 
-			ILog log = new TextFileLog(this, name, levelValue, GetLogFormat( LogFormatKeyPrivate ));
-			return log;
+			return new TextFileLog(this, name, levelValue, GetLogFormat( LogFormatKeyPrivate ));
 		}
 
 		/// <summary>

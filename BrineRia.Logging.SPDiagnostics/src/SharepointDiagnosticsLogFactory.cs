@@ -43,8 +43,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 
 		protected override ILog GetLog(string name)
 		{
-			ILog result = new SharepointDiagnosticsLog(name, GetConfigurationValue( LogLevelKey ));
-			return result;
+			return new SharepointDiagnosticsLog(name, GetConfigurationValue( LogLevelKey ));
 		}
 
 		/// <summary>

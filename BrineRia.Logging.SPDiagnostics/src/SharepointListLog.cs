@@ -241,7 +241,7 @@ namespace BrineRia.Common.Logging.SPDiagnostics
 						throw;
 					}
 
-					string property = (string) web.Properties["brineria.logging"];
+					string property = web.Properties["brineria.logging"];
 					if ( !AlwaysLog && property == null )
 						return;
 

@@ -444,8 +444,7 @@ namespace BrineRia.SharePointExtensions
             sw.Flush();
             sw.Close();
 
-            string returnValue = fields.AddFieldAsXml(ssXML.ToString(), false, opts);
-            return returnValue;
+            return fields.AddFieldAsXml(ssXML.ToString(), false, opts);
         }
 
         internal static SPField AddFieldWithId(SPFieldCollection fields, string strDisplayName, string strInternalName, Guid guidFieldId, string strDescription, SPFieldType type, bool fRequired, bool fReadOnly, bool fSealed, bool fHidden, bool fClientHidden,

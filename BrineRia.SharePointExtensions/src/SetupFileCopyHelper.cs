@@ -263,8 +263,7 @@ namespace BrineRia.SharePointExtensions
 
 		internal static bool GetCopyOverwrite(SPFeatureDefinition featureDef)
 		{
-			bool overwrite = FeatureUtility.GetProperty(featureDef, OverwriteFeatureProperty, false);
-			return overwrite;
+			return FeatureUtility.GetProperty(featureDef, OverwriteFeatureProperty, false);
 		}
 	}
 }

@@ -2502,8 +2502,7 @@ namespace BrineRia.SharePointExtensions {
 
         /// <summary>Gets URL of the File along with its VDir.</summary>
         public static Uri GetUrl(SPFile file) {
-            Uri uriAbsolute = GetAbsoluteUrl (file.ParentFolder.ParentWeb,file.Url);
-            return uriAbsolute;
+            return GetAbsoluteUrl (file.ParentFolder.ParentWeb,file.Url);
         }
 
         /// <summary>Gets URL of the File along with its VDir.</summary>
@@ -2840,7 +2839,7 @@ namespace BrineRia.SharePointExtensions {
             return list.BaseTemplate == SPListTemplateType.UserInformation
                 || list.BaseTemplate == SPListTemplateType.MasterPageCatalog
                 || list.BaseTemplate == SPListTemplateType.WorkflowProcess
-                || (int)list.BaseTemplate == 140 // workflow history
+                || list.BaseTemplate == SPListTemplateType.WorkflowHistory
                 || list.BaseTemplate == SPListTemplateType.WebPartCatalog 
                 || list.BaseTemplate == SPListTemplateType.ListTemplateCatalog
                 || list.BaseTemplate == SPListTemplateType.WebTemplateCatalog;

@@ -400,11 +400,11 @@ namespace BrineRia.SharePointExtensions
 					object val = null;
 					if (this.webappProperties != null)
 					{
-						val = this.webappProperties[(object)key];
+						val = this.webappProperties[key];
 					}
 					if (val == null && this.farmProperties != null)
 					{
-						val = this.farmProperties[(object)key];
+						val = this.farmProperties[key];
 					}
 					if (val == null && this.propertyCollection != null)
 					{

@@ -24,8 +24,7 @@ namespace BrineRia.Common.Logging
         /// <returns>A BrineRia.Common.Logging.SimpleTraceLog instance.</returns>
         protected override ILog NewLog(string name)
         {
-            ILog logger = new SimpleTraceLog(name, GetLogFormat(LogFormatKeyPrivate));
-            return logger;
+            return new SimpleTraceLog(name, GetLogFormat(LogFormatKeyPrivate));
         }
     }
 }

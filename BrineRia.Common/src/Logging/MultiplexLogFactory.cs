@@ -33,8 +33,7 @@ namespace BrineRia.Common.Logging
         /// <returns>A BrineRia.Common.Logging.MultiplexTraceLog instance.</returns>
         protected override ILog NewLog(string name)
         {
-            ILog logger = new MultiplexTraceLog(name, GetConfigurationValue(LogFormatKey, DefaultLogFormat));
-            return logger;
+            return new MultiplexTraceLog(name, GetConfigurationValue(LogFormatKey, DefaultLogFormat));
         }
     }
 }

@@ -110,8 +110,7 @@ namespace BrineRia.Common.Logging
 
         private ArrayList GetListenerNamesForLevel(TraceLevel level)
         {
-            ArrayList listeners = (ArrayList) this.m_listenersNames[level];
-            return listeners;
+            return (ArrayList) this.m_listenersNames[level];
         }
 
         private bool HasListener(TraceLevel level)

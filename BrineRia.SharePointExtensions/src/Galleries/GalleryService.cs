@@ -27,8 +27,7 @@ namespace BrineRia.SharePointExtensions.Galleries
 
         public static GalleryConfiguration GetConfiguration(string gallerySection, string name)
         {
-            GalleryConfiguration config = GalleryUtility.GetConfiguration(gallerySection, name);
-            return config;
+            return GalleryUtility.GetConfiguration(gallerySection, name);
         }
         public static GalleryConfiguration GetConfiguration(GalleryContext ctx, string gallerySection, string template)
         {

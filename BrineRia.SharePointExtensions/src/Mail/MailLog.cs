@@ -25,11 +25,11 @@ namespace BrineRia.SharePointExtensions.Mail
         private string m_name;
         #region Konstrukoren
         public MailLog()
-            : this(null, "BrineRia.Logging.SPMail")
+            : this(null, SwitchName)
         {
         }
         public MailLog(string logFormat)
-            : this(logFormat, "BrineRia.Logging.SPMail")
+            : this(logFormat, SwitchName)
         {
         }
 

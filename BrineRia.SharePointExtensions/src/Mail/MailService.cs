@@ -174,7 +174,7 @@ namespace BrineRia.SharePointExtensions.Mail
 			try
 			{
 				var farm = SPFarm.Local;
-				string prefix = "BrineRia.Spex.Mail." + name + ".";
+				string prefix = Constants.MailServicePropertyPrefix + name + ".";
 				int prefixLength = prefix.Length;
                 foreach (System.Collections.DictionaryEntry pair in farm.Properties)
 				{

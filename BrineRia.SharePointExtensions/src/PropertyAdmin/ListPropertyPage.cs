@@ -100,7 +100,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
         }
         private string GetCurrentListName()
         {
-            string list = (string)Request.QueryString["list"];
+            string list = Request.QueryString["list"];
             if (string.IsNullOrEmpty(list))
                 list = null;
             return list;

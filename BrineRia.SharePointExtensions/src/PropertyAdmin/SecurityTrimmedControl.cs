@@ -343,8 +343,7 @@ namespace BrineRia.SharePointExtensions.PropertyAdmin
 
     private static SPBasePermissions ParsePermission(string strPerm)
     {
-      SPBasePermissions permissions = (SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), strPerm);
-      return permissions;
+      return (SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), strPerm);
     }
 
     // convenience helpers for computing visibility

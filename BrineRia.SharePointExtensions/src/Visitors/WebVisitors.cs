@@ -150,17 +150,15 @@ namespace BrineRia.SharePointExtensions.Visitors
         {
             SPSite site = this.Site;
             SPWebCollection sites = site.AllWebs;
-            status.EstimatedObjects = (Int32)sites.Count;
+            status.EstimatedObjects = sites.Count;
 
             if (status.Log.IsInfoEnabled)
             {
                 status.Log.Info(String.Format("=== site '{0}' ===", site.Url));
             }
 
-            SPWeb web;
-            foreach (SPWeb web0 in sites)
+            foreach (SPWeb web in sites)
             {
-                web = web0;
                 try
                 {
                     if (DoProcessWeb(web))
@@ -390,7 +388,7 @@ namespace BrineRia.SharePointExtensions.Visitors
         protected override void DoSync(VisitorStatus status)
         {
             SPSite site = this.Site;
-            status.EstimatedObjects = (Int32)site.AllWebs.Count;
+            status.EstimatedObjects = site.AllWebs.Count;
 
             if (s_log.IsInfoEnabled)
             {
@@ -459,7 +457,7 @@ namespace BrineRia.SharePointExtensions.Visitors
         protected override void DoSync(VisitorStatus status)
         {
             SPSite site = this.Site;
-            status.EstimatedObjects = (Int32)site.AllWebs.Count;
+            status.EstimatedObjects = site.AllWebs.Count;
 
             if (s_log.IsInfoEnabled)
             {

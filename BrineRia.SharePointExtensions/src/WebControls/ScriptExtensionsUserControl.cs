@@ -251,7 +251,7 @@ namespace BrineRia.SharePointExtensions.Pages
                 s_log.Info("No feature defined");
                 return null;
             }
-            var prop = this.Feature.Properties["BrineRia.Scripts"];
+            var prop = this.Feature.Properties[WebControls.ScriptExtensionsManager.ScriptsProperty];
             return prop == null ? null : prop.Value;
         }
 
@@ -265,10 +265,10 @@ namespace BrineRia.SharePointExtensions.Pages
             }
 
             var properties = this.Feature.Properties;
-            var prop = properties["BrineRia.Scripts"];
+            var prop = properties[WebControls.ScriptExtensionsManager.ScriptsProperty];
             if (prop == null)
             {
-                prop = new Microsoft.SharePoint.SPFeatureProperty("BrineRia.Scripts", script);
+                prop = new Microsoft.SharePoint.SPFeatureProperty(WebControls.ScriptExtensionsManager.ScriptsProperty, script);
                 properties.Add(prop);
             }
             else
