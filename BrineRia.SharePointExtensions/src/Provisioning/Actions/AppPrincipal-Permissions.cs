@@ -35,8 +35,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             {
                 return default(SPAppPrincipalPermissionKind);
             }
-            var x = (SPAppPrincipalPermissionKind)Enum.Parse(typeof(SPAppPrincipalPermissionKind), val, true);
-            return x;
+            return (SPAppPrincipalPermissionKind)Enum.Parse(typeof(SPAppPrincipalPermissionKind), val, true);
         }
     }
 

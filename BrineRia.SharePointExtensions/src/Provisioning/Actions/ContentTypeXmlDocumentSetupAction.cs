@@ -25,8 +25,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions {
         }
 
         protected override string GetXml(SetupContext ctx, SPContentType ct) {
-            var xml = ctx.Eval(this.Xml);
-            return xml;
+            return ctx.Eval(this.Xml);
         }
     }
 

@@ -126,8 +126,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         protected override SetupActionResult ExecuteLoop(SetupContext ctx)
         {
             SPListItem item = ItemUtilityEx.GetItemInContext(ctx);
-            SetupActionResult result1 = SetProperties(ctx, item);
-            return SetupActionResult.Combine(result1, ExecuteSubactions(ctx));
+            return SetupActionResult.Combine(SetProperties(ctx, item), ExecuteSubactions(ctx));
         }
 
 

@@ -197,7 +197,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelDescription, Description);
             changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.UserAgentSubstrings, UserAgents);
             if (IsActive != null)
-                changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelIsActive, (object)ConditionUtility.Check(IsActive, ctx));
+                changed |= ItemUtilityEx.UpdateField(ctx, item, DeviceChannelFields.ChannelIsActive, ConditionUtility.Check(IsActive, ctx));
             return SetupActionResult.Create(changed);
         }
     }

@@ -49,7 +49,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             StringCollection options;
             if (field is SPFieldChoice)
             {
-                options = ((SPFieldMultiChoice)(SPFieldChoice)field).Choices;
+                options = ((SPFieldChoice)field).Choices;
             }
             else if(field is SPFieldMultiChoice)
             {

@@ -232,8 +232,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected virtual string GetFilename(SetupContext ctx)
         {
-            string fileName = ctx.Eval(Name);
-            return fileName;
+            return ctx.Eval(Name);
         }
     }
 

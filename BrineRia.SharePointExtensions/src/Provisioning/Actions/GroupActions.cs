@@ -49,8 +49,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         private IList<string> GetLogins(SetupContext ctx)
         {
-            IList<string> logins = SetupProperty.GetValueAsStringCollection(Login, ctx);
-            return logins;
+            return SetupProperty.GetValueAsStringCollection(Login, ctx);
         }
     }
 
@@ -458,9 +457,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             String groupPrefix = ctx.Eval(GroupPrefix);
             groupPrefix = groupPrefix.Trim();
 
-            String name = groupPrefix + " " + base.GetGroupName(ctx);
-
-            return name;
+            return groupPrefix + " " + base.GetGroupName(ctx);
         }
     }
 

@@ -508,8 +508,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override string GetCamlQuery(SetupContext ctx, SPList list)
         {
-            string query = GetCamlExpressionForFileType(Type);
-            return query;
+            return GetCamlExpressionForFileType(Type);
         }
 
         /// <summary>

@@ -66,8 +66,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 					{
 						index++;
 
-						var wresult = this.RunForWeb(ctx, web);
-						result = SetupActionResult.Combine(result, wresult);
+						result = SetupActionResult.Combine(result, this.RunForWeb(ctx, web));
 					}
 				}
 				catch (Exception ex)

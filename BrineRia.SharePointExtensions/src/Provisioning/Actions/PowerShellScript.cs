@@ -54,8 +54,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 return SetupActionResult.Ignored;
             }
             object ctxObj = ctx.GetSubobjectForScope(Scope);
-            SetupActionResult result = Run(ctx, ctxObj);
-            return result;
+            return Run(ctx, ctxObj);
         }
 
         private SetupActionResult Run(SetupContext ctx, object ctxObj)

@@ -23,8 +23,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
         protected override SetupActionResult Execute(SetupContext ctx)
         {
             SPFieldCollection c = GetFields(ctx);
-            SetupActionResult r = ProcessRemoveField(ctx, c);
-            return r;
+            return ProcessRemoveField(ctx, c);
 
         }
 

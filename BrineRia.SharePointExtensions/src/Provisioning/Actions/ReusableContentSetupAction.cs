@@ -78,7 +78,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 isHtml = PublishingUtility.ContentTypeIds.ReusableContentHtml.IsParentOf(item.ContentTypeId);
             }
 
-            flag |= ItemUtilityEx.UpdateField(ctx, item, isHtml ? (Guid)ReusableContentFields.ReusableHtml : ReusableContentFields.ReusableText, content);
+            flag |= ItemUtilityEx.UpdateField(ctx, item, isHtml ? ReusableContentFields.ReusableHtml : ReusableContentFields.ReusableText, content);
 
             if (AutomaticUpdate != null)
             {

@@ -281,8 +281,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 return ctx.GetSubobject<SPGroup>();
             }
             string assoc = ctx.Eval(Association);
-            var group = GroupUtility.GetAssociatedGroup(ctx.Web, assoc);
-            return group;
+            return GroupUtility.GetAssociatedGroup(ctx.Web, assoc);
         }
 
         protected override SPSecurableObject GetSecurableObject(SetupContext ctx)

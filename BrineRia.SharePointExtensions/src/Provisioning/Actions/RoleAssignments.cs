@@ -60,8 +60,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 }
             }
 
-            var result = ExecuteSubactions(ctx);
-            return result;
+            return ExecuteSubactions(ctx);
         }
 
         internal static SPSecurableObject GetSecurableObject(SetupContext ctx)

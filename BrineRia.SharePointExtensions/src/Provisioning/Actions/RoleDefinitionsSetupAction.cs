@@ -49,8 +49,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 }
             }
 
-            var result = ExecuteSubactions(ctx);
-            return result;
+            return ExecuteSubactions(ctx);
         }
     }
 

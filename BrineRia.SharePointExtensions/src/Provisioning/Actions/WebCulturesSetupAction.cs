@@ -21,8 +21,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override SetupActionResult Execute(SetupContext ctx)
         {
-            bool flag = UpdateSubweb(ctx, ctx.Web);
-            return SetupActionResult.Create(flag);
+            return SetupActionResult.Create(UpdateSubweb(ctx, ctx.Web));
         }
 
         private bool UpdateSubweb(SetupContext ctx, SPWeb web)
@@ -49,7 +48,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
                 return false;
             }
 
-            if (lstCultures.Count == 1 && lstCultures[0].LCID == (uint)web.Language)
+            if (lstCultures.Count == 1 && lstCultures[0].LCID == web.Language)
             {
                 if (ctx.Log.IsInfoEnabled)
                 {

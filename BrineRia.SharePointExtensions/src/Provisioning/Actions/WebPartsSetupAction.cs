@@ -181,8 +181,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
             if (this.ForceCheckout == null) {
                 return false;
             } else {
-                bool ret = ctx.Check(this.ForceCheckout);
-                return ret;
+                return ctx.Check(this.ForceCheckout);
             }
         }
         #endregion

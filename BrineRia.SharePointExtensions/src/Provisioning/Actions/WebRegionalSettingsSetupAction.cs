@@ -23,8 +23,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
         protected override SetupActionResult Execute(SetupContext ctx)
         {
-            bool flag = UpdateSubweb(ctx, ctx.Web);
-            return SetupActionResult.Create(flag);
+            return SetupActionResult.Create(UpdateSubweb(ctx, ctx.Web));
         }
 
         private bool UpdateSubweb(SetupContext ctx, SPWeb web)

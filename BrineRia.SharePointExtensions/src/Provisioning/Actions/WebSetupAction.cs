@@ -222,8 +222,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Actions
 
 		private string GetWebTemplate(SetupContext ctx)
 		{
-			string template = ctx.Eval(this.Template) ?? "STS#1";
-			return template;
+			return ctx.Eval(this.Template) ?? "STS#1";
 		}
 
 

@@ -18,11 +18,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
             if (condition == null)
                 return defaultVal;
 
-            bool res = defaultVal;
-
-            res = condition.Check(context);
-
-            return res;
+            return condition.Check(context);
         }
 
         internal static ICondition Create(object val)

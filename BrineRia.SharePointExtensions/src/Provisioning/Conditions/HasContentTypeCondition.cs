@@ -49,7 +49,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
 
                 if (file.InDocumentLibrary)
                 {
-                    item = ((SPFile)subobj).Item;
+                    item = file.Item;
                 }
             }
             else if (subobj is SPListItem)

@@ -32,8 +32,6 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
 
         protected override bool CheckList(SetupContext ctx, SPList list)
         {
-            int itemCount = list.ItemCount;
-
             if (Min > 0 && list.ItemCount < Min)
                 return false;
 

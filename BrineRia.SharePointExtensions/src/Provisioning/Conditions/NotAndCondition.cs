@@ -16,8 +16,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
         public override bool Check(SetupContext context)
         {
             bool result = true;
-            bool flag = this.Conditions != null && this.Conditions.Count > 0;
-            if (flag)
+            if (this.Conditions != null && this.Conditions.Count > 0)
             {
                 result = false;
                 foreach (ICondition condition in this.Conditions)

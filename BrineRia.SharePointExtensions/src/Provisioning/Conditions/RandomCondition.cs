@@ -25,7 +25,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Conditions
 		{
 
 			bool result = false;
-			double percent = (double) (this.Percentage / 100.0);
+			double percent = this.Percentage / 100.0;
 			//	Get A random number between 0 and 1;
 			double rand = random.NextDouble();
 			result = (rand <= percent);

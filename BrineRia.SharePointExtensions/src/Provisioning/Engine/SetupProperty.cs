@@ -49,7 +49,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
 
             val = default(T);
 
-            object valObject = this.value.GetValue(context, (object)oldValue);
+            object valObject = this.value.GetValue(context, oldValue);
             // gestione null
             if (valObject is T)
             {

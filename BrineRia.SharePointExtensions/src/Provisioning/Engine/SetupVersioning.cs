@@ -96,8 +96,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
                 return null;
             }
 
-            string vk = PropertyPrefix + setupDef.Name.ToLower();
-            return vk;
+            return PropertyPrefix + setupDef.Name.ToLower();
         }
     }
 }

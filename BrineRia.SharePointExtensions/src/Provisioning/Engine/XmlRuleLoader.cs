@@ -491,9 +491,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
                 return this.FindParameter(parameterElement.GetAttribute(RefAttrName));
             }
 
-            ISetupParameter fix = this.ParseParameter(parameterElement);
-
-            return fix;
+            return this.ParseParameter(parameterElement);
         }
         private ISetupParameter ParseParameter(XmlElement parameterElement)
         {
@@ -555,8 +553,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
                 }
             }
                         
-            string value = element.InnerText;
-            return value;
+            return element.InnerText;
         }
         private void LoadGlobalDynamicValues(XmlElement rootElement)
         {

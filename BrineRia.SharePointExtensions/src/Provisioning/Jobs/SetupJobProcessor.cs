@@ -162,7 +162,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs
                         , Guid.Empty
                         , parentId
                         , userId
-                        , (byte[])null
+                        , null
                         , description
                         , buildReportGuid
                         );

@@ -87,10 +87,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Jobs {
         }
 
         private int GetWorkitemCount() {
-            var count = 0;
-            var site = this.Site;
-            count = SetupJobInstaller.GetWorkItemCount(site);
-            return count;
+            return SetupJobInstaller.GetWorkItemCount(this.Site);
         }
 
         protected void BtnRun_Click(object sender, EventArgs e) {

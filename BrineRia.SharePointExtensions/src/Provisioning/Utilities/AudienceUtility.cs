@@ -64,25 +64,21 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 			{
 				if (audiences.Length > 0 && audiences[0].Trim().Length > 0)
 				{
-					string[] globalAudienceIDList = audiences[0].Split(',');
-					globalAudienceIDs = globalAudienceIDList;
+					globalAudienceIDs = audiences[0].Split(',');
 				}
 				if (audiences.Length > 1 && audiences[1].Trim().Length > 0)
 				{
-					string[] dlDistinguishedNameList = Regex.Split(audiences[1], "\n");
-					dlDistinguishedNames = dlDistinguishedNameList;
+					dlDistinguishedNames = Regex.Split(audiences[1], "\n");
 				}
 				if (audiences.Length > 2 && audiences[2].Trim().Length > 0)
 				{
-					string[] sharePointGroupNameList = audiences[2].Split(',');
-					sharePointGroupNames = sharePointGroupNameList;
+					sharePointGroupNames = audiences[2].Split(',');
 				}
 			}
 			//  2007 format
 			else if (audienceTextRepresentation.Length > 0)
 			{
-				string[] nonEmptyAudienceSplitItems = audienceTextRepresentation.Split(new string[] { "','", "'" }, StringSplitOptions.RemoveEmptyEntries);
-				globalAudienceIDs = nonEmptyAudienceSplitItems;
+				globalAudienceIDs = audienceTextRepresentation.Split(new string[] { "','", "'" }, StringSplitOptions.RemoveEmptyEntries);
 			}
 
 

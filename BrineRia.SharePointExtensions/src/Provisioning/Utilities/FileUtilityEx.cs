@@ -390,7 +390,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
 
         internal static string ComputeStringHash(string input, string encoding)
         {
-            return ComputeStringHash(input, string.IsNullOrEmpty(encoding) ? UnicodeEncoding.UTF8 : Encoding.GetEncoding(encoding));
+            return ComputeStringHash(input, string.IsNullOrEmpty(encoding) ? Encoding.UTF8 : Encoding.GetEncoding(encoding));
         }
 
         internal static string ComputeStringHash(string input, Encoding encoding)

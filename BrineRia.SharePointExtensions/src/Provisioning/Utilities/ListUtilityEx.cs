@@ -114,7 +114,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
         internal static bool IsInfopathLibrary(SPList list)
         {
             bool isInfopathLibrary = false;
-            if ((int)list.BaseTemplate == 115)
+            if (list.BaseTemplate == SPListTemplateType.XMLForm)
             {
                 isInfopathLibrary = true;
             }

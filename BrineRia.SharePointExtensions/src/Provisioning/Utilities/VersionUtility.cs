@@ -37,15 +37,15 @@ namespace BrineRia.SharePointExtensions.Provisioning.Utilities
             if (currentVersion == -1)
                 return true;
             int version;
-            if (int.TryParse(componentVersionStr, NumberStyles.Integer, (IFormatProvider)CultureInfo.InvariantCulture, out version))
+            if (int.TryParse(componentVersionStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out version))
                 return VersionUtility.VersionsAreCompatible("=", version, currentVersion);
             Match match = VersionUtility.s_UIVersionRegexOp.Match(componentVersionStr);
             if (match.Success)
-                return VersionUtility.VersionsAreCompatible(match.Result("${operator}"), Convert.ToInt32(match.Result("${opversion}"), (IFormatProvider)CultureInfo.InvariantCulture), currentVersion);
+                return VersionUtility.VersionsAreCompatible(match.Result("${operator}"), Convert.ToInt32(match.Result("${opversion}"), CultureInfo.InvariantCulture), currentVersion);
             foreach (string s in componentVersionStr.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int num;
-                if (!int.TryParse(s, NumberStyles.Integer, (IFormatProvider)CultureInfo.InvariantCulture, out num))
+                if (!int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out num))
                     throw new SPException(SPResource.GetString("InvalidUIVersionString"));
                 if (num == currentVersion)
                     return true;

@@ -13,9 +13,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values {
 		}
 
 		protected override object GetValue(SetupContext context, object oldValue) {
-			var newValue = FindValue(context, oldValue);
-
-			return newValue;
+			return FindValue(context, oldValue);
 		}
 
 		protected abstract object FindValue(SetupContext context, object oldValue);

@@ -202,8 +202,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
 
     protected override object GetValue(SetupContext context, object oldValue)
     {
-      object value = context[Key];
-      return value;
+      return context[Key];
     }
 
     public override string ToString()
@@ -334,8 +333,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
       if (content == null)
         return null;
 
-      object ret = Common.Utils.ReflectionUtils.GetValueByDescriptor(content, Property);
-      return ret;
+      return Common.Utils.ReflectionUtils.GetValueByDescriptor(content, Property);
     }
 
     public override string ToString()
@@ -611,9 +609,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
     protected override object GetValue(SetupContext context, object oldValue)
     {
       SPFarm farm = SPFarm.Local;
-      object val = farm.Properties[this.Property];
-
-      return val;
+      return farm.Properties[this.Property];
     }
   }
 
@@ -640,9 +636,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
     protected override object GetValue(SetupContext context, object oldValue)
     {
       SPWebApplication webApp = context.Site.WebApplication;
-      object val = webApp.Properties[this.Property];
-
-      return val;
+      return webApp.Properties[this.Property];
     }
   }
 
@@ -775,9 +769,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
           return String.Empty;
         });
 
-      string eval = Regex.Replace(content, @"<\*\*(?'property'[^*]+)\*\*>", match, RegexOptions.ExplicitCapture);
-
-      return eval;
+      return Regex.Replace(content, @"<\*\*(?'property'[^*]+)\*\*>", match, RegexOptions.ExplicitCapture);
     }
 
     #region IDynamicProperties Members
@@ -1082,8 +1074,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
       if (Format == null)
         return value;
 
-      string result = value.ToString(Format);
-      return result;
+      return value.ToString(Format);
     }
   }
 
@@ -1127,8 +1118,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Values
       if (Format == null)
         return value;
 
-      string result = value.ToString(Format);
-      return result;
+      return value.ToString(Format);
     }
   }
 
