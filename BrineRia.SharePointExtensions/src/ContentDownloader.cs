@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using System.Web.Services.Protocols;
 
@@ -329,7 +330,11 @@ namespace BrineRia.SharePointExtensions
             {
                 Uri uri = new Uri(fileUrl);
 
-                client.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
+                if (spctx == null || SPWebApplication.Lookup(uri) != null)
+                {
+                    // the service account's credentials go to the farm's own web applications and the configured gallery only
+                    client.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
+                }
                 client.Headers.Add(HttpRequestHeader.UserAgent, "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SpexUtils)");
                 client.Headers.Add("X-FORMS_BASED_AUTH_ACCEPTED", "f");
                 content = client.DownloadData(uri.AbsoluteUri);
