@@ -202,8 +202,9 @@ namespace BrineRia.SharePointExtensions.Tests
 
         public static string SendThroughEachProvider(string dir)
         {
-            SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
             StringBuilder result = new StringBuilder();
+            result.AppendLine("no server: " + Result(MailService.Create("sharepoint").Send(Message("zero@example.com"))));
+            SharePointContext.GetCurrentSite().WebApplication.UpdateMailSettings("127.0.0.1", "farm@example.com", null, 65001);
             result.AppendLine("smtp: " + Result(MailService.Send(Message("one@example.com"))));
             result.AppendLine("sharepoint: " + Result(MailService.Create("sharepoint").Send(Message("two@example.com"))));
             result.AppendLine("log: " + Result(MailService.Create("log").Send(Message("three@example.com"))));
@@ -221,8 +222,9 @@ namespace BrineRia.SharePointExtensions.Tests
             {
                 string output = Call("SendThroughEachProvider", listener);
                 Assert.Contains("smtp: True", output);
-                Assert.Contains("sharepoint: sent", output);
-                Assert.Contains("log: sent", output);
+                Assert.Contains("no server: False SharePoint did not send the mail", output);
+                Assert.Contains("sharepoint: True", output);
+                Assert.Contains("log: True", output);
                 Assert.Matches("mail_[0-9a-f]{32}\\.eml:(.|\\n)*To: three@example.com", output);
                 Assert.Equal(2, listener.Mails.Count);
                 Assert.Contains("RCPT TO:<one@example.com>", listener.Mails[0]);
@@ -277,7 +279,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             using (SmtpListener listener = new SmtpListener())
             {
-                Assert.Contains("result.log:True  sent", Call("SendWithoutSection", listener, string.Empty));
+                Assert.Contains("result.log:True  True", Call("SendWithoutSection", listener, string.Empty));
                 Assert.Equal(2, listener.Mails.Count);
                 Assert.Contains("From: me@example.com", listener.Mails[0]);
                 Assert.Contains("From: farm@example.com", listener.Mails[1]);
@@ -297,7 +299,7 @@ namespace BrineRia.SharePointExtensions.Tests
         {
             using (SmtpListener listener = new SmtpListener())
             {
-                Assert.Contains("result.log:sent True", Call("ChooseByRequirement", listener, Providers.Replace("defaultProvider=\"smtp\"", "defaultProvider=\"sharepoint\"")));
+                Assert.Contains("result.log:True  True", Call("ChooseByRequirement", listener, Providers.Replace("defaultProvider=\"smtp\"", "defaultProvider=\"sharepoint\"")));
                 Assert.Equal(2, listener.Mails.Count);
                 Assert.Contains("From: farm@example.com", listener.Mails[0]);
                 Assert.Contains("RCPT TO:<two@example.com>", listener.Mails[1]);

@@ -78,7 +78,7 @@ namespace BrineRia.SharePointExtensions.Mail
         //wird bei jeder Implementierung überschrieben -- > sendet Email
         public override MessageResult Send(IMessageObject messageObject)
         {
-            MessageResult result = null;
+            MessageResult result = new MessageResult(MessageResult.Level.Done);
             MailMessage msg = null;
 
             try

@@ -44,7 +44,7 @@ namespace BrineRia.SharePointExtensions.Mail
         /// <param name="messageObject">The mail to send.</param>
         private MessageResult Send(ISimpleMessageObject messageObject)
         {
-            MessageResult result = null;
+            MessageResult result = new MessageResult(MessageResult.Level.Done);
             var htmlEncode = false;
             if (messageObject is BaseMessageObject)
             {
@@ -66,7 +66,10 @@ namespace BrineRia.SharePointExtensions.Mail
                 }
 
                 var web = SharePointContext.GetCurrentWeb(true);
-                SPUtility.SendEmail(web, false, htmlEncode, stringBuilder.ToString(), messageObject.Subject, messageObject.Body);
+                if (!SPUtility.SendEmail(web, false, htmlEncode, stringBuilder.ToString(), messageObject.Subject, messageObject.Body))
+                {
+                    result = new MessageResult(MessageResult.Level.Error, "SharePoint did not send the mail");
+                }
             }
 
 
@@ -87,7 +90,10 @@ namespace BrineRia.SharePointExtensions.Mail
                     i++;
                     if (i >= MaxRecipientPerMail || j * MaxRecipientPerMail + i == to.Count)
                     {
-                        SPUtility.SendEmail(web, false, htmlEncode, stringBuilder.ToString(), messageObject.Subject, messageObject.Body);
+                        if (!SPUtility.SendEmail(web, false, htmlEncode, stringBuilder.ToString(), messageObject.Subject, messageObject.Body))
+                        {
+                            result = new MessageResult(MessageResult.Level.Error, "SharePoint did not send the mail");
+                        }
                         j++;
                         i = 0;
                         stringBuilder = new StringBuilder();
