@@ -168,9 +168,15 @@ namespace BrineRia.SharePointExtensions.Tests
     {
         public readonly List<string> Visited = new List<string>();
 
+        public string AbortAt;
+
         public int Process(SPSite site)
         {
             Visited.Add(site.ServerRelativeUrl);
+            if (site.ServerRelativeUrl == AbortAt)
+            {
+                throw new AbortVisitorException();
+            }
             return 1;
         }
 
@@ -189,7 +195,7 @@ namespace BrineRia.SharePointExtensions.Tests
 
     /// <summary>
     /// V1: a second site collection /sites/b with a web; an index list "Sites" and a URL file naming both; then each
-    /// visitor that the argument (a mode) names runs with a processor that records what it is called on.
+    /// visitor that the argument (a mode) names runs with a processor that records what it is called on; one that aborts at /sites/b stops the file visitor.
     /// </summary>
     public sealed class VisitorJob : SiteJob
     {
@@ -221,6 +227,10 @@ namespace BrineRia.SharePointExtensions.Tests
                 results.Add(string.Join(",", processor.Visited) + " " + status.UpdatedSites);
             }
 
+            RecordingProcessor aborting = new RecordingProcessor { AbortAt = "/sites/b" };
+            SiteVisitorFactory.CreateFromArgs(aborting, new string[] { "-o", "f", "-f", Path.Combine(dir, "sites.txt") }).Run();
+            results.Add(string.Join(",", aborting.Visited));
+
             RecordingProcessor recorder = new RecordingProcessor();
             System.Collections.Hashtable options = new System.Collections.Hashtable();
             options["op"] = "index";
@@ -242,7 +252,7 @@ namespace BrineRia.SharePointExtensions.Tests
         public void VisitorsWalkTheFarmAWebApplicationADatabaseAFileASiteAnIndexListWebsAndItems()
         {
             string output = ProvisioningTests.Run<VisitorJob>(string.Empty);
-            Assert.StartsWith("/,/sites/b 2|/,/sites/b 2|/,/sites/b 2|/sites/b,/ 2|/sites/b 1|/sites/b,/,/sites/b,/sites/b/sub,delta,epsilon", output);
+            Assert.StartsWith("/,/sites/b 2|/,/sites/b 2|/,/sites/b 2|/sites/b,/ 2|/sites/b 1|/sites/b|/sites/b,/,/sites/b,/sites/b/sub,delta,epsilon", output);
             Assert.Contains("*** TEST MODE (no updates!) ***", output);
             Assert.Contains("=== start site 'http://localhost/sites/b' (Incremental)", output);
         }

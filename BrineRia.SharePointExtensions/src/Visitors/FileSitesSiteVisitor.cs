@@ -93,6 +93,8 @@ namespace BrineRia.SharePointExtensions.Visitors
 					}
 					if (valid)
 						ProcessSite(site, status);
+				} catch (AbortVisitorException) {
+					break;
 				} catch (Exception ex) {
 					if (s_log.IsErrorEnabled)
 						s_log.Error(string.Format("Processing site {0} failed. Exception: {1}", url, ex.Message));
