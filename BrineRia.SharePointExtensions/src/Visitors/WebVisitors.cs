@@ -109,11 +109,6 @@ namespace BrineRia.SharePointExtensions.Visitors
                 //The visitor will continue to the next SPSite
                 throw new Exception(String.Format("Failed to process site {0}", web.Url), ex);
             }
-            finally
-            {
-                if (web != null)
-                { web.Dispose(); }
-            }
 
             DateTime tend = DateTime.Now;
             if (status.Log.IsInfoEnabled)
