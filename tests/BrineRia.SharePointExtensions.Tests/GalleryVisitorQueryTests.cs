@@ -311,7 +311,8 @@ namespace BrineRia.SharePointExtensions.Tests
 
     /// <summary>
     /// Lists the items of a gallery of each kind through GalleryService (and a folder gallery through SetupGallery,
-    /// which reads the titles of the definitions) on files that it writes and on the list Tasks.
+    /// which reads the titles of the definitions) on files that it writes and on the list Tasks; reads a definition from a server
+    /// gallery with an environment that adds this assembly's actions.
     /// </summary>
     public sealed class GalleryItemsJob : SiteJob
     {
@@ -349,6 +350,14 @@ namespace BrineRia.SharePointExtensions.Tests
             GalleryItem download = GalleryService.Create(context, GalleryConfiguration.Create(GalleryType.Download, "http://127.0.0.1:8080/setups", null, "{0}.zip")).GetItemByKey(context, "demo");
             results.Add(download.Url);
             results.Add(SetupGallery.GetGalleryItems(context, GalleryConfiguration.Create(GalleryType.DirectoryList, root + "/list", null, "setup.xml"))[0].Title);
+            SPList setups = web.Lists[web.Lists.Add("Setups", "", SPListTemplateType.DocumentLibrary)];
+            setups.RootFolder.Files.Add("ext.xml", System.Text.Encoding.UTF8.GetBytes(string.Format(GalleryJob.Setup, "Ext", "<a:Test-WebProperty Key=\"k\" Value=\"v\"/>")));
+            Provisioning.Engine.SetupEnvironment withTestActions = new Provisioning.Engine.SetupEnvironment();
+            withTestActions.AddExtension(typeof(ExtensionWebPropertySetupAction).Assembly);
+            using (Provisioning.Engine.SetupDefinitionReader reader = SetupGallery.Create(context, GalleryConfiguration.Parse("<add type='Server' url='http://localhost/' list='Setups' />"), withTestActions).GetSetupReader("ext.xml"))
+            {
+                results.Add(reader.Read().Actions.ActionCount + " action");
+            }
             return string.Join("|", results);
         }
     }
@@ -361,7 +370,7 @@ namespace BrineRia.SharePointExtensions.Tests
             Assert.Equal("a.xml=a@$/a.xml|demo=demo@$/list/demo|k=T@~/a.xml|BrineRia.SharePointExtensions.Galleries.GalleryManager.resources="
                 + "BrineRia.SharePointExtensions.Galleries.GalleryManager@BrineRia.SharePointExtensions.Galleries.GalleryManager.resources|"
                 + "1=10@http://localhost/Lists/Tasks/1_.000,2=20@http://localhost/Lists/Tasks/2_.000,3=30@http://localhost/Lists/Tasks/3_.000,"
-                + "4=40@http://localhost/Lists/Tasks/4_.000,5=50@http://localhost/Lists/Tasks/5_.000|http://127.0.0.1:8080/setups/demo.zip|Demo setup",
+                + "4=40@http://localhost/Lists/Tasks/4_.000,5=50@http://localhost/Lists/Tasks/5_.000|http://127.0.0.1:8080/setups/demo.zip|Demo setup|1 action",
                 ConfiguredDomain.Run<GalleryItemsJob>("", "", "", ""));
         }
 

@@ -22,6 +22,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
         }
 
         internal SharePointFileSetupDefinitionReader(SetupEnvironment env, string path)
+            : base(env)
         {
             this.spctx = SharePointContext.Open(path);
             this.spctxCleanup = true;
@@ -29,6 +30,7 @@ namespace BrineRia.SharePointExtensions.Provisioning.Engine
         }
 
         internal SharePointFileSetupDefinitionReader(SetupEnvironment env, SharePointContext spctx, string path)
+            : base(env)
         {
             this.spctx = spctx;
             this.path = path;
