@@ -23,7 +23,7 @@ namespace BrineRia.SharePointExtensions
     internal sealed class SharePointFileWatcher
     {
         private static readonly ILog s_log = LogFactory.GetLogger(typeof(SharePointFileWatcher));
-        private static SharePointFileWatcher _current;
+        private static readonly Dictionary<string, SharePointFileWatcher> _current = new Dictionary<string, SharePointFileWatcher>();
         private string _siteUrl;
         private Timer _timer;
         private Dictionary<string, ItemDetails> _items;
@@ -41,11 +41,16 @@ namespace BrineRia.SharePointExtensions
 
         public static SharePointFileWatcher Current(string siteUrl)
         {
-            if (_current == null)
+            lock (_current)
             {
-                _current = new SharePointFileWatcher(siteUrl);
+                SharePointFileWatcher watcher;
+                if (!_current.TryGetValue(siteUrl.ToLower(), out watcher))
+                {
+                    watcher = new SharePointFileWatcher(siteUrl);
+                    _current.Add(siteUrl.ToLower(), watcher);
+                }
+                return watcher;
             }
-            return _current;
         }
 
         public void AddDependentItem(SharePointFileCacheDependency owner, string urlOfItem)
