@@ -204,9 +204,9 @@ namespace BrineRia.SharePointExtensions.Pages {
         }
 
         private SPList GetList() {
-            using (SPWeb web = SPContext.Current.Site.OpenWeb(_webId)) {
-                return web.Lists[_listId];
-            }
+            // the web stays open with its list; the context's site closes it at the end of the request
+            SPWeb web = SPContext.Current.Site.OpenWeb(_webId);
+            return web.Lists[_listId];
         }
 
         private string GetDisplayComparerAsHtml() {
