@@ -197,7 +197,7 @@ namespace BrineRia.SharePointExtensions.Tests
 
         private static string Result(MessageResult result)
         {
-            return result == null ? "sent" : result.IsSent + " " + result.Message;
+            return result.IsSent + " " + result.Message;
         }
 
         public static string SendThroughEachProvider(string dir)
